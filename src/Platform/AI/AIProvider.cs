@@ -1,0 +1,22 @@
+namespace Obdevel.Platform.AI;
+
+/// <summary>
+/// A place an assistant can come from.
+/// </summary>
+internal enum AIProvider
+{
+    /// <summary>
+    /// The places an assistant can come from.
+    /// </summary>
+    OpenAI,
+    Anthropic,
+    Gemini,
+    XAI,
+    Custom,
+    ClaudeCode,
+    Codex,
+    GeminiCLI,
+    GrokCLI,
+    Fx,
+    OpenCode,
+}

@@ -1,0 +1,21 @@
+namespace Obdevel.Platform;
+
+/// <summary>
+/// What a mailbox is for.
+/// </summary>
+internal enum MailboxRole
+{
+    /// <summary>
+    /// Other covers mailboxes that fit none of the named roles.
+    /// </summary>
+    Inbox,
+    Flagged,
+    Snoozed,
+    Drafts,
+    Sent,
+    Archive,
+    All,
+    Junk,
+    Trash,
+    Other,
+}
