@@ -15,8 +15,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Obdevel.Platform.AI;
 using Windows.UI;
-using Windows.Win32.Foundation;
-using Windows.Win32.UI.WindowsAndMessaging;
 using UI = Obdevel.Onboarding.Ui;
 
 namespace Obdevel.Compose;

@@ -21,6 +21,8 @@ using Windows.Storage.Streams;
 using Windows.System;
 using Windows.UI;
 using Windows.UI.Text;
+using ITextSelection = Microsoft.UI.Text.ITextSelection;
+using ITextCharacterFormat = Microsoft.UI.Text.ITextCharacterFormat;
 using WinRT.Interop;
 using Point = Windows.Foundation.Point;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using System;
 using Obdevel.Platform;
-using Microsoft.Graphics.Canvas.Text;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml.Controls;
 using RichText;

@@ -16,6 +16,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.System;
+using LicenseManager = Obdevel.Platform.LicenseManager;
 
 namespace Obdevel.Onboarding;
 

@@ -11,6 +11,7 @@ using System;
 using System.Numerics;
 using SysMath = System.Math;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Obdevel.Onboarding;
 

@@ -32,7 +32,7 @@ internal static class AppSettings
         set => Set("hasCompletedOnboarding", value);
     }
 
-    public static bool GetBool(string key, bool fallback)
+    public static bool GetBool(string key, bool fallback = false)
     {
         lock (Gate)
             return Load()[key] is JsonValue value && value.TryGetValue<bool>(out var found) ? found : fallback;
@@ -47,7 +47,7 @@ internal static class AppSettings
         }
     }
 
-    public static double GetDouble(string key, double fallback)
+    public static double GetDouble(string key, double fallback = 0)
     {
         lock (Gate)
             return Load()[key] is JsonValue value && value.TryGetValue<double>(out var found) ? found : fallback;

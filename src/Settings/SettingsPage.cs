@@ -1,5 +1,4 @@
 using Obdevel.Platform;
-using Microsoft.Graphics.Canvas.UI;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
