@@ -1,21 +1,112 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Obdevel.Mail;
+using Obdevel.Onboarding;
+using Obdevel.Platform;
+using Obdevel.Platform.AI;
+using Obdevel.Platform.Backups;
+using Obdevel.Platform.MCP;
 
 namespace Obdevel;
 
 /// <summary>The application: it creates the main window and starts what nothing else starts.</summary>
 public sealed class App : Application
 {
-    MainWindow? window;
+    static MainWindow? window;
 
     public App()
     {
+        // ObdevelTextFont and InlineLinkButtonStyle are read by key (LicenseKeyField, NotificationStatusLabel).
         Resources.MergedDictionaries.Add(new XamlControlsResources());
+        Resources["ObdevelTextFont"] = Ui.TextFont;
+        Resources["InlineLinkButtonStyle"] = Resources["TextBlockButtonStyle"];
     }
+
+    /// <summary>The mail window, once it is showing.</summary>
+    internal static MailView Mail => window?.Mail ?? throw new InvalidOperationException("The mail window isn't open.");
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        var arguments = Environment.GetCommandLineArgs();
+        // Opened by the MCP bridge or the command line: the engine runs, and no window comes forward until asked.
+        var openedForAI = arguments.Contains(MCPStdioBridge.OpenedForAIArgument);
+        // Started at sign-in by LaunchAtLogin: mail syncs and notifies without a window in the way.
+        var background = arguments.Contains("--background");
+
+        // Each of these takes the UI thread's dispatcher the first time it runs.
+        if (ScreenshotMode.IsOn) ScreenshotMode.Seed();
+        Look.Start();
+        _ = Outbox.Shared;
+        _ = LicenseManager.Shared;
+        if (!openedForAI) AppSettings.Set(MCPService.QuitByPersonKey, false);
+        MCPService.Shared.Update();
+        NotificationPermission.Shared.RegisterIfAllowed();
+        MailToasts.HandleLaunch();
+        InboxWatcher.Shared.Start();
+        AutoBackup.Shared.Start();
+        ReplyMemory.Shared.Start();
+        LinkHost.Shared.Start();
+        AppUpdater.Shared.Start();
+
         window = new MainWindow();
+        window.Closed += (_, _) =>
+        {
+            // Closing the window is a person's quit: the MCP bridge then doesn't open the app again by itself.
+            AppSettings.Set(MCPService.QuitByPersonKey, true);
+            AppUpdater.Shared.InstallOnQuit();
+        };
+        if (!AppSettings.HasCompletedOnboarding && !ScreenshotMode.IsOn) window.ShowOnboarding();
+        else window.ShowMail();
+        if (!openedForAI && !background) window.Activate();
+    }
+
+    /// <summary>A short message at the bottom of the mail window, with an optional action such as Undo.</summary>
+    internal static void ShowBanner(string text, Action? undo = null, int seconds = 0, string action = "Undo") =>
+        window?.Mail?.ShowBanner(text, isError: false, undo, seconds, action);
+
+    /// <summary>Shows the main window and puts it in front.</summary>
+    internal static void BringToFront()
+    {
+        if (window is null) return;
         window.Activate();
+        WindowChrome.BringToFront(window.AppWindow, MainWindow.Handle);
+    }
+
+    /// <summary>Brings the mail window forward and hands it to `act`.</summary>
+    internal static void ShowInMail(Action<MailView> act)
+    {
+        BringToFront();
+        if (window?.Mail is { } mail) act(mail);
+    }
+
+    internal static void ShowAddAccount() => window?.Mail?.ShowAddAccount();
+
+    /// <summary>Signs a saved account in again.</summary>
+    internal static void ShowAddAccount(Guid accountId, string password)
+    {
+        if (AccountStore.Shared.Accounts.FirstOrDefault(a => a.Id == accountId) is { } account)
+            ShowSheet(AccountSheet.SignInAgain(account));
+    }
+
+    /// <summary>Opens a saved account's settings for editing.</summary>
+    internal static void ShowAddAccount(MailAccount configured) => ShowSheet(AccountSheet.Edit(configured));
+
+    static void ShowSheet(AccountSheet sheet)
+    {
+        BringToFront();
+        window?.Mail?.ShowSheet(sheet);
+    }
+
+    /// <summary>Goes through the introduction again. The accounts stay as they are.</summary>
+    internal static void ShowWelcomeAgain()
+    {
+        BringToFront();
+        window?.ShowOnboarding();
+    }
+
+    internal static void RemoveAccount(Guid id)
+    {
+        if (AccountStore.Shared.Accounts.FirstOrDefault(a => a.Id == id) is { } account)
+            AccountStore.Shared.Remove(account);
     }
 }

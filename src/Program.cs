@@ -1,5 +1,7 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Obdevel.Platform.CLI;
+using Obdevel.Platform.MCP;
 
 namespace Obdevel;
 
@@ -11,6 +13,9 @@ public static class Program
     [STAThread]
     static int Main(string[] args)
     {
+        if (args.Contains(ObdevelCLI.Argument)) return ObdevelCLI.Run(args);
+        if (args.Contains(MCPStdioBridge.Argument)) return MCPStdioBridge.Run();
+
         WinRT.ComWrappersSupport.InitializeComWrappers();
         Application.Start(p =>
         {

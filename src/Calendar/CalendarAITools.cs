@@ -334,7 +334,7 @@ internal static class CalendarAITools
         if (answer != "Change")
             return Cancelled(answer, "nothing changed.");
 
-        Store.UpdateEvent(occurrence, draft, wholeSeries ? RecurrenceScope.AfterAndFuture : RecurrenceScope.ThisOccurrence);
+        Store.UpdateEvent(occurrence, draft, wholeSeries ? RecurrenceScope.FutureEvents : RecurrenceScope.ThisEvent);
         page.Reveal(draft.Start);
         // A temporary occurrence with the new times gives the same date wording the person saw in
         // the proposal.
@@ -364,7 +364,7 @@ internal static class CalendarAITools
         if (answer != "Delete")
             return Cancelled(answer, "nothing was deleted.");
 
-        Store.DeleteEvent(occurrence, wholeSeries ? RecurrenceScope.AfterAndFuture : RecurrenceScope.ThisOccurrence);
+        Store.DeleteEvent(occurrence, wholeSeries ? RecurrenceScope.FutureEvents : RecurrenceScope.ThisEvent);
         return $"Deleted “{draft.Title}”." + (draft.Invitees.Count == 0 ? "" : " Its guests are told.");
     }
 

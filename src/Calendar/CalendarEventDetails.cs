@@ -254,7 +254,7 @@ sealed partial class CalendarEventDetails : StackPanel
             // throwing.
             if (Uri.TryCreate(url, UriKind.Absolute, out var real)) Onboarding.Ui.Open(real);
         },
-        tooltip: "Join on " + (ICalendar.MeetingService(url) ?? (Uri.TryCreate(url, UriKind.Absolute, out var host) ? host.Host : url)));
+        help: "Join on " + (ICalendar.MeetingService(url) ?? (Uri.TryCreate(url, UriKind.Absolute, out var host) ? host.Host : url)));
         button.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left;
         return button;
     }

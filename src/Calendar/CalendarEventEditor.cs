@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Obdevel.Onboarding;
 using Obdevel.Platform.Calendar;
+using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -301,14 +302,14 @@ internal sealed class CalendarEventEditor : StackPanel
         // No box, no frame, no underline: the resting state is the plain text you read.
         // Hovering only highlights it.
         Border face = new() { Padding = new Thickness(2, 3, 2, 3), CornerRadius = new CornerRadius(5), Child = label, HorizontalAlignment = HorizontalAlignment.Left };
-        PlainButton button = CalendarUi.Button(face, (hovering, _, _) => face.Background = CalendarUi.Brush(Ui.White(hovering ? 0.06 : 0)));
+        PlainButton button = CalendarUi.Button(face, (hovering, _, _) => face.Background = CalendarUi.Brush(Ui.White(hovering ? 0.06 : 0)), () => { });
         button.HorizontalAlignment = HorizontalAlignment.Left;
         button.Click += (_, _) =>
         {
                 CalendarView calendar = new()
                 {
                     SelectionMode = CalendarViewSelectionMode.Single,
-                    FirstDayOfWeek = CalendarTime.FirstWeekday,
+                    FirstDayOfWeek = (Windows.Globalization.DayOfWeek)CalendarTime.FirstWeekday,
                 };
                 calendar.SetDisplayDate(new DateTimeOffset(day));
                 calendar.SelectedDates.Add(new DateTimeOffset(day));
@@ -722,7 +723,7 @@ internal sealed class CalendarEventEditor : StackPanel
         // cancelling runs Reset, which puts back the values the editor opened with. A forced save
         // skips the question and writes to the whole series.
         if (repeats && !force) { page.AskScope(false, next.Title, true, scope => Write(edited, next, scope), Reset); return; }
-        Write(edited, next, force ? RecurrenceScope.Series : RecurrenceScope.Single);
+        Write(edited, next, force ? RecurrenceScope.AllEvents : RecurrenceScope.ThisEvent);
     }
 
     /// <summary>

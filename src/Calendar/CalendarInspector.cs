@@ -521,7 +521,7 @@ sealed class CalendarInspector : UserControl
         };
 
         // The day agenda appears only in Day mode; the shortcuts are always shown.
-        if (page.Mode == CalendarViewMode.Day)
+        if (page.Mode == CalendarMode.Day)
             stack.Children.Add(DayAgenda(page.Date));
         stack.Children.Add(Shortcuts());
 
@@ -670,7 +670,7 @@ sealed class CalendarInspector : UserControl
         var time = showsDate
             ? CalendarUi.Format(occurrence.Start, "ddd d MMM") + " · " + occurrence.TimeText
             : occurrence.TimeText;
-        details.Children.Add(CalendarUi.Text(time, 12, color: Ui.Secondary, truncate: true));
+        details.Children.Add(CalendarUi.Text(time, 12, color: Ui.Secondary));
         if (occurrence.PlaceText is { } where)
             details.Children.Add(CalendarUi.Text(where, 12, color: Ui.Tertiary));
 

@@ -52,7 +52,7 @@ internal sealed class CalendarMonthView : ICalendarView
 
         var weekday = new Grid();
         int index = 0;
-        foreach (var symbol in CalendarUi.WeekdayNames())
+        foreach (var symbol in CalendarUi.WeekdayNames(false))
         {
             weekday.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var label = CalendarUi.Text(symbol, 11.5, CalendarUi.Medium, Ui.Secondary);

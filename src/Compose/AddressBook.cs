@@ -35,16 +35,16 @@ internal static class AddressBook
         // The email matches anywhere in it, but the name only at the start of one of its words or
         // of the whole name; "ann" finds "joanne@x" by email but not "Joanne Smith" by name.
         return MessageStore.Shared.KnownAddresses()
-            .Where(p => !taken.Contains(p.Address.Email) && !mine.Contains(p.Address.Email))
-            .Where(p => p.Address.Email.Contains(query, StringComparison.OrdinalIgnoreCase)
-                || p.Address.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(w =>
+            .Where(p => !taken.Contains(p.Who.Email) && !mine.Contains(p.Who.Email))
+            .Where(p => p.Who.Email.Contains(query, StringComparison.OrdinalIgnoreCase)
+                || p.Who.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(w =>
                     w.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
-                || p.Address.Name.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
+                || p.Who.Name.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
             .OrderByDescending(p =>
-                p.Address.Email.StartsWith(query, StringComparison.OrdinalIgnoreCase)
-                || p.Address.Name.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
+                p.Who.Email.StartsWith(query, StringComparison.OrdinalIgnoreCase)
+                || p.Who.Name.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
             .ThenByDescending(p => p.Score)
-            .Select(p => p.Address)
+            .Select(p => p.Who)
             .Take(limit)
             .ToList();
     }

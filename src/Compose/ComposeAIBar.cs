@@ -16,6 +16,7 @@ using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using Windows.UI;
 using Panel = Microsoft.UI.Xaml.Controls.Panel;
+using FontWeight = Windows.UI.Text.FontWeight;
 
 namespace Obdevel.Compose;
 

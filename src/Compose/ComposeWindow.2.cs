@@ -291,7 +291,7 @@ internal sealed partial class ComposeWindow : Window
 				pill.Opacity = !enabled ? 0.4 : pressed ? 0.8 : hovering ? 0.9 : 1;
 			}
 		};
-		button.Click += (_, _) => Send();
+		button.Click += (_, _) => SendAsync();
 		ToolTipService.SetToolTip(button, ShortcutActions.Help(ShortcutAction.Send, "Send"));
 		AutomationProperties.SetName(button, "Send");
 		return button;

@@ -55,14 +55,14 @@ internal sealed partial class ComposeWindow : Window
             // `at` comes from DateTime.Now and keeps the Local kind, so this DateTimeOffset takes
             // the computer's current offset. The result is the same instant wherever the stamp is
             // read later.
-            item.Click += (_, _) => Send(new DateTimeOffset(at));
+            item.Click += (_, _) => SendAsync(new DateTimeOffset(at));
             menu.Items.Add(item);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
         var custom = new MenuFlyoutItem { Text = "Choose Date & Time…" };
         custom.Click += async (_, _) =>
         {
-            if (await PickTime() is { } at) await Send(at);
+            if (await PickTime() is { } at) await SendAsync(at);
         };
         menu.Items.Add(custom);
         return menu;
@@ -128,10 +128,10 @@ internal sealed partial class ComposeWindow : Window
         {
             var pressed = KeyCombo.From(e.Key, IsKeyDown(VirtualKey.Control), IsKeyDown(VirtualKey.Menu), IsKeyDown(VirtualKey.Shift));
             if (pressed is not { } combo) return;
-            switch (Shortcuts.Action(combo, writing: true, reading: true))
+            switch (Shortcuts.Action(combo, isTyping: true, inCompose: true))
             {
                 case ShortcutAction.Send:
-                    _ = Send();
+                    _ = SendAsync();
                     break;
                 case ShortcutAction.Attach:
                     _ = PickFiles();
@@ -323,6 +323,7 @@ internal sealed partial class ComposeWindow : Window
         }
     }
 
+#if false // the older Send, on an Outbox API that is gone; SendAsync (ComposeWindow.5.cs) is the one built
     private async Task Send(DateTimeOffset? at = null)
     {
         if (IsBusy) return;
@@ -386,7 +387,9 @@ internal sealed partial class ComposeWindow : Window
             placards.Stop();
         }
     }
+#endif
 
+#if false // a second copy of Alert (ComposeWindow.xaml.cs), which is the one built
     /// <summary>A dialog over this window, with its body in monospace. The box is
     /// peeled back to its own size only when it cannot fit: the dialog stretches a
     /// non-wrapping box wider than the window, so Ok is clipped off the edge.</summary>
@@ -403,6 +406,7 @@ internal sealed partial class ComposeWindow : Window
         SingleLine(dialog.Content, root.ActualWidth);
         await dialog.ShowAsync();
     }
+#endif
 
     /// <summary>Takes the theme's chrome off a rich edit box, so it shows the colors it is given.</summary>
     internal static void StripChrome(RichEditBox box)

@@ -101,7 +101,7 @@ sealed partial class ComposeWindow : Window
                 Text = "Save as Template",
                 IsEnabled = this.WrittenText().Length > 0 || this.attachments.Count > 0,
             };
-            save.Click += (_, _) => _ = this.SaveAsTemplate();
+            save.Click += (_, _) => _ = this.SaveAsTemplateAsync();
             flyout.Items.Add(save);
             MenuFlyoutItem manage = new MenuFlyoutItem { Text = "Manage Templates" };
             manage.Click += (_, _) => Obdevel.Settings.SettingsWindow.Show(Obdevel.Settings.SettingsSection.Templates);
@@ -181,6 +181,7 @@ sealed partial class ComposeWindow : Window
         this.editor.Focus(FocusState.Programmatic);
     }
 
+#if false // the older SaveAsTemplate, on an EmailTemplates API that is gone; SaveAsTemplateAsync (ComposeWindow.5.cs) is the one built
     async Task SaveAsTemplate()
     {
         // The selection is taken before the dialog opens and collapsed to its start after saving.
@@ -218,8 +219,9 @@ sealed partial class ComposeWindow : Window
         this.editor.Focus(FocusState.Programmatic);
         if (Obdevel.Settings.SettingsWindow.IsOpen) this.Activate();
     }
+#endif
 
-    PlainButton Styling(string label, string help, Action action, Windows.UI.Text.FontWeight? weight = null, bool italic = false, bool underline = false, bool strike = false)
+    PlainButton FormatItem(string label, string help, Action action, Windows.UI.Text.FontWeight? weight = null, bool italic = false, bool underline = false, bool strike = false)
     {
         TextBlock glyph = new TextBlock
         {
@@ -235,10 +237,10 @@ sealed partial class ComposeWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             IsTextScaleFactorEnabled = false,
         };
-        return Styling(glyph, help, action);
+        return FormatButton(glyph, help, action);
     }
 
-    PlainButton Styling(FrameworkElement glyph, string help, Action action)
+    PlainButton FormatButton(FrameworkElement glyph, string help, Action action)
     {
         Border box = new Border
         {
@@ -263,7 +265,7 @@ sealed partial class ComposeWindow : Window
         return button;
     }
 
-    Microsoft.UI.Text.ITextCharacterFormat CurrentFormat() => this.editor.Document.Selection.CharacterFormat;
+    Microsoft.UI.Text.ITextCharacterFormat SelectionFormat() => this.editor.Document.Selection.CharacterFormat;
 
     internal static bool IsKeyDown(VirtualKey key) => InputKeyboardSource
         .GetKeyStateForCurrentThread(key).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);

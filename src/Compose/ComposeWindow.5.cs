@@ -6,7 +6,6 @@ using Obdevel.Platform;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using RichText;
 using Windows.UI.Text;
 using WinRT.Interop;
 using static Obdevel.Onboarding.Ui;
@@ -130,7 +129,7 @@ internal sealed partial class ComposeWindow : Window
         }
 
         // What's typed as RTF goes as-is.
-        editor.Document.GetText(TextGetOptions.FormatRtf, out string rtf);
+        editor.Document.GetText(Microsoft.UI.Text.TextGetOptions.FormatRtf, out string rtf);
 
         int delay = Outbox.UndoDelay;
         var item = new OutboxItem
@@ -207,7 +206,10 @@ internal sealed partial class ComposeWindow : Window
         if (at is { } when)
             App.ShowBanner($"Scheduled for {when.LocalDateTime.ToString("g", System.Globalization.CultureInfo.CurrentCulture)}");
         else
-            App.ShowBanner("Message sent", () => Outbox.Shared.Cancel(id), delay);
+            App.ShowBanner("Message sent", () =>
+            {
+                if (Outbox.Shared.Take(id) is { } taken) Show(new ComposeRequest.FromOutbox(taken));
+            }, delay);
 
         Close();
     }

@@ -232,7 +232,7 @@ internal sealed partial class ComposeWindow : Window
         return string.Join("\n", kept);
     }
 
-    static List<string> ForwardHeader(MessageSummary message, MimeMessage mime)
+    internal static List<string> ForwardHeader(MessageSummary message, MimeMessage mime)
     {
         var all = new List<string>
         {
@@ -285,7 +285,7 @@ internal sealed partial class ComposeWindow : Window
         if (quoteHtml == null) return;
         // The quote is wrapped in a minimal UTF-8 MIME message so it goes through the same
         // rendering path as received mail.
-        var page = MailHtml.Make(MimeMessage.Parse(System.Text.Encoding.UTF8.GetBytes(
+        var page = Mail.MailHtml.Make(MimeMessage.Parse(System.Text.Encoding.UTF8.GetBytes(
             "Content-Type: text/html; charset=utf-8\r\n\r\n" + quoteHtml)));
         var view = new Mail.MailBodyView(page.Html, Preferences.AlwaysLoadsImages, messageScroll);
         // Pages that need a card get a white padded backdrop.

@@ -96,7 +96,7 @@ sealed partial class ComposeWindow : UiWindow
     }
 
     /// Let the reader pick files and attach each of them.
-    async Task Attach()
+    async Task PickFiles()
     {
         var picker = new Windows.Storage.Pickers.FileOpenPicker { FileTypeFilter = { "*" } };
         InitializeWithWindow.Initialize(picker, hwnd);
@@ -106,6 +106,7 @@ sealed partial class ComposeWindow : UiWindow
         foreach (var file in files) await AttachFile(file);
     }
 
+#if false // a second copy of ConfirmDiscard (ComposeWindow.3.cs), which is the one built
     /// Delete this draft when the reader chooses to throw the email away.
     async Task ConfirmDelete()
     {
@@ -128,18 +129,20 @@ sealed partial class ComposeWindow : UiWindow
         if (hasSavedDraft && Account is { } savedIn) Drafts.Remove(savedIn, messageId);
         Close();
     }
+#endif
 
     /// Read a stored email in full, together with the account it belongs to.
-    static async Task<(MimeMessage Message, MailAccount Account)> RawMessage(MessageSummary message)
+    static async Task<(MimeMessage Message, MailAccount Account)> Original(MessageSummary message)
     {
-        // Accounts match by exact email address; none matching means the account was removed.
-        var account = AccountStore.Shared.Accounts.FirstOrDefault(a => a.EmailAddress == message.Account)
+        // Accounts match by id; none matching means the account was removed.
+        var account = AccountStore.Shared.Accounts.FirstOrDefault(a => a.Id == message.AccountId)
             ?? throw new AccountException("That email's account has been removed.", null);
         byte[] raw = await MessageStore.Shared.Raw(account, message);
         // Parsing runs off the UI thread since a raw message can be large.
-        return (await Task.Run(() => MimeBuilder.MessageFrom(raw)), account);
+        return (await Task.Run(() => MimeMessage.Parse(raw)), account);
     }
 
+#if false // a second copy of PickTime (ComposeWindow.3.cs), which is the one built
     /// Ask when the email should go out. Gives null when the reader cancels or
     /// picks a time that has already passed.
     async Task<DateTimeOffset?> AskSendTime()
@@ -172,4 +175,5 @@ sealed partial class ComposeWindow : UiWindow
         }
         return new DateTimeOffset(date);
     }
+#endif
 }

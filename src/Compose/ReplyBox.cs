@@ -3,6 +3,7 @@ namespace Obdevel.Compose;
 using System;
 using System.Threading.Tasks;
 using Windows.UI;
+using ColorHelper = Microsoft.UI.ColorHelper;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -858,7 +859,7 @@ internal sealed class ReplyBox : UserControl
         {
             CornerRadius = new(14),
             Background = Ui.Brush(ReaderBackground),
-            Children = { column, new Obdevel.Controls.AIBorder(radius: 14, animating: working) }
+            Children = { column, new Obdevel.Controls.AIBorder(cornerRadius: 14, isAnimating: working) }
         };
     }
 
@@ -1549,7 +1550,7 @@ internal sealed class ReplyBox : UserControl
 
         // After the first save each one replaces the draft with the same Message-ID instead of
         // adding another.
-        Drafts.SaveQuietly(account, reply.Outgoing, replacing: hasDraft);
+        Drafts.SaveQuietly(account, reply.Outgoing, replacesSaved: hasDraft);
     }
 
     /// <summary>Opens the reply in its own window instead.</summary>

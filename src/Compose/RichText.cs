@@ -23,7 +23,7 @@ internal static class RichText
     /// The whole HTML page: the written part in the default font, followed by the
     /// quoted conversation when there is one.
     /// </summary>
-    public static string Page(string writtenHtml, string quoteHtml) =>
+    public static string Page(string writtenHtml, string? quoteHtml = null) =>
         $"<html><head><meta charset=\"utf-8\"></head><body>"
         + $"<div style=\"font-family: -apple-system, 'Segoe UI', Helvetica, Arial, sans-serif; font-size: 14px;\">{writtenHtml}</div>"
         + (quoteHtml is null ? "" : "<br>" + quoteHtml)

@@ -23,6 +23,11 @@ using Windows.UI;
 using Windows.UI.Text;
 using ITextSelection = Microsoft.UI.Text.ITextSelection;
 using ITextCharacterFormat = Microsoft.UI.Text.ITextCharacterFormat;
+using FormatEffect = Microsoft.UI.Text.FormatEffect;
+using UnderlineType = Microsoft.UI.Text.UnderlineType;
+using ParagraphAlignment = Microsoft.UI.Text.ParagraphAlignment;
+using TextGetOptions = Microsoft.UI.Text.TextGetOptions;
+using TextSetOptions = Microsoft.UI.Text.TextSetOptions;
 using WinRT.Interop;
 using Point = Windows.Foundation.Point;
 using System.Threading.Tasks;
@@ -84,7 +89,7 @@ namespace Obdevel.Compose
             bar.Children.Add(FontMenu());
             // Counts as on when the selection's point size is within half a point of a preset with
             // a pixel size; a null preset never matches.
-            bar.Children.Add(Menu(Glyph("Aa"), "Text Size", SizeMenu(), () => SignatureTextSizes.All.Any(s => s.Pixels is double pixels && Math.Abs(SignatureText.Points(pixels) - Format.Size) < 0.5)));
+            bar.Children.Add(Menu(Glyph("Aa"), "Text Size", SizeMenu(), () => SignatureTextSizes.All.Any(s => s.Points is double pixels && Math.Abs(SignatureText.Points(pixels) - Format.Size) < 0.5)));
             bar.Children.Add(Menu(Icon("M4,6 L20,6 M4,10 L14,10 M4,14 L20,14 M4,18 L14,18"), "Alignment", AlignMenu(), () => Selection.ParagraphFormat.Alignment is ParagraphAlignment.Center or ParagraphAlignment.Right));
             // List buttons always draw as off, because list state is only worked out from the text
             // when pressed.

@@ -303,7 +303,7 @@ internal sealed class SignatureText
         var size = format.Size / 0.75;
         // A size within 0.6 pixels of an offered size snaps to it; any other size is left null, so
         // it falls back to the base size when loaded again.
-        piece.Size = SignatureTextSizes.All.Select(s => s.Size).FirstOrDefault(p => p is double d && Math.Abs(d - size) < 0.6);
+        piece.Size = SignatureTextSizes.All.Select(s => s.Points).FirstOrDefault(p => p is double d && Math.Abs(d - size) < 0.6);
         piece.Align = AlignName(range.ParagraphFormat.Alignment);
         piece.Link = LinkOf(range);
         return piece;
@@ -484,6 +484,18 @@ internal static class SlashCommands
     /// All follows the enum's declared order, which is the order the commands are listed in.
     /// </summary>
     public static readonly SlashCommand[] All = Enum.GetValues<SlashCommand>();
+
+    /// <summary>
+    /// The commands that answer to what was typed after the "/": the title, a word of it, or one
+    /// of the keywords starts with it. Nothing typed offers them all; the order stays as given.
+    /// </summary>
+    public static List<SlashCommand> Matching(string query, IReadOnlyCollection<SlashCommand> commands)
+    {
+        var typed = query.Trim().ToLowerInvariant();
+        return commands.Where(c => typed.Length == 0 || c.Title().ToLowerInvariant().Split(' ')
+            .Prepend(c.Title().ToLowerInvariant()).Concat(c.Keywords())
+            .Any(w => w.StartsWith(typed, StringComparison.Ordinal))).ToList();
+    }
 
     public static string Title(this SlashCommand command) => command switch
     {

@@ -2,7 +2,6 @@ using System;
 using Obdevel.Platform;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml.Controls;
-using RichText;
 using Windows.UI.Text;
 
 namespace Obdevel.Compose;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Obdevel.Onboarding;
 using Obdevel.Platform.AI;
+using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -44,7 +45,7 @@ internal sealed partial class AIChatView : UserControl
         // Anything that's no longer Proposed (Done, Cancelled or Failed) gets the compact summary
         // instead, with no buttons; the tint and icon are worked out first so both forms share
         // them.
-        if (action.State != AIChat.ActionState.Proposed) return ActionResult(action, tint, icon);
+        if (action.State != AIChat.ActionState.Pending) return ActionResult(action, tint, icon);
 
         // One email reads "this email", and more read e.g. "these 4 emails"; the title, note and
         // summary all depend on the count.
@@ -215,19 +216,7 @@ internal sealed partial class AIChatView : UserControl
                 9,
                 Ui.Brush(Ui.Secondary))));
             var button = new PlainButton(highlightOnPress: true) { Content = more, HorizontalAlignment = HorizontalAlignment.Stretch };
-            button.Click += (_, _) =>
-            {
-                // Toggles the list: Remove returns false when the id wasn't there, so a closed
-                // list gets added (opened) and an open one removed (closed) in one step.
-                if (!openEmailLists.Remove(partId)) openEmailLists.Add(partId);
-                // The transcript only re-renders when asked to; nothing else in
-                // this card changed, so the message gets its version nudged.
-                var message = chat.Messages.LastOrDefault(m => m.Parts.Any(p => p.Id == partId));
-                // The last message holding this part is the one bumped; if none holds it, Sync
-                // still runs but nothing is marked as changed.
-                if (message is not null) message.Version++;
-                Sync();
-            };
+            button.Click += (_, _) => ToggleEmailList(partId);
             layout.Children.Add(button);
         }
 

@@ -70,7 +70,7 @@ internal sealed partial class AIChatView : UserControl
             circle.Child = Centered(MailTopBar.Stroked("M20.5,11.2 L12.3,19.4 C10.3,21.4 7.1,21.4 5.1,19.4 C3.1,17.4 3.1,14.2 5.1,12.2 L13.3,4 C14.6,2.7 16.8,2.7 18.1,4 C19.4,5.3 19.4,7.5 18.1,8.8 L10,16.9 C9.4,17.5 8.3,17.5 7.7,16.9 C7.1,16.3 7.1,15.2 7.7,14.6 L15.2,7.1", 13, Ui.Brush(Ui.Secondary)));
             circle.Opacity = enabled ? 1 : 0.4;
         };
-        attach.Click += (_, _) => { _ = PickFiles(); };
+        attach.Click += (_, _) => { _ = PickFilesAsync(); };
         ToolTipService.SetToolTip(attach, "Add Pictures or PDFs");
         AutomationProperties.SetName(attach, "Add Pictures or PDFs");
         left.Children.Add(attach);
@@ -110,7 +110,7 @@ internal sealed partial class AIChatView : UserControl
     /// The search-scope trigger: shows where the next question is answered from.
     private FrameworkElement ScopeMenu()
     {
-        var account = AccountStore.Shared.Accounts.FirstOrDefault(a => a.Id == AIChat.Scope);
+        var account = AccountStore.Shared.Accounts.FirstOrDefault(a => a.Id == accountScope);
         var root = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Padding = new Thickness(10, 0, 10, 0), Height = 26 };
         scopeWord = Ui.Text("Search", 12, color: Ui.Tertiary);
         root.Children.Add(Centered(scopeWord));
@@ -138,14 +138,8 @@ internal sealed partial class AIChatView : UserControl
         trigger.Draw = (hovering, _, _) => capsule.Background = Ui.Brush(Ui.White(hovering ? 0.06 : 0));
 
         var menu = new MenuFlyout();
-        void Add(string title, Guid? value)
-        {
-            var item = new MenuFlyoutItem { Text = title };
-            // A null value means all accounts. Setting the scope is expected to trigger a redraw
-            // of the controls.
-            item.Click += (_, _) => AIChat.Scope = value;
-            menu.Items.Add(item);
-        }
+        // A null value means all accounts. Setting the scope redraws the controls.
+        void Add(string title, Guid? value) => AddScopeItem(menu, title, value);
         Add("All Accounts", null);
         // The separator appears only when at least one account follows "All Accounts".
         if (AccountStore.Shared.Accounts.Count > 0) menu.Items.Add(new MenuFlyoutSeparator());
@@ -286,6 +280,7 @@ internal sealed partial class AIChatView : UserControl
 
     // MARK: Files
 
+#if false // second copy; PickFilesAsync (AIChatView.7.cs) is built
     private async Task PickFiles()
     {
         var picker = new Windows.Storage.Pickers.FileOpenPicker
@@ -313,6 +308,7 @@ internal sealed partial class AIChatView : UserControl
         DrawFiles();
         DrawSend();
     }
+#endif
 
     private void DrawFiles()
     {
@@ -329,7 +325,7 @@ internal sealed partial class AIChatView : UserControl
     }
 
     /// The icon, the filename, and (when given) the remove button — the composer's chips.
-    private static FrameworkElement FileChip(OutgoingAttachment file, Action? remove)
+    private static FrameworkElement FileChip(OutgoingAttachment file, Action? remove = null)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var fileIcon = ChatAttachments.IsImage(file) ? ObdevelIcon.Camera : ObdevelIcon.Document;
@@ -363,7 +359,7 @@ internal sealed partial class AIChatView : UserControl
 
     private List<AIChat.Command.Info> CommandHints { get
     {
-        var raw = field.Text;
+        var raw = @field.Text;
         // Hints show only while the whole text is a single slash word. Typing a space ends the
         // hints, and a lone "/" lists every command.
         if (!raw.StartsWith('/') || raw.Any(char.IsWhiteSpace)) return new List<AIChat.Command.Info>();

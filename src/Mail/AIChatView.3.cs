@@ -18,6 +18,7 @@ using Obdevel.Platform;
 using Obdevel.Platform.AI;
 using Obdevel.Settings;
 using AIChat = Obdevel.Platform.AI.AIChat;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace Obdevel.Mail;
 
@@ -274,7 +275,7 @@ internal sealed partial class AIChatView : UserControl
     }
 
     private FrameworkElement MessageView( AIChat.Message message, bool isLast, bool isResponding )
-        => message.Role == AIChat.Role.User ? QuestionView( message ) : AnswerView( message, isLast, isResponding );
+        => message.Role == AITurn.Roles.User ? QuestionView( message ) : AnswerView( message, isLast, isResponding );
 
     private static FrameworkElement QuestionView( AIChat.Message message )
     {

@@ -57,7 +57,7 @@ sealed partial class AIChatView : UserControl
         var attached = sending.Attachments is { Count: > 0 } shared ? " with " + shared.Count + " file" + (shared.Count == 1 ? "" : "s") : "";
         // Any state other than Asking collapses the card into a single status line, and the card
         // can no longer be acted on.
-        if (sending.State is not AIChat.SendingState.Asking)
+        if (sending.State is not AIChat.SendingState.Pending)
         {
             var (mark, tone, line) = sending.State switch
             {
@@ -103,10 +103,10 @@ sealed partial class AIChatView : UserControl
         // note must not promise an undo; a scheduled send always says it waits in the Outbox.
         var notice = Outbox.UndoDelay is > 0 || sending.SendAt is not null ? sending.SendAt is null ? "You can undo it for a few seconds after" : "Waits in the Outbox until then" : "It goes as soon as you send it";
         content.Children.Add(CardFooter(CardNote(notice, "↶"),
-            Capsule("Cancel", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), tint: Ui.Accent, click: () => chat.Decide(part.Id, false), shortcut: waiting ? "Esc" : null),
-            Capsule("Edit in Compose", MailTopBar.Stroked("M4,20 L8,19 L19,8 L16,5 L5,16 Z", 14, Ui.Brush(Ui.Primary)), tint: Ui.Accent, click: () => chat.Edit(part.Id)),
-            Capsule(sending.SendAt is null ? "Send" : "Schedule", ObdevelIcons.View(sending.SendAt is null ? ObdevelIcon.Send : ObdevelIcon.Clock, 14, Ui.Brush(Microsoft.UI.Colors.White)), filled: true, tint: Ui.Accent,
-                    click: () => chat.Decide(part.Id, true), shortcut: waiting ? "Ctrl ↵" : null)));
+            Capsule("Cancel", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), prominent: false, tint: Ui.Accent, action: () => chat.Decide(part.Id, false), key: waiting ? "Esc" : null),
+            Capsule("Edit in Compose", MailTopBar.Stroked("M4,20 L8,19 L19,8 L16,5 L5,16 Z", 14, Ui.Brush(Ui.Primary)), prominent: false, tint: Ui.Accent, action: () => chat.Edit(part.Id)),
+            Capsule(sending.SendAt is null ? "Send" : "Schedule", ObdevelIcons.View(sending.SendAt is null ? ObdevelIcon.Send : ObdevelIcon.Clock, 14, Ui.Brush(Microsoft.UI.Colors.White)), prominent: true, tint: Ui.Accent,
+                    action: () => chat.Decide(part.Id, true), key: waiting ? "Ctrl ↵" : null)));
         return CardBackground(content);
     }
 
@@ -165,7 +165,7 @@ sealed partial class AIChatView : UserControl
         }
 
         var footer = CardFooter(CardNote("Or type your own answer below", "⌨"),
-            Capsule("Skip", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), tint: Ui.Accent, click: () => chat.Answer(part.Id, null), shortcut: waiting ? "Esc" : null));
+            Capsule("Skip", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), prominent: false, tint: Ui.Accent, action: () => chat.Answer(part.Id, null), key: waiting ? "Esc" : null));
         footer.Margin = new Thickness(0, 12, 0, 0);
         content.Children.Add(footer);
         return CardBackground(content);
@@ -227,9 +227,9 @@ sealed partial class AIChatView : UserControl
         var waiting = chat.WaitingCard == part;
         content.Children.Add(CardFooter(
             CardNote("Sent from your own account", "ⓘ"),
-            Capsule("Cancel", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), tint: tone, click: () => chat.SetFeedback(part.Id, AIChat.FeedbackState.Cancelled), shortcut: waiting ? "Esc" : null),
-            Capsule(feedback.State is AIChat.FeedbackState.Sending ? "Sending…" : "Send", ObdevelIcons.View(ObdevelIcon.Send, 14, Ui.Brush(Microsoft.UI.Colors.White)), filled: true, tint: tone,
-                    click: () => { chat.EditFeedback(part.Id, words.Text); _ = SendFeedback(part); }, shortcut: waiting ? "↵" : null)));
+            Capsule("Cancel", MailTopBar.Stroked("M7,7 L17,17 M17,7 L7,17", 10, Ui.Brush(Ui.Primary)), prominent: false, tint: tone, action: () => chat.SetFeedback(part.Id, AIChat.FeedbackState.Cancelled), key: waiting ? "Esc" : null),
+            Capsule(feedback.State is AIChat.FeedbackState.Sending ? "Sending…" : "Send", ObdevelIcons.View(ObdevelIcon.Send, 14, Ui.Brush(Microsoft.UI.Colors.White)), prominent: true, tint: tone,
+                    action: () => { chat.EditFeedback(part.Id, words.Text); _ = SendFeedback(part); }, key: waiting ? "↵" : null)));
         return CardBackground(content);
     }
 

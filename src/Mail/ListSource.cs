@@ -16,7 +16,7 @@ namespace Obdevel.Mail;
 internal sealed record ListSource(
     string Identity,
     string Title,
-    IReadOnlyList<(MailAccount Account, string StableId)> Places,
+    IReadOnlyList<(MailAccount Account, string Mailbox)> Places,
     ListKind Kind,
     MailboxRole? Role)
 {
@@ -24,6 +24,6 @@ internal sealed record ListSource(
     public bool ShowsRecipients => Role is MailboxRole.Drafts or MailboxRole.Outbox;
 
     /// <summary>The category tabs belong to the Inbox alone.</summary>
-    public bool HasTabs => Kind == ListKind.Folder && Role == MailboxRole.Inbox
+    public bool HasTabs => Kind == ListKind.Mailbox && Role == MailboxRole.Inbox
         && InboxTabs.IsSplit;
 }

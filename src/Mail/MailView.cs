@@ -590,6 +590,14 @@ internal sealed class MailView : UserControl
 
     internal void ShowAddAccount() => ShowSheet(AccountSheet.Picker());
 
+    /// <summary>Turns the rows' hover buttons on or off; the list rebuilds its rows when SwipeActions changes.</summary>
+    internal void SetHoverMode(bool on) => SwipeActions.HoverEnabled = on;
+
+    /// <summary>Whether the rows show hover buttons, and what keeps them off: the list draws them in the Panels layout only.</summary>
+    internal (bool IsOn, string[] TurnOffBy) HoverMode => layout == MailLayoutStyle.Panels
+        ? (SwipeActions.HoverEnabled, [])
+        : (false, [$"The {layout} layout"]);
+
     internal void ShowMessage(MessageSummary message) => Go(new Destination.Message(message));
 
     /// <summary>
@@ -923,7 +931,7 @@ internal sealed class MailView : UserControl
         }
     }
 
-    private void ShowSheet(AccountSheet newSheet)
+    internal void ShowSheet(AccountSheet newSheet)
     {
         // Only one account sheet at a time; later requests are dropped while one is open.
         if (sheet != null)
@@ -1225,7 +1233,7 @@ internal sealed class MailView : UserControl
     /// <summary>Minimal shows its home in place of the list for an inbox.</summary>
     private void UpdateHome(ListSource? source)
     {
-        if (!IsMinimal || source is not { Kind: ListSourceKind.Mailbox, Role: MailboxRole.Inbox })
+        if (!IsMinimal || source is not { Kind: ListKind.Mailbox, Role: MailboxRole.Inbox })
         {
             if (home != null)
             {

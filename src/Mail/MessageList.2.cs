@@ -252,11 +252,11 @@ internal sealed partial class MessageList : UserControl
 
     private static FrameworkElement DayHeading(string title, ListStyle style)
     {
-        var text = Text(title, 13, style == ListStyle.SoftCard ? FontWeights.SemiBold : FontWeights.Medium, Secondary);
+        var text = Text(title, 13, style == ListStyle.Card ? FontWeights.SemiBold : FontWeights.Medium, Secondary);
         text.VerticalAlignment = VerticalAlignment.Bottom;
         // The card style sets the heading text 18 in from the left and the other wide style 52,
         // which matches the row content's indent.
-        text.Margin = new(style == ListStyle.SoftCard ? 18 : 52, 0, 0, 4);
+        text.Margin = new(style == ListStyle.Card ? 18 : 52, 0, 0, 4);
         return new Grid { Height = 34, Children = { text } };
     }
 
@@ -330,7 +330,7 @@ internal sealed partial class MessageList : UserControl
             : $"{count.ToString("N0", CultureInfo.CurrentCulture)} messages";
 
         // A folder's counts come from the mailbox store: the figures the sidebar badges.
-        if (source.Kind == ListKind.Folder)
+        if (source.Kind == ListKind.Mailbox)
         {
             // Places whose mailbox is not loaded yet are skipped, so they add nothing to the
             // totals.
@@ -355,7 +355,7 @@ internal sealed partial class MessageList : UserControl
         circles.Clear();
         var cluster = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         bool noRecipients = !source!.ShowsRecipients && showsUnreadFilter;
-        bool hasUnread = source.Kind == ListKind.Folder
+        bool hasUnread = source.Kind == ListKind.Mailbox
             ? source.Places.Sum(p => mailboxes.Mailboxes(p.Account.Id).FirstOrDefault(m => m.Path == p.Mailbox)?.Unread ?? 0) > 0
             : Listing().Rows.Any(r => r.Item3);
         bool canMarkAll = noRecipients && hasUnread

@@ -101,7 +101,7 @@ internal sealed partial class MessageList
                 }
             };
             // The handler captures the tab's id, not its position, so it still names the same tab.
-            button.Click += (_, _) => InboxTabs.Select(kind);
+            button.Click += (_, _) => PickTab(kind, null, true);
 
             // The pills are icon-only until one is selected, so the tip and the
             // name are what tell them apart.
@@ -369,8 +369,8 @@ internal sealed partial class MessageList
             return;
         }
 
-        // Enter opens the selected message in every row style but Unstacked.
-        if (e.Key is Windows.System.VirtualKey.Enter && RowStyle != ListStyle.Unstacked && SelectedMessage is { } opened)
+        // Enter opens the selected message in every row style but Card, where selecting opens it.
+        if (e.Key is Windows.System.VirtualKey.Enter && RowStyle != ListStyle.Card && SelectedMessage is { } opened)
         {
             Opened?.Invoke(this, opened);
             e.Handled = true;
@@ -456,7 +456,7 @@ internal sealed partial class MessageList
             Height = 24,
             Children =
             {
-                new Path { Data = Ui.Geometry(data), Stroke = brush, StrokeThickness = 1.6, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round },
+                new Microsoft.UI.Xaml.Shapes.Path { Data = Ui.Geometry(data), Stroke = brush, StrokeThickness = 1.6, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round },
             },
         },
     };

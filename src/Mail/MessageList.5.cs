@@ -1,8 +1,6 @@
-using Obdevel.Sidebar;
 using System.Linq;
 using Obdevel.Platform;
 using Obdevel.Bookmarks;
-using Obdevel.Mail.Views;
 using Obdevel.Onboarding;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -68,7 +66,7 @@ internal sealed partial class MessageList : UserControl
         Add(messages.All(m => m.IsFlagged) ? "Remove Star" : "Star", "\uE734",
             () => PerformMany(SwipeAction.Flag, messages, row.View), true);
         bool allBookmarked = messages.All(BookmarkBook.Shared.IsBookmarked);
-        Add(allBookmarked ? "Remove Bookmark" : "Bookmark", "\uE8A4", () => ToggleBookmark(messages), true);
+        Add(allBookmarked ? "Remove Bookmark" : "Bookmark", "\uE8A4", () => ToggleBookmarks(messages), true);
         menu.Items.Add(MessageMenus.LabelsSubmenu(messages, () => row.View.XamlRoot));
         menu.Items.Add(new MenuFlyoutSeparator());
 
@@ -88,7 +86,7 @@ internal sealed partial class MessageList : UserControl
         menu.Items.Add(moveTo);
 
         if (messages.Count == 1)
-            Add("Create Rule", "\uE71C", () => CreateRule(first), true);
+            Add("Create Rule", "\uE71C", () => ShowQuickRule(first), true);
 
         menu.Items.Add(new MenuFlyoutSeparator());
         Add("Delete", "\uE74D", () => PerformMany(SwipeAction.Delete, messages, row.View), true);
@@ -269,7 +267,7 @@ internal sealed partial class MessageList : UserControl
         // or to the list itself.
         if (SelectedMessages is { Count: > 1 } many)
         {
-            PerformMany(action, many, shown.FirstOrDefault(r => r.Key == selected)?.View ?? this);
+            PerformMany(action, many, shown.FirstOrDefault(r => r.Key == selected)?.View ?? (FrameworkElement)this);
             return true;
         }
 

@@ -147,6 +147,7 @@ internal sealed partial class MessageList : UserControl
         counts.TextTrimming = TextTrimming.CharacterEllipsis;
         counts.TextWrapping = TextWrapping.NoWrap;
         titleBlock.Children.Add(counts);
+        (wideTitle, wideCounts) = (title, counts);
         Grid.SetColumn(titleBlock, 1);
         FrameworkElement? selection = null;
         if (ticked.Count > 0)
@@ -204,7 +205,7 @@ internal sealed partial class MessageList : UserControl
     internal bool ToggleAll()
     {
         // Returning false lets Ctrl+A reach the reading pane or a covering view instead.
-        if (RowStyle == ListStyle.Content || IsCovered) return false;
+        if (RowStyle == ListStyle.Card || IsCovered) return false;
         // Any tick, even one on a row not shown, makes Ctrl+A clear all ticks rather than tick the
         // page.
         if (ticked.Count > 0) ClearTicks();

@@ -20,7 +20,7 @@ sealed partial class MessageList : UserControl
     /// Unread holds counts by key, and Conversations groups messages by account and conversation
     /// key.
     /// </summary>
-    private sealed record ListingResult(
+    private sealed partial record ListingResult(
         List<(MessageSummary Message, int Count, bool IsUnread)> Rows,
         Dictionary<string, int> Unread,
         Dictionary<(Guid AccountId, string Key), List<MessageSummary>> Conversations);
@@ -244,7 +244,7 @@ sealed partial class MessageList : UserControl
             var subject = Ui.Text(Subject(message), 14, weight);
             subject.TextTrimming = TextTrimming.CharacterEllipsis; subject.TextWrapping = TextWrapping.NoWrap;
             body.Children.Add(LabelPills(message, subject));
-            if (Look.Preview != PreviewLines.Off)
+            if (Look.Preview != MessagePreview.None)
             {
                 // An empty snippet is replaced with a single space, so the preview line still
                 // takes up its height.

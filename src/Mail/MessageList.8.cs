@@ -250,7 +250,7 @@ internal sealed partial class MessageList : UserControl
             hoverColumn.Children.Clear();
             hoverColumn.Visibility = Visibility.Collapsed;
             // Leaving the column empty also keeps DrawHover from ever showing it.
-            if (!SwipeActions.HoverEnabled || list.RowStyle != RowStyle.Default)
+            if (!SwipeActions.HoverEnabled || list.RowStyle != ListStyle.Card)
             {
                 return;
             }

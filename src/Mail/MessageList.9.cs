@@ -93,7 +93,7 @@ internal sealed partial class MessageList : UserControl
                 FontWeight = isUnread ? FontWeights.SemiBold : FontWeights.Normal,
                 Foreground = Brush(isUnread ? Primary : Secondary)
             });
-            if (Look.Preview != SparkPreview.Off && Message.Snippet.Length > 0)
+            if (Look.Preview != MessagePreview.None && Message.Snippet.Length > 0)
                 subject.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = "  " + Message.Snippet, Foreground = Brush(Tertiary) });
 
             // A fade band over the subject's right edge, shown only when the subject overflows.
@@ -248,7 +248,7 @@ internal sealed partial class MessageList : UserControl
                     circle.Background = Brush(White(hovering ? 0.10 : 0));
                     FrameworkElement icon = each == SwipeAction.ToggleRead
                         ? ObdevelIcons.View(ObdevelIcon.Envelope, 17, Brush(White(0.75)), Message.IsSeen ? ObdevelIconBadge.Slash : ObdevelIconBadge.None, Brush(MessageList.Background), 1.5)
-                        : ObdevelIcons.View(each == SwipeAction.Archive ? ObdevelIcon.Archivebox : ObdevelIcon.Trash, 17, Brush(White(0.75)), ObdevelIconBadge.None, null, 1.5);
+                        : ObdevelIcons.View(each == SwipeAction.Archive ? ObdevelIcon.Archive : ObdevelIcon.Trash, 17, Brush(White(0.75)), ObdevelIconBadge.None, null, 1.5);
                     icon.HorizontalAlignment = HorizontalAlignment.Center;
                     icon.VerticalAlignment = VerticalAlignment.Center;
                     circle.Child = icon;

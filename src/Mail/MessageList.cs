@@ -252,7 +252,7 @@ sealed partial class MessageList : UserControl
     void OnStoreChanged(object? sender, string key)
     {
         // A message the pane is showing, in any bound account's copy of that folder.
-        if (source is not null && source.Places.Any(p => MessageStore.Key(p.Account.Id, p.Path) == key))
+        if (source is not null && source.Places.Any(p => MessageStore.Key(p.Account.Id, p.Mailbox) == key))
             RebuildSoon();
 
         // A label's list spans accounts and folders, so any change may touch it.
@@ -268,7 +268,7 @@ sealed partial class MessageList : UserControl
         if (isRebuildQueued) return;
 
         isRebuildQueued = true;
-        if (!DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        if (!DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             isRebuildQueued = false;
             // The rows on screen are measured before the rebuild so the same row can be put back
@@ -391,7 +391,7 @@ sealed partial class MessageList : UserControl
                     ? FollowUps.Waiting([followUpAccount])
                     : FollowUps.Waiting())
             : source.Places
-                .SelectMany(p => store.Messages(p.Account.Id, p.Path))
+                .SelectMany(p => store.Messages(p.Account.Id, p.Mailbox))
                 .OrderByDescending(m => m.Date)
                 .ToList();
 
@@ -407,7 +407,7 @@ sealed partial class MessageList : UserControl
                 counts[tab.Id] = tab.IsAll
                     // Unread across every inbox, from the server's own counters.
                     ? source.Places.Sum(p => mailboxes.Mailboxes(p.Account.Id)
-                        .FirstOrDefault(m => m.Path == p.Path)?.Unread ?? 0)
+                        .FirstOrDefault(m => m.Path == p.Mailbox)?.Unread ?? 0)
                     // Over the same list the screen shows, or the number reads 52 while
                     // the pane holds 50: each account only pages what the stores hold.
                     : messages.Count(m => !m.IsSeen && tab.Contains(m));

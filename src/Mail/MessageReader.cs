@@ -392,7 +392,7 @@ internal sealed class MessageReader : UserControl
                 move, labels,
                 Button(b => ObdevelIcons.View(ObdevelIcon.Star, 18, b, variant: 1.5),
                     current.IsFlagged ? "Unstar (L)" : "Star (L)",
-                    () => _ = Run(() => store.SetFlagged(account, new[] { current }, !current.IsFlagged), done: null),
+                    () => Run(() => store.SetFlagged(account, new[] { current }, !current.IsFlagged), done: null),
                     isOn: current.IsFlagged));
             Grid.SetColumn(secondary, 1);
             bar.Children.Add(secondary);
@@ -424,7 +424,7 @@ internal sealed class MessageReader : UserControl
                     // A manual toggle cancels the pending automatic mark-read, so the delay cannot
                     // undo the reader's choice.
                     markRead?.Cancel();
-                    _ = Run(() => store.SetSeen(account, new[] { current }, !current.IsSeen), done: null);
+                    Run(() => store.SetSeen(account, new[] { current }, !current.IsSeen), done: null);
                 }),
             more);
         Grid.SetColumn(tail, 4);

@@ -71,7 +71,7 @@ internal sealed class MinimalHome : UserControl
         // Only a change to one of the folders shown here rebuilds the page.
         void stored(object? _, string key)
         {
-            if (source.Places.Any(p => MessageStore.Key(p.account.Id, p.folderId) == key))
+            if (source.Places.Any(p => MessageStore.Key(p.Account.Id, p.Mailbox) == key))
             {
                 RebuildSoon();
             }
@@ -101,7 +101,7 @@ internal sealed class MinimalHome : UserControl
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { isQueued = false; Rebuild(); });
     }
 
-    private List<MessageSummary> Messages() => source.Places.SelectMany(p => MessageStore.Shared.Messages(p.account.Id, p.folderId)).OrderByDescending(m => m.Date).Take(400).ToList();
+    private List<MessageSummary> Messages() => source.Places.SelectMany(p => MessageStore.Shared.Messages(p.Account.Id, p.Mailbox)).OrderByDescending(m => m.Date).Take(400).ToList();
 
     private void Rebuild()
     {
@@ -215,8 +215,8 @@ internal sealed class MinimalHome : UserControl
     {
         // With one account, its owner is greeted by name. With several, the first account in the
         // store is used, which can be none at all, and then there is no name.
-        var account = source.Places.Select(p => p.account).Distinct().Count() == 1
-            ? source.Places[0].account
+        var account = source.Places.Select(p => p.Account).Distinct().Count() == 1
+            ? source.Places[0].Account
             : AccountStore.Shared.Accounts.FirstOrDefault();
         var name = MessageList.FirstName(account);
         // Only what arrived today is counted, per group.
@@ -381,7 +381,7 @@ internal sealed class MinimalHome : UserControl
             .OrderBy(o => o.Start)
             .Take(3)
             .ToList();
-        var waiting = FollowUps.Waiting(source.Places.Select(p => p.account).Distinct().ToList()).Count;
+        var waiting = FollowUps.Waiting(source.Places.Select(p => p.Account).Distinct().ToList()).Count;
         var bills = groups.GetValueOrDefault(TriageGroup.Bills.Id, []).Where(m => !m.IsSeen).ToList();
         if (today.Count == 0 && waiting == 0 && bills.Count == 0)
         {

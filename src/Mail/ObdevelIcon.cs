@@ -57,6 +57,7 @@ internal enum ObdevelIcon
     Message,
     Loudspeaker,
     PersonPair,
+    Camera,
 }
 
 /// <summary>
@@ -70,4 +71,6 @@ internal enum ObdevelIconBadge
     None,
     Minus,
     Dot,
+    Unread,
+    Slash,
 }

@@ -76,8 +76,8 @@ namespace Obdevel.Notes
             var search = PageKit.SearchField("Search notes", text => { query = text; Rebuild(); },
                                              () => Focus(FocusState.Programmatic));
             this.search = search.Field;
-            Grid.SetRow(search.Bar, 1);
-            list.Children.Add(search.Bar);
+            Grid.SetRow(search.View, 1);
+            list.Children.Add(search.View);
             var rule = PageKit.Rule();
             Grid.SetRow(rule, 2);
             list.Children.Add(rule);

@@ -61,7 +61,7 @@ internal sealed class LicensePageContent : UserControl
         Render();
     }
 
-    public string Key => field.Key;
+    public string Key => this.field.Key;
 
     public bool ControlsReady
     {

@@ -80,12 +80,12 @@ public sealed partial class NotificationStatusLabel : UserControl
         var fadeIn = Motion.VisualOf(element);
         var compositor = fadeIn.Compositor;
         fadeIn.Opacity = 0;
-        fadeIn.StartAnimation("Opacity", Motion.SmoothScalar(compositor, 1, seconds: 0.25));
+        fadeIn.StartAnimation("Opacity", Motion.SmoothScalar(compositor, 1, duration: 0.25));
 
         // Only the fade-out is in the batch, so Completed fires when the old line is fully
         // transparent, and it is removed then.
         var batch = compositor.CreateScopedBatch(CompositionBatchTypes.Animation);
-        Motion.VisualOf(old).StartAnimation("Opacity", Motion.SmoothScalar(compositor, 0, seconds: 0.25));
+        Motion.VisualOf(old).StartAnimation("Opacity", Motion.SmoothScalar(compositor, 0, duration: 0.25));
         batch.End();
         // Removal goes back through the dispatcher so the tree is changed on the UI thread.
         batch.Completed += (_, _) => DispatcherQueue.TryEnqueue(() => host.Children.Remove(old));

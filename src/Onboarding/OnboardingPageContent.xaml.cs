@@ -71,9 +71,9 @@ public sealed partial class OnboardingPageContent : UserControl
     {
         // Each piece is shown once the stage reaches its level, so a later stage keeps earlier
         // pieces visible and an earlier one hides later pieces.
-        Apply(HeroReveal, stage >= IntroStage.Hero, animated);
-        Apply(Copy.Title, stage >= IntroStage.Heading, animated);
-        Apply(Copy.Message, stage >= IntroStage.Body, animated);
+        Apply(HeroReveal, stage >= IntroStage.Logo, animated);
+        Apply(Copy.Title, stage >= IntroStage.Title, animated);
+        Apply(Copy.Message, stage >= IntroStage.Message, animated);
     }
 
     /// <summary>Reveal a piece, or hide it.</summary>

@@ -29,7 +29,7 @@ public sealed partial class OnboardingView : UserControl
     readonly OnboardingPageContent introContent;
     OnboardingPageContent current;
     int index;
-    IntroStage introStage = IntroStage.None;
+    IntroStage introStage = IntroStage.Hidden;
 
     /// <summary>
     /// The primary button's state, kept as data rather than computed at the point of use.
@@ -146,9 +146,9 @@ public sealed partial class OnboardingView : UserControl
 
     async Task PlayIntro()
     {
-        // PlayIntro runs only from the None stage, so firing Loaded again does not replay the
+        // PlayIntro runs only from the Hidden stage, so firing Loaded again does not replay the
         // intro.
-        if (introStage != IntroStage.None) return;
+        if (introStage != IntroStage.Hidden) return;
 
         // With reduced motion the logo, title and message stages are skipped, and only the
         // controls appear after 100 ms.

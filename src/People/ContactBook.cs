@@ -71,7 +71,7 @@ internal sealed class ContactBook
 
     private static async Task<List<(MessageSummary Message, bool Outgoing)>> GatherMail()
     {
-        var found = new List<(MessageSummary, bool)>();
+        var found = new List<(MessageSummary Message, bool Outgoing)>();
         // One mailbox at a time — contacts read what the mail app already cached.
         foreach (var account in AccountStore.Shared.Accounts.ToList())
             foreach (var box in MailboxStore.Shared.Mailboxes(account.Id).ToList())

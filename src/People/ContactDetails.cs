@@ -48,7 +48,7 @@ internal sealed class ContactDetails : UserControl
         if (notes is { Length: > 0 })
         {
             panel.Children.Add(ContactPieces.Divider());
-            var text = ContactPieces.Wrapped(notes, 13);
+            var text = ContactPieces.Wrapped(notes, 13, Ui.Primary);
             text.IsTextSelectionEnabled = true;
             FrameworkElement block = ContactInspectorViews.FieldBlock("notes", text);
             block.Margin = new Thickness(0, 8, 0, 8);
@@ -174,7 +174,7 @@ internal sealed class ContactDetails : UserControl
         row.Children.Add(
             ActionButton(
                 starred ? "Starred" : "Star",
-                starred ? ContactSymbol.StarFilled : ContactSymbol.Star,
+                starred ? ContactSymbol.StarFill : ContactSymbol.Star,
                 starred,
                 () => book.SetStarred(!starred, person)
             )
@@ -183,7 +183,7 @@ internal sealed class ContactDetails : UserControl
         row.Children.Add(
             ActionButton(
                 person.IsSaved ? "Edit" : "Save",
-                person.IsSaved ? ContactSymbol.PencilSquare : ContactSymbol.PersonBadgePlus,
+                person.IsSaved ? ContactSymbol.Pencil : ContactSymbol.PersonBadgePlus,
                 false,
                 actions.Edit
             )
@@ -295,7 +295,7 @@ internal sealed class ContactDetails : UserControl
         foreach (var address in Card?.Addresses ?? [])
         {
             var text = string.Join("\n", address.Lines);
-            var block = ContactPieces.Wrapped(text, 13);
+            var block = ContactPieces.Wrapped(text, 13, Ui.Primary);
             var button = new PlainButton(true) { Content = block, HorizontalAlignment = HorizontalAlignment.Left };
             button.Click += (_, _) => OpenMap(address);
             ToolTipService.SetToolTip(button, "Show in Maps");
@@ -544,7 +544,7 @@ internal sealed class ContactDetails : UserControl
         // The lines are joined with commas so the query reads as one address, then escaped so
         // commas, spaces and '#' cannot break the query string.
         var query = Uri.EscapeDataString(string.Join(", ", address.Lines));
-        Ui.Open(new($"https://www.bing.com/maps?q={query}"));
+        Ui.Open(new Uri($"https://www.bing.com/maps?q={query}"));
     }
 
     private static void Open(string text)

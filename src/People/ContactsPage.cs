@@ -73,6 +73,92 @@ internal sealed class ContactsPage : UserControl
     bool isLettered;
     string shownInspector = "";
 
+    public ContactsPage()
+    {
+        book = ContactBook.Shared;
+        group = ContactGroups.Parse(AppSettings.GetString(GroupKey));
+        sort = ContactGroups.ParseSort(AppSettings.GetString(SortKey));
+        showsSidebar = AppSettings.GetBool(SidebarKey, true);
+        cardWidth = AppSettings.GetDouble(CardWidthKey, CardDefault);
+
+        groupRows = new StackPanel { Spacing = 1, Padding = new Thickness(8, 0, 8, 8) };
+        sidebarPanel = Panel(Sidebar());
+        sidebarPanel.Width = 220;
+        sidebarPanel.Margin = new Thickness(0, 0, 8, 0);
+
+        listTitle = Ui.Text("", 15, FontWeights.SemiBold);
+        countText = Ui.Text("", 11.5, null, Ui.Secondary);
+        search = new TextBox { PlaceholderText = "Search" };
+        clearSearch = ClearSearchButton();
+        // One element kind serves headers and rows; Draw paints each as its entry asks.
+        repeater = new ItemsRepeater
+        {
+            ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load(
+                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Grid/></DataTemplate>"),
+        };
+        repeater.ElementPrepared += OnElementPrepared;
+        repeater.ElementClearing += OnElementClearing;
+        scroll = new ScrollViewer
+        {
+            Content = repeater,
+            IsTabStop = true,
+            UseSystemFocusVisuals = false,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        };
+        scroll.ViewChanged += OnScrollChanged;
+        // Preview, so the arrows move the selection before the scroller spends them on scrolling.
+        scroll.PreviewKeyDown += OnListKey;
+        scroll.CharacterReceived += OnListCharacter;
+        sortButton = SortButton();
+        searchBox = SearchField();
+        listBody = new Grid();
+
+        stickyLetter = Ui.Text("", 11.5, FontWeights.SemiBold, Ui.Secondary);
+        stickyLetter.VerticalAlignment = VerticalAlignment.Center;
+        stickyHeader = new Border
+        {
+            Height = HeaderHeight,
+            Padding = new Thickness(14, 0, 14, 0),
+            Background = Ui.Brush(ContactPieces.Panel),
+            VerticalAlignment = VerticalAlignment.Top,
+            Visibility = Visibility.Collapsed,
+            IsHitTestVisible = false,
+            Child = stickyLetter,
+        };
+        var list = Panel(ListColumn());
+
+        inspector = new Grid();
+        inspectorPanel = Panel(inspector);
+        inspectorPanel.Width = CardWidth;
+        cardHandle = new ColumnResizeHandle
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            CurrentWidth = BeginCardResize,
+            Resize = ResizeCard,
+            Ended = SaveCardWidth,
+            Reset = ResetCardWidth,
+        };
+
+        root = new Grid { Padding = new Thickness(8, 4, 4, 4) };
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        root.Children.Add(sidebarPanel);
+        Grid.SetColumn(list, 1);
+        root.Children.Add(list);
+        Grid.SetColumn(cardHandle, 2);
+        root.Children.Add(cardHandle);
+        Grid.SetColumn(inspectorPanel, 3);
+        root.Children.Add(inspectorPanel);
+        ApplySidebar(false);
+
+        Content = root;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
     /// <summary>Fires when a contact's detail asks for their mail.</summary>
     public static event System.EventHandler<MessageSummary>? EmailRequested;
 
@@ -938,10 +1024,10 @@ internal sealed class ContactsPage : UserControl
             shownInspector = key;
             Replace(
                 new ContactDetails(person, new ContactDetails.Actions(
-                    edit: () => StartEditing(person),
-                    delete: () => ConfirmDelete(person),
-                    email: message => EmailRequested?.Invoke(this, message),
-                    search: email => SearchRequested?.Invoke(this, email))), fade: !repeated);
+                    Edit: () => StartEditing(person),
+                    Delete: () => ConfirmDelete(person),
+                    OpenEmail: message => EmailRequested?.Invoke(this, message),
+                    SearchMail: email => SearchRequested?.Invoke(this, email))), fade: !repeated);
             return;
         }
         var showingOverview = shownInspector == "overview";

@@ -204,6 +204,23 @@ internal static class AppIcon
 		return bytes;
 	}
 
+	/// The design as a picture, drawn at `scale` pixels to each unit of `size`.
+	public static async Task<Microsoft.UI.Xaml.Media.ImageSource> Render(AppIconDesign design, AppAccent accent, double size, double scale = 1)
+	{
+		byte[] png = await Png(design, accent, (int)Math.Round(size * scale));
+		using InMemoryRandomAccessStream stream = new();
+		using (DataWriter writer = new(stream))
+		{
+			writer.WriteBytes(png);
+			await writer.StoreAsync();
+			writer.DetachStream();
+		}
+		stream.Seek(0);
+		Microsoft.UI.Xaml.Media.Imaging.BitmapImage bitmap = new();
+		await bitmap.SetSourceAsync(stream);
+		return bitmap;
+	}
+
 	// ---- drawing -------------------------------------------------------------
 
 	static readonly Color White = Color.FromArgb(255, 255, 255, 255);

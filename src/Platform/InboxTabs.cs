@@ -127,7 +127,7 @@ namespace Obdevel.Platform
         {
             // Stored through Workspaces under UnreadId, not with the other inbox-tab keys here.
             get => Workspaces.ShowsUnread(UnreadId);
-            set { Workspaces.Shared.SetShowsUnread(UnreadId, value); Notify(); }
+            set { Workspaces.SetShowsUnread(UnreadId, value); Notify(); }
         }
 
         /// <summary>

@@ -132,11 +132,11 @@ internal static partial class Invites
 
         return new Invite(
             Uid: FieldValue("UID")?.Trim() ?? Guid.NewGuid().ToString(),
-            Summary: Unescape(FieldValue("SUMMARY") ?? "Event").Trim(),
+            Title: Unescape(FieldValue("SUMMARY") ?? "Event").Trim(),
             Start: start,
             End: end,
             IsAllDay: allDay,
-            JoinUrl: join,
+            MeetingUrl: join,
             IsCancelled: cancelled,
             MyStatus: mine,
             Frequency: freq,

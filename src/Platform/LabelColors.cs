@@ -6,7 +6,7 @@ internal static class LabelColors
     /// Order is the lookup key: a tag stores a position, so inserting or reordering entries changes
     /// the colour of every existing tag.
     /// </summary>
-    public static readonly (string Name, Windows.UI.Color Hex)[] All = new[]
+    public static readonly (string Name, Windows.UI.Color Color)[] All = new[]
     {
         ("Red",      Rgb(0.89, 0.24, 0.24)),
         ("Orange",   Rgb(0.93, 0.45, 0.10)),
@@ -23,7 +23,7 @@ internal static class LabelColors
     {
         // Out-of-range positions, including negative ones, return null instead of throwing.
         if (index < 0 || index >= All.Length) return null;
-        return All[index].Hex;
+        return All[index].Color;
     }
     /// <summary>
     /// Channels are 0–1 fractions rounded to bytes, fully opaque; 0.89 gives 227.

@@ -155,7 +155,7 @@ static class Look
     }
 
     /// <summary>The fixed colours, shared by the app icon and the in-app logo wash.</summary>
-    public static (Windows.UI.Color, Windows.UI.Color) LogoGradient(AppAccent accent) => accent switch
+    public static (Windows.UI.Color Start, Windows.UI.Color End) LogoGradient(AppAccent accent) => accent switch
     {
         AppAccent.Blue => (Hex(0x4F8DF7), Hex(0x1D3C9A)),
         AppAccent.Purple => (Hex(0xC86CF5), Hex(0x7A2BD0)),
@@ -208,6 +208,10 @@ static class Look
     /// <summary>The wide list's sidebar, which carries its own colour when it has one.</summary>
     public static Windows.UI.Color WideSidebar =>
         Overrides.TryGetValue(ThemeSurface.Sidebar, out var own) ? own : IsDark ? Gray(0.07) : Gray(0.98);
+
+    /// <summary>A small switch's track, on and off, as Settings' own switch draws it.</summary>
+    public static Windows.UI.Color OnTrack => AccentColor;
+    public static Windows.UI.Color OffTrack => Windows.UI.Color.FromArgb((byte)Math.Round(255 * (Dark ? 0.14 : 0.22)), 255, 255, 255);
 
     /// <summary>The tooltips; white in light mode, not the window's grey.</summary>
     public static Windows.UI.Color Tooltip => IsDark ? Gray(0.14) : Colors.White;

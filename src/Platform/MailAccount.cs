@@ -16,6 +16,13 @@ internal sealed record MailAccount(
     /// <summary>What picker, menus and narration call this account: its label, or the address itself.</summary>
     [JsonIgnore]
     public string DisplayName => string.IsNullOrWhiteSpace(Label) ? Email : Label;
+
+    /// <summary>
+    /// A password carried to the account form when a saved account is edited. Never stored with the
+    /// account: the keychain keeps it.
+    /// </summary>
+    [JsonIgnore]
+    public string? Password { get; init; }
 }
 
 /// <summary>What's typed while connecting an account, before it becomes a <see cref="MailAccount"/>.</summary>

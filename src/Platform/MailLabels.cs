@@ -180,6 +180,13 @@ internal sealed class MailLabels
         WriteLabels();
     }
 
+    // What fits on a label's round swatch: the initials of a name of several words, or a single word's first two letters.
+    public static string Shorten(string name)
+    {
+        var words = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return words.Length > 1 ? string.Concat(words.Take(3).Select(w => w[0])) : name.Trim()[..Math.Min(2, name.Trim().Length)];
+    }
+
     public bool IsNameTaken(string name, string except) => labels.Any(l => l.Key != except && string.Equals(l.Name, name.Trim(), StringComparison.CurrentCultureIgnoreCase));
 
     // A colour nothing else in the list is already using, or a fixed one when every one of them is.

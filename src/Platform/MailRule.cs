@@ -52,7 +52,7 @@ internal sealed class MailRule
         // All() over an empty list would be true, so an AllOf rule with no complete condition
         // would match everything. This return prevents that.
         if (conditions.Count == 0) return false;
-        return Match == RuleMatch.AllOf ? conditions.All(c => c.Matches(message)) : conditions.Any(c => c.Matches(message));
+        return Match == RuleMatch.All ? conditions.All(c => c.Matches(message)) : conditions.Any(c => c.Matches(message));
     }
 
     // The AI descriptions still to be judged for a message, or none when the other conditions already decide the rule.
@@ -63,7 +63,7 @@ internal sealed class MailRule
         var cheap = conditions.Where(c => c.Field != RuleField.Ai).ToList();
         // A failing cheap condition already fails an AllOf rule, and a passing one already
         // satisfies an AnyOf rule. In both cases no model call is needed.
-        if (Match == RuleMatch.AllOf ? !cheap.All(c => c.Matches(message)) : cheap.Any(c => c.Matches(message))) return [];
+        if (Match == RuleMatch.All ? !cheap.All(c => c.Matches(message)) : cheap.Any(c => c.Matches(message))) return [];
         // Descriptions that already have a judgement on the message are skipped, so each is asked
         // about at most once.
         return conditions.Where(c => c.Field == RuleField.Ai && !message.Judgements.ContainsKey(c.JudgedDescription)).Select(c => c.JudgedDescription).ToList();
@@ -79,7 +79,7 @@ internal sealed class MailRule
         if (conditions.Count == 0) arrived = account != null ? "When a new email arrives in " + account : "When a new email arrives";
         else
         {
-            var joiner = Match == RuleMatch.AllOf ? "and" : "or";
+            var joiner = Match == RuleMatch.All ? "and" : "or";
             var rest = RuleText.List(conditions, joiner);
             arrived = account != null ? "When a new email arrives in " + account + " and " + rest : "When a new email arrives and " + rest;
         }

@@ -218,7 +218,7 @@ internal static class MailToasts
         if (action == "reply")
         {
             // A blank reply box gives null rather than an empty string as the initial text.
-            ComposeWindow.Show(new ComposeRequest.Reply(message, ReplyAll: false, InitialText: typed.Length > 0 ? typed : null));
+            ComposeWindow.Show(new ComposeRequest.Reply(message, All: false, Text: typed.Length > 0 ? typed : null));
             return;
         }
 

@@ -18,4 +18,6 @@ internal enum MailboxRole
     Junk,
     Trash,
     Other,
+    /// <summary>The mail waiting to be sent, which lives on this PC rather than on the server.</summary>
+    Outbox,
 }

@@ -286,7 +286,7 @@ internal sealed class Outbox
         // The match is on the end of the host name, so "smtp.gmail.com" and "smtp.office365.com"
         // both count.
         var host = account.Outgoing.Host.ToLowerInvariant();
-        return account.Provider is MailProvider.Gmail or MailProvider.Outlook
+        return account.Provider is MailProvider.Google or MailProvider.Microsoft
             || host.EndsWith("gmail.com", StringComparison.Ordinal)
             || host.EndsWith("office365.com", StringComparison.Ordinal)
             || host.EndsWith("outlook.com", StringComparison.Ordinal);

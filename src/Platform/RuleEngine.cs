@@ -1,4 +1,3 @@
-using Obdevel.Platform.Generated;
 using System.Text.RegularExpressions;
 
 namespace Obdevel.Platform;

@@ -344,7 +344,7 @@ internal static class RuleWriter
                 break;
 
             case RuleFieldKind.Category:
-                (string Tag, string Heading) category = RuleCategories.All.FirstOrDefault(c => string.Equals(c.Tag, value, StringComparison.OrdinalIgnoreCase) || string.Equals(c.Heading, value, StringComparison.OrdinalIgnoreCase));
+                (string Tag, string Heading) category = RuleCategories.All.FirstOrDefault(c => string.Equals(c.Raw, value, StringComparison.OrdinalIgnoreCase) || string.Equals(c.Title, value, StringComparison.OrdinalIgnoreCase));
 
                 if (category.Tag == null)
                 {

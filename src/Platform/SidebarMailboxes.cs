@@ -92,6 +92,10 @@ internal static partial class SidebarMailboxes
 
     static void Save(string key, IEnumerable<string> values) => AppSettings.SetString(key, string.Join(",", values));
 
+    /// <summary>The entries in the order the user left them, or the built-in one.</summary>
+    public static List<string> Order =>
+        AppSettings.GetString(OrderKey) is { } stored ? [.. stored.Split(',', StringSplitOptions.RemoveEmptyEntries)] : [.. All];
+
     /// <summary>Whether the user has reordered anything.</summary>
     public static bool IsCustomOrder => !Order.SequenceEqual(All);
 

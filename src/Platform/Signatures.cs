@@ -503,7 +503,7 @@ internal static class Signatures
     if (signature.Html is { } markup)
     {
       var sent = SignatureHtml.ForSending(markup);
-      return (sent.Html, sent.Inline, text);
+      return (sent.Html, sent.Pictures, text);
     }
     var built = SignaturePiece.Html(signature.Pieces,
       line => MailLinks.Linkify(WebUtility.HtmlEncode(line)).Replace("  ", " &nbsp;"));

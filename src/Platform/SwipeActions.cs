@@ -95,12 +95,26 @@ static class SwipeActions
         _ => "Beside the preview"
     };
 
-    public static SwipeAction Action(HoverSlot slot) => Parse(AppSettings.GetString(slot.StorageKey())) ?? slot.DefaultAction();
+    public static SwipeAction Action(this HoverSlot slot) => Parse(AppSettings.GetString(slot.StorageKey())) ?? slot.DefaultAction();
 
     public static void Set(HoverSlot slot, SwipeAction action)
     {
         AppSettings.SetString(slot.StorageKey(), action.RawValue());
         Changed?.Invoke(null, EventArgs.Empty);
+    }
+
+    /// Every swipe back to its default action.
+    public static void RestoreDefaults()
+    {
+        foreach (var slot in Enum.GetValues<SwipeSlot>()) AppSettings.SetString(slot.StorageKey(), null);
+        Changed?.Invoke(null, EventArgs.Empty);
+    }
+
+    /// The hover buttons back on, each with its default action.
+    public static void ResetHover()
+    {
+        foreach (var slot in Enum.GetValues<HoverSlot>()) AppSettings.SetString(slot.StorageKey(), null);
+        HoverEnabled = true;
     }
 
     public static string? MovePath

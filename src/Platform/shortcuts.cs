@@ -541,6 +541,9 @@ internal static class Shortcuts
     /// ship with rather than keeping rebindings from the other one.
     public static void Use(ShortcutPreset preset) => Save(preset, []);
 
+    /// Every binding back to what the current preset gives.
+    public static void RestoreAllDefaults() => Use(Preset);
+
     /// Records a binding. A binding that is the same as its action's key in
     /// the preset is stored as nothing, so the stored set is only ever what
     /// has been rebound.

@@ -49,7 +49,7 @@ internal sealed class HtmlPreview : Grid
                         || e.Uri.StartsWith("about:", StringComparison.Ordinal)) return;
                     e.Cancel = true;
                     if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var url))
-                        _ = Windows.System.Launcher.LaunchUriAsync(url);
+                        Windows.System.Launcher.LaunchUriAsync(url);
                 };
                 isReady = true;
                 // Show may be called before the control is ready; the last HTML it was given waits

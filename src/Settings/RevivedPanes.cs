@@ -203,8 +203,15 @@ internal static class SettingsSections
         };
     }
 
+    /// <summary>`content` on a card of its own, as the settings cards are drawn.</summary>
+    public static FrameworkElement GroupOnCard(FrameworkElement content) => new Border
+    {
+        CornerRadius = new CornerRadius(10), Child = content,
+        Background = Ui.Brush(Ui.Pick(Color.FromArgb(255, 42, 42, 44), Color.FromArgb(255, 255, 255, 255))),
+    };
+
     /// <summary>One of `data`'s strokes, white, at `size` device-independent pixels, the row's own icons.</summary>
-    public static FrameworkElement Stroke(string data, double size) => new Viewbox
+    public static FrameworkElement Stroke(string data, double size = 14) => new Viewbox
     {
         Width = size,
         Height = size,

@@ -82,8 +82,8 @@ internal static partial class SettingsPages
             mode, isShown,
             picked =>
             {
-                SidebarMailboxes.SetAccounts(entry, picked);
-                window.ReloadPanel();
+                SidebarMailboxes.SetAccounts(picked, entry);
+                window.Refresh();
             });
         ToolTipService.SetToolTip(modeControl, "Each account under " + SidebarMailboxes.Title(entry));
         trailing.Children.Add(modeControl);
@@ -117,8 +117,8 @@ internal static partial class SettingsPages
                 // state is what gets saved.
                 item.Click += (_, _) =>
                 {
-                    SidebarMailboxes.SetList(id, entry, item.IsChecked);
-                    window.ReloadPanel();
+                    SidebarMailboxes.SetLists(item.IsChecked, id, entry);
+                    window.Refresh();
                 };
                 flyout.Items.Add(item);
             }
@@ -128,8 +128,8 @@ internal static partial class SettingsPages
         }
         var showSwitch = Switch(isShown, isOn =>
         {
-            SidebarMailboxes.SetShown(entry, isOn);
-            window.ReloadPanel();
+            SidebarMailboxes.SetShown(isOn, entry);
+            window.Refresh();
         });
         AutomationProperties.SetName(showSwitch, "Show " + SidebarMailboxes.Title(entry));
         trailing.Children.Add(showSwitch);
@@ -184,8 +184,8 @@ internal static partial class SettingsPages
             // onto c's lower half: remove a gives b,c,d, c is at 1, insert at 2 gives b,c,a,d.
             var at = order.IndexOf(entry) + (below ? 1 : 0);
             order.Insert(at, moved);
-            SidebarMailboxes.Save();
-            window.ReloadPanel();
+            SidebarMailboxes.Place(moved, SidebarMailboxes.Order[at]);
+            window.Refresh();
         };
 
         // The order without the handle: Move Up and Move Down in the row's context menu.
@@ -199,8 +199,8 @@ internal static partial class SettingsPages
             if (index <= 0) return;
             order.RemoveAt(index);
             order.Insert(index - 1, entry);
-            SidebarMailboxes.Save();
-            window.ReloadPanel();
+            SidebarMailboxes.Place(entry, SidebarMailboxes.Order[index - 1]);
+            window.Refresh();
         };
         var moveDown = new MenuFlyoutItem { Text = "Move Down", IsEnabled = index < order.Count - 1, Icon = new FontIcon { Glyph = "\uE70D" } };
         moveDown.Click += (_, _) =>
@@ -210,8 +210,8 @@ internal static partial class SettingsPages
             if (index >= order.Count - 1) return;
             order.RemoveAt(index);
             order.Insert(index + 1, entry);
-            SidebarMailboxes.Save();
-            window.ReloadPanel();
+            SidebarMailboxes.Place(entry, SidebarMailboxes.Order[index + 1]);
+            window.Refresh();
         };
         orderMenu.Items.Add(moveUp);
         orderMenu.Items.Add(moveDown);

@@ -200,7 +200,7 @@ static partial class SettingsPages
     static FrameworkElement ColorThemeThumbnail(ColorTheme theme)
     {
         // The system choice has no colours of its own, so it shows both themes instead.
-        if (theme == ColorTheme.System) return DiagonalDark();
+        if (theme == ColorTheme.Auto) return DiagonalDark();
         var light = theme == ColorTheme.Light;
         // The colours come from the theme itself rather than the user's own colours per part, so
         // each preview shows what choosing that theme looks like.

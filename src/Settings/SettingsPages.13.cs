@@ -72,7 +72,8 @@ internal static partial class SettingsPages
             // A drag in progress owns the row: a switch flipped while a rule is being dragged is
             // ignored, so the store isn't written while the list is being reordered.
             if (draggingRuleId != null) return;
-            store.Update(id, _ => { }, it => it.IsEnabled = isOn);
+            rule.IsEnabled = isOn;
+            store.Save(rule);
             // The row is redrawn after the store changes so the dimming and the switch's tooltip
             // follow the new state.
             UpdateRuleRow(window, face, index, id);
@@ -126,8 +127,7 @@ internal static partial class SettingsPages
             if (draggingRuleId == null) return;
             // Each DragOver moves the dragged rule to this row's index as the pointer passes, so
             // the order changes live; the drop itself only settles the list.
-            Tools.MoveItem(
-                Enumerable.Repeat(store, 1).ToList(), dragged => dragged.Id == draggingRuleId, index);
+            store.Move(store.All.ToList().FindIndex(dragged => dragged.Id == draggingRuleId), index);
             event_.AcceptedOperation = DataPackageOperation.Move;
         };
         // Clearing the dragged id on leave and on completion means a drag that ends outside any
@@ -248,20 +248,14 @@ internal static partial class SettingsPages
                     {
                         var count = AccountStore.Shared.Accounts.Count(it.Contains);
                         var label = count == 1 ? "1 account" : $"{count} accounts";
-                        // The accent is read as six hex digits, two per colour channel, fully
-                        // opaque; for example "3366CC" gives red 0x33, green 0x66, blue 0xCC. A
-                        // shorter string throws here.
-                        var c = it.Accent is { } hex
-                            ? Color.FromArgb(255, Convert.ToByte(hex.Substring(0, 2), 16),
-                                Convert.ToByte(hex.Substring(2, 2), 16),
-                                Convert.ToByte(hex.Substring(4, 2), 16))
-                            : (Color?)null;
-                        MenuItem(flyout, it.Name, () => Choose(null, it.Id), false, it.Id == rule.WorkspaceId, c, label);
+                        // The workspace's colour, one of the label colours.
+                        var c = it.ColorIndex is { } index ? LabelColors.Of(index) : null;
+                        MenuItem(flyout, it.Name, () => Choose(null, it.Id), it.Id == rule.WorkspaceId, tint: c, tooltip: label);
                     }
-                    MenuItem(flyout, "Every Account", () => Choose(null, null), false, rule.AccountId == null && rule.WorkspaceId == null);
+                    MenuItem(flyout, "Every Account", () => Choose(null, null), rule.AccountId == null && rule.WorkspaceId == null);
                     flyout.Items.Add(new MenuFlyoutSeparator());
                     foreach (var it in accounts)
-                        MenuItem(flyout, it.Email, tooltip: it.Email.Length > 24 ? it.Email : null, action: () => Choose(it.Id, null), chosen: it.Id == rule.AccountId);
+                        MenuItem(flyout, it.Email, tooltip: it.Email.Length > 24 ? it.Email : null, action: () => Choose(it.Id, null), isChecked: it.Id == rule.AccountId);
                 }), null, null));
         }
         box.Children.Add(Group(null, Card(form.ToArray())));
@@ -290,7 +284,7 @@ internal static partial class SettingsPages
             warning.Children.Add(busy);
             ToolTipService.SetToolTip(warning, aiProblem);
             rows.Add(RowWith(warning, Button("Open AI Providers", () =>
-                window.Navigate(SettingsSection.AI, null, -1))));
+                window.Go(new SettingsPage.Section(SettingsSection.AiProviders)))));
         }
         FrameworkElement header;
         // The all/any choice only matters with two or more conditions; with one, the heading is
@@ -309,8 +303,8 @@ internal static partial class SettingsPages
                         // match mode.
                         Reload(window);
                     }
-                    MenuItem(flyout, "all", () => Choose(RuleMatch.All), false, rule.Match == RuleMatch.All);
-                    MenuItem(flyout, "any", () => Choose(RuleMatch.Any), false, rule.Match == RuleMatch.Any);
+                    MenuItem(flyout, "all", () => Choose(RuleMatch.All), rule.Match == RuleMatch.All);
+                    MenuItem(flyout, "any", () => Choose(RuleMatch.Any), rule.Match == RuleMatch.Any);
                 }), HeaderText("of these are true") } };
         }
         else

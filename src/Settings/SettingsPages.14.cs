@@ -66,7 +66,7 @@ static partial class SettingsPages
                 condition.Change(field);
                 changed();
             }
-            foreach (var field in RuleFields.FieldList(advanced)) MenuItem(r, RuleFields.Title(field), () => Pick(field), field == condition.Field);
+            foreach (var field in Enum.GetValues<RuleField>().Where(f => advanced || !f.IsAdvanced())) MenuItem(r, RuleFields.Title(field), () => Pick(field), field == condition.Field);
             r.Items.Add(new MenuFlyoutSeparator());
             r.Items.Add(IconItem("Help", ObdevelIcons.ComposerHelp, OpenFilterHelp));
         });
@@ -76,10 +76,10 @@ static partial class SettingsPages
         {
             void Pick(RuleComparison comparison)
             {
-                condition.Change(comparison);
+                condition.Comparison = comparison;
                 changed();
             }
-            foreach (var c in RuleFields.Comparisons(condition.Field, advanced)) MenuItem(r, RuleFields.Title(c, condition.Field), () => Pick(c), c == condition.Comparison);
+            foreach (var c in condition.Field.Comparisons().Where(c => advanced || !c.IsAdvanced())) MenuItem(r, RuleFields.Title(c, condition.Field), () => Pick(c), c == condition.Comparison);
         });
         Grid.SetColumn(comparisonButton, 1);
         layout.Children.Add(comparisonButton);
@@ -176,8 +176,8 @@ static partial class SettingsPages
 
         switch (action.Kind)
         {
-            case RuleActionKind.MoveToFolder:
-            case RuleActionKind.CopyToFolder:
+            case RuleActionKind.MoveTo:
+            case RuleActionKind.CopyTo:
                 // A rule limited to one account only offers that account's folders.
                 var accounts = AccountStore.Shared.Accounts.Where(a => rule.AccountId == null || a.Id == rule.AccountId).ToList();
                 var folderWell = RuleFolderPicker(window, action, accounts, changed);
@@ -262,7 +262,7 @@ static partial class SettingsPages
                 MenuItem(menu, accounts.Count > 1 ? "New Folder in " + account.Email : "New Folder",
                     () => NewRuleFolder(window, owner, action, changed), false);
             }
-        }, action.FolderPath == null, help: "Choose the folder they go to");
+        }, action.FolderPath == null, attentionHelp: "Choose the folder they go to");
 
     /// <summary>
     /// Makes a folder for this rule to use, then puts the rule there. The
@@ -274,26 +274,9 @@ static partial class SettingsPages
         var path = await ArchivePane.RequestNewFolder(account.Email, window.PageRoot, null);
         // Null means the folder dialog was cancelled, and nothing changes.
         if (path == null) return;
-        var folder = new MailboxInfo
-        {
-            AccountId = account.Id,
-            Path = path,
-            Title = path[(path.LastIndexOf('/') + 1)..],
-            Role = MailboxRole.Unknown,
-            IsSelectable = true
-        };
-        try
-        {
-            // The folder goes into the local store only after the server has made it. If that
-            // fails the rule keeps its old folder.
-            await ImapMail.CreateFolder(account, path, reportProblems: true);
-            MailboxStore.Shared.Add(folder);
-        }
-        catch (Exception error)
-        {
-            await MacAlert.Show("Couldn’t Make That Folder", error.Message, "OK");
-            return;
-        }
+        // The server makes the folder and the folder list is read back from it. A failure is said
+        // in a banner there, and the rule keeps its old folder.
+        if (!await MailFolders.Create(MailFolders.Components(path, MailFolders.Delimiter(account.Id))[^1], null, account)) return;
         // The rule is pointed at the folder only once creation has worked.
         action.FolderAccountId = account.Id;
         action.FolderPath = path;
@@ -327,7 +310,7 @@ static partial class SettingsPages
                     action.LabelKey = made.Key;
                     changed();
                 }));
-        }, action.LabelKey == null, help: "Choose the label to add");
+        }, action.LabelKey == null, attentionHelp: "Choose the label to add");
 
     static FrameworkElement MatchingEmailRow(MessageSummary message)
     {
@@ -467,7 +450,7 @@ static partial class SettingsPages
 
         void SyncWasp()
         {
-            end.Content = ruleAIWriting ? Controls.Wasp(14) : null;
+            end.Content = ruleAIWriting ? new Controls.AIMark(true, 14) : null;
             request.IsEnabled = !ruleAIWriting;
         }
         SyncWasp();
@@ -484,9 +467,9 @@ static partial class SettingsPages
             ruleAIMessage = null;
             ruleAIIssues = new List<string>();
             SyncWasp();
-            RuleRules aiRules;
-            try { aiRules = await RuleAI.Revise(rule, change); }
-            catch (RuleAIError error) { ruleAIRequest = change; ruleAIMessage = error.Message; ruleAIWriting = false; Rebuild(); return; }
+            MailRule aiRules;
+            try { aiRules = (await RuleWriter.Write(change, RuleWritingContext.Current(), rule)).Rules[0].Keep(); }
+            catch (Exception error) when (error is AccountException or Platform.AI.AIException) { ruleAIRequest = change; ruleAIMessage = error.Message; ruleAIWriting = false; Rebuild(); return; }
             // Only conditions and actions come from the AI; title, enabled and the any/all choice
             // stay as they were.
             rule.Conditions = aiRules.Conditions;
@@ -501,7 +484,7 @@ static partial class SettingsPages
             ruleAIIssues = problems;
             ruleAIWriting = false;
             // The rule is saved before the rebuild, so the pane is redrawn from the stored rule.
-            SaveRule(rule);
+            MailRules.Shared.Save(rule);
             Rebuild();
         }
 
@@ -510,9 +493,9 @@ static partial class SettingsPages
             // The undo is used only while it still belongs to this rule, and it is dropped
             // afterwards, so it can be used once.
             if (ruleBeforeAIChange is not { } undo || undo.Id != rule.Id) return;
-            rule.Title = undo.Rule.Title;
-            rule.Enabled = undo.Rule.Enabled;
-            rule.MatchesAnyCondition = undo.Rule.MatchesAnyCondition;
+            rule.Name = undo.Rule.Name;
+            rule.IsEnabled = undo.Rule.IsEnabled;
+            rule.Match = undo.Rule.Match;
             rule.Conditions = undo.Rule.Conditions;
             rule.Actions = undo.Rule.Actions;
             ruleBeforeAIChange = null;

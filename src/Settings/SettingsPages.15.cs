@@ -61,34 +61,34 @@ internal static partial class SettingsPages
     private static RuleStarter[] RuleStarters() =>
     [
         new RuleStarter("Newsletters to a folder", "Pick the folder",
-            RuleActionKind.MoveTo, () => Rule("Newsletters", RuleMatch.All, [new() { Field = RuleField.MailingList, Comparison = RuleComparison.Is }],
+            RuleActionKind.MoveTo, () => MakeRule("Newsletters", RuleMatch.All, [new() { Field = RuleField.MailingList, Comparison = RuleComparison.Is }],
                 [new(RuleActionKind.MoveTo), new(RuleActionKind.MarkRead)])),
         new RuleStarter("Star a VIP", "Type who it is",
-            RuleActionKind.Star, () => Rule("VIP", RuleMatch.All, [new() { Field = RuleField.From, Comparison = RuleComparison.Is }],
+            RuleActionKind.Star, () => MakeRule("VIP", RuleMatch.All, [new() { Field = RuleField.From, Comparison = RuleComparison.Is }],
                 [new(RuleActionKind.Star), new(RuleActionKind.AlwaysNotify)])),
         new RuleStarter("Label receipts", "Ready to use",
-            RuleActionKind.AddLabel, () => Rule("Receipts", RuleMatch.Any,
+            RuleActionKind.AddLabel, () => MakeRule("Receipts", RuleMatch.Any,
             [
                 new RuleCondition { Field = RuleField.Category, Comparison = RuleComparison.Is, Value = "receipts" },
                 new RuleCondition { Field = RuleField.Subject, Comparison = RuleComparison.Contains, Value = "receipt" },
             ],
             [new(RuleActionKind.AddLabel) { LabelKey = MailLabels.CategoryKey("receipts") }])),
         new RuleStarter("Forward invoices", "Type your accountant's address",
-            RuleActionKind.Forward, () => Rule("Invoices to my accountant", RuleMatch.All,
+            RuleActionKind.Forward, () => MakeRule("Invoices to my accountant", RuleMatch.All,
             [
                 new RuleCondition { Field = RuleField.Subject, Comparison = RuleComparison.Contains, Value = "invoice" },
                 new RuleCondition { Field = RuleField.HasAttachments, Comparison = RuleComparison.Is },
             ],
             [new(RuleActionKind.Forward)])),
         new RuleStarter("Silence promotions", "Ready to use",
-            RuleActionKind.Mute, () => Rule("Quiet promotions", RuleMatch.All, [new RuleCondition
+            RuleActionKind.Mute, () => MakeRule("Quiet promotions", RuleMatch.All, [new RuleCondition
             {
                 Field = RuleField.Category,
                 Comparison = RuleComparison.Is,
                 Value = "promotions",
             }], [new(RuleActionKind.Mute)])),
         new RuleStarter("A company to a folder", "Type its domain, pick the folder", null,
-            () => Rule("Company mail", RuleMatch.All, [new() { Field = RuleField.From, Comparison = RuleComparison.EndsWith }],
+            () => MakeRule("Company mail", RuleMatch.All, [new() { Field = RuleField.From, Comparison = RuleComparison.EndsWith }],
                 [new(RuleActionKind.MoveTo)])),
     ];
 

@@ -32,7 +32,7 @@ internal static partial class SettingsPages
             SettingsSection.Accounts => Accounts(window),
             SettingsSection.Notifications => Notifications(window),
             SettingsSection.Security => Security(window),
-            SettingsSection.Shortcuts => Shortcuts(window),
+            SettingsSection.Shortcuts => ShortcutsPage(window),
             SettingsSection.Restore => Restore(window),
             SettingsSection.SoftwareUpdate => SoftwareUpdatePage(window),
             SettingsSection.License => License(window),
@@ -137,7 +137,7 @@ internal static partial class SettingsPages
     private static FrameworkElement AccountPage(MailAccount account, SettingsWindow window)
     {
         string Server(ServerConfig server) =>
-            $"{server.Host}:{server.Port} · {(server.Security == TlsMode.Implicit ? "SSL/TLS" : "STARTTLS")}";
+            $"{server.Host}:{server.Port} · {(server.Security == ServerSecurity.Tls ? "SSL/TLS" : "STARTTLS")}";
 
         var stack = new StackPanel { Spacing = 6, Padding = new Thickness(0, 8, 0, 8), HorizontalAlignment = HorizontalAlignment.Center };
 
@@ -160,7 +160,7 @@ internal static partial class SettingsPages
             var typed = label.Text.Trim();
             // Anything equal to the email address gets no name at all, so it follows
             // the address like it does on accounts that never had a name.
-            AccountStore.Shared.Rename(account.Id, typed.Length == 0 || string.Equals(typed, account.Email, StringComparison.OrdinalIgnoreCase) ? null : typed);
+            AccountStore.Shared.SetLabel(account, typed.Length == 0 || string.Equals(typed, account.Email, StringComparison.OrdinalIgnoreCase) ? "" : typed);
         }
         label.LostFocus += (_, _) => Save();
         // Return saves without moving focus, so losing focus later saves the same text a second
@@ -181,7 +181,7 @@ internal static partial class SettingsPages
             // selected, is saved as All. The cast assumes AlertMode's first three values are in
             // the same order as the items added above.
             var choice = alerts.SelectedIndex is >= 0 and < 3 ? (AlertMode)alerts.SelectedIndex : AlertMode.All;
-            AccountAlerts.SetMode(choice, account.Id);
+            AccountAlerts.SetMode(account.Id, choice);
             alertDetail.Text = AccountAlerts.Detail(choice);
         };
 
@@ -232,12 +232,12 @@ internal static partial class SettingsPages
 
     private static async Task SignInAgain(MailAccount account, SettingsWindow window)
     {
-        var password = await MailClientsWindow.Prompt(
+        var password = await Confirm(window.PageRoot,
             account.Provider == MailProvider.Google ? "Continue with Google" : "Continue with Microsoft",
             account.Provider == MailProvider.Google
                 ? "Obdevel.email opens Google's sign-in page in your browser. Sign in with " + account.Email + ", which may be a different Google account than the one signed in to Chrome or Edge."
                 : "Obdevel.email opens Microsoft's sign-in page in your browser. Sign in with " + account.Email + ", even if you're already signed in to another account there.",
-            "Continue");
+            "Continue") ? "" : null;
         // A null result means the prompt was dismissed, so the window stays open and nothing
         // changes. The returned value is passed on to the add-account flow unchanged.
         if (password is null) return;
@@ -262,7 +262,7 @@ internal static partial class SettingsPages
             };
         // Show the saved password, so holding shift and clicking the eye in the app reveals
         // the one that is stored, not one you typed before.
-        var saved = await AccountKeychain.RevealPassword(account.Provider == MailProvider.Other ? account.Id : (Guid?)null);
+        var saved = account.Provider == MailProvider.Other ? Keychain.Get(AccountStore.SecretAccount(account)) : null;
         // If nothing is stored, the account keeps whatever Password it already carried.
         if (saved is not null) configured = configured with { Password = saved };
         // The window is closed before the add-account flow opens. The same order is used in
@@ -273,13 +273,13 @@ internal static partial class SettingsPages
 
     private static async Task ConfirmRemove(MailAccount account, SettingsWindow window)
     {
-        var remove = await MailConfirmDialog.Ask(window.Content.XamlRoot,
+        var remove = await Confirm(window.Content.XamlRoot,
             "Remove " + account.DisplayName + "?",
             "This removes " + account.Email + " from " + App + ". The mail stays on the server.",
             "Remove");
         // A null answer means the dialog was cancelled, so the account stays and Settings stays
         // open.
-        if (remove is null) return;
+        if (!remove) return;
         window.Close();
         Obdevel.App.RemoveAccount(account.Id);
     }

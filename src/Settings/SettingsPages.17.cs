@@ -1,6 +1,7 @@
 using Obdevel.Mail;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
+using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -107,7 +108,7 @@ internal static partial class SettingsPages
             Draw = (_, _, enabled) =>
             {
                 track.Background = Ui.Brush(on
-                    ? (enabled ? Ui.Accent : Ui.Accent.Blend(CardColor, 0.5))
+                    ? (enabled ? Ui.Accent : Mix(Ui.Accent, CardColor, 0.5))
                     : Ui.White(enabled ? (Ui.Dark ? 0.14 : 0.22) : 0.1));
                 track.Opacity = enabled ? 1 : 0.55;
                 knob.Margin = new Thickness(on ? 20 : 2, 0, 0, 0);
@@ -154,26 +155,26 @@ internal static partial class SettingsPages
             presets.Items.Add(new ComboBoxItem { Content = ShortcutActions.Name(preset), Tag = preset });
         // The enum value is used as the item index, which holds only while the presets are
         // numbered from zero in the order Enum.GetValues returns them.
-        presets.SelectedIndex = (int)Shortcuts.Preset;
+        presets.SelectedIndex = (int)Platform.Shortcuts.Preset;
         presets.SelectionChanged += (_, _) =>
         {
             // Selecting the current preset again does nothing. This also stops the reset below,
             // when the change is declined, from asking a second time.
-            if (presets.SelectedItem is ComboBoxItem item && item.Tag is ShortcutPreset chosen && chosen != Shortcuts.Preset)
+            if (presets.SelectedItem is ComboBoxItem item && item.Tag is ShortcutPreset chosen && chosen != Platform.Shortcuts.Preset)
                 ProceedWhenSafe(window, () =>
                 {
                     // Any recording and its message are cleared before the set changes underneath
                     // them, and a stale conflict note is dropped as well.
                     recordingShortcut = null;
                     recordingProblem = null;
-                    Shortcuts.Choose(chosen);
+                    Platform.Shortcuts.Use(chosen);
                     shortcutNote = null;
-                    window.RefreshAll();
-                }, () => presets.SelectedIndex = (int)Shortcuts.Preset);
+                    window.Refresh();
+                }, () => presets.SelectedIndex = (int)Platform.Shortcuts.Preset);
         };
 
         PlainButton restore = Button("Restore Defaults", () => ProceedWhenSafe(window, ConfirmRestoreDefaults));
-        restore.IsEnabled = Shortcuts.HasChanges;
+        restore.IsEnabled = Platform.Shortcuts.HasChanges;
 
         void ConfirmRestoreDefaults()
         {
@@ -183,7 +184,8 @@ internal static partial class SettingsPages
             content.Children.Add(SettingsWindow.Centered(Ui.Text("Restore shortcut defaults?", 15, FontWeights.SemiBold, alignment: TextAlignment.Center)));
             TextBlock body = Ui.Text("Any shortcut changes you've made will be lost.", 13, foreground: Ui.Secondary);
             body.Margin = new Thickness(0, 10, 0, 0);
-            content.Children.Add(SettingsWindow.Centered(body, 2));
+            Grid.SetRow(body, 1);
+            content.Children.Add(SettingsWindow.Centered(body));
             ContentDialog dialog = new()
             {
                 XamlRoot = window.Content.XamlRoot,
@@ -199,9 +201,9 @@ internal static partial class SettingsPages
 
                 recordingShortcut = null;
                 recordingProblem = null;
-                Shortcuts.RestoreAllDefaults();
+                Platform.Shortcuts.RestoreAllDefaults();
                 shortcutNote = null;
-                window.RefreshAll();
+                window.Refresh();
             });
         }
 
@@ -244,20 +246,20 @@ internal static partial class SettingsPages
     {
         StackPanel fields = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
 
-        if (Shortcuts.IsChanged(action))
+        if (Platform.Shortcuts.IsChanged(action))
             fields.Children.Add(SmallIconButton(
                 "M9,14 L4,9 L9,4 M4,9 L15,9 C18.3,9 21,11.7 21,15 C21,18.3 18.3,21 15,21 L11,21",
-                "Restore Default (" + (ShortcutActions.Combo(Shortcuts.Preset, action)?.Display ?? "None") + ")",
+                "Restore Default (" + (ShortcutActions.Combo(Platform.Shortcuts.Preset, action)?.Display ?? "None") + ")",
                 () =>
                 {
-                    Shortcuts.RestoreDefault(action);
+                    Platform.Shortcuts.RestoreDefault(action);
                     shortcutNote = null;
                     window.Refresh();
                 }));
 
         fields.Children.Add(Recorder(action, window));
 
-        KeyCombo? current = Shortcuts.Combo(action);
+        KeyCombo? current = Platform.Shortcuts.Combo(action);
         PlainButton remove = SmallIconButton("M7,7 L17,17 M17,7 L7,17", "Remove Shortcut", () =>
         {
             // Recording stops first, so removing a shortcut while recording it doesn't leave the
@@ -286,10 +288,10 @@ internal static partial class SettingsPages
             Record(null, action);
             window.Refresh();
         };
-        MenuFlyoutItem restoreItem = new() { Text = "Restore Default", IsEnabled = Shortcuts.IsChanged(action) };
+        MenuFlyoutItem restoreItem = new() { Text = "Restore Default", IsEnabled = Platform.Shortcuts.IsChanged(action) };
         restoreItem.Click += (_, _) =>
         {
-            Shortcuts.RestoreDefault(action);
+            Platform.Shortcuts.RestoreDefault(action);
             shortcutNote = null;
             window.Refresh();
         };
@@ -303,8 +305,8 @@ internal static partial class SettingsPages
     {
         // The action that held the combination is looked up before Set changes it, because the
         // note names that action. Removing a shortcut (combo null) never produces a note.
-        ShortcutAction? previous = combo == null ? null : Shortcuts.ActionUsing(combo.Value, action);
-        Shortcuts.Set(combo, action);
+        ShortcutAction? previous = combo == null ? null : Platform.Shortcuts.ActionUsing(combo.Value, action);
+        Platform.Shortcuts.Set(combo, action);
         // The note is tied to the recorded action, so only that action's row shows it as a footer.
         // Any other recording, or a removal, clears it.
         shortcutNote = combo is { } c && previous is { } p
@@ -317,7 +319,7 @@ internal static partial class SettingsPages
         // The row is rebuilt on each refresh, so whether it is recording is read once here and
         // captured by every handler below.
         bool isRecording = recordingShortcut == action;
-        KeyCombo? current = Shortcuts.Combo(action);
+        KeyCombo? current = Platform.Shortcuts.Combo(action);
         // While recording, a pending problem replaces "Type Shortcut". Otherwise the current
         // combination is shown, or "None" when there is none.
         string label = isRecording ? recordingProblem ?? "Type Shortcut" : current?.Display ?? "None";
@@ -400,7 +402,7 @@ internal static partial class SettingsPages
                 KeyCombo? pressed = KeyCombo.From(e.Key, control, alt, shift);
                 if (pressed is not { } combo)
                     problem = "Can't use that key";
-                else if (Shortcuts.Reserved.TryGetValue(combo, out string? taken))
+                else if (Platform.Shortcuts.Reserved.TryGetValue(combo, out string? taken))
                     problem = combo.Display + " is for " + taken;
                 else if (ShortcutActions.NeedsCommandKey(action) && !combo.HasCommandKey)
                     problem = "Add Ctrl";

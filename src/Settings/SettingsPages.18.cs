@@ -122,7 +122,7 @@ internal static partial class SettingsPages
         }
 
         var updater = AppUpdater.Shared;
-        var action = Button("Check for Updates", () => updater.Check(manual: true), RefreshIcon);
+        var action = Button("Check for Updates", () => updater.Check(byPerson: true), RefreshIcon);
         // Every state shares the Check for Updates button except Available and Ready, which swap
         // in Update Now, and Failed, which offers Try Again only when an update is already known.
         // The cast on the first arm fixes the tuple's element type for the arms that follow.
@@ -158,7 +158,7 @@ internal static partial class SettingsPages
 
         return Page(SettingsSection.SoftwareUpdate,
             Group(null, Card(Row(ObdevelIcons.View(ObdevelIcon.Tick, size: 14, brush: Onboarding.Ui.Brush(Colors.White), badge: ObdevelIconBadge.None, weight: 1.5),
-                Windows.UI.Color.FromArgb(255, 92, 115, 227), "Obdevel.email " + Version, statusText, trailing: statusAction)), null),
+                Windows.UI.Color.FromArgb(255, 92, 115, 227), "Obdevel.email " + Version, statusText, control: statusAction)), null),
             Group("Automatic Updates", Card(
                 Row(SettingsSections.Stroke("M12,3 A9,9 0 1 1 11.99,3 Z M12,7 L12,12 L15.5,14", 14), Palette.Blue,
                     "Check for updates automatically",

@@ -87,13 +87,13 @@ internal static partial class SettingsPages
                 picker.Items.Add(new ComboBoxItem { Content = model.Name, Tag = model.Id });
             // FindIndex gives -1 when the saved model is not in the list; Math.Max turns that into
             // the first model, so the picker never opens with nothing selected.
-            picker.SelectedIndex = Math.Max(0, models.FindIndex(model => model.Id == AIService.Shared.FxModel));
+            picker.SelectedIndex = Math.Max(0, models.FindIndex(model => model.Id == AISettings.Model(app)));
             picker.SelectionChanged += (_, _) =>
             {
                 // Only items built above carry a string Tag, so a cleared selection (null item)
                 // leaves the saved model as it was.
                 if (picker.SelectedItem is ComboBoxItem { Tag: string id })
-                    AIService.Shared.FxModel = id;
+                    AISettings.SetModel(id, app);
             };
             rows.Add(Row(null, null, "Model", null, picker, null));
         }
@@ -168,9 +168,10 @@ internal static partial class SettingsPages
                         // alert lists each blocker by name.
                         if (MessageRow.HoverBlocker is { } blocker)
                         {
-                            App.Mail.SetHoverMode(false);
-                            Dialogs.Alert(App.Mail.HoverMode.TurnOffBy.Select(name => $"{name} won't let it be on.")
-                                .Append("The buttons wouldn't show until this is changed."), "Show Buttons on Hover", "duplicate");
+                            Obdevel.App.Mail.SetHoverMode(false);
+                            window.PresentDialog(new ContentDialog { Title = "Show Buttons on Hover", CloseButtonText = "OK", RequestedTheme = Look.ElementTheme,
+                                Content = string.Join("\n\n", Obdevel.App.Mail.HoverMode.TurnOffBy.Select(name => $"{name} won't let it be on.")
+                                .Append("The buttons wouldn't show until this is changed.")) }, _ => { });
                         }
                         else SettingsWindow.Ask("Show Buttons on Hover",
                             "Move the mouse over a message in the Panels layout and its buttons appear at the right, one level with its picture, instead of making you swipe for them. Messages still swipe, and unread stays shown by the dot in the picture.",
@@ -186,14 +187,14 @@ internal static partial class SettingsPages
                                 // page is not refreshed.
                                 if (SwipeActions.HoverEnabled)
                                 {
-                                    App.Mail.SetHoverMode(true);
+                                    Obdevel.App.Mail.SetHoverMode(true);
                                     target.Refresh();
                                 }
                             });
                     }
                     else
                     {
-                        App.Mail.SetHoverMode(false);
+                        Obdevel.App.Mail.SetHoverMode(false);
                         window.Refresh();
                     }
                 })),
@@ -226,7 +227,7 @@ internal static partial class SettingsPages
                 Row(null, null, "Folder", "Where swiping or clicking Move puts a message.", FolderPicker(movePath, window), null)),
                 Footnote(movePath.Length == 0
                     ? "Choose the folder Move files a message in. Until then, it asks where each time."
-                    : "Where an account has no folder of that name, Move asks where.", noteBelow: false)));
+                    : "Where an account has no folder of that name, Move asks where.")));
         }
         return Page(SettingsSection.Swipe, [.. groups]);
 
@@ -240,7 +241,7 @@ internal static partial class SettingsPages
                 {
                     var view = ObdevelIcons.View(icon, 15, Ui.Brush(Ui.White(0.85)),
                         badge: action == SwipeAction.ToggleRead ? ObdevelIconBadge.Unread : ObdevelIconBadge.None,
-                        badgeBrush: Ui.Brush(Color.FromArgb(255, 45, 45, 45)), badgeWeight: 1.5);
+                        badgeFill: Ui.Brush(Color.FromArgb(255, 45, 45, 45)), weight: 1.5);
                     view.VerticalAlignment = VerticalAlignment.Center;
                     item.Children.Add(view);
                 }
@@ -273,7 +274,7 @@ internal static partial class SettingsPages
             {
                 var view = ObdevelIcons.View(icon, 15, Ui.Brush(Ui.White(0.85)),
                     badge: action == SwipeAction.ToggleRead ? ObdevelIconBadge.Unread : ObdevelIconBadge.None,
-                    badgeBrush: Ui.Brush(Color.FromArgb(255, 45, 45, 45)), badgeWeight: 1.5);
+                    badgeFill: Ui.Brush(Color.FromArgb(255, 45, 45, 45)), weight: 1.5);
                 view.VerticalAlignment = VerticalAlignment.Center;
                 item.Children.Add(view);
             }
@@ -375,7 +376,7 @@ internal static partial class SettingsPages
             if (SwipeActions.Icon(action) is { } actionIcon)
                 button.Child = SettingsWindow.Centered(ObdevelIcons.View(actionIcon, 15, Ui.Brush(Colors.White),
                     badge: action == SwipeAction.ToggleRead ? ObdevelIconBadge.Unread : ObdevelIconBadge.None,
-                    badgeBrush: Ui.Brush(SwipeActions.Tint(action)), badgeWeight: 1.5));
+                    badgeFill: Ui.Brush(SwipeActions.Tint(action)), weight: 1.5));
             cell.Children.Add(button);
             var caption = Ui.Text(SwipeActions.Name(action), 10, null, Ui.Secondary);
             caption.HorizontalAlignment = HorizontalAlignment.Center;

@@ -3,8 +3,6 @@ using Obdevel.Mail;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;
-using Obdevel.PlatformMac;
-using Obdevel.PlatformWin;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -29,11 +27,11 @@ internal static partial class SettingsPages
             var actions = new List<FrameworkElement>();
             if (!isChosen)
             {
-                var use = Button("Use", () => SaveAndUse(provider, window));
+                var use = Button("Use", () => UseProvider(provider, window));
                 ToolTipService.SetToolTip(use, $"Use {AIProviders.Name(provider)} for summaries, replies and Ask AI");
                 actions.Add(use);
             }
-            actions.Add(RedButton("Remove", () => RemoveKey(provider, window)));
+            actions.Add(RedButton("Remove", () => ForgetKey(provider, window)));
             rows.Add(Row(ProviderIcon(provider), AIProviders.Tint(provider), $"{AIProviders.Name(provider)} API key",
                 "Saved in Credential Manager · ••••" + key[Math.Max(0, key.Length - 4)..], Inline([.. actions])));
 
@@ -83,7 +81,7 @@ internal static partial class SettingsPages
 
         // The link to get a key shows only while no key is saved and the provider has a keys
         // address.
-        var link = key == null && AIProviders.KeysUrl(provider) is { } keys ? AISummaryBox.Link($"Get a {AIProviders.Company(provider)} API key", onPress: () => Ui.Open(keys)) : null;
+        var link = key == null && AIProviders.KeysUrl(provider) is { } keys ? AISummaryBox.Link($"Get a {AIProviders.Company(provider)} API key", null, () => Ui.Open(keys)) : null;
         return Section(
             ProviderHeader(AIProviders.Name(provider), isChosen),
             Card([.. rows]),
@@ -153,8 +151,8 @@ internal static partial class SettingsPages
             var item = new MenuFlyoutItem { Text = preset.Name };
             item.Click += (_, _) =>
             {
-                AppSettings.Put("aiCustom.name", preset.Name);
-                AppSettings.Put("aiCustom.baseURL", preset.BaseUrl.ToString());
+                AppSettings.SetString("aiCustom.name", preset.Name);
+                AppSettings.SetString("aiCustom.baseURL", preset.BaseUrl.ToString());
                 // A new preset means a different service, so the old model list and status are
                 // cleared and the next build looks the models up again.
                 customModels = [];
@@ -165,8 +163,8 @@ internal static partial class SettingsPages
         }
         fillIn.Flyout = menu;
 
-        var nameBox = CustomBox("aiCustom.name", "Optional, like “OpenRouter”");
-        var addressBox = CustomBox("aiCustom.baseURL", "https://openrouter.ai/api/v1");
+        var nameBox = AISettingBox("aiCustom.name", "Optional, like “OpenRouter”");
+        var addressBox = AISettingBox("aiCustom.baseURL", "https://openrouter.ai/api/v1");
         // Editing the address clears the results on leaving the field rather than on every
         // keystroke, so half-typed addresses aren't checked.
         addressBox.LostFocus += (_, _) => { customModels = []; customStatus = null; window.Refresh(); };
@@ -256,7 +254,7 @@ internal static partial class SettingsPages
         if (base0.Trim().Length > 0 && baseUrl == null)
             page = Footnote("That isn't a web address. It usually ends in /v1, like https://openrouter.ai/api/v1.");
         else if (key == null && CustomAI.Presets.FirstOrDefault(p => p.BaseUrl == baseUrl)?.KeysUrl is { } keys)
-            page = AISummaryBox.Link("Get an API key", onPress: () => Ui.Open(keys));
+            page = AISummaryBox.Link("Get an API key", null, () => Ui.Open(keys));
 
         // Looks models up automatically once per address; a status, even a failure, stops this
         // from repeating on each refresh.
@@ -303,7 +301,7 @@ internal static partial class SettingsPages
             Palette.Blue,
             "Suggest replies automatically",
             "Replies the AI suggests show as soon as an email from a person opens. Newsletters, promotions, codes, receipts and notifications get a Suggest Replies button instead, as does every email when this is off.",
-            Switch(AISettings.SuggestsReplies, applySetting: value => AISettings.SuggestsReplies = value));
+            Switch(AISettings.SuggestsReplies, value => AISettings.SuggestsReplies = value));
 
         // The card is dimmed while AI features are off, and a note says where to turn them on.
         return Page(SettingsSection.AutoSuggest, Group(null, Dimmed(Card(toggle), on), on ? null : "Turn on AI features in AI to have replies suggested."));

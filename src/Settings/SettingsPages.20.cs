@@ -12,12 +12,10 @@ using Microsoft.Windows.AppLifecycle;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Obdevel.Mail;
-using Obdevel.Mail.Client;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;
 using Obdevel.Platform.MCP;
-using Obdevel.Platform.Mex;
 using Windows.Storage.Streams;
 using Color = Windows.UI.Color;
 namespace Obdevel.Settings;
@@ -118,7 +116,7 @@ internal static partial class SettingsPages
                         v => NotchActions.Set("notchQuiet.call", v)))),
                 "At these moments new mail comes as a plain notification, without buttons or the reply box."),
             Group(null, Card(
-                Row(ObdevelIcons.View(ObdevelIcon.Envelope, 14, Ui.Brush(Colors.White), size: 1.5), Palette.Blue,
+                Row(ObdevelIcons.View(ObdevelIcon.Envelope, 14, Ui.Brush(Colors.White), weight: 1.5), Palette.Blue,
                     "Try it", notifications ? "A sample email's notification to try the buttons on. It changes and sends nothing." : "Turn on new mail alerts in Notifications first.", preview)))!);
     }
 
@@ -145,7 +143,7 @@ internal static partial class SettingsPages
 
             Group("Message list", Card(
                 Row(null, null, "Message preview", "The start of each message after its subject.",
-                    Switch(Look.Preview != MessagePreview.None, on => Look.Preview = on ? MessagePreview.Short : MessagePreview.None)),
+                    Switch(Look.Preview != MessagePreview.None, on => Look.Preview = on ? MessagePreview.TwoLines : MessagePreview.None)),
                 Row(null, null, "Label badges", "Each message's labels as coloured tags before the date.",
                     Switch(MailLabels.ShowsInList, v => MailLabels.ShowsInList = v)),
                 Row(null, null, "Sender icons", "A picture or initials beside each message in the list. Off, rows start with the sender's name.",
@@ -176,6 +174,11 @@ internal static partial class SettingsPages
         _ => string.Join(", ", names.Take(names.Count - 1)) + " and " + names[^1],
     };
 
+    /// <summary>The row under a workspace (or "all", All Accounts) whose switch shows its tab's unread count.</summary>
+    private static FrameworkElement WorkspaceRow(string id) =>
+        Row(null, null, "Unread count on the tab", null,
+            Switch(Workspaces.ShowsUnread(id), on => Workspaces.SetShowsUnread(id, on)));
+
     private static FrameworkElement WorkspacesPage(SettingsWindow window)
     {
         // Workspaces.Shared is read once, so every row, menu and dialog on this page works against
@@ -185,7 +188,7 @@ internal static partial class SettingsPages
 
         var rows = new List<FrameworkElement>
         {
-            Row(ObdevelIcons.View(ObdevelIcon.InboxFull, 14, Ui.Brush(Colors.White), size: 1.5), Palette.Gray,
+            Row(ObdevelIcons.View(ObdevelIcon.InboxFull, 14, Ui.Brush(Colors.White), weight: 1.5), Palette.Gray,
                 "All Accounts", null,
                 Ui.Text("Alt+0", 13, null, Ui.Tertiary), null!),
             WorkspaceRow("all"),
@@ -222,12 +225,12 @@ internal static partial class SettingsPages
             // Only the first nine workspaces show a shortcut, Alt+1 to Alt+9, because Alt+0
             // already belongs to All Accounts.
             if (i < 9) buttons.Add(Ui.Text($"Alt+{i + 1}", 13, null, Ui.Tertiary));
-            buttons.Add(Button("Edit", () =>
+            buttons.Add(Button("Edit", async () =>
             {
-                // The dialog is given the current group list along with the group. A null result
-                // means there is nothing to show, so nothing is opened.
-                var dialog = WorkspaceDialog.Edit(workspaces.Groups, group);
-                if (dialog is not null) window.ShowDialog(dialog);
+                // The workspace editor edits the group in place; the page is drawn again once it closes.
+                if (window.PageRoot is not { } root) return;
+                await WorkspaceEditor.Show(root, group.Id);
+                window.Refresh();
             }, PencilIcon));
 
             var row = Card(
@@ -251,16 +254,17 @@ internal static partial class SettingsPages
         }
 
         pages.Add(Group(null, Card(
-            Row(ObdevelIcons.View(ObdevelIcon.InboxFull, 14, Ui.Brush(Colors.White), size: 1.5), Palette.Blue,
+            Row(ObdevelIcons.View(ObdevelIcon.InboxFull, 14, Ui.Brush(Colors.White), weight: 1.5), Palette.Blue,
                 "All, Primary, Updates, Promotions and Social",
                 "The picked one shows its unread count, and the others a dot when they have unread mail.",
                 Switch(Workspaces.ShowsUnread("inboxParts"), on => Workspaces.SetShowsUnread("inboxParts", on)))),
             "Click a workspace in the left rail to open it, or press Alt+1 to Alt+9; Alt+0 goes back to All Accounts. Drag the tabs along the top to change their order, or right-click a workspace here to move it. You can also drop one account on another in the left rail to make one. An account can be in one workspace. The switches show each tab's unread count; you can also turn one off by right-clicking its tab."));
-        // Create is also given the current groups. As with Edit, a null dialog opens nothing.
-        var create = Button("New Workspace", () =>
+        // The same editor, with no group, makes a new one.
+        var create = Button("New Workspace", async () =>
         {
-            var dialog = WorkspaceDialog.Create(workspaces.Groups);
-            if (dialog is not null) window.ShowDialog(dialog);
+            if (window.PageRoot is not { } root) return;
+            await WorkspaceEditor.Show(root, null);
+            window.Refresh();
         }, PlusIcon);
         create.HorizontalAlignment = HorizontalAlignment.Right;
         create.IsEnabled = AccountStore.Shared.Accounts.Count > 0;

@@ -28,9 +28,8 @@ internal static partial class SettingsPages
         bool writing = false;
         string? error = null;
         CancellationTokenSource? cancel = null;
-        // Seeded with the first rule whose Id isn't the default value. It stays null when there is
-        // none, including when the array is empty.
-        var context = new RuleWritingContext(rules.FirstOrDefault(r => r.Id != default)?.Id);
+        // The accounts, folders, labels and senders the rules may name.
+        var context = RuleWritingContext.Current();
 
         void Finish(IEnumerable<MailRule> picked)
         {
@@ -146,7 +145,7 @@ internal static partial class SettingsPages
 
                 if (error is not null)
                 {
-                    body.Children.Add(Issue(error));
+                    body.Children.Add(Issue(error, 13));
                 }
 
                 var starters = new StackPanel { Spacing = 8 };
@@ -489,10 +488,10 @@ internal static partial class SettingsPages
             Content = body,
         };
         // Subscribed only after the dialog exists, because the handler dereferences it.
-        store.ActivityChanged += observer;
+        store.Changed += observer;
         // Unsubscribing on close stops renders into a dismissed dialog and keeps the store from
         // holding on to it.
-        dialog.Closed += (_, _) => store.ActivityChanged -= observer;
+        dialog.Closed += (_, _) => store.Changed -= observer;
         dialog.XamlRoot = window.Content.XamlRoot;
         _ = dialog.ShowAsync();
     }

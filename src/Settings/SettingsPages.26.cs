@@ -17,6 +17,14 @@ internal static partial class SettingsPages
 {
     private sealed partial class FolderList
     {
+        public SettingsWindow window;
+        public List<FolderNode> tree;
+        public List<(FolderNode, FrameworkElement, TextBlock)> rows = new();
+        public FrameworkElement empty;
+        public TextBlock selectAll;
+        public PlainButton selectAllButton;
+        public TextBox search;
+
         internal List<FolderNode> VisibleNodes() =>
             rows.Where(r => r.Item2.Visibility == Visibility.Visible).Select(r => r.Item1).ToList();
 
@@ -98,52 +106,6 @@ internal static partial class SettingsPages
                 folders.window.Refresh();
             }
         }
-    }
-
-    private sealed class FolderRow
-    {
-        public CheckBox check;
-        public FolderNode node;
-        public SettingsWindow window;
-        public Guid id;
-        public bool isHidden;
-        public MailAccount account;
-        public bool isHiddenByParent;
-        public PlainButton more;
-
-        internal void CheckChanged(object sender, RoutedEventArgs e)
-        {
-            // A null (indeterminate) check state counts as unchecked and removes the path.
-            if (check.IsChecked.GetValueOrDefault()) selectedFolders.Add(node.Path);
-            else selectedFolders.Remove(node.Path);
-            window.Refresh();
-        }
-
-        internal void SetHidden(bool hide)
-        {
-            FolderVisibility.Shared.SetHidden(hide, new[] { node.Path }, id);
-            window.Refresh();
-        }
-
-        internal void ToggleHidden() => SetHidden(!isHidden);
-
-        internal MenuFlyout Menu()
-        {
-            var menu = new MenuFlyout();
-            MenuItem(menu, "Rename or Move", () => ShowFolderEditor(window, account, null, node.Path), false, true);
-            MenuItem(menu, "New Folder Inside", () => ShowFolderEditor(window, account, node.Path, null), false, true);
-            menu.Items.Add(new MenuFlyoutSeparator());
-            // A folder hidden because its parent is hidden can't be shown on its own, so "Show in
-            // Sidebar" is disabled in that case.
-            if (isHidden) MenuItem(menu, "Show in Sidebar", () => SetHidden(false), false, !isHiddenByParent);
-            else MenuItem(menu, "Hide from Sidebar", () => SetHidden(true), false, true);
-            menu.Items.Add(new MenuFlyoutSeparator());
-            MenuItem(menu, "Delete", () => ConfirmDeleteFolders(window, account, new List<string> { node.Path }), false, true);
-            return menu;
-        }
-
-        internal void ShowMenu() =>
-            Menu().ShowAt(more, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight });
     }
 
     private sealed class FolderEditor
@@ -232,17 +194,6 @@ internal static partial class SettingsPages
         catch (Exception)
         {
         }
-    }
-
-    static async Task<bool> Confirm(XamlRoot? root, string message, string title, string primary)
-    {
-        // With no XAML root the dialog can't be shown, so the answer is treated as "no".
-        if (root == null) return false;
-        var text = Ui.Text(message, 13, null, Ui.Secondary, null);
-        text.TextWrapping = TextWrapping.Wrap;
-        // The default button is Cancel, so pressing Enter doesn't confirm by accident.
-        var result = await new ContentDialog { XamlRoot = root, Title = title, Content = text, PrimaryButtonText = primary, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close, RequestedTheme = Look.ElementTheme }.ShowAsync();
-        return result == ContentDialogResult.Primary;
     }
 
     static async Task DeactivateThisDevice(SettingsWindow window)

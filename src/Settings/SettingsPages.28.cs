@@ -181,7 +181,7 @@ internal static partial class SettingsPages
 
 	internal static async Task ShowFolderDialog(string editing, string parent, MailAccount account, SettingsWindow window)
 	{
-		var state = new FolderDialogState();
+		var state = new FolderEditor();
 		state.editing = editing;
 		state.parent = parent;
 		state.account = account;
@@ -216,7 +216,7 @@ internal static partial class SettingsPages
 
 		state.delimiter = MailFolders.Delimiter(state.id);
 		// Only folders that can hold this folder are offered as parents.
-		List<FolderNode> folders = MailFolders.Tree(state.id).Where(state.IsPossibleParent).ToList();
+		List<FolderNode> folders = MailFolders.Tree(state.id).Where(state.CanHold).ToList();
 		state.inside = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, FontSize = 13 };
 		state.inside.Items.Add(new ComboBoxItem { Content = "Top Level", Tag = null });
 		foreach (FolderNode folder in folders)
@@ -239,13 +239,13 @@ internal static partial class SettingsPages
 			DefaultButton = ContentDialogButton.Primary,
 			RequestedTheme = Look.ElementTheme,
 		};
-		state.name.TextChanged += state.OnNameChanged;
-		state.inside.SelectionChanged += state.OnInsideChanged;
+		state.name.TextChanged += state.NameChanged;
+		state.inside.SelectionChanged += state.InsideChanged;
 		// Validating once before showing sets the initial button and error state for the prefilled
 		// name.
-		state.Validate();
-		state.dialog.PrimaryButtonClick += state.OnSaveClick;
-		state.dialog.Opened += state.OnOpened;
+		state.UpdateProblem();
+		state.dialog.PrimaryButtonClick += state.PrimaryClicked;
+		state.dialog.Opened += state.Opened;
 		// The settings page refreshes only after a create or save, not on Cancel.
 		if (await state.dialog.ShowAsync() == ContentDialogResult.Primary)
 			window.Refresh();

@@ -73,11 +73,11 @@ internal static partial class SettingsPages
             VerticalAlignment = VerticalAlignment.Stretch,
             Children =
             {
-                new Ellipse { Fill = new SolidColorBrush(Look.SwatchFill(color)) },
+                new Ellipse { Fill = new SolidColorBrush(LabelColors.Of(color) ?? LabelColors.All[^1].Color) },
                 Ui.Text(name.Text.Trim().Length == 0 ? "New"
                             : MailLabels.Shorten(name.Text.Trim()).ToUpperInvariant(),
                         MailLabels.Shorten(name.Text.Trim()).Length <= 2 ? 10 : 9, FontWeights.Bold,
-                        Look.SwatchForeground(color), AlignmentAlias.Center)
+                        Ui.OnColor(), AlignmentAlias.Center)
             }
         };
         void SyncUi()
@@ -135,8 +135,8 @@ internal static partial class SettingsPages
         {
             body.Children.Clear();
             body.Children.Add(Ui.Text("Obdevel is writing this rule", 17, FontWeights.Bold));
-            if (note != null) body.Children.Add(Ui.Caption(note, Look.Muted, 13));
-            if (error != null) body.Children.Add(Ui.Caption(error, Look.Muted, 13));
+            if (note != null) body.Children.Add(Ui.Caption(note, Ui.Secondary, 13));
+            if (error != null) body.Children.Add(Ui.Caption(error, Ui.Secondary, 13));
             dialog.CloseButtonText = writing ? "Cancel" : "Done";
         }
 
@@ -193,16 +193,17 @@ internal static partial class SettingsPages
     {
         if (root is null) return;
 
-        var fromName = message.From.Name?.Trim() ?? "";
-        var fromEmail = message.From.Email;
+        var q = new QuickRule { message = message, fromName = message.From.Name?.Trim() ?? "", fromEmail = message.From.Email, appliesNow = true };
         // Every message in the inbox today, paired with the fields a rule is matched against.
-        var inbox = RuleEngine.InboxMessages(new MailRule())
+        q.inbox = RuleEngine.InboxMessages(new MailRule())
             .Select(m => (m, RuleMessage.Of(m, null, null, false))).ToList();
 
         // Shows "Name (address)" when the sender has a display name, and the bare address when
         // not.
-        var senderName = fromName.Length == 0 ? fromEmail : fromName + " (" + fromEmail + ")";
-        var domain = CompanyDomain(fromEmail);
+        q.senderName = q.fromName.Length == 0 ? q.fromEmail : q.fromName + " (" + q.fromEmail + ")";
+        var domain = CompanyDomain(q.fromEmail);
+        // The rule matches the end of the address, at sign included.
+        q.domain = "@" + domain;
 
         // A leading Re:/Fwd:/Aw:/Wg: (and its follow-ups) is noise when matching a
         // conversation's messages — they're the same conversation.
@@ -212,19 +213,14 @@ internal static partial class SettingsPages
         // subject that is only a prefix ends up empty.
         while (Regex.Match(subject, @"^(?i)(re|fwd?|aw|wg)\s*:\s*") is { Success: true } p)
             subject = subject[p.Length..];
+        q.subject = subject;
 
-        var accounts = AccountStore.Shared.Accounts
-            .OrderBy(a => AccountStore.ProviderOrder(AccountStore.KindOf(a))).ToList();
+        q.accounts = AccountStore.Shared.Accounts.OrderBy(q.AccountOrder).ToList();
         // Folders that stand for an action rather than a place to file mail.
         static bool Swipes(string? key) => key == "Archive" || key == "Exchange.Delete";
 
-        QuickScope scope = QuickScope.Sender;
-        bool moves = false, labels = false, stars = false, marksRead = false, mutes = false, appliesNow = true;
-        Guid? folderAccount = null;
-        string? folderPath = null, labelKey = null;
-
-        var body = new StackPanel { Spacing = 18, Width = 456 };
-        var dialog = new ContentDialog
+        var body = q.body = new StackPanel { Spacing = 18, Width = 456 };
+        var dialog = q.dialog = new ContentDialog
         {
             XamlRoot = root,
             Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 560 },
@@ -237,82 +233,48 @@ internal static partial class SettingsPages
         void Build()
         {
             body.Children.Clear();
-            body.Children.Add(Ui.Text(scope switch
+            body.Children.Add(Ui.Text(q.scope switch
             {
                 QuickScope.Sender => "Always act when mail is from",
                 QuickScope.Domain => "Always act when domain: " + domain,
                 _ => "Always act when subject is:"
             }, 17, FontWeights.Bold));
-            body.Children.Add(Ui.Caption(scope switch
+            body.Children.Add(Ui.Caption(q.scope switch
             {
-                QuickScope.Sender => $"“{senderName}” — rain or shine, every mail landing from this sender gets dealt with. You can widen this to the whole company below.",
+                QuickScope.Sender => $"“{q.senderName}” — rain or shine, every mail landing from this sender gets dealt with. You can widen this to the whole company below.",
                 QuickScope.Domain => $"Every mail landing from anyone at {domain} — newsletters, receipts and all — gets dealt with.",
                 _ => "Every mail with exactly this subject, whoever it's from, gets dealt with."
             }));
 
-            body.Children.Add(Ui.ChoiceRow(scope == QuickScope.Sender, "Only the sender",
-                () => { scope = QuickScope.Sender; Build(); },
+            body.Children.Add(Ui.ChoiceRow(q.scope == QuickScope.Sender, "Only the sender",
+                () => { q.scope = QuickScope.Sender; Build(); },
                 "Only this address."));
 
-            body.Children.Add(Ui.ChoiceRow(scope == QuickScope.Domain, "The whole company",
-                () => { scope = QuickScope.Domain; Build(); },
+            body.Children.Add(Ui.ChoiceRow(q.scope == QuickScope.Domain, "The whole company",
+                () => { q.scope = QuickScope.Domain; Build(); },
                 $"Anyone @{domain} — every mail landing from this sender's company."));
 
-            body.Children.Add(Ui.ChoiceRow(scope == QuickScope.Subject, "This exact subject",
-                () => { scope = QuickScope.Subject; Build(); },
+            body.Children.Add(Ui.ChoiceRow(q.scope == QuickScope.Subject, "This exact subject",
+                () => { q.scope = QuickScope.Subject; Build(); },
                 $"Only subjects where the title is an EXACT match, so “{subject}” will work, but “{subject} (once more)” won't.\n" +
                 "Top tip: Use Settings' advanced Rule Builder to specify a subject with flexible matching (wildcards and exclusion)."));
 
             // What the rule does. When an option is switched off, its picked folder or
             // label is kept, so what you picked reappears when it is switched on again.
-            body.Children.Add(new Border { Height = 1, Background = Look.Hairline, Margin = new Thickness(0, 2, 0, 2) });
+            body.Children.Add(new Border { Height = 1, Background = Ui.Brush(Look.Separator), Margin = new Thickness(0, 2, 0, 2) });
             body.Children.Add(Ui.Text("And do this", 14, FontWeights.SemiBold));
 
-            body.Children.Add(Ui.ChoiceRow(moves, "Move it", () => { moves = !moves; Build(); }));
-            if (moves)
+            body.Children.Add(Ui.ChoiceRow(q.moves, "Move it", () => { q.moves = !q.moves; Build(); }));
+            if (q.moves)
             {
                 var options = new List<(string Label, bool Selected, Action Choose)>();
-                foreach (var a in accounts)
-                {
-                    // iCloud folders are filtered by their Key. Restricted, inbox and swipe-action
-                    // folders are left out, since moving mail there isn't a filing choice.
-                    if (AccountStore.KindOf(a) == AccountKind.Apple)
-                    {
-                        var iCloud = ICloudMail.InfoFor(a);
-                        foreach (var folder in iCloud.Folders)
-                        {
-                            if (RuleAction.IsRestricted(folder.Key) || ICloudMail.IsInbox(folder.Key) || Swipes(folder.Key))
-                                continue;
-                            var row = folder;
-                            // The picked folder is identified by Path for iCloud, by Key for
-                            // Exchange and by Id for other accounts. Actions() stores it as given.
-                            options.Add((row.Path + " — " + a.Email, folderAccount == a.Id && folderPath == row.Path,
-                                () => { folderAccount = a.Id; folderPath = row.Path; }));
-                        }
-                        // The continue statements keep iCloud and Exchange accounts from also
-                        // being listed through the generic a.Folders loop.
-                        continue;
-                    }
-                    else if (AccountStore.KindOf(a) == AccountKind.Exchange)
-                    {
-                        foreach (var folder in Outlook.FoldersOf(a))
-                        {
-                            if (ExchangeFolder.IsSkipped(folder)) continue;
-                            var row = folder;
-                            options.Add((row.Description + " — " + a.Email, folderAccount == a.Id && folderPath == row.Key,
-                                () => { folderAccount = a.Id; folderPath = row.Key; }));
-                        }
-                        continue;
-                    }
-                    foreach (var folder in a.Folders)
-                    {
-                        if (RuleAction.IsRestricted(folder.Id) || ICloudMail.IsInbox(folder.Id) || Swipes(folder.Id))
-                            continue;
-                        var row = folder;
-                        options.Add((row.Title + " — " + a.Email, folderAccount == a.Id && folderPath == row.Id,
-                            () => { folderAccount = a.Id; folderPath = row.Id; }));
-                    }
-                }
+                foreach (var a in q.accounts)
+                    // Inbox, All Mail, unselectable and swipe-action folders are left out, since
+                    // moving mail there isn't a filing choice.
+                    foreach (var row in MailboxStore.Shared.Mailboxes(a.Id).Where(m =>
+                        m.IsSelectable && m.Role != MailboxRole.Inbox && m.Role != MailboxRole.All && !Swipes(m.Path)))
+                        options.Add((row.Title + " — " + a.Email, q.folderAccount == a.Id && q.folderPath == row.Path,
+                            () => { q.folderAccount = a.Id; q.folderPath = row.Path; }));
                 // With no eligible folder, a single "No folders available" row is shown instead,
                 // and choosing it does nothing.
                 body.Children.Add(Ui.ChoiceRows(
@@ -320,93 +282,51 @@ internal static partial class SettingsPages
                     leftInset: 28));
             }
 
-            body.Children.Add(Ui.ChoiceRow(labels, "Label it", () => { labels = !labels; Build(); }));
-            if (labels)
+            body.Children.Add(Ui.ChoiceRow(q.labels, "Label it", () => { q.labels = !q.labels; Build(); }));
+            if (q.labels)
             {
                 var options = new List<(string Label, bool Selected, Action Choose)>();
-                foreach (var l in MailLabels.Shared.Labels)
-                    options.Add((l.Name, labelKey == l.Key, () => labelKey = l.Key));
+                foreach (var l in MailLabels.Shared.All)
+                    options.Add((l.Name, q.labelKey == l.Key, () => q.labelKey = l.Key));
                 body.Children.Add(Ui.ChoiceRows(
                     options.Count == 0 ? [("No labels available", false, () => { })] : [.. options],
                     leftInset: 28));
             }
 
-            body.Children.Add(Ui.ChoiceRow(stars, "Pin it", () => { stars = !stars; Build(); }));
-            body.Children.Add(Ui.ChoiceRow(marksRead, "Mark as read", () => { marksRead = !marksRead; Build(); }));
-            body.Children.Add(Ui.ChoiceRow(mutes, "Mute it", () => { mutes = !mutes; Build(); }));
+            body.Children.Add(Ui.ChoiceRow(q.stars, "Pin it", () => { q.stars = !q.stars; Build(); }));
+            body.Children.Add(Ui.ChoiceRow(q.marksRead, "Mark as read", () => { q.marksRead = !q.marksRead; Build(); }));
+            body.Children.Add(Ui.ChoiceRow(q.mutes, "Mute it", () => { q.mutes = !q.mutes; Build(); }));
 
-            body.Children.Add(new Border { Height = 1, Background = Look.Hairline, Margin = new Thickness(0, 2, 0, 2) });
+            body.Children.Add(new Border { Height = 1, Background = Ui.Brush(Look.Separator), Margin = new Thickness(0, 2, 0, 2) });
             body.Children.Add(Ui.Text("Also apply to the mail already in your inbox", 14, FontWeights.SemiBold));
-            body.Children.Add(Ui.ChoiceRow(appliesNow, "Yes, apply it to existing mail", () => { appliesNow = true; Build(); },
+            body.Children.Add(Ui.ChoiceRow(q.appliesNow, "Yes, apply it to existing mail", () => { q.appliesNow = true; Build(); },
                 "Every matching mail already in your Inbox gets treated the same way right away, not just new messages."));
-            body.Children.Add(Ui.ChoiceRow(!appliesNow, "No, only apply it to new mail", () => { appliesNow = false; Build(); }));
-        }
-
-        // The rule this dialog currently builds.
-        MailRule BuildRule()
-        {
-            var expression = scope == QuickScope.Sender
-                ? $"str-equals(@FromEmail, %{fromEmail})"
-                : scope == QuickScope.Domain
-                    ? $"ends-with(@FromEmail, %{"@" + domain})"
-                    : $"str-equals(@Subject, %{subject})";
-            return new MailRule()
-            {
-                Description = scope == QuickScope.Sender ? "Mail from " + fromEmail
-                    : scope == QuickScope.Domain ? "Mail from anyone at " + domain
-                    : "Mail titled “" + subject + "”",
-                MatchExpression = expression,
-                Actions = Actions()
-            };
-        }
-
-        // The actions that are switched on, in the order the dialog lists them.
-        List<RuleAction> Actions()
-        {
-            var actions = new List<RuleAction>();
-            // Move is only added once both an account and a folder are chosen. Switching "Move it"
-            // on without picking one adds no action.
-            if (moves && folderAccount != null && folderPath != null)
-                actions.Add(new RuleAction { Mode = RuleAction.MoveToFolder, Account = folderAccount, Folder = folderPath });
-            // A switched-on label with no label picked contributes nothing.
-            if (labels && labelKey != null)
-                actions.Add(new RuleAction { Mode = RuleAction.ApplyLabel, Folder = labelKey });
-            if (stars) actions.Add(new RuleAction { Mode = RuleAction.Star });
-            if (marksRead) actions.Add(new RuleAction { Mode = RuleAction.MarkRead });
-            if (mutes) actions.Add(new RuleAction { Mode = RuleAction.Mute });
-            return actions;
-        }
-
-        // The inbox messages the current rule fits.
-        List<MessageSummary> Matching()
-        {
-            var rule = BuildRule();
-            return inbox.Where(x => RuleEngine.Matches(rule, x.Item2)).Select(x => x.Item1).ToList();
+            body.Children.Add(Ui.ChoiceRow(!q.appliesNow, "No, only apply it to new mail", () => { q.appliesNow = false; Build(); }));
         }
 
         Build();
         var result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
         {
-            var rule = BuildRule();
+            var rule = q.Rule();
             // If IsUsable rejects the rule, the dialog closes with nothing saved and no message
             // shown.
             if (!rule.IsUsable) return;
             // Matching is computed before the rule is added. It only decides between applying at
             // once and showing the banner, so an empty match set never runs the engine.
-            var matching = Matching();
+            var matching = q.Matching();
             var added = MailRules.Shared.Add(rule);
             // Existing mail is only touched when the user asked for it and at least one inbox
             // message fits. Otherwise the rule is only announced.
-            if (appliesNow && matching.Count > 0)
+            if (q.appliesNow && matching.Count > 0)
                 await RuleEngine.ApplyRule(added);
             else
-                App.ShowBanner("Rule “" + added.Title + "” created", null, 0, "Undo");
+                Obdevel.App.ShowBanner("Rule “" + added.Title + "” created", null, 0, "Undo");
         }
         else if (result == ContentDialogResult.Secondary)
         {
-            var rule = BuildRule();
-            var actions = Actions();
+            var rule = q.Rule();
+            var actions = q.Actions();
             // The full editor gets at least one action, a default RuleAction, so it opens with an
             // action row. The Quick Rule path instead refuses a rule that IsUsable rejects.
             rule.Actions = actions.Count != 0 ? actions : [new RuleAction()];
@@ -417,6 +337,40 @@ internal static partial class SettingsPages
             SettingsWindow.Show(SettingsSection.Rules);
         }
     }
+
+    /// <summary>The part of an address after its at sign: the sender's company.</summary>
+    static string CompanyDomain(string email) => email[(email.LastIndexOf('@') + 1)..];
+
+    /// <summary>Refills the colour row: one dot per label colour, the picked one ringed.</summary>
+    static void Rebuild(StackPanel swatches, int picked, Action<int> pick)
+    {
+        swatches.Children.Clear();
+        for (var i = 0; i < LabelColors.All.Length; i++)
+        {
+            var index = i;
+            swatches.Children.Add(Dot(LabelColors.All[i].Color, i == picked, LabelColors.All[i].Name, 20, () => pick(index)));
+        }
+    }
+
+    /// <summary>A sample message row as the list shows a labelled one: the label's colour, the
+    /// sender (bold while unread) and the subject.</summary>
+    static FrameworkElement Sample(string sender, string subject, int color, bool unread = false) => new Border
+    {
+        CornerRadius = new CornerRadius(8),
+        Padding = new Thickness(10, 6, 10, 6),
+        Background = Ui.Brush(Ui.White(0.05)),
+        Child = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            Children =
+            {
+                new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = Ui.Brush(LabelColors.Of(color) ?? LabelColors.All[^1].Color) },
+                Ui.Text(sender, 12, unread ? FontWeights.Bold : FontWeights.SemiBold),
+                Ui.Text(subject, 12, color: Ui.Secondary)
+            }
+        }
+    };
 
     /// <summary>Sign in again for one account whose session needs attention.</summary>
     private static async Task ReconnectAsync(MailAccount account, SettingsWindow window)

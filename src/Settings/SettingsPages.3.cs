@@ -24,16 +24,16 @@ internal static partial class SettingsPages
             Row(SettingsSections.Stroke(WindowIcon), Palette.Indigo, "Open Ask AI in", opensWindow
                 ? "The sparkle button beside Compose opens a window of its own."
                 : "The sparkle button beside Compose shows Ask AI beside your mail. Ctrl-click it for a window of its own.",
-                Picker(["Main Window", "Separate Window"], opensWindow ? 1 : 0, i => { Write("aiChatOpensWindow", i == 1); window.Refresh(); }, 170), null, null),
+                Picker(["Main Window", "Separate Window"], opensWindow ? 1 : 0, i => { SetAskAISetting("aiChatOpensWindow", i == 1); window.Refresh(); }, 170), null, null),
             Row(SettingsSections.Stroke("M4,8 L14,8 L14,18 L4,18 Z M8,4 L20,4 L20,14"), Palette.Blue,
                 "Keep the window in front", "The Ask AI window stays above other windows, so it's there while you read or write.",
-                Switch(Platform.AI.AskAISettings.Floats, on => Write("askAIFloats", on)), null, null),
+                Switch(Platform.AI.AskAISettings.Floats, on => SetAskAISetting("askAIFloats", on)), null, null),
             Row(SettingsSections.Stroke("M3,5 L21,5 L21,19 L3,19 Z M9,5 L9,19"), Palette.Gray,
                 "Show earlier chats in the window", "A list of your chats down the side of the Ask AI window.",
-                Switch(Platform.AI.AskAISettings.ShowsSidebar, on => Write("askAISidebarHidden", !on)), null, null),
+                Switch(Platform.AI.AskAISettings.ShowsSidebar, on => SetAskAISetting("askAISidebarHidden", !on)), null, null),
             Row(SettingsSections.Stroke("M3,5 L21,5 L21,19 L3,19 Z M15,5 L15,19"), Palette.Mint,
                 "Ask AI column in Wide List", "Wide List keeps Ask AI open on the right of your mail.",
-                Switch(Platform.AppSettings.GetBool("wideShowsAssistant", true), on => Write("wideShowsAssistant", on)), null, null),
+                Switch(Platform.AppSettings.GetBool("wideShowsAssistant", true), on => SetAskAISetting("wideShowsAssistant", on)), null, null),
             Row(SettingsSections.Stroke("M3,7 L21,7 L21,17 L3,17 Z M7,11 L7.01,11 M11,11 L11.01,11 M15,11 L15.01,11 M8,14 L16,14"), Palette.Gray,
                 "Keyboard shortcut", "Opens and closes Ask AI from anywhere in the mail window.",
                 Inline(Onboarding.Ui.Text("Ctrl+J", 13, color: Onboarding.Ui.Secondary), Button("Change",
@@ -47,12 +47,12 @@ internal static partial class SettingsPages
             Row(SettingsSections.Stroke("M4,6 L20,6 M4,10 L16,10 M4,14 L20,14 M4,18 L12,18"), Palette.Orange, "Answer length", "How much Ask AI says when you don't ask for more or less.",
                 Picker(["Short", "Balanced", "Detailed"], currentLength < 0 ? 1 : currentLength, i => Platform.AppSettings.SetString("askAIAnswerLength", lengths[i]), 150), null, null),
             Row(SettingsSections.Stroke("M4,5 L20,5 L20,16 L9,16 L5,20 L5,16 L4,16 Z M8,9 L16,9 M8,12 L13,12"), Palette.Teal, "Suggest follow-up questions", "Two or three things you might ask next, under each answer.",
-                Switch(Platform.AI.AskAISettings.SuggestsFollowUps, on => Write("askAIFollowUps", on)), null, null),
+                Switch(Platform.AI.AskAISettings.SuggestsFollowUps, on => SetAskAISetting("askAIFollowUps", on)), null, null),
             Row(SettingsSections.Stroke("M3,9 L12,4 L21,9 L21,19 L3,19 Z M3,9 L12,14 L21,9"), Palette.Blue, "Ask about the open email",
                 Platform.AI.AskAISettings.IncludesEmail ? "The email you're reading goes with your question, so you can ask about it." : "Questions are about all your mail, never just the email you're reading.",
-                Switch(Platform.AI.AskAISettings.IncludesEmail, on => { Write("askAIIncludesEmail", on); window.Refresh(); }), null, null),
+                Switch(Platform.AI.AskAISettings.IncludesEmail, on => { SetAskAISetting("askAIIncludesEmail", on); window.Refresh(); }), null, null),
             Row(SettingsSections.Stroke("M10,4 A6,6 0 1 1 9.99,4 Z M14.5,14.5 L20,20"), Palette.Gray, "Search", "Which mail Ask AI looks through at first. You can change it in each chat.",
-                Picker(["All Accounts", "Account You're Viewing"], Platform.AI.AskAISettings.SearchesViewedAccount ? 1 : 0, i => Write("askAISearchesViewedAccount", i == 1), 210), null, null)));
+                Picker(["All Accounts", "Account You're Viewing"], Platform.AI.AskAISettings.SearchesViewedAccount ? 1 : 0, i => SetAskAISetting("askAISearchesViewedAccount", i == 1), 210), null, null)));
 
         var instructions = new TextBox
         {
@@ -74,12 +74,12 @@ internal static partial class SettingsPages
         // Two or three questions offered to someone who hasn't asked anything yet.
         var openCard = new List<FrameworkElement>();
         openCard.Add(Row(Mark("✋", 0.5), Palette.Yellow, "Greeting", "\"Good morning\" and your name above the question box.",
-            Switch(Platform.AI.AskAISettings.ShowsGreeting, on => Write("askAIShowsGreeting", on)), null, null));
+            Switch(Platform.AI.AskAISettings.ShowsGreeting, on => SetAskAISetting("askAIShowsGreeting", on)), null, null));
         foreach (var (key, title, icon, tint) in AskAIStarters)
         {
             var settingKey = Platform.AI.AskAISettings.ShowsStarterKey(key);
             openCard.Add(Row(SettingsSections.Stroke(icon), tint, title, null,
-                Switch(Platform.AppSettings.GetBool(settingKey, true), on => Write(settingKey, on)), null, null));
+                Switch(Platform.AppSettings.GetBool(settingKey, true), on => SetAskAISetting(settingKey, on)), null, null));
         }
         var opens = Group("Before your first question", Card([.. openCard]), "Suggestions are questions you can ask with one click.");
 
@@ -113,14 +113,14 @@ internal static partial class SettingsPages
         var source = new List<FrameworkElement>
         {
             Row(SettingsSections.Stroke("M7,18 L17,18 C19.8,18 22,15.8 22,13 C22,10.4 20,8.2 17.5,8 C16.6,5.1 14,3 11,3 C7.4,3 4.5,5.8 4.3,9.4 C2.4,10.1 1,11.9 1,14 C1,16.2 2.8,18 5,18 Z", 13), Palette.Blue, "Back up to iCloud automatically", "Every day, into Obdevel's folder in iCloud Drive, locked with a password kept in Windows Credential Manager. Nothing else to set up.",
-                Switch(icloud, enabled => { Platform.AppSettings.SetBool("backupUsesICloud", enabled); backupProblem = null; Platform.Backups.AutoBackup.Shared.Evaluate(force: true); }), null, null),
+                Switch(icloud, enabled => { Platform.AppSettings.Set("backupUsesICloud", enabled); backupProblem = null; Platform.Backups.AutoBackup.Shared.Evaluate(force: true); }), null, null),
         };
         if (icloud && folder == null) source.Add(Note("iCloud Drive isn't available. Install iCloud for Windows, sign in to iCloud and turn on iCloud Drive."));
         steps.Add(Group(null, Card([.. source])));
 
         List<FrameworkElement> where = [];
-        if (folder != null) where.Add(Button("Show in File Explorer", () => MailFolder.ShowInFileExplorer(folder), FolderIcon));
-        if (!icloud) where.Add(Button(folder == null ? "Choose Folder" : "Change", Choose, FolderIcon));
+        if (folder != null) where.Add(Button("Show in File Explorer", () => ShowInExplorer(folder), FolderIcon));
+        if (!icloud) where.Add(Button(folder == null ? "Choose Folder" : "Change", () => _ = ChooseBackupFolder(window), FolderIcon));
         steps.Add(Group(null, Card(BackupStep(1, "Choose where to keep backups", isDone: folder != null, isEnabled: true,
             detail: icloud ? "iCloud Drive, in Obdevel's folder."
                 : folder == null ? Platform.Backups.BackupFolder.ChosenPath is { } chosen ? $"{ShortPath(chosen)} can't be reached. Plug in its drive, or choose another folder." : "A folder on this PC, in iCloud Drive or OneDrive, or on an external drive."
@@ -131,6 +131,8 @@ internal static partial class SettingsPages
         var status = Onboarding.Ui.Text("", 12, color: Onboarding.Ui.Secondary);
         status.TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap;
         status.Margin = new Thickness(14, 0, 14, 10);
+        void RefreshBackupStatus() => status.Text = backupPassword.Length > 0 && backupPassword.Length < 8 ? "At least 8 characters."
+            : backupConfirmation.Length > 0 && backupPassword != backupConfirmation ? "The passwords don't match." : "";
         backupPasswordBox.PasswordChanged += delegate { backupPassword = backupPasswordBox.Password; RefreshBackupStatus(); Platform.Backups.AutoBackup.Shared.Evaluate(force: true); };
         confirmationBox.PasswordChanged += (_, _) => { backupConfirmation = confirmationBox.Password; RefreshBackupStatus(); };
         RefreshBackupStatus();
@@ -162,7 +164,7 @@ internal static partial class SettingsPages
             : "Saves everything to one file in your folder. Your mail stays on your mail server.";
         var backUpNow = Button("Back Up Now", delegate
         {
-            BackUpNow();
+            _ = BackUpNow(folder, window);
         }, "M12,3 L12,15 M7,10 L12,15 L17,10 M4,19 L20,19");
         backUpNow.IsEnabled = folder != null && passwordIsReady && !isBackingUp;
         var trailing = isBackingUp ? Inline(new ProgressRing { Width = RulePanelRadius, Height = RulePanelRadius, IsActive = true }, backUpNow) : (FrameworkElement)backUpNow;
@@ -172,7 +174,7 @@ internal static partial class SettingsPages
         schedulePicker.SelectedIndex = (int)Platform.Backups.AutoBackup.Schedule;
         schedulePicker.SelectionChanged += delegate
         {
-            Platform.AppSettings.SetInt("backupSchedule", (int)(Platform.Backups.BackupSchedule)((schedulePicker.SelectedItem as ComboBoxItem)?.Tag ?? Platform.Backups.BackupSchedule.Off));
+            Platform.Backups.AutoBackup.Schedule = (Platform.Backups.BackupSchedule)((schedulePicker.SelectedItem as ComboBoxItem)?.Tag ?? Platform.Backups.BackupSchedule.Off);
             Platform.Backups.AutoBackup.Shared.Reschedule();
         };
         List<FrameworkElement> automatic = [];
@@ -185,7 +187,7 @@ internal static partial class SettingsPages
             {
                 if (clock.SelectedTime is { } picked)
                 {
-                    Platform.AppSettings.SetInt("backupTime", (int)picked.TotalMinutes);
+                    Platform.Backups.AutoBackup.Time = (int)picked.TotalMinutes;
                     Platform.Backups.AutoBackup.Shared.Reschedule();
                 }
             };
@@ -197,7 +199,7 @@ internal static partial class SettingsPages
         eachPicker.SelectedIndex = Platform.Backups.AutoBackup.ReplacesFile ? 1 : 0;
         eachPicker.SelectionChanged += delegate
         {
-            Platform.AppSettings.SetBool("backupUsesOneFile", (eachPicker.SelectedItem as ComboBoxItem)?.Tag is true);
+            Platform.Backups.AutoBackup.ReplacesFile = (eachPicker.SelectedItem as ComboBoxItem)?.Tag is true;
             Platform.Backups.AutoBackup.Shared.Evaluate(force: true);
         };
         automatic.Add(Row(null, null, "Each backup", null, eachPicker, null, null));

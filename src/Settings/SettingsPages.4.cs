@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Color = Windows.UI.Color;
+using BackupException = Obdevel.Platform.Backups.BackupException;
 
 namespace Obdevel.Settings;
 
@@ -44,7 +45,7 @@ static partial class SettingsPages
         }, "M8,8 L8,5 C8,4.4 8.4,4 9,4 L19,4 C19.6,4 20,4.4 20,5 L20,15 C20,15.6 19.6,16 19,16 L16,16 M5,8 L15,8 C15.6,8 16,8.4 16,9 L16,19 C16,19.6 15.6,20 15,20 L5,20 C4.4,20 4,19.6 4,19 L4,9 C4,8.4 4.4,8 5,8 Z");
         // The save task is discarded, so the button returns at once and doesn't wait for the file
         // to be written.
-        var save = Button("Save", () => _ = SaveRecoveryKey(recoveryKey, window), "M12,4 L12,15 M7.5,10.5 L12,15 L16.5,10.5 M5,19 L19,19");
+        var save = Button("Save", () => _ = SaveRecoveryKey(window, recoveryKey), "M12,4 L12,15 M7.5,10.5 L12,15 L16.5,10.5 M5,19 L19,19");
 
         var grid = new Grid { Padding = new Thickness(12, 10, 12, 10), RowSpacing = 8 };
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -126,7 +127,7 @@ static partial class SettingsPages
             sections.Add(Group(null, Card(Row(Mark("↶"), Palette.Gray, "Undo last restore",
                 $"Puts back the settings and accounts you had before restoring, " +
                 $"{undoDate.ToString("d MMM yyyy", CultureInfo.CurrentCulture)} at {undoDate.ToString("t", CultureInfo.CurrentCulture)}. Obdevel reopens.",
-                trailing: Button("Undo Restore",
+                control: Button("Undo Restore",
                     () => _ = OpenBackup(Backup.UndoFile, window, isUndo: true),
                     "M9,14 L4,9 L9,4 M4,9 L15,9 C18.3,9 21,11.7 21,15 C21,18.3 18.3,21 15,21 L11,21")))));
         }
@@ -163,14 +164,14 @@ static partial class SettingsPages
             entries.Add(Row(ObdevelIconsView(ObdevelIcon.Archive), Palette.Orange,
                 date.ToString("D", CultureInfo.CurrentCulture) + " at " + date.ToString("t", CultureInfo.CurrentCulture),
                 label,
-                trailing: Button("Restore", () => _ = OpenBackup(file, window, isUndo: false), "M4,12 A8,8 0 1 0 6.3,6.3 M4,4 L4,9 L9,9")));
+                control: Button("Restore", () => _ = OpenBackup(file, window, isUndo: false), "M4,12 A8,8 0 1 0 6.3,6.3 M4,4 L4,9 L9,9")));
         }
         sections.Add(Group("In your backup folder", Card(entries.ToArray())));
 
         sections.Add(Group(null, Card(Row(Mark("↺"), Palette.Orange,
                 "Restore from another file",
                 "Brings back everything in a backup, then Obdevel reopens and activates its license if this PC has none. Accounts already here stay as they are.",
-            trailing: Button("Choose File", () => _ = PickBackupFile(window), FolderIcon)))));
+            control: Button("Choose File", () => _ = PickBackupToRestore(window), FolderIcon)))));
 
         // The problem stays shown until a later read succeeds.
         if (restoreProblem is not null)
@@ -199,9 +200,9 @@ static partial class SettingsPages
             window.Refresh();
             return;
         }
-        // Without a page root no sheet opens. The last argument is the opposite of isUndo.
+        // Without a page root no sheet opens. Parts can be chosen unless this is an undo.
         if (window.PageRoot is { } root)
-            await RestoreSheet(root, backup, isUndo, !isUndo);
+            await ShowRestoreDialog(backup, !isUndo, isUndo, root);
     }
 
     static TextBlock Wrapped(string text, Color color)
@@ -231,7 +232,7 @@ static partial class SettingsPages
         return Group(null, Card(Row(ObdevelIconsView(ObdevelIcon.Calendar), Palette.Orange,
             "Event reminders",
             "A heads-up before events on your calendar, with Join for calls, as a Windows notification.",
-            trailing: picker)));
+            control: picker)));
     }
 
     // The Command Line page: the obdevel command, setting it up, which accounts it
@@ -254,7 +255,7 @@ static partial class SettingsPages
             Group(null, Card(Row(SettingsWindow.Centered(SettingsSections.Icon(SettingsSection.CommandLine, 14)), SettingsSections.Tint(SettingsSection.CommandLine),
                 "Let the command line use your mail",
                 "The obdevel command can list, search and read your mail in a terminal, organise it, and draft emails, as you choose below.",
-                trailing: Switch(enabled, on =>
+                control: Switch(enabled, on =>
                 {
                     // The setting is stored first because Update reads it, and the refresh comes
                     // last so the page shows the new state.
@@ -287,14 +288,14 @@ static partial class SettingsPages
                 // The email is shown as a subtitle only when it differs from the display name.
                 return Row(AccountTile(account, 22), null, account.DisplayName,
                     account.DisplayName == account.Email ? null : account.Email,
-                    trailing: Switch(!hidden.Contains(id.ToString()), on => Obdevel.Platform.MCP.MCPService.SetAccount(id, on, Obdevel.Platform.MCP.MCPService.Client.Cli)));
+                    control: Switch(!hidden.Contains(id.ToString()), on => Obdevel.Platform.MCP.MCPService.SetAccount(id, on, Obdevel.Platform.MCP.MCPService.Client.Cli)));
             }).ToArray();
             if (accountRows.Length > 0)
                 sections.Add(Group("Accounts", Card(accountRows),
                     "obdevel never sees Trash, never deletes mail for good, never sends unless you turn it on below, and never shows one-time codes or links that sign in, confirm or reset an account."));
 
             sections.Add(Group("What obdevel can do", Card(
-                Row(null, null, "Search and read email", "Lists mailboxes, searches, and reads emails and conversations.", trailing: Value("Always")),
+                Row(null, null, "Search and read email", "Lists mailboxes, searches, and reads emails and conversations.", control: Value("Always")),
                 Permission("Organise email", "Archives, moves, marks and flags emails, and moves them to Trash or Junk. Undo works as when you do it.", "mcpAllowsChanges"),
                 Permission("Draft emails", "Opens a new email or a reply in Obdevel with the text you give it, for you to review and send.", "mcpAllowsDrafts"),
                 Permission("Send email", "Sends new emails and replies as you, with your signature, after asking in the terminal. Undo Send and scheduling work as when you send.", "mcpAllowsSending"),
@@ -303,7 +304,7 @@ static partial class SettingsPages
             var history = server.ActivityOf(Obdevel.Platform.MCP.MCPService.Client.Cli);
             if (history.Count > 0)
                 sections.Add(Group("Recent activity", Card(history.Take(30).Select(entry => Row(null, null, entry.Summary, null,
-                    trailing: Value(Ago(entry.Date)))).ToArray())));
+                    control: Value(Ago(entry.Date)))).ToArray())));
         }
 
         var page = Page(SettingsSection.CommandLine, [.. sections]);
@@ -319,7 +320,7 @@ static partial class SettingsPages
         // A switch for one of the command line's permissions.
         FrameworkElement Permission(string title, string detail, string key)
             => Row(null, null, title, detail,
-                trailing: Switch(Obdevel.Platform.MCP.MCPService.Allows(Obdevel.Platform.MCP.MCPService.Client.Cli, key), on => Obdevel.Platform.MCP.MCPService.SetAllows(Obdevel.Platform.MCP.MCPService.Client.Cli, key, on)));
+                control: Switch(Obdevel.Platform.MCP.MCPService.Allows(Obdevel.Platform.MCP.MCPService.Client.Cli, key), on => Obdevel.Platform.MCP.MCPService.SetAllows(Obdevel.Platform.MCP.MCPService.Client.Cli, key, on)));
     }
 
     // The first step: installing the obdevel command, updating it, or removing it.
@@ -335,7 +336,7 @@ static partial class SettingsPages
         // For the remaining status, where another command is already in place, there's no button
         // and action is null.
         var action = install == Obdevel.Platform.CLI.ObdevelCLIInstall.InstallStatus.Installed
-            ? DestructiveButton("Remove", Remove)
+            ? RedButton("Remove", Remove)
             : install == Obdevel.Platform.CLI.ObdevelCLIInstall.InstallStatus.Elsewhere
             ? Button("Update", Install, SortIcon)
             : install == Obdevel.Platform.CLI.ObdevelCLIInstall.InstallStatus.NotInstalled ? Button("Install", Install, "M12,4 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20") : null;

@@ -259,10 +259,10 @@ internal static partial class SettingsPages
                 RedButton("Remove", () =>
                 {
                     // Fall back to the classifier that needs no account, so mail is still sorted.
-                    Welrobex.ApiKey = null; welrobexProblem = null;
+                    Welrobex.SetApiKey(null); welrobexProblem = null;
                     // Kind is changed together with the key so the page never stays on Welrobex without
                     // a key. ForgetSorting and Refresh then follow as for any classifier change.
-                    EmailClassifier.Kind = EmailClassifierKind.OnDevice;
+                    EmailClassifier.Kind = EmailClassifierKind.Ai;
                     MailTriage.Shared.ForgetSorting();
                     window.Refresh();
                 })));

@@ -5,7 +5,6 @@ using Obdevel.Mail;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;
-using Obdevel.Platform.Graph;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -36,16 +35,16 @@ internal static partial class SettingsPages
                 // A stored connection result belonged to the old address, so it is cleared before
                 // rebuilding.
                 classifierCustomStatus = null;
-                window.Rebuild();
+                window.Refresh();
             };
             flyout.Items.Add(item);
         }
         fill.Flyout = flyout;
 
-        var url = Input("classifierCustom.baseURL", "https://openrouter.ai/api/v1", 260);
+        var url = SettingBox("classifierCustom.baseURL", "https://openrouter.ai/api/v1", 260);
         // Rebuilt on leaving the box so the logo, Check button and footnote follow the address
         // just typed.
-        url.LostFocus += (_, _) => window.Rebuild();
+        url.LostFocus += (_, _) => window.Refresh();
 
         var rows = new List<FrameworkElement>
         {
@@ -53,7 +52,7 @@ internal static partial class SettingsPages
                     : SettingsSections.Stroke(ServerIcon, 14),
                 preset?.Tint ?? Palette.Indigo, "OpenAI-compatible service",
                 "A small, fast model sorts mail best: it only names a group for each email.", fill),
-            Row(null, default, "Name", null, Input("classifierCustom.name", "Optional, like “OpenRouter”", 260)),
+            Row(null, default, "Name", null, SettingBox("classifierCustom.name", "Optional, like “OpenRouter”", 260)),
             Row(null, default, "Address", null, url),
         };
 
@@ -67,11 +66,11 @@ internal static partial class SettingsPages
                 Ui.Text("••••" + key[^cut..], 13, null, Ui.Secondary),
                 RedButton("Remove", () =>
                 {
-                    AppSettings.Remove(KeychainStore.ClassifierCustomKeyKey);
+                    EmailClassifier.SetCustomApiKey(null);
                     // Changing or removing the key can change which groups the service picks, so
                     // earlier sorting is dropped.
                     MailTriage.Shared.ForgetSorting();
-                    window.Rebuild();
+                    window.Refresh();
                 }))));
         }
         else
@@ -83,13 +82,13 @@ internal static partial class SettingsPages
                 // A blank or whitespace-only entry saves nothing and leaves the field as typed.
                 if (typed.Length == 0) return;
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(typed);
-                KeychainStore.Set(KeychainStore.ClassifierCustomKeyKey, bytes);
+                EmailClassifier.SetCustomApiKey(typed);
                 // The UTF-8 copy of the key is wiped once stored; the PasswordBox text is cleared
                 // below for the same reason.
                 CryptographicOperations.ZeroMemory(bytes);
                 MailTriage.Shared.ForgetSorting();
                 pasteKey.Password = "";
-                window.Rebuild();
+                window.Refresh();
             }
             pasteKey.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) saveKey(); };
             rows.Add(Row(null, null, "API key", null, Inline(pasteKey, Button("Save", saveKey))));
@@ -105,7 +104,7 @@ internal static partial class SettingsPages
         };
         // Any edit to the model name invalidates past sorting, on every keystroke and again on
         // leaving the box.
-        model.TextChanged += (_, _) => MailTriage.Shared.ForgetSorting();
+        model.TextChanged += (_, _) => { AppSettings.SetString(EmailClassifier.CustomModelKey, model.Text.Trim()); MailTriage.Shared.ForgetSorting(); };
         model.LostFocus += (_, _) => MailTriage.Shared.ForgetSorting();
 
         var modelRow = new List<FrameworkElement> { model };
@@ -249,8 +248,8 @@ internal static partial class SettingsPages
         {
             // Groups are matched by name, which Add keeps distinct, so the first match is the only
             // one.
-            var current = draft.FirstOrDefault(g => g.Name == picked);
-            if (current != null) current.Criteria = description.Text.Trim();
+            var current = draft.FindIndex(g => g.Name == picked);
+            if (current >= 0) draft[current] = draft[current] with { Criteria = description.Text.Trim() };
         }
         void render()
         {
@@ -288,7 +287,7 @@ internal static partial class SettingsPages
             string name = baseName;
             int copies = 1;
             while (draft.Any(g => g.Name == name)) name = $"{baseName} {++copies}";
-            draft.Add(new TriageGroup { Name = name });
+            draft.Add(new TriageGroup(Guid.NewGuid().ToString("N"), name, "", false));
             picked = name;
             render();
         };
@@ -318,7 +317,7 @@ internal static partial class SettingsPages
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         // Catches the last edit to the picked group, which no switch has committed yet.
         commit();
-        TriageGroup.Current = draft;
+        TriageGroup.Save(draft);
         // New groups make existing sorting stale, so it is forgotten.
         MailTriage.Shared.ForgetSorting();
     }
@@ -348,7 +347,7 @@ internal static partial class SettingsPages
         selectedFolders.IntersectWith(tree.Select(n => n.Path));
         // Hidden counts only this tree's folders, so the footnote ignores paths the account no
         // longer has.
-        var hidden = tree.Where(n => visibility.IsHidden(id, n.Path)).Select(n => n.Path).ToHashSet();
+        var hidden = tree.Where(n => visibility.IsHidden(n.Path, id)).Select(n => n.Path).ToHashSet();
         var pages = new List<FrameworkElement>();
 
         // The master switch: off, the whole Folders section leaves the sidebar,
@@ -373,7 +372,7 @@ internal static partial class SettingsPages
                 {
                     foldersAccountId = picked;
                     selectedFolders.Clear();
-                    window.Rebuild();
+                    window.Refresh();
                 }
             };
             rows.Add(Row(null, null, "Account", null, picker));
@@ -391,10 +390,9 @@ internal static partial class SettingsPages
         var footnote = tree.Count == 1 ? "1 folder" : $"{tree.Count} folders";
         if (hidden.Count > 0) footnote += $", {hidden.Count} hidden from the sidebar";
         var refresh = Button("Refresh", () => { }, RefreshIcon);
-        // Marks the tree for refresh, starts the load without waiting, and redraws now with what
-        // is there.
-        refresh.Click += (_, _) => { MailFolders.RefreshTree(id); _ = LoadFolders(id); window.Rebuild(); };
-        var newFolder = Button("New Folder", () => _ = NewFolderDialog(window, account), FolderPlusIcon);
+        // Starts the load without waiting, and redraws now with what is there.
+        refresh.Click += (_, _) => { _ = MailboxStore.Shared.Refresh(account); window.Refresh(); };
+        var newFolder = Button("New Folder", () => _ = ShowFolderDialog(null, null, account, window), FolderPlusIcon);
         pages.Add(GroupWithFooter(null, Card(rows.ToArray()), footnote, refresh, newFolder));
 
         // With folders selected, a bar acts on all of them.
@@ -408,11 +406,11 @@ internal static partial class SettingsPages
             bar.Children.Add(heading);
             var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             controls.Children.Add(IconButton(EyeIcon, "Show in Sidebar",
-                () => { FolderVisibility.Shared.Show(selectedFolders); selectedFolders.Clear(); window.Rebuild(); }));
+                () => { FolderVisibility.Shared.SetHidden(false, selectedFolders, id); selectedFolders.Clear(); window.Refresh(); }));
             controls.Children.Add(IconButton(EyeSlashIcon, "Hide from Sidebar",
-                () => { FolderVisibility.Shared.Hide(selectedFolders); selectedFolders.Clear(); window.Rebuild(); }));
-            controls.Children.Add(RedButton("Delete", () => _ = DeleteSelectedFolders(window, account), TrashIcon));
-            controls.Children.Add(Button("Deselect", () => { selectedFolders.Clear(); window.Rebuild(); }, "M6,6 L18,18 M18,6 L6,18"));
+                () => { FolderVisibility.Shared.SetHidden(true, selectedFolders, id); selectedFolders.Clear(); window.Refresh(); }));
+            controls.Children.Add(RedButton("Delete", () => _ = ConfirmDeleteFolders(window, account, selectedFolders.ToList()), TrashIcon));
+            controls.Children.Add(Button("Deselect", () => { selectedFolders.Clear(); window.Refresh(); }, "M6,6 L18,18 M18,6 L6,18"));
             Grid.SetColumn(controls, 1);
             bar.Children.Add(controls);
             pages.Add(Group(null, Card(bar), null));
@@ -459,7 +457,7 @@ internal static partial class SettingsPages
                         selectedFolders.Add(rowEntry.node.Path);
             }
 
-            window.Rebuild();
+            window.Refresh();
         };
         void filterFolderRows()
         {
@@ -487,7 +485,7 @@ internal static partial class SettingsPages
             CornerRadius = new CornerRadius(12),
             Background = Ui.Brush(CardColor),
             Child = list,
-        }, account.Provider is AccountProvider.Gmail
+        }, account.Provider is MailProvider.Google
             ? "On Gmail, folders are labels: renaming or deleting one here changes it in Gmail too. Hidden folders still sync and stay in Move To."
             : "Changes are made on the mail server, so other mail apps see them too. Hidden folders still sync and stay in Move To.");
         card.Children.Insert(0, head);

@@ -41,7 +41,7 @@ internal static partial class SettingsPages
         {
             // Selection is keyed by path, so it survives the rows being rebuilt on refresh.
             if (check.IsChecked == true) selectedFolders.Add(node.Path); else selectedFolders.Remove(node.Path);
-            window.ShowFolderBulkBar();
+            window.Refresh();
         };
         row.Children.Add(check);
 
@@ -85,7 +85,7 @@ internal static partial class SettingsPages
                 if (isHiddenByParent) return;
                 // Toggles against the row's state at build time, so the refresh that follows is
                 // what rebuilds the row with the new icon and help text.
-                FolderVisibility.Shared.SetHidden(node.Path, id, !isHidden);
+                FolderVisibility.Shared.SetHidden(!isHidden, new[] { node.Path }, id);
                 window.Refresh();
             }, color: isHidden ? Ui.Secondary : Ui.Primary);
         eye.IsEnabled = !isHiddenByParent;
@@ -116,7 +116,7 @@ internal static partial class SettingsPages
         string details;
         // On Gmail folders are labels, so deleting one removes only the label and the count of
         // messages would mislead.
-        if (account.Provider == AccountProvider.Gmail)
+        if (account.Provider == MailProvider.Google)
             details = "Gmail keeps the mail: it stays in All Mail without this label. Folders inside go too.";
         else
         {
@@ -240,8 +240,8 @@ internal static partial class SettingsPages
         }
     }
 
-    static FrameworkElement Labelled(string title, FrameworkElement field, double spacing = 6) => new StackPanel
-    { Spacing = spacing, Children = { Ui.Text(title, 12, FontWeights.SemiBold, Ui.Secondary), field } };
+    static FrameworkElement Labelled(string title, FrameworkElement field, double spacing = 6, double top = 0) => new StackPanel
+    { Spacing = spacing, Margin = new Thickness(0, top, 0, 0), Children = { Ui.Text(title, 12, FontWeights.SemiBold, Ui.Secondary), field } };
 
     static FrameworkElement GroupWithFooter(string header, FrameworkElement card, string footer,
         params FrameworkElement[] buttons)
@@ -291,7 +291,7 @@ internal static partial class SettingsPages
     {
         if (element is Path path) path.Stroke = Ui.Brush(color);
         if (element is Viewbox { Child: { } child }) SetStroke(child, color);
-        if (element is Panel panel) foreach (var child in panel.Children) SetStroke(child, color);
+        if (element is Panel panel) foreach (var each in panel.Children) SetStroke(each, color);
     }
 
     // A toolbar icon button: 26pt square with a 15pt glyph.
@@ -299,9 +299,10 @@ internal static partial class SettingsPages
     {
         var box = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(6) };
         // Falls back to the primary colour when none is given.
-        box.Child = Mail.MailTopBar.Stroked(icon, 15, Ui.Brush(color ?? Ui.Primary));
-        box.Child.HorizontalAlignment = HorizontalAlignment.Center;
-        box.Child.VerticalAlignment = VerticalAlignment.Center;
+        var glyph = Mail.MailTopBar.Stroked(icon, 15, Ui.Brush(color ?? Ui.Primary));
+        glyph.HorizontalAlignment = HorizontalAlignment.Center;
+        glyph.VerticalAlignment = VerticalAlignment.Center;
+        box.Child = glyph;
         var button = new PlainButton(false)
         {
             Content = box,

@@ -72,7 +72,8 @@ internal static partial class SettingsPages
         return button;
     }
 
-    private static MenuFlyoutItem MenuItem(MenuFlyout menu, string text, Action action, bool isChecked = false, bool enabled = true)
+    private static MenuFlyoutItem MenuItem(MenuFlyout menu, string text, Action action, bool isChecked = false, bool enabled = true,
+        Color? tint = null, string? tooltip = null)
     {
         // Only a checked row becomes a toggle item, because that is what draws the check mark.
         // Unchecked rows stay plain items with no reserved check state.
@@ -80,6 +81,8 @@ internal static partial class SettingsPages
         ? new ToggleMenuFlyoutItem { Text = text, IsChecked = true }
         : new MenuFlyoutItem { Text = text };
         item.IsEnabled = enabled;
+        if (tint is { } color) item.Icon = new FontIcon { Glyph = "\u25CF", Foreground = Ui.Brush(color) };
+        if (tooltip is not null) ToolTipService.SetToolTip(item, tooltip);
         item.Click += (_, _) => action();
         menu.Items.Add(item);
         return item;
@@ -223,7 +226,7 @@ internal static partial class SettingsPages
             "Deactivate");
         if (!confirmed) return;
 
-        await LicenseDevices.Deactivate(device.Id);
+        await LicenseDevices.Deactivate(device);
     }
 
     // MARK: - Link Device
@@ -531,9 +534,9 @@ internal static partial class SettingsPages
                     : account.Email;
                     var row = Row(
                     picture,
-                    label: account.DisplayName,
+                    title: account.DisplayName,
                     detail: account.DisplayName != account.Email ? account.Email : null,
-                    end: Switch(!isHidden, on =>
+                    control: Switch(!isHidden, on =>
                     {
                         Look.SetRailHidden(accountId, !on);
                         window.Refresh();
@@ -562,12 +565,12 @@ internal static partial class SettingsPages
             groups.Add(Group(
             "Account Bar Extras",
                         Card(
-                        Row(null, label: "Unread badges", detail: "Red counts on accounts, workspaces and shortcuts.",
-            end: Switch(Look.RailShowsBadges, on => Look.RailShowsBadges = on)),
-                        Row(null, label: "Add Account button", detail: "Off, add accounts in Settings → Accounts.",
-            end: Switch(Look.RailShowsAddAccount, on => Look.RailShowsAddAccount = on)),
-                        Row(null, label: "Version number", detail: "Small, above Settings.",
-            end: Switch(Look.RailShowsVersion, on => Look.RailShowsVersion = on)),
+                        Row(null, title: "Unread badges", detail: "Red counts on accounts, workspaces and shortcuts.",
+            control: Switch(Look.RailShowsBadges, on => Look.RailShowsBadges = on)),
+                        Row(null, title: "Add Account button", detail: "Off, add accounts in Settings → Accounts.",
+            control: Switch(Look.RailShowsAddAccount, on => Look.RailShowsAddAccount = on)),
+                        Row(null, title: "Version number", detail: "Small, above Settings.",
+            control: Switch(Look.RailShowsVersion, on => Look.RailShowsVersion = on)),
             RowEnd(resetRail)),
                         usage: "The bar has the Inbox and Calendar above your accounts. Important, "
                 + "Waiting for Reply, Snoozed and every other mailbox are in the sidebar."));

@@ -60,7 +60,7 @@ internal static partial class SettingsPages
 
     /// <summary>One preview and its title, the preview being framed in the accent when it is the chosen one.</summary>
     private static FrameworkElement ThumbnailChoice(string title, bool isSelected, bool isEnabled, Action action,
-        Func<FrameworkElement> thumbnail, string? help)
+        Func<FrameworkElement> thumbnail, string? help = null)
     {
         var preview = new Border
         {

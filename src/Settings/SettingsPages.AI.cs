@@ -5,7 +5,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Obdevel.AI;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;

@@ -106,7 +106,7 @@ internal static partial class SettingsPages {
 	static Guid? selectedRuleId;
 	static bool showsRuleMatches;
 	static Guid? draggingRuleId;
-	static (Guid, MailRule)? ruleBeforeAIChange;
+	static (Guid Id, MailRule Rule)? ruleBeforeAIChange;
 	static string? ruleAIMessage;
 	static bool ruleAIWriting;
 	static DispatcherQueueTimer? ruleTypingTimer;
@@ -138,13 +138,10 @@ internal static partial class SettingsPages {
 		// waits until indexing finishes, and stays off while learning is switched off.
 		relearn.IsEnabled = learns && !memory.IsIndexing;
 		ToolTipService.SetToolTip(relearn, "Forget what's learned and learn it again from your sent mail");
-		PlainButton forget = RedButton("Forget All", () => {
-			// The snapshot is taken before Clear so the forgotten memory can be brought back from
-			// the undo toast; taking it after would capture an empty memory.
-			RecoverablePreferences.Snapshot("Forget AI Memory");
-			memory.Clear();
-			UndoToast.Saved("Forgot what Obdevel AI had learned from your mail");
-		});
+		// The page's actions, shared with the rows of people below.
+		MemoryController controller = new() { window = window, memory = memory };
+		// Nothing can bring a forgotten memory back, so Forget All asks first.
+		PlainButton forget = RedButton("Forget All", controller.ResetAI);
 		// With nothing learned there is nothing to forget, so the button is disabled at a count of
 		// zero.
 		forget.IsEnabled = memory.Count > 0;
@@ -169,7 +166,7 @@ internal static partial class SettingsPages {
 		content.Add(Dimmed(Group(null, Card(
 			Row(SettingsSections.Stroke(BrainIcon, 14), Palette.Pink, "Learn from my sent mail",
 				"Replies and rewrites sound like you: AI looks at how you've answered similar emails and how you write to each person.",
-				Switch(learns, on => { ReplyMemory.IsEnabled = on; MorningPlan.Changed(); })),
+				Switch(learns, controller.ToggleMemory)),
 			footer),
 			"What's learned stays on this PC. Only the few past emails that fit what you're writing go to the AI with it."), isEnabled));
 
@@ -191,17 +188,12 @@ internal static partial class SettingsPages {
 		// At most 10 people are asked for, and the group is only added when at least one comes
 		// back.
 		if (memory.People(10) is { Count: > 0 } people) {
-			content.Add(Group("People you write to most", Card(people.Select(PersonRow).ToArray())));
+			content.Add(Group("People you write to most", Card(people.Select(controller.PersonRow).ToArray())));
 		}
 		// Sorted by address so the list keeps the same order between refreshes.
 		List<string> ignored = ReplyMemory.Ignored.OrderBy(email => email).ToList();
 		if (ignored.Count > 0) {
-			content.Add(Group("Not learning from", Card(ignored.Select(email => Row(null, null, email, null,
-				Button("Include Again", () => {
-					// A snapshot is taken before each include so it can be undone like Forget All.
-					RecoverablePreferences.Snapshot("Include AI reply memory");
-					ReplyMemory.Include(email);
-				}, null))).ToArray()), "Mail you send these people isn't learned from."));
+			content.Add(Group("Not learning from", Card(ignored.Select(controller.AddressRow).ToArray()), "Mail you send these people isn't learned from."));
 		}
 
 		FrameworkElement page = Page(SettingsSection.AiMemory, content.ToArray());
@@ -296,7 +288,7 @@ internal static partial class SettingsPages {
 		// The Flash is cleared before opening the providers page.
 		if (AISettings.Problem(provider, "use AI") is { } problem) {
 			use.Add(Row(Mark("!", 0.62), Palette.Orange, problem.Message, null,
-				Button("Set Up", () => { AISettings.Flash = null; window.Open(SettingsSection.AiProviders); },
+				Button("Set Up", () => { AISettings.Flash = null; window.Go(new SettingsPage.Section(SettingsSection.AiProviders)); },
 					"M14,6 L18,10 M4,20 L9,19 L19,9 L15,5 L5,15 Z")));
 		} else {
 			string model = AISettings.Model(provider);
@@ -304,7 +296,7 @@ internal static partial class SettingsPages {
 				Inline(Text(model.Length == 0
 				? "As set in " + AIProviders.Name(provider)
 				: AIModelCatalog.Shared.NameOf(model, provider), 13, null, Ui.Secondary),
-				Button("Change", () => window.Open(SettingsSection.AiProviders), "M4,8 L20,8 M4,16 L20,16 M8,5 L8,11 M16,13 L16,19"))));
+				Button("Change", () => window.Go(new SettingsPage.Section(SettingsSection.AiProviders)), "M4,8 L20,8 M4,16 L20,16 M8,5 L8,11 M16,13 L16,19"))));
 		}
 
 		// For Custom, the wording depends on whether the base URL is local. Every other provider

@@ -44,6 +44,29 @@ sealed class SettingsWindow : Window {
 		if (section is { } s) open.Go(new SettingsPage.Section(s));
 	}
 
+	// Whether a settings window is open, for windows that step aside for it.
+	public static bool IsOpen => open is not null;
+
+	// Asks in the open settings window; `answered` gets the window when the person agrees.
+	public static async void Ask(string title, string message, string primary, IEnumerable<string> details, string size, Action<object?> answered) {
+		if (open?.PageRoot is not { } root) return;
+		var text = Ui.Text(string.Join("\n\n", details.Prepend(message)), 13, null, Ui.Secondary);
+		text.TextWrapping = TextWrapping.Wrap;
+		var dialog = new ContentDialog {
+			XamlRoot = root, Title = title, Content = text, PrimaryButtonText = primary, CloseButtonText = "Cancel",
+			DefaultButton = ContentDialogButton.Primary, RequestedTheme = Look.ElementTheme,
+			MaxWidth = size == "small" ? 380 : 520,
+		};
+		var window = open;
+		if (await dialog.ShowAsync() == ContentDialogResult.Primary) answered(window);
+	}
+
+	// Shows a dialog over this window's page and hands its result on.
+	internal async void PresentDialog(ContentDialog dialog, Action<ContentDialogResult> done) {
+		dialog.XamlRoot ??= PageRoot;
+		done(await dialog.ShowAsync());
+	}
+
 	private readonly nint hwnd;
 	private readonly Grid root = new() {
 		Background = Ui.Brush(WindowBackground),

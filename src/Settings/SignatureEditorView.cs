@@ -188,10 +188,10 @@ internal sealed class SignatureEditorView : Grid
         }
         else if (!showsHtml && Selected.Html is null && SignatureContrast.Faint(Selected.Pieces) is { } faint)
             stack.Children.Add(NoteRow(
-                faint == SignatureContrast.Background.Light
+                faint == SignatureContrast.Background.White
                     ? "Some text is too light to read on white, where most people read mail."
                     : "Some text is too dark to read in dark mode.", "⚠",
-                faint == SignatureContrast.Background.Light && !OnWhite
+                faint == SignatureContrast.Background.White && !OnWhite
                     ? SettingsButton("Show on White", () => { OnWhite = true; Rebuild(); })
                     : null));
 
@@ -960,7 +960,7 @@ internal sealed class SignatureEditorView : Grid
 
         // Relative picture paths are resolved against the file's own folder. The empty string
         // covers a path with no directory.
-        var body = SignatureHtml.EmbeddingPictures(SignatureHtml.Body(html), Path.GetDirectoryName(file.Path) ?? "");
+        var body = SignatureHtml.EmbeddingPictures(SignatureHtml.Body(html), System.IO.Path.GetDirectoryName(file.Path) ?? "");
         if (body.Length == 0)
         {
             importNote = ("That file has nothing in its body to bring in.", true);
@@ -1002,9 +1002,9 @@ internal sealed class SignatureEditorView : Grid
 
             // Written over exactly what the layout is, kept as HTML where it has some.
             if (chosen.Html is { } html)
-                Signatures.SaveHtml(html, account.Id, Selected.Id, chosen.Pieces);
+                Signatures.SaveHtml(html, account.Id, Selected.Id, chosen.Content);
             else
-                Signatures.Save(chosen.Pieces, account.Id, Selected.Id);
+                Signatures.Save(chosen.Content, account.Id, Selected.Id);
             showsHtml = false;
             importNote = null;
             Reload();

@@ -169,7 +169,7 @@ internal static class SignatureLayoutsDialog
         dialog.PrimaryButtonClick += (s, e) =>
         {
             // Cancelling keeps the dialog open, so an empty signature cannot be accepted.
-            if (Obdevel.Platform.SignaturePiece.PlainText(layout.Made().Content).Trim().Length == 0)
+            if (Obdevel.Platform.SignaturePiece.PlainText(layout.Made().Pieces).Trim().Length == 0)
                 e.Cancel = true; // a signature with no name or address in it has nothing to say
         };
 

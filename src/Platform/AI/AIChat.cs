@@ -253,6 +253,12 @@ internal sealed class AIChat
     public string RetryNotice { get; private set; }
     public int LiveInputTokens { get; private set; }
     public int LiveOutputTokens { get; private set; }
+    /// <summary>Seconds since the answer in progress began; 0 when none is.</summary>
+    public double Elapsed => RespondingSince is { } since ? (DateTimeOffset.Now - since).TotalSeconds : 0;
+    /// <summary>The answer's tokens so far, as the working row shows them.</summary>
+    public int ReceivedTokens => LiveOutputTokens;
+    /// <summary>The account questions are answered from; null for all of them.</summary>
+    public static Guid? Scope { get; set; }
     public List<AITool> ExtraTools { get; } = [];
     public event EventHandler Changed;
 

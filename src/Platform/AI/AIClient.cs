@@ -159,13 +159,13 @@ internal static class AIClient
                 ["max_tokens"] = request.MaxTokens,
                 ["stream"] = true,
                 ["system"] = request.Instructions,
-                ["messages"] = request.Messages(forAnthropic: true)
+                ["messages"] = request.Messages(anthropic: true)
             }
             : new JsonObject
             {
                 ["model"] = request.Model,
                 ["stream"] = true,
-                ["messages"] = new JsonArray(request.Messages(forAnthropic: false)
+                ["messages"] = new JsonArray(request.Messages(anthropic: false)
                     .Select(m => m!.DeepClone())
                     .Prepend(new JsonObject { ["role"] = "system", ["content"] = request.Instructions })
                     .ToArray())

@@ -112,8 +112,9 @@ internal sealed class AIModelCatalog
         foreach (var provider in AIProviders.All) Load(provider, force);
     }
 
-    /// <summary>Fetch a provider's models if its key is set, unless the list is still fresh.</summary>
-    public async void Load(AIProvider provider, bool force = false)
+    /// <summary>Fetch a provider's models if its key is set, unless the list is still fresh. With
+    /// applyRecommended, a model the new list doesn't offer gives way to the list's first.</summary>
+    public async void Load(AIProvider provider, bool force = false, bool applyRecommended = false)
     {
         // This stops a second fetch for the same provider while one is still running. The flag is
         // cleared in finally, even when the fetch throws.
@@ -136,6 +137,8 @@ internal sealed class AIModelCatalog
             // next Load, not after six hours.
             fetched[provider] = DateTimeOffset.Now;
             models[provider] = Useful(fetchedModels, provider);
+            if (applyRecommended && models[provider] is [var first, ..] && !models[provider].Any(m => m.Id == AISettings.Model(provider)))
+                AISettings.SetModel(first.Id, provider);
             Save();
             Changed?.Invoke(this, EventArgs.Empty);
         }
@@ -169,7 +172,7 @@ internal sealed class AIModelCatalog
             : m).ToList();
         // Only these three providers are filtered. Lists from other providers are just renamed.
         if (provider != AIProvider.OpenAI && provider != AIProvider.Gemini
-            && provider != AIProvider.Claude) return named;
+            && provider != AIProvider.Anthropic) return named;
 
         // Current models only: drop dated snapshots (foo-2025-08-07, foo-20250514) and anything
         // that isn't a text chat model at all
@@ -274,7 +277,7 @@ internal sealed class AIModelCatalog
                 return string.Join(" ", new[] { "GPT-" + parts[0] }.Concat(parts.Skip(1)));
             }
             case AIProvider.Gemini:
-            case AIProvider.Claude:
+            case AIProvider.Anthropic:
                 // For example, "gemini-2.5-pro" becomes "Gemini 2.5 Pro". Empty segments from
                 // doubled hyphens are left as they are.
                 return string.Join(" ", id.Split('-').Select(p => p.Length == 0

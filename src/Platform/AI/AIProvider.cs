@@ -19,4 +19,6 @@ internal enum AIProvider
     GrokCLI,
     Fx,
     OpenCode,
+    /// <summary>An assistant reached over SSH: AIChrome draws its mark; nothing offers it yet.</summary>
+    Ssh,
 }

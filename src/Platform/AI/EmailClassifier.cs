@@ -75,7 +75,7 @@ internal static class EmailClassifier
     {
         EmailClassifierKind.Welrobex => Welrobex.ApiKey is { } key ? new Route.WelrobexRoute(key) : null,
         EmailClassifierKind.Ai => AISettings.IsEnabled && AISettings.Problem(AISettings.Provider) == null
-            ? new Route.ModelRoute(AIRequest.Current()) : null,
+            ? new Route.ModelRoute(AIRequest.Current("", "")) : null,
         _ => CustomBaseUrl is { } url && CustomModel.Length > 0
             ? new Route.ModelRoute(new AIRequest
             {

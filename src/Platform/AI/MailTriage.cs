@@ -153,7 +153,7 @@ internal sealed class MailTriage
         // releases just these and leaves the other run's claims in place.
         var fresh = messages.Select(Key).Where(k => !asking.Contains(k)).ToHashSet();
         asking.UnionWith(fresh);
-        var looksAtPhotos = kind == EmailClassifierKind.AppleIntelligence
+        var looksAtPhotos = kind == EmailClassifierKind.Welrobex
             && AppSettings.GetBool("welrobexLooksAtPhotos");
         var done = 0;
         try

@@ -24,6 +24,16 @@ internal sealed class ReplyMemory
 
     public event EventHandler? Changed;
 
+    /// <summary>Why the last learning pass stopped, until it is shown.</summary>
+    string? learningError;
+
+    /// <summary>Shows, once, why the last learning pass stopped.</summary>
+    public void ShowLearningErrors()
+    {
+        if (Interlocked.Exchange(ref learningError, null) is { } message)
+            App.ShowBanner("Couldn't learn from your sent mail: " + message);
+    }
+
     public const string EnabledKey = "aiMemoryEnabled";
     public const string LookUpKey = "aiMemoryLooksUp";
     public const string ExamplesKey = "aiMemoryExamples";
@@ -290,7 +300,7 @@ internal sealed class ReplyMemory
 
             if (added > 0) Save();
         }
-        catch (Exception) { }
+        catch (Exception error) { learningError = error.Message; }
         finally
         {
             // Only the current pass clears the flag. After ForgetAll plus a new Refresh, the old
@@ -724,7 +734,7 @@ internal sealed class ReplyMemory
     /// What to put in front of the assistant before it writes: how the person writes, and the past
     /// emails most like this one.
     /// </summary>
-    public string? Notes(string text, IReadOnlyList<string> recipients, Guid? accountId, int examples, int charactersEach)
+    public string? Notes(string text, IReadOnlyList<string> recipients, Guid? accountId, int examples = 4, int charactersEach = 1200)
     {
         var matches = Examples(text, recipients, accountId, examples);
 

@@ -94,6 +94,9 @@ internal sealed record WelrobexPicture(string Reference, byte[] Jpeg)
 /// </summary>
 internal static partial class Welrobex
 {
+    /// <summary>A refusal from Welrobex: its status and the start of its reply.</summary>
+    public sealed class Failure(int status, string reply) : Exception($"Welrobex returned an error ({status}). {reply}".Trim());
+
     /// <summary>
     /// Where the user gets an API key.
     /// </summary>

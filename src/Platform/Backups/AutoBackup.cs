@@ -189,6 +189,19 @@ namespace Obdevel.Platform.Backups
             }
         }
 
+        /// <summary>
+        /// Checks again now, after a setting the backup depends on changed; force lifts the
+        /// hour's wait after a failure, so the new setting is tried at once.
+        /// </summary>
+        public void Evaluate(bool force = false)
+        {
+            if (force) AppSettings.SetString(LastFailureKey, null);
+            _ = BackUpIfDue();
+        }
+
+        /// <summary>The schedule or its time changed: whether one's due is worked out again.</summary>
+        public void Reschedule() => Evaluate();
+
         /// <summary>Keeps going, says why, and remembers it: the reason on the settings page, and a notification.</summary>
         private void Fail(string reason, DateTimeOffset now)
         {

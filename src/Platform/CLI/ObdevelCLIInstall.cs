@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Obdevel.Platform.CLI;
 
@@ -35,7 +36,7 @@ static class ObdevelCLIInstall
 	static string Script(string executable) =>
 		"@echo off\r\n" +
 		"rem Obdevel.email's command line: obdevel help lists every command.\r\n" +
-		$"\"{executable}\" {ObdevelCLI.CLIArgument} %*\r\n" +
+		$"\"{executable}\" {ObdevelCLI.Argument} %*\r\n" +
 		"exit /b %errorlevel%\r\n";
 
 	/// <summary>
@@ -57,7 +58,7 @@ static class ObdevelCLIInstall
 			if (text == Script(StorePackage.Executable)) return InstallStatus.Installed;
 			// Both the CLI argument and the "Obdevel.email" comment must appear to call it another
 			// copy of the app; anything else is someone else's file.
-			return text.Contains(ObdevelCLI.CLIArgument) && text.Contains("Obdevel.email")
+			return text.Contains(ObdevelCLI.Argument) && text.Contains("Obdevel.email")
 				? InstallStatus.Elsewhere
 				: InstallStatus.Taken;
 		}
@@ -68,13 +69,21 @@ static class ObdevelCLIInstall
 	/// </summary>
 	public enum InstallStatus { NotInstalled, Installed, Elsewhere, Taken }
 
-	/// <summary>Points the command at this store install.</summary>
-	public static void Install()
+	/// <summary>Whether the command is in place and points at this install.</summary>
+	public static bool Installed => Status == InstallStatus.Installed;
+
+	/// <summary>Points the command at this store install. Gives back why it couldn't, or null.</summary>
+	public static async Task<string?> Install()
 	{
 		// Creates the bin folder on first install; the write then replaces any existing script,
 		// whatever its status.
-		Directory.CreateDirectory(Folder);
-		File.WriteAllText(FilePath, Script(StorePackage.Executable));
+		try
+		{
+			Directory.CreateDirectory(Folder);
+			await File.WriteAllTextAsync(FilePath, Script(StorePackage.Executable));
+			return null;
+		}
+		catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return error.Message; }
 	}
 
 	/// <summary>
@@ -111,5 +120,5 @@ static class ObdevelCLIInstall
 	/// </summary>
 	public static string ManualCommand =>
 		$"Set-Content -Encoding ascii -Path \"$env:LOCALAPPDATA\\Microsoft\\WindowsApps\\{CommandName}.cmd\" " +
-		$"-Value '@\"{StorePackage.Executable.Replace("'", "''")}\" {ObdevelCLI.CLIArgument} %*'";
+		$"-Value '@\"{StorePackage.Executable.Replace("'", "''")}\" {ObdevelCLI.Argument} %*'";
 }

@@ -88,7 +88,7 @@ internal sealed record CalendarOccurrence(CalendarEntry Entry, DateTimeOffset St
             // A location that is itself a meeting link is shown as the service's name, and falls
             // back to the raw text when the meeting URL names no known service.
             if (where is { Length: > 0 })
-                return ICalendar.MeetingLink(where) == null
+                return ICalendar.MeetingLink(new[] { where }) == null
                     ? where
                     : ICalendar.MeetingService(Event.MeetingUrl) ?? where;
             // With no location, only a meeting URL can give a place; with neither there is none.

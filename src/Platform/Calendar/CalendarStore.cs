@@ -853,7 +853,7 @@ sealed class CalendarStore
             var events = LocalCalendar.Shared;
             var before = events.Snapshot([entry.Event.Uid]);
             // Scope is forced to Single for events that don't repeat.
-            var touched = events.Edit(entry, occurrence.Start, fields, entry.Repeats ? scope : RecurrenceScope.Single);
+            var touched = events.Edit(entry, occurrence.Start, fields, entry.Repeats ? scope : RecurrenceScope.ThisEvent);
             Remember(new CalendarChange { Name = name, AccountId = LocalCalendar.AccountId, LocalUids = touched, LocalBefore = before, LocalAfter = events.Snapshot(touched) });
             Recompose();
             return Follow(occurrence, draft.Start, touched);
@@ -1120,7 +1120,7 @@ sealed class CalendarStore
     public static List<CalendarEntry> Members(CalendarEntry entry, List<CalendarEntry> entries, RecurrenceScope scope)
     {
         // Anything that isn't a Google series is its own only member.
-        if (scope == RecurrenceScope.Single || SeriesKey(entry) is not { } key) return [entry];
+        if (scope == RecurrenceScope.ThisEvent || SeriesKey(entry) is not { } key) return [entry];
         var from = entry.Event.RecurrenceId ?? entry.Event.Start;
         var family = entries.Where(e => e.AccountId == entry.AccountId && SeriesKey(e) == key).ToList();
         // This-and-following picks instances whose original start is on or after the edited one.
@@ -1191,7 +1191,7 @@ sealed class CalendarStore
         AddsVideoCall = draft.AddsVideoCall && !hasVideoCall,
     };
 
-    public static CalendarEntry NewEntry(CalendarDraft draft, string eventId, GoogleCalendarInfo? info, string me, string? name)
+    public static CalendarEntry NewEntry(CalendarDraft draft, string eventId, GoogleCalendarInfo? info = null, string me = "", string? name = null)
     {
         var invite = new InviteEvent
         {

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using Obdevel.Models.ComposeDraft;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -51,7 +50,7 @@ internal static class GoogleCalendar
         public int Status { get; } = status;
         public string? Reason { get; } = reason;
 
-        public static Failure NotAllowed(int status) => new(true, status, null);
+        public static Failure NotAllowed(int status = 0) => new(true, status, null);
 
         public static Failure Failed(int status, string? reason = null) => new(false, status, reason);
     }

@@ -1,0 +1,38 @@
+using Obdevel.Mail;
+using Obdevel.Platform;
+using Xunit;
+
+namespace Obdevel.Tests.MailWindow;
+
+/// <summary>How workspaces are drawn: their symbols and colours.</summary>
+public class WorkspaceViewsTests
+{
+    static WorkspaceViewsTests()
+    {
+        // Settings go to a folder of their own, never the user's.
+        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
+    }
+
+    static MailAccount Account(string email) =>
+        new(Guid.NewGuid(), email, MailProvider.Other, email, new("imap.example.com", 993), new("smtp.example.com", 587));
+
+    [Theory]
+    [InlineData("me@gmail.com")]
+    [InlineData("me@company.example")]
+    public void EverySymbolANewWorkspaceStartsWithIsOneTheTabsCanDraw(string email)
+    {
+        var preset = Workspaces.Preset([Account(email)], []);
+
+        Assert.Single(WorkspaceViews.Icons, icon => icon.Symbol == preset.Symbol);
+    }
+
+    [Fact]
+    public void WithAlphaKeepsTheColourAndRoundsItsAlphaWithinRange()
+    {
+        var ink = Windows.UI.Color.FromArgb(255, 10, 20, 30);
+
+        Assert.Equal(Windows.UI.Color.FromArgb(115, 10, 20, 30), WorkspaceViews.WithAlpha(ink, 0.45));
+        Assert.Equal(Windows.UI.Color.FromArgb(255, 10, 20, 30), WorkspaceViews.WithAlpha(ink, 1.5));
+    }
+}

@@ -1,0 +1,60 @@
+using System.Text;
+using Obdevel.Onboarding;
+using Xunit;
+
+namespace Obdevel.Tests.Onboarding;
+
+/// <summary>The people pictures and the backup description the first run shows, without a window.</summary>
+public class OnboardingTests
+{
+    [Fact]
+    public void InitialsTakeTheFirstAndLastWordOfTheName()
+    {
+        Assert.Equal("AM", NotificationPreview.Initials("Ava Lee Martin", "x@example.com"));
+        Assert.Equal("P", NotificationPreview.Initials("priya", "x@example.com"));
+    }
+
+    [Fact]
+    public void InitialsFallBackToTheAddressWithoutAName()
+    {
+        Assert.Equal("DO", NotificationPreview.Initials("", "daniel.okafor@example.com"));
+        Assert.Equal("?", NotificationPreview.Initials(" ", "@example.com"));
+    }
+
+    [Fact]
+    public void AvatarColorIsTheSameForAnAddressWhateverItsCase()
+    {
+        Assert.Equal(NotificationPreview.AvatarColor("leo.park@example.com"), NotificationPreview.AvatarColor(" Leo.Park@Example.com"));
+    }
+
+    [Fact]
+    public void MixBlendsEachChannelAndStaysOpaque()
+    {
+        var mixed = NotificationPreview.Mix(Windows.UI.Color.FromArgb(10, 0, 100, 200), Windows.UI.Color.FromArgb(255, 100, 200, 0), 0.5);
+        Assert.Equal(Windows.UI.Color.FromArgb(255, 50, 150, 100), mixed);
+    }
+
+    [Fact]
+    public void AnOpenBackupListsItsAccounts()
+    {
+        var info = BackupFileInfo.Read(Encoding.UTF8.GetBytes(
+            """{"appVersion":"1.2","created":"2024-05-01T10:00:00Z","accounts":["a@example.com",3,"b@example.com"],"settings":{}}"""));
+        Assert.False(info.IsLocked);
+        Assert.Equal(new[] { "a@example.com", "b@example.com" }, info.Accounts);
+    }
+
+    [Fact]
+    public void ABackupFromANewerFormatAsksForAnUpdate()
+    {
+        var problem = Assert.Throws<BackupException>(() => BackupFileInfo.Read(Encoding.UTF8.GetBytes(
+            """{"appVersion":"9","created":"2024-05-01T10:00:00Z","format":3,"box":"x","byPassword":"y"}""")));
+        Assert.Equal(BackupException.NewerFormat, problem.Message);
+    }
+
+    [Fact]
+    public void AFileThatIsNotABackupIsUnreadable()
+    {
+        var problem = Assert.Throws<BackupException>(() => BackupFileInfo.Read(Encoding.UTF8.GetBytes("{not json")));
+        Assert.Equal(BackupException.Unreadable, problem.Message);
+    }
+}
