@@ -26,8 +26,6 @@ internal sealed class AccountStore
 	/// </summary>
 	private const string DefaultsKey = "mailAccounts";
 
-	public static AccountStore Shared { get; } = new AccountStore();
-
 	/// <summary>What the store is busy doing, if anything. The form shows this
 	/// instead of its button and greys itself out — two saves at once would race
 	/// to write the same keychain entry.</summary>
@@ -41,6 +39,9 @@ internal sealed class AccountStore
 	{
 		Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
 	};
+
+	// After Json: static fields start in the order they are written, and the constructor reads the accounts with it.
+	public static AccountStore Shared { get; } = new AccountStore();
 
 	private CancellationTokenSource signInCancel;
 	private bool signInCancelledByPerson;

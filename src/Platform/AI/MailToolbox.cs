@@ -156,7 +156,9 @@ internal sealed class MailToolbox(IReadOnlyList<MailAccount> accounts)
             throw new ToolException(change == Change.Move
                 ? $"None of the ids are emails that can be moved to “{folder}”. list_folders gives each account's folders."
                 : "None of the ids are emails that can be changed this way.");
-        return new(change, change == Change.Move ? folder!.Trim() : null, messages, list.Count - messages.Count);
+        // The folder is named as the account calls it, whatever case it was asked for in.
+        var name = change == Change.Move ? Folders(messages[0].AccountId).First(f => f.Path == Destination(change, messages[0], folder)).Name : null;
+        return new(change, name, messages, list.Count - messages.Count);
     }
 
     /// <summary>Makes the change, account by account, and says what was done.</summary>

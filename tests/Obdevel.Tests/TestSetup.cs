@@ -1,0 +1,19 @@
+using System.Runtime.CompilerServices;
+
+namespace Obdevel.Tests;
+
+static class TestSetup
+{
+    /// <summary>
+    /// Before any test: the program's data goes to a folder of the run's own (it must exist, or .NET reports no
+    /// LocalApplicationData on Linux), and the account the contacts tests read is saved before AccountStore first loads.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        People.PeopleTestData.Prepare();
+    }
+}
