@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using Obdevel.Mail;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
@@ -18,8 +19,12 @@ public sealed class App : Application
     {
         // ObdevelTextFont and InlineLinkButtonStyle are read by key (LicenseKeyField, NotificationStatusLabel).
         Resources.MergedDictionaries.Add(new XamlControlsResources());
-        Resources["ObdevelTextFont"] = Ui.TextFont;
-        Resources["InlineLinkButtonStyle"] = Resources["TextBlockButtonStyle"];
+        Resources["ObdevelTextFont"] = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        // A link that sits inside a line of text: the text-block button, without padding.
+        var inlineLink = new Style(typeof(Button));
+        if (Resources.TryGetValue("TextBlockButtonStyle", out var textBlockButton)) inlineLink.BasedOn = (Style)textBlockButton;
+        inlineLink.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
+        Resources["InlineLinkButtonStyle"] = inlineLink;
     }
 
     /// <summary>The mail window, once it is showing.</summary>
@@ -41,7 +46,6 @@ public sealed class App : Application
         if (!openedForAI) AppSettings.Set(MCPService.QuitByPersonKey, false);
         MCPService.Shared.Update();
         NotificationPermission.Shared.RegisterIfAllowed();
-        MailToasts.HandleLaunch();
         InboxWatcher.Shared.Start();
         AutoBackup.Shared.Start();
         ReplyMemory.Shared.Start();
@@ -55,9 +59,11 @@ public sealed class App : Application
             AppSettings.Set(MCPService.QuitByPersonKey, true);
             AppUpdater.Shared.InstallOnQuit();
         };
-        if (!AppSettings.HasCompletedOnboarding && !ScreenshotMode.IsOn) window.ShowOnboarding();
+        if (!AppSettings.HasCompletedOnboarding) window.ShowOnboarding();
         else window.ShowMail();
         if (!openedForAI && !background) window.Activate();
+        // Opened by one of our notifications: it is handed on once the window is there.
+        MailToasts.HandleLaunch();
     }
 
     /// <summary>A short message at the bottom of the mail window, with an optional action such as Undo.</summary>
