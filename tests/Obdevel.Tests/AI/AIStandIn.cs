@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Obdevel.Platform;
 using Xunit;
 
@@ -43,8 +44,10 @@ static class TestPlace
 /// <summary>
 /// A stand-in for an OpenAI-compatible service on 127.0.0.1, answering from what it is sent: GET /v1/models
 /// lists two models; POST /v1/chat/completions streams "Answering: " and the last line of the last message,
-/// calls a tool when the last message names one of the tools offered, and after a tool's result says
-/// "The tool said: " and the result. Status, when set, is the answer's status instead.
+/// calls a tool when the last message names one of the tools offered (with any name=value words in it as
+/// arguments), and after a tool's result says "The tool said: " and the result. Numbered items ("1.\n…")
+/// asked about with options listed in the instructions ("- Name: …") are answered "1: Name" with the
+/// first option each item names. Status, when set, is the answer's status instead.
 /// </summary>
 sealed class OpenAIStandIn : IDisposable
 {
@@ -95,19 +98,29 @@ sealed class OpenAIStandIn : IDisposable
         LastBody = body;
         var last = body["messages"]!.AsArray().Last()!;
         var content = last["content"]?.ToString() ?? "";
+        var instructions = body["messages"]![0]!["role"]!.ToString() == "system" ? body["messages"]![0]!["content"]!.ToString() : "";
         var offered = (body["tools"] as JsonArray)?.Select(t => t!["function"]!["name"]!.ToString()).ToList() ?? [];
         var events = new List<string>();
+        var options = Regex.Matches(instructions, @"(?m)^- (.+?): ").Select(m => m.Groups[1].Value).ToList();
+        var items = Regex.Matches(content, @"(?ms)^(\d+)\.\n(.*?)(?=\n\n\d+\.\n|\z)");
         if (last["role"]!.ToString() == "user" && offered.FirstOrDefault(content.Contains) is { } tool)
+        {
+            var arguments = new JsonObject { ["about"] = tool };
+            foreach (Match pair in Regex.Matches(content, @"(\w+)=(\S+)"))
+                arguments[pair.Groups[1].Value] = pair.Groups[2].Value;
             events.Add(new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["delta"] = new JsonObject { ["tool_calls"] = new JsonArray(new JsonObject
             {
                 ["index"] = 0, ["id"] = "call_1", ["type"] = "function",
-                ["function"] = new JsonObject { ["name"] = tool, ["arguments"] = "{\"about\":\"" + tool + "\"}" },
+                ["function"] = new JsonObject { ["name"] = tool, ["arguments"] = arguments.ToJsonString() },
             }) } }) }.ToJsonString());
+        }
         else
         {
             var text = last["role"]!.ToString() == "tool"
                 ? "The tool said: " + content
-                : "Answering: " + content.Split('\n').Last(l => l.Trim().Length > 0).Trim();
+                : options.Count > 0 && items.Count > 0
+                    ? string.Join("\n", items.Select(item => options.FirstOrDefault(o => item.Groups[2].Value.Contains(o, StringComparison.OrdinalIgnoreCase)) is { } o ? item.Groups[1].Value + ": " + o : null).OfType<string>())
+                    : "Answering: " + content.Split('\n').Last(l => l.Trim().Length > 0).Trim();
             foreach (var piece in new[] { text[..(text.Length / 2)], text[(text.Length / 2)..] })
                 events.Add(new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["delta"] = new JsonObject { ["content"] = piece } }) }.ToJsonString());
         }
