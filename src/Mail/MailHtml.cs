@@ -41,7 +41,8 @@ internal static partial class MailHtml
         }
 
         var trackers = Images().Matches(body).Count(m => IsRemote(m.Groups["src"].Value) && IsPixel(m.Value));
-        var hasRemote = RemoteLoads().IsMatch(body);
+        // Plain text loads nothing, whatever its words look like.
+        var hasRemote = isHtml && RemoteLoads().IsMatch(body);
         var hidesQuotes = isHtml && QuoteMarkers().IsMatch(body);
         var needsCard = isHtml && OwnColours().IsMatch(body);
 

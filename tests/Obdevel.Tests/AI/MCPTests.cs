@@ -52,6 +52,27 @@ public class MCPTests
         await Assert.ThrowsAsync<HttpRequestException>(() => Http.PostAsync($"http://127.0.0.1:{port}/mcp", new StringContent("{}")));
     }
 
+    [Fact]
+    public async Task TheServiceRefusesOtherOriginsPathsAndClientsTurnedOff()
+    {
+        // MCPService's own request handling behind the HTTP server, up to where it hands the work to the window's thread.
+        var handle = typeof(MCPService).GetMethod("Handle", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var port = TestPlace.FreePort();
+        using var server = new MCPHttpServer(port, request => (Task<MCPHttpResponse>)handle.Invoke(MCPService.Shared, [request])!);
+        async Task<HttpStatusCode> Post(string path, string? origin, string token)
+        {
+            using var message = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}{path}") { Content = new StringContent("{\"id\":1,\"method\":\"tools/list\"}") };
+            message.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+            if (origin is not null) message.Headers.TryAddWithoutValidation("Origin", origin);
+            using var response = await Http.SendAsync(message);
+            return response.StatusCode;
+        }
+        MCPService.SetEnabled(MCPService.Client.Mcp, false);
+        Assert.Equal(HttpStatusCode.Forbidden, await Post("/mcp", "https://example.com", MCPService.Shared.Token));
+        Assert.Equal(HttpStatusCode.NotFound, await Post("/other", "http://localhost:3000", MCPService.Shared.Token));
+        Assert.Equal(HttpStatusCode.Forbidden, await Post("/mcp", null, MCPService.Shared.Token));
+    }
+
     /// <summary>The stdio bridge's one forwarding step (MCPStdioBridge.Send), against a server on the MCP port.</summary>
     static (string Outcome, string Answer) Bridge(string line)
     {
