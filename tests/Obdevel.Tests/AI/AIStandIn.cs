@@ -14,13 +14,6 @@ public class AISettingsCollection { }
 
 static class TestPlace
 {
-    /// <summary>Settings go to a folder of the test's own, before AppSettings is first used.</summary>
-    public static void Prepare()
-    {
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
-
     public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -33,7 +26,6 @@ static class TestPlace
     /// <summary>The program's Custom provider pointed at an address, the way a person sets it up.</summary>
     public static void UseCustom(string? baseUrl, string model = "stand-in-small")
     {
-        Prepare();
         AppSettings.SetString("aiProvider", "custom");
         AppSettings.SetString("aiCustom.baseURL", baseUrl);
         AppSettings.SetString("aiCustom.model", model);

@@ -84,7 +84,6 @@ public class MCPTests
     [Fact]
     public void TheBridgeRelaysALineAndPassesARefusalOn()
     {
-        TestPlace.Prepare();
         var port = TestPlace.FreePort();
         MCPService.Port = port;
         using var server = new MCPHttpServer(port, request => Task.FromResult(Encoding.UTF8.GetString(request.Body).Contains("ping")
@@ -100,7 +99,6 @@ public class MCPTests
     [Fact]
     public void TheBridgeFindsNothingWhereNoServerListens()
     {
-        TestPlace.Prepare();
         MCPService.Port = TestPlace.FreePort();
         Assert.Equal("Unreachable", Bridge("{\"id\":1,\"method\":\"ping\"}").Outcome);
     }
@@ -108,7 +106,6 @@ public class MCPTests
     [Fact]
     public async Task InitializeAgreesOnAVersionTheServerKnows()
     {
-        TestPlace.Prepare();
         var reply = await MCPService.Shared.Respond(JsonNode.Parse("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-03-26\",\"clientInfo\":{\"name\":\"Tester\"}}}")!.AsObject());
         Assert.Equal(7, reply!["id"]!.GetValue<int>());
         Assert.Equal("2025-03-26", reply["result"]!["protocolVersion"]!.ToString());
@@ -119,7 +116,6 @@ public class MCPTests
     [Fact]
     public async Task ToolsFollowTheSwitches()
     {
-        TestPlace.Prepare();
         MCPService.SetAllows(MCPService.Client.Mcp, MCPService.AllowsSendingKey, false);
         MCPService.SetAllows(MCPService.Client.Mcp, MCPService.AllowsChangesKey, true);
         var reply = await MCPService.Shared.Respond(JsonNode.Parse("{\"id\":1,\"method\":\"tools/list\"}")!.AsObject());
@@ -132,7 +128,6 @@ public class MCPTests
     [Fact]
     public async Task UnknownMethodsAndToolsAreErrorsAndNotificationsGetNoReply()
     {
-        TestPlace.Prepare();
         var reply = await MCPService.Shared.Respond(JsonNode.Parse("{\"id\":1,\"method\":\"resources/list\"}")!.AsObject());
         Assert.Equal(-32601, reply!["error"]!["code"]!.GetValue<int>());
         reply = await MCPService.Shared.Respond(JsonNode.Parse("{\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"format_disk\"}}")!.AsObject());
@@ -143,7 +138,6 @@ public class MCPTests
     [Fact]
     public async Task AToolsRefusalComesBackAsAnErrorResult()
     {
-        TestPlace.Prepare();
         MCPService.SetAllows(MCPService.Client.Mcp, MCPService.AllowsChangesKey, true);
         var reply = await MCPService.Shared.Respond(JsonNode.Parse("{\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"read_email\",\"arguments\":{\"id\":\"nothing.1.x\"}}}")!.AsObject());
         Assert.True(reply!["result"]!["isError"]!.GetValue<bool>());

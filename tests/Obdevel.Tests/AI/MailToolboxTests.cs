@@ -17,7 +17,6 @@ public class MailToolboxTests
 
     public MailToolboxTests()
     {
-        TestPlace.Prepare();
         account = new MailAccount(Guid.NewGuid(), "me@example.com", MailProvider.Other, "me@example.com", new ServerConfig("imap.example.com", 993), new ServerConfig("smtp.example.com", 587));
         MailboxStore.SeedSaved(account.Id,
         [

@@ -19,7 +19,6 @@ public class SortingAndStyleTests
 
     static void UseCustomClassifier(string baseUrl)
     {
-        TestPlace.Prepare();
         EmailClassifier.Kind = EmailClassifierKind.Custom;
         AppSettings.SetString(EmailClassifier.CustomBaseUrlKey, baseUrl);
         AppSettings.SetString(EmailClassifier.CustomModelKey, "stand-in-small");

@@ -10,12 +10,6 @@ namespace Obdevel.Tests.Accounts;
 /// <summary>Backups made, locked, read and restored through <see cref="Backup"/>.</summary>
 public class BackupTests
 {
-    static BackupTests()
-    {
-        // Settings and backups go to a folder of their own, never the user's.
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     const string Password = "correct horse battery";
 

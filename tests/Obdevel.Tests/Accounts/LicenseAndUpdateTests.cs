@@ -19,9 +19,6 @@ public class LicenseAndUpdateTests
 
     static LicenseAndUpdateTests()
     {
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -7,11 +7,6 @@ namespace Obdevel.Tests.Accounts;
 /// <summary>Settings kept in AppSettings' file, and the backup schedule as AutoBackup reads it.</summary>
 public class SettingsTests
 {
-    static SettingsTests()
-    {
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     [Fact]
     public void SettingIsKeptInTheSettingsFile()

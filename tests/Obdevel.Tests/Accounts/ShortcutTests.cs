@@ -6,11 +6,6 @@ namespace Obdevel.Tests.Accounts;
 /// <summary>Keyboard shortcuts as stored and read back, and the swipe and hover defaults.</summary>
 public class ShortcutTests
 {
-    static ShortcutTests()
-    {
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     [Fact]
     public void StoredShortcutReadsBack()

@@ -8,12 +8,6 @@ namespace Obdevel.Tests.Calendar;
 /// Times are local wall times in June, when no common zone changes its clocks.
 public class LocalCalendarTests
 {
-    static LocalCalendarTests()
-    {
-        // The calendar file goes to a folder of its own, never the user's.
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     static LocalCalendar Store => LocalCalendar.Shared;
 

@@ -10,12 +10,6 @@ namespace Obdevel.Tests.Compose;
 /// slash commands, template fields and the HTML page a message goes out as.</summary>
 public class ComposeTests
 {
-    static ComposeTests()
-    {
-        // Settings, accounts and mailbox lists go to a folder of their own, never the user's.
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     static readonly DateTimeOffset Sent = new(2026, 3, 2, 9, 30, 0, TimeSpan.Zero);
 

@@ -7,12 +7,6 @@ namespace Obdevel.Tests.Mail;
 /// <summary>The mail core that needs no server: MIME, rules, mailbox roles and names, invites and their repeats.</summary>
 public class MailCoreTests
 {
-    static MailCoreTests()
-    {
-        // Settings and mailbox lists go to a folder of their own, never the user's.
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     const string Received =
         "From: =?UTF-8?B?Sm9zw6kgR2FyY8OtYQ==?= <jose@example.org>\r\n" +

@@ -7,12 +7,6 @@ namespace Obdevel.Tests.MailWindow;
 /// <summary>How workspaces are drawn: their symbols and colours.</summary>
 public class WorkspaceViewsTests
 {
-    static WorkspaceViewsTests()
-    {
-        // Settings go to a folder of their own, never the user's.
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-    }
 
     static MailAccount Account(string email) =>
         new(Guid.NewGuid(), email, MailProvider.Other, email, new("imap.example.com", 993), new("smtp.example.com", 587));

@@ -22,9 +22,6 @@ static class PeopleTestData
         {
             if (isReady) return;
             isReady = true;
-            if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") is null)
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "obdevel-tests-" + Guid.NewGuid().ToString("N")));
-
             var json = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
             var accounts = AppSettings.GetString("mailAccounts") is { } saved ? JsonSerializer.Deserialize<List<MailAccount>>(saved, json) ?? [] : [];
             accounts.Add(new MailAccount(AccountId, Me, MailProvider.Other, Me, new("imap.home.test", 993), new("smtp.home.test", 587)));
