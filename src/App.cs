@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Obdevel.Mail;
 using Obdevel.Onboarding;
@@ -11,9 +12,19 @@ using Obdevel.Platform.MCP;
 namespace Obdevel;
 
 /// <summary>The application: it creates the main window and starts what nothing else starts.</summary>
-public sealed class App : Application
+public sealed class App : Application, IXamlMetadataProvider
 {
     static MainWindow? window;
+
+    // What a generated App.xaml would do: hand XAML the type information of the pages, which the XAML compiler
+    // writes on Windows, and of WinUI's own controls.
+    readonly IXamlMetadataProvider? pages = typeof(App).Assembly.GetType("Obdevel.Obdevel_XamlTypeInfo.XamlMetaDataProvider") is { } type
+        ? (IXamlMetadataProvider?)Activator.CreateInstance(type) : null;
+    readonly Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider controls = new();
+
+    public IXamlType GetXamlType(Type type) => pages?.GetXamlType(type) ?? controls.GetXamlType(type);
+    public IXamlType GetXamlType(string fullName) => pages?.GetXamlType(fullName) ?? controls.GetXamlType(fullName);
+    public XmlnsDefinition[] GetXmlnsDefinitions() => pages?.GetXmlnsDefinitions() ?? controls.GetXmlnsDefinitions();
 
     public App()
     {
