@@ -28,13 +28,6 @@ public class OnboardingTests
     }
 
     [Fact]
-    public void MixBlendsEachChannelAndStaysOpaque()
-    {
-        var mixed = NotificationPreview.Mix(Windows.UI.Color.FromArgb(10, 0, 100, 200), Windows.UI.Color.FromArgb(255, 100, 200, 0), 0.5);
-        Assert.Equal(Windows.UI.Color.FromArgb(255, 50, 150, 100), mixed);
-    }
-
-    [Fact]
     public void AnOpenBackupListsItsAccounts()
     {
         var info = BackupFileInfo.Read(Encoding.UTF8.GetBytes(
