@@ -107,8 +107,8 @@ postconf -P "submission/inet/smtpd_tls_security_level=encrypt" "smtps/inet/smtpd
 doveadm stop >/dev/null 2>&1 || true
 postfix stop >/dev/null 2>&1 || true
 sleep 1
-dovecot
-postfix start >/dev/null 2>&1
+dovecot </dev/null >/dev/null 2>&1
+postfix start </dev/null >/dev/null 2>&1
 for port in 993 465 587; do
     for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
 done
