@@ -108,6 +108,53 @@ internal static partial class SettingsPages
         }
     }
 
+    // Named apart from FolderRow, the row builder in SettingsPages.7.cs: one type can't hold both.
+    private sealed class FolderRowActions
+    {
+        public CheckBox check;
+        public FolderNode node;
+        public SettingsWindow window;
+        public Guid id;
+        public bool isHidden;
+        public MailAccount account;
+        public bool isHiddenByParent;
+        public PlainButton more;
+
+        internal void CheckChanged(object sender, RoutedEventArgs e)
+        {
+            // A null (indeterminate) check state counts as unchecked and removes the path.
+            if (check.IsChecked.GetValueOrDefault()) selectedFolders.Add(node.Path);
+            else selectedFolders.Remove(node.Path);
+            window.Refresh();
+        }
+
+        internal void SetHidden(bool hide)
+        {
+            FolderVisibility.Shared.SetHidden(hide, new[] { node.Path }, id);
+            window.Refresh();
+        }
+
+        internal void ToggleHidden() => SetHidden(!isHidden);
+
+        internal MenuFlyout Menu()
+        {
+            var menu = new MenuFlyout();
+            MenuItem(menu, "Rename or Move", () => _ = ShowFolderDialog(node.Path, null, account, window), false, true);
+            MenuItem(menu, "New Folder Inside", () => _ = ShowFolderDialog(null, node.Path, account, window), false, true);
+            menu.Items.Add(new MenuFlyoutSeparator());
+            // A folder hidden because its parent is hidden can't be shown on its own, so "Show in
+            // Sidebar" is disabled in that case.
+            if (isHidden) MenuItem(menu, "Show in Sidebar", () => SetHidden(false), false, !isHiddenByParent);
+            else MenuItem(menu, "Hide from Sidebar", () => SetHidden(true), false, true);
+            menu.Items.Add(new MenuFlyoutSeparator());
+            MenuItem(menu, "Delete", () => ConfirmDeleteFolders(window, account, new List<string> { node.Path }), false, true);
+            return menu;
+        }
+
+        internal void ShowMenu() =>
+            Menu().ShowAt(more, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight });
+    }
+
     private sealed class FolderEditor
     {
         public string? editing;

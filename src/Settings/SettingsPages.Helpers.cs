@@ -89,15 +89,7 @@ internal static partial class SettingsPages
         var isHidden = node.Mailbox is { } mailbox && FolderVisibility.Shared.IsLeftOut(mailbox, id);
         // A folder hidden because its parent is hidden can't be shown on its own.
         var isHiddenByParent = isHidden && !FolderVisibility.Shared.IsHidden(node.Path, id);
-        var menu = new MenuFlyout();
-        MenuItem(menu, "Rename or Move", () => _ = ShowFolderDialog(node.Path, null, account, window));
-        MenuItem(menu, "New Folder Inside", () => _ = ShowFolderDialog(null, node.Path, account, window));
-        menu.Items.Add(new MenuFlyoutSeparator());
-        MenuItem(menu, isHidden ? "Show in Sidebar" : "Hide from Sidebar",
-            () => { FolderVisibility.Shared.SetHidden(!isHidden, new[] { node.Path }, id); window.Refresh(); }, false, !isHiddenByParent);
-        menu.Items.Add(new MenuFlyoutSeparator());
-        MenuItem(menu, "Delete", () => _ = ConfirmDeleteFolders(window, account, new List<string> { node.Path }));
-        return menu;
+        return new FolderRowActions { node = node, window = window, id = id, isHidden = isHidden, account = account, isHiddenByParent = isHiddenByParent }.Menu();
     }
 
     /// <summary>Asks before a recording shortcut is dropped; `cancelled` runs when the person keeps it.</summary>
