@@ -243,6 +243,19 @@ internal static partial class SettingsPages
         }
     }
 
+#if false // a second copy of Confirm (SettingsPages.8.cs), which is the one built
+    static async Task<bool> Confirm(XamlRoot? root, string message, string title, string primary)
+    {
+        // With no XAML root the dialog can't be shown, so the answer is treated as "no".
+        if (root == null) return false;
+        var text = Ui.Text(message, 13, null, Ui.Secondary, null);
+        text.TextWrapping = TextWrapping.Wrap;
+        // The default button is Cancel, so pressing Enter doesn't confirm by accident.
+        var result = await new ContentDialog { XamlRoot = root, Title = title, Content = text, PrimaryButtonText = primary, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close, RequestedTheme = Look.ElementTheme }.ShowAsync();
+        return result == ContentDialogResult.Primary;
+    }
+#endif
+
     static async Task DeactivateThisDevice(SettingsWindow window)
     {
         var result = await new ContentDialog { XamlRoot = window.PageRoot, Title = "Deactivate Obdevel.email on this PC?", Content = "You can activate this PC again later with the same key.", PrimaryButtonText = "Deactivate", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close, RequestedTheme = Look.ElementTheme }.ShowAsync();
