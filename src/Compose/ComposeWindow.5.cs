@@ -152,7 +152,7 @@ internal sealed partial class ComposeWindow : Window
             InReplyTo = message.InReplyTo,
             References = message.References,
             AnsweringPath = answering?.Path,
-            AnsweringUid = answering?.UidValidity,
+            AnsweringUid = answering?.Uid,
             HasSavedDraft = hasSavedDraft,
         };
 

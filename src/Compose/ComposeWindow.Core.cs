@@ -49,7 +49,7 @@ internal sealed partial class ComposeWindow : Window
     string? quoteHtml, quoteText, inReplyTo;
     string messageId;
     List<string> references = [];
-    (string Path, long UidValidity)? answering;
+    (string Path, long Uid)? answering;
     bool hasSavedDraft, isDirty, isFinished, isLoading = true, isSavingDraft, isSaveQueued, isClosed;
 
     /// <summary>The account the message goes from, while it is still set up.</summary>

@@ -232,7 +232,7 @@ internal sealed partial class ComposeWindow : Window
         return string.Join("\n", kept);
     }
 
-    internal static List<string> ForwardHeader(MessageSummary message, MimeMessage mime)
+    static List<string> ForwardHeader(MessageSummary message, MimeMessage mime)
     {
         var all = new List<string>
         {

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;
-using Windows.ApplicationModel.DataTransfer;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Obdevel.Mail;
@@ -495,7 +494,6 @@ internal sealed class MailboxSidebar : UserControl
             var profile = new Grid { ColumnSpacing = 10 };
             profile.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             profile.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            profile.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var picture = MailRail.AccountPicture(one.Email, 36, 9);
             profile.Children.Add(picture);
             var names = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
@@ -510,21 +508,6 @@ internal sealed class MailboxSidebar : UserControl
             }
             Grid.SetColumn(names, 1);
             profile.Children.Add(names);
-            var copy = new PlainButton(true)
-            {
-                Content = ObdevelIcons.View(ObdevelIcon.Copy, 15, Ui.Brush(Ui.Secondary)),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            copy.Click += (_, _) =>
-            {
-                var package = new DataPackage();
-                package.SetText(one.Email);
-                Clipboard.SetContent(package);
-            };
-            ToolTipService.SetToolTip(copy, "Copy Address");
-            AutomationProperties.SetName(copy, "Copy Address");
-            Grid.SetColumn(copy, 2);
-            profile.Children.Add(copy);
             head.Children.Add(profile);
         }
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
-using Windows.ApplicationModel.DataTransfer;
 using Windows.UI;
 
 namespace Obdevel.Mail;
@@ -15,7 +14,7 @@ namespace Obdevel.Mail;
 /// <summary>
 /// The workspace tabs along the top of the window: All Accounts, then one tab per workspace
 /// in order. The open one is filled with the panel's colour, so it runs into the panel under
-/// it. Only shown while there is a workspace; dragging a tab moves it.
+/// it. Only shown while there is a workspace.
 /// </summary>
 internal sealed class WorkspaceTabs : UserControl
 {
@@ -140,37 +139,6 @@ internal sealed class WorkspaceTabs : UserControl
         tab.Click += (_, _) => Picked?.Invoke(this, id);
         AutomationProperties.SetName(tab, name);
         ToolTipService.SetToolTip(tab, name);
-
-        // Right-click: the unread count on or off, and the order without dragging.
-        var menu = new MenuFlyout();
-        var shows = new ToggleMenuFlyoutItem { Text = "Show Unread Count", IsChecked = Workspaces.ShowsUnread(unreadId) };
-        shows.Click += (_, _) => Workspaces.SetShowsUnread(unreadId, shows.IsChecked);
-        menu.Items.Add(shows);
-        if (id is { } group)
-        {
-            var index = workspaces.Groups.ToList().FindIndex(g => g.Id == group);
-            var left = new MenuFlyoutItem { Text = "Move Left", IsEnabled = index > 0 };
-            left.Click += (_, _) => workspaces.Move(group, -1);
-            var right = new MenuFlyoutItem { Text = "Move Right", IsEnabled = index < workspaces.Groups.Count - 1 };
-            right.Click += (_, _) => workspaces.Move(group, 1);
-            menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(left);
-            menu.Items.Add(right);
-
-            // A workspace's tab drags onto another to take its place; All Accounts stays first.
-            tab.CanDrag = true;
-            tab.AllowDrop = true;
-            tab.DragStarting += (_, drag) => drag.Data.Properties["WorkspaceTab"] = group;
-            tab.DragOver += (_, drag) => drag.AcceptedOperation = DataPackageOperation.Move;
-            tab.Drop += (_, drop) =>
-            {
-                if (!drop.DataView.Properties.TryGetValue("WorkspaceTab", out var moved) || moved is not Guid from || from == group)
-                    return;
-                var groups = workspaces.Groups.ToList();
-                workspaces.Move(from, groups.FindIndex(g => g.Id == group) - groups.FindIndex(g => g.Id == from));
-            };
-        }
-        tab.ContextFlyout = menu;
         return tab;
     }
 }

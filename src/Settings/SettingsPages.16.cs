@@ -238,8 +238,8 @@ internal static partial class SettingsPages
                 ? "Obdevel.email opens Google's sign-in page in your browser. Sign in with " + account.Email + ", which may be a different Google account than the one signed in to Chrome or Edge."
                 : "Obdevel.email opens Microsoft's sign-in page in your browser. Sign in with " + account.Email + ", even if you're already signed in to another account there.",
             "Continue") ? "" : null;
-        // A null result means the prompt was dismissed, so the window stays open and nothing
-        // changes. The returned value is passed on to the add-account flow unchanged.
+        // A dismissed prompt answers false (null here), so the window stays open and nothing
+        // changes. Otherwise an empty password is passed on to the add-account flow.
         if (password is null) return;
         window.Close();
         Obdevel.App.ShowAddAccount(account.Id, password);
@@ -277,7 +277,7 @@ internal static partial class SettingsPages
             "Remove " + account.DisplayName + "?",
             "This removes " + account.Email + " from " + App + ". The mail stays on the server.",
             "Remove");
-        // A null answer means the dialog was cancelled, so the account stays and Settings stays
+        // A false answer means the dialog was cancelled, so the account stays and Settings stays
         // open.
         if (!remove) return;
         window.Close();

@@ -234,7 +234,7 @@ internal static partial class SettingsPages
         error.TextWrapping = TextWrapping.Wrap;
 
         var content = new StackPanel { Spacing = 12, Width = 380, Children = {
-            username, password, HostAndPort(inHost, inPort), HostAndPort(outHost, outPort), error } };
+            username, password, Port(inHost, inPort), Port(outHost, outPort), error } };
         var dialog = new ContentDialog
         {
             XamlRoot = window.PageRoot,
@@ -284,7 +284,7 @@ internal static partial class SettingsPages
         var content = new StackPanel { Spacing = 18, Width = 380 };
 
         var name = new TextBox { Text = tab.Name, PlaceholderText = "e.g. Work, Clients, School", FontSize = 13 };
-        content.Children.Add(LabeledField("Name", name));
+        content.Children.Add(Field("Name", name));
 
         var colors = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         var symbols = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal, MaximumRowsOrColumns = 8,
@@ -330,8 +330,8 @@ internal static partial class SettingsPages
         }
         Colors();
         Symbols();
-        content.Children.Add(LabeledField("Colour", colors));
-        content.Children.Add(LabeledField("Symbol", symbols));
+        content.Children.Add(Field("Colour", colors));
+        content.Children.Add(Field("Symbol", symbols));
 
         var labels = new StackPanel { Spacing = 2 };
         foreach (var label in MailLabels.Shared.All)
@@ -347,7 +347,7 @@ internal static partial class SettingsPages
             box.Unchecked += (_, _) => tab.LabelKeys.Remove(key);
             labels.Children.Add(box);
         }
-        content.Children.Add(LabeledField("Labels", new ScrollViewer { Content = labels, MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
+        content.Children.Add(Field("Labels", new ScrollViewer { Content = labels, MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
 
         var dialog = new ContentDialog
         {
@@ -453,7 +453,7 @@ internal static partial class SettingsPages
         var problem = MailFolders.NameProblem(name.Text, null, account.Id, null);
         if (problem is { Length: > 0 })
         {
-            Obdevel.App.ShowBanner(problem, null, 0, "Undo");
+            App.ShowBanner(problem, null, 0, "Undo");
             return;
         }
 

@@ -258,7 +258,7 @@ internal static partial class SettingsPages
                 "Saved in Credential Manager · ••••" + key[Math.Max(0, key.Length - 4)..],
                 RedButton("Remove", () =>
                 {
-                    // Fall back to the classifier that needs no account, so mail is still sorted.
+                    // Fall back to the configured AI model, so mail is still sorted.
                     Welrobex.SetApiKey(null); welrobexProblem = null;
                     // Kind is changed together with the key so the page never stays on Welrobex without
                     // a key. ForgetSorting and Refresh then follow as for any classifier change.

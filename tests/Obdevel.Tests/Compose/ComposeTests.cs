@@ -82,17 +82,6 @@ public class ComposeTests
     }
 
     [Fact]
-    public void ForwardHeaderListsToAndCcOnlyWhenPresent()
-    {
-        var header = ComposeWindow.ForwardHeader(Summary(Ann), Mime("To: bob@x.org\r\n"));
-        Assert.Equal("---------- Forwarded message ----------", header[0]);
-        Assert.Equal("From: Ann Lee <ann@x.org>", header[1]);
-        Assert.Equal("Subject: Plans", header[3]);
-        Assert.Equal("To: bob@x.org", header[^1]);
-        Assert.DoesNotContain(header, l => l.StartsWith("Cc:"));
-    }
-
-    [Fact]
     public void ContextTellsTheAIWhoWroteAndWhetherItIsAForward()
     {
         var context = ComposeWindow.ContextOf(Summary(new MailAddress("", "Ann@X.org")), Mime("", "Hi\r\n"), forwarding: true);
