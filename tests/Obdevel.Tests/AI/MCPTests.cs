@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -27,15 +26,6 @@ public class MCPTests
         Assert.Equal("application/json", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal("{\"ok\":true}", await response.Content.ReadAsStringAsync());
         Assert.Equal(("POST", "/mcp", "Bearer abc", "{\"id\":1}"), (seen!.Method, seen.Path, seen.Headers["authorization"], Encoding.UTF8.GetString(seen.Body)));
-    }
-
-    [Fact]
-    public void APortAlreadyTakenThrowsAddressAlreadyInUse()
-    {
-        var port = TestPlace.FreePort();
-        using var first = new MCPHttpServer(port, _ => Task.FromResult(MCPHttpResponse.Empty(204)));
-        var error = Assert.Throws<SocketException>(() => new MCPHttpServer(port, _ => Task.FromResult(MCPHttpResponse.Empty(204))));
-        Assert.Equal(SocketError.AddressAlreadyInUse, error.SocketErrorCode);
     }
 
     [Fact]

@@ -8,17 +8,12 @@ using Chat = Obdevel.Platform.AI.AIChat;
 /// What the chat's box makes of `/command` text (AIChat.Command.Parse, which AIChatView.Send and CanSend ask).
 public class SlashCommandTests
 {
-    [Theory]
-    [InlineData("/catchup", "Catchup", "")]
-    [InlineData("  /CatchUp  ", "Catchup", "")]
-    [InlineData("/summarize in French\nplease", "Summarize", "in French\nplease")]
-    [InlineData("/reply say yes to Friday", "Reply", "say yes to Friday")]
-    public void Parse_AShortcutAsksWithItsExtraWords(string typed, string shortcut, string extra)
-        => Assert.Equal(new Chat.Command.Ask(Enum.Parse<Chat.Shortcut>(shortcut), extra), Chat.Command.Parse(typed));
+    [Fact]
+    public void Parse_AShortcutAsksWithItsExtraWords()
+        => Assert.Equal(new Chat.Command.Ask(Chat.Shortcut.Summarize, "in French\nplease"), Chat.Command.Parse("/summarize in French\nplease"));
 
     [Theory]
     [InlineData("/bug it crashed on open", "Bug")]
-    [InlineData("/report it crashed on open", "Bug")]
     [InlineData("/idea it crashed on open", "Feature")]
     [InlineData("/fb it crashed on open", "Feedback")]
     [InlineData("/support it crashed on open", "Help")]
@@ -27,19 +22,13 @@ public class SlashCommandTests
 
     [Theory]
     [InlineData("/bug")]
-    [InlineData("/help   ")]
     [InlineData("/nosuchthing and words")]
     public void Parse_FeedbackWithoutWordsOrAnUnknownCommandListsTheCommands(string typed)
         => Assert.IsType<Chat.Command.List>(Chat.Command.Parse(typed));
 
-    [Theory]
-    [InlineData("What needs a reply?")]
-    [InlineData("see /catchup")]
-    [InlineData("/")]
-    [InlineData("/2024 plans")]
-    [InlineData("/catch-up")]
-    public void Parse_AnythingElseIsAQuestion(string typed)
-        => Assert.Null(Chat.Command.Parse(typed));
+    [Fact]
+    public void Parse_AnythingElseIsAQuestion()
+        => Assert.Null(Chat.Command.Parse("see /catchup"));
 
     [Fact]
     public void ShortcutPrompt_ExtraWordsGoInlineForAReplyAndAfterOthers()

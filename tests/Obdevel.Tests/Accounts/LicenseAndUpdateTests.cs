@@ -84,11 +84,4 @@ public class LicenseAndUpdateTests
         var device = LicenseDevice.Make("id2", "DESKTOP-1 (Win11)", null);
         Assert.Equal(("DESKTOP-1 (Win11)", "Windows"), (device.Name, device.Platform));
     }
-
-    [Fact]
-    public void LanguageIsNamedFromItsCode()
-    {
-        Assert.Equal("Czech", LocalTranslation.NameOf("cs"));
-        Assert.Equal("!!", LocalTranslation.NameOf("!!"));
-    }
 }

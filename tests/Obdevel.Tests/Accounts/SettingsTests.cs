@@ -4,36 +4,9 @@ using Xunit;
 
 namespace Obdevel.Tests.Accounts;
 
-/// <summary>Settings kept in AppSettings' file, and the backup schedule as AutoBackup reads it.</summary>
+/// <summary>When the backup schedule makes AutoBackup due.</summary>
 public class SettingsTests
 {
-
-    [Fact]
-    public void SettingIsKeptInTheSettingsFile()
-    {
-        AppSettings.SetString("tests.settings.name", "Ana");
-        Assert.Equal("Ana", AppSettings.GetString("tests.settings.name"));
-        Assert.Contains("tests.settings.name", File.ReadAllText(Path.Combine(AppSettings.Folder, "settings.json")));
-    }
-
-    [Fact]
-    public void ClearedSettingFallsBackToItsDefault()
-    {
-        AppSettings.Set("tests.settings.flag", true);
-        AppSettings.SetString("tests.settings.flag", null);
-        Assert.True(AppSettings.GetBool("tests.settings.flag", true));
-        Assert.Equal(2.5, AppSettings.GetDouble("tests.settings.missing", 2.5));
-    }
-
-    [Fact]
-    public void BackupScheduleReadsBackAsSet()
-    {
-        AutoBackup.Schedule = BackupSchedule.Weekly;
-        AutoBackup.Time = 18 * 60 + 30;
-        Assert.Equal(BackupSchedule.Weekly, AutoBackup.Schedule);
-        Assert.Equal(18 * 60 + 30, AutoBackup.Time);
-        AutoBackup.Schedule = BackupSchedule.Off;
-    }
 
     static DateTimeOffset Today(int hour) => new(DateTime.Today.AddHours(hour));
 

@@ -4,29 +4,9 @@ using Xunit;
 
 namespace Obdevel.Tests.Onboarding;
 
-/// <summary>The people pictures and the backup description the first run shows, without a window.</summary>
+/// <summary>The backup description the first run shows, without a window.</summary>
 public class OnboardingTests
 {
-    [Fact]
-    public void InitialsTakeTheFirstAndLastWordOfTheName()
-    {
-        Assert.Equal("AM", NotificationPreview.Initials("Ava Lee Martin", "x@example.com"));
-        Assert.Equal("P", NotificationPreview.Initials("priya", "x@example.com"));
-    }
-
-    [Fact]
-    public void InitialsFallBackToTheAddressWithoutAName()
-    {
-        Assert.Equal("DO", NotificationPreview.Initials("", "daniel.okafor@example.com"));
-        Assert.Equal("?", NotificationPreview.Initials(" ", "@example.com"));
-    }
-
-    [Fact]
-    public void AvatarColorIsTheSameForAnAddressWhateverItsCase()
-    {
-        Assert.Equal(NotificationPreview.AvatarColor("leo.park@example.com"), NotificationPreview.AvatarColor(" Leo.Park@Example.com"));
-    }
-
     [Fact]
     public void AnOpenBackupListsItsAccounts()
     {

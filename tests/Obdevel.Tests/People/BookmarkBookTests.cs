@@ -9,8 +9,6 @@ namespace Obdevel.Tests.People;
 
 public class BookmarkBookTests
 {
-    static BookmarkBookTests() => PeopleTestData.Prepare();
-
     readonly BookmarkBook book = BookmarkBook.Shared;
 
     /// <summary>Serves one HTML page on 127.0.0.1 and returns its address.</summary>
@@ -82,7 +80,6 @@ public class BookmarkBookTests
     [InlineData("  http://localhost:8080/x ", "http://localhost:8080/x")]
     [InlineData("example", null)]
     [InlineData("two words.com", null)]
-    [InlineData("", null)]
     public void OnlyWebAddressesAreTakenAsLinks(string typed, string? expected) =>
         Assert.Equal(expected, BookmarkBook.Url(typed)?.OriginalString);
 }

@@ -6,8 +6,6 @@ namespace Obdevel.Tests.People;
 
 public class ContactBookTests
 {
-    static ContactBookTests() => PeopleTestData.Prepare();
-
     readonly ContactBook book = ContactBook.Shared;
 
     static ContactCard Card(string given, string family, string email, string company = "")

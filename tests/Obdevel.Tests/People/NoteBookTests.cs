@@ -6,8 +6,6 @@ namespace Obdevel.Tests.People;
 
 public class NoteBookTests
 {
-    static NoteBookTests() => PeopleTestData.Prepare();
-
     readonly NoteBook book = NoteBook.Shared;
 
     // SetText waits on a WinUI timer before writing, so the tests write the text and save at once.
