@@ -113,7 +113,7 @@ internal static partial class SettingsPages
         var source = new List<FrameworkElement>
         {
             Row(SettingsSections.Stroke("M7,18 L17,18 C19.8,18 22,15.8 22,13 C22,10.4 20,8.2 17.5,8 C16.6,5.1 14,3 11,3 C7.4,3 4.5,5.8 4.3,9.4 C2.4,10.1 1,11.9 1,14 C1,16.2 2.8,18 5,18 Z", 13), Palette.Blue, "Back up to iCloud automatically", "Every day, into Obdevel's folder in iCloud Drive, locked with a password kept in Windows Credential Manager. Nothing else to set up.",
-                Switch(icloud, enabled => { Platform.AppSettings.Set("backupUsesICloud", enabled); backupProblem = null; Platform.Backups.AutoBackup.Shared.Evaluate(force: true); }), null, null),
+                Switch(icloud, enabled => { if (enabled) backupPassword = backupConfirmation = Platform.Backups.AutoBackup.Shared.TurnOnICloud(); else Platform.AppSettings.Set("backupUsesICloud", enabled); backupProblem = null; Platform.Backups.AutoBackup.Shared.Evaluate(force: true); }), null, null),
         };
         if (icloud && folder == null) source.Add(Note("iCloud Drive isn't available. Install iCloud for Windows, sign in to iCloud and turn on iCloud Drive."));
         steps.Add(Group(null, Card([.. source])));
@@ -131,10 +131,15 @@ internal static partial class SettingsPages
         var status = Onboarding.Ui.Text("", 12, color: Onboarding.Ui.Secondary);
         status.TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap;
         status.Margin = new Thickness(14, 0, 14, 10);
-        void RefreshBackupStatus() => status.Text = backupPassword.Length > 0 && backupPassword.Length < 8 ? "At least 8 characters."
-            : backupConfirmation.Length > 0 && backupPassword != backupConfirmation ? "The passwords don't match." : "";
+        void RefreshBackupStatus()
+        {
+            status.Text = backupPassword.Length > 0 && backupPassword.Length < 8 ? "At least 8 characters."
+                : backupConfirmation.Length > 0 && backupPassword != backupConfirmation ? "The passwords don't match." : "";
+            // Kept once it's ready, where the scheduled backup and the restore dialog read it.
+            if (backupPassword.Length >= 8 && backupPassword == backupConfirmation) Platform.Keychain.Set(Platform.Backups.BackupLock.PasswordAccount, backupPassword);
+        }
         backupPasswordBox.PasswordChanged += delegate { backupPassword = backupPasswordBox.Password; RefreshBackupStatus(); Platform.Backups.AutoBackup.Shared.Evaluate(force: true); };
-        confirmationBox.PasswordChanged += (_, _) => { backupConfirmation = confirmationBox.Password; RefreshBackupStatus(); };
+        confirmationBox.PasswordChanged += (_, _) => { backupConfirmation = confirmationBox.Password; RefreshBackupStatus(); Platform.Backups.AutoBackup.Shared.Evaluate(force: true); };
         RefreshBackupStatus();
         var eye = EyeButton(backupIsRevealed, backupIsRevealed ? "Hide password" : "Show password", delegate
         {
