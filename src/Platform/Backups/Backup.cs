@@ -46,9 +46,7 @@ internal static class Backup
     {
         var settings = AppSettings.Snapshot().Where(p => p.Key != LabelsKey).ToDictionary(p => p.Key, p => p.Value);
         var accounts = AccountsIn(AppSettings.GetString(AccountsKey));
-        var secrets = accounts.Select(AccountStore.SecretAccount)
-            .Concat(Enum.GetValues<AI.AIProvider>().Select(AI.AIProviders.KeyAccount))
-            .Append(AI.EmailClassifier.CustomKeyAccount).Append(AI.Welrobex.KeyAccount).Append(LicenseKey)
+        var secrets = accounts.Select(AccountStore.SecretAccount).Concat(SettingSecrets).Append(LicenseKey)
             .Select(name => (name, value: Keychain.Get(name)))
             .Where(s => s.value is not null)
             .ToDictionary(s => s.name, s => s.value!);
@@ -77,6 +75,10 @@ internal static class Backup
             },
         };
     }
+
+    /// <summary>The secrets a backup keeps with its settings: the AI keys and the email classifier's.</summary>
+    private static IEnumerable<string> SettingSecrets => Enum.GetValues<AI.AIProvider>().Select(AI.AIProviders.KeyAccount)
+        .Append(AI.EmailClassifier.CustomKeyAccount).Append(AI.Welrobex.KeyAccount);
 
     /// <summary>A locked backup file, opened by the password or the recovery key.</summary>
     public static byte[] Locked(string password, string? recoveryKey, string? device)
@@ -190,9 +192,9 @@ internal static class Backup
             // Settings missing from the backup go back to their defaults.
             AppSettings.Replace(backup.Settings.Where(p => PartOf(p.Key) == RestoreParts.Settings).ToDictionary(p => p.Key, p => p.Value),
                 key => PartOf(key) == RestoreParts.Settings);
-            var accountSecrets = theirs.Select(AccountStore.SecretAccount).ToHashSet();
-            foreach (var (name, value) in secrets.Where(s => s.Key != LicenseKey && !accountSecrets.Contains(s.Key)))
-                Keychain.Set(name, value);
+            // Only the secrets Make puts in: one written by hand (the trial's start, say) stays out of the keychain.
+            foreach (var name in SettingSecrets)
+                if (secrets.TryGetValue(name, out var value)) Keychain.Set(name, value);
             restoredKey = secrets.GetValueOrDefault(LicenseKey);
         }
 

@@ -98,6 +98,31 @@ public class BackupTests
     }
 
     [Fact]
+    public void RestoreLeavesTheTrialAsItWas()
+    {
+        // A hand-made backup whose secrets hold a trial's start. (Off Windows the keychain holds nothing, so both reads are null.)
+        var backup = Backup.Make(Password, 1000);
+        byte[] salt = new byte[16];
+        var secrets = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string> { ["trial-start"] = DateTimeOffset.Now.ToString("o") });
+        backup.Secrets = new Seal { Salt = salt, Rounds = 1000, Box = Crypto.Seal(secrets, Crypto.DerivedKey(Password, salt, 1000)) };
+        var before = Keychain.Get("trial-start");
+        Backup.Restore(backup, Password, true, RestoreParts.Settings);
+        Assert.Equal(before, Keychain.Get("trial-start"));
+    }
+
+    [Fact]
+    public async Task ScheduledBackupOpensWithItsPassword()
+    {
+        // What BackUpIfDue does once one is due, with the password the Backup page keeps in the keychain (which Linux
+        // lacks, so it is handed over here): the file opens with it, and no backup is due after it.
+        AppSettings.SetString("tests.backup.scheduled", "kept");
+        var path = await AutoBackup.BackUp(Directory.CreateTempSubdirectory("obdevel-backup-").FullName, Password);
+        var (backup, _) = Backup.Unlock(Backup.Read(path).Locked!, Password, null);
+        Assert.Equal("kept", backup.Settings["tests.backup.scheduled"]!.GetValue<string>());
+        Assert.False(AutoBackup.IsDue(BackupSchedule.Daily, AutoBackup.Time, AutoBackup.LastBackup, DateTimeOffset.Now));
+    }
+
+    [Fact]
     public void RestoreAddsAccountsOnceAndKeepsTheOnesHere()
     {
         var account = new MailAccount(Guid.NewGuid(), "restored-" + Guid.NewGuid().ToString("N") + "@example.com", MailProvider.Other,
