@@ -53,9 +53,13 @@ public sealed class App : Application, IXamlMetadataProvider
         if (ScreenshotMode.IsOn) ScreenshotMode.Seed();
         Look.Start();
         _ = Outbox.Shared;
-        _ = LicenseManager.Shared;
+        // Without a licence or a running trial the introduction, whose licence step is the gate, shows instead of the
+        // mail window, and the MCP server isn't started.
+        var hasAccess = LicenseManager.Shared.HasAccess;
         if (!openedForAI) AppSettings.Set(MCPService.QuitByPersonKey, false);
-        MCPService.Shared.Update();
+        if (hasAccess) MCPService.Shared.Update();
+        // It starts once the introduction's licence step gives access.
+        else LicenseManager.Shared.Changed += (_, _) => { if (LicenseManager.Shared.HasAccess) MCPService.Shared.Update(); };
         NotificationPermission.Shared.RegisterIfAllowed();
         InboxWatcher.Shared.Start();
         AutoBackup.Shared.Start();
@@ -70,7 +74,7 @@ public sealed class App : Application, IXamlMetadataProvider
             AppSettings.Set(MCPService.QuitByPersonKey, true);
             AppUpdater.Shared.InstallOnQuit();
         };
-        if (!AppSettings.HasCompletedOnboarding) window.ShowOnboarding();
+        if (!AppSettings.HasCompletedOnboarding || !hasAccess) window.ShowOnboarding();
         else window.ShowMail();
         if (!openedForAI && !background) window.Activate();
         // Opened by one of our notifications: it is handed on once the window is there.
