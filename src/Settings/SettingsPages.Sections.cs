@@ -225,6 +225,13 @@ internal static partial class SettingsPages
                     Button("Start Trial", () => { license.StartTrial(); window.Refresh(); })));
             rows.Add(Row(null, null, "Buy a license", LicenseManager.Price, Button("Buy", () => Launch(LicenseManager.PurchaseUrl.ToString()))));
         }
+        else
+        {
+            // Frees this PC's seat on the licence server, so the key can go on another PC.
+            var deactivate = Button("Deactivate", () => _ = DeactivateThisDevice(window));
+            deactivate.IsEnabled = !license.IsDeactivating;
+            rows.Add(Row(null, null, "This PC", license.ErrorMessage, deactivate));
+        }
         var parts = new List<FrameworkElement> { Group(null, Card(rows.ToArray())) };
         if (license.State == LicenseManager.LicenseState.Licensed) parts.Add(DevicesGroup(window));
         return Page(SettingsSection.License, parts.ToArray());
