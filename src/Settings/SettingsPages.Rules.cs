@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.UI;
+using Obdevel.AI;
 using Obdevel.Onboarding;
 using Obdevel.Platform;
 using Obdevel.Platform.AI;
@@ -19,43 +20,6 @@ internal static partial class SettingsPages
 {
     sealed partial class QuickRuleDialogController
     {
-        /// <summary>The drafted rule; the dialog's fields read and write through it.</summary>
-        readonly QuickRule draft;
-
-        internal QuickRuleDialogController(QuickRule draft) => this.draft = draft;
-
-        StackPanel body => draft.body;
-        ContentDialog dialog => draft.dialog;
-        MessageSummary message => draft.message;
-        List<MailAccount> accounts => draft.accounts;
-        string senderName => draft.senderName;
-        string domain => draft.domain;
-        string subject => draft.subject;
-        QuickScope scope { get => draft.scope; set => draft.scope = value; }
-        bool moves { get => draft.moves; set => draft.moves = value; }
-        Guid? folderAccount { get => draft.folderAccount; set => draft.folderAccount = value; }
-        string folderPath { get => draft.folderPath; set => draft.folderPath = value; }
-        bool labels { get => draft.labels; set => draft.labels = value; }
-        string labelKey { get => draft.labelKey; set => draft.labelKey = value; }
-        bool stars { get => draft.stars; set => draft.stars = value; }
-        bool marksRead { get => draft.marksRead; set => draft.marksRead = value; }
-        bool mutes { get => draft.mutes; set => draft.mutes = value; }
-        bool appliesNow { get => draft.appliesNow; set => draft.appliesNow = value; }
-
-        MailRule DraftRule() => draft.Rule();
-
-        List<MessageSummary> MatchingMessages() => draft.Matching();
-
-        /// <summary>
-        /// A folder mail can be filed in: not Inbox or All Mail, not unselectable, and not a
-        /// folder that stands for a swipe action.
-        /// </summary>
-        static bool IsPlainFolder(MailboxInfo m) =>
-            m.IsSelectable && m.Role != MailboxRole.Inbox && m.Role != MailboxRole.All && m.Path != "Archive" && m.Path != "Exchange.Delete";
-
-        FrameworkElement Section(string title, FrameworkElement content) =>
-            SettingsPages.Section(Ui.Text(title, 13, FontWeights.SemiBold, secondary: Ui.Secondary), content);
-
         /// <summary>
         /// Rebuilds the whole dialog body from the current field values, so every change goes
         /// through Refresh and redraws rather than patching controls.
@@ -306,8 +270,7 @@ internal static partial class SettingsPages
         }
     }
 
-    // Named RuleEditorController since SettingsPages already has a RuleEditor method (SettingsPages.13.cs).
-    sealed partial class RuleEditorController
+    sealed partial class RuleEditor
     {
         public MailRules store;
         public MailRule rule;
@@ -386,7 +349,7 @@ internal static partial class SettingsPages
         {
             // A new action moves the message unless one already does, in which case it becomes
             // Mark as read instead.
-            rule.Actions.Add(new RuleAction(rule.Actions.Any(a => RuleActionKinds.MovesMessage(a.Kind)) ? RuleActionKind.MarkRead : RuleActionKind.MoveTo));
+            rule.Actions.Add(new RuleAction(rule.Actions.Any(a => RuleActionKinds.MovesMessage(a.Kind)) ? RuleActionKind.MarkRead : RuleActionKind.Move));
             Commit();
         }
 
