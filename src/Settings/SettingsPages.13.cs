@@ -72,8 +72,7 @@ internal static partial class SettingsPages
             // A drag in progress owns the row: a switch flipped while a rule is being dragged is
             // ignored, so the store isn't written while the list is being reordered.
             if (draggingRuleId != null) return;
-            rule.IsEnabled = isOn;
-            store.Save(rule);
+            TurnRuleOn(rule.Copy(), isOn);
             // The row is redrawn after the store changes so the dimming and the switch's tooltip
             // follow the new state.
             UpdateRuleRow(window, face, index, id);
@@ -223,12 +222,12 @@ internal static partial class SettingsPages
             box.Children.Add(RuleAIChange(window, rule));
         }
         var name = new TextBox { Text = rule.Name, PlaceholderText = "New Rule", Width = 200, FontSize = 13 };
-        // The name is written into the rule on every keystroke, not on leaving the field.
-        name.TextChanged += delegate { rule.Name = name.Text; };
+        // The name is written into the rule and saved on every keystroke, not on leaving the field.
+        name.TextChanged += delegate { RenameRule(rule, name.Text); RefreshRulesList(window); };
         var form = new List<FrameworkElement>
         {
             Row(null, null, "Name", null, name, null, null),
-            Row(null, null, "On", null, Switch(rule.IsEnabled, it => rule.IsEnabled = it), null, null)
+            Row(null, null, "On", null, Switch(rule.IsEnabled, it => { TurnRuleOn(rule, it); RebuildRulesList(window); }), null, null)
         };
         // The scope picker appears only with two or more accounts; with one, "every account" and
         // that account are the same.
@@ -329,7 +328,7 @@ internal static partial class SettingsPages
         actionRows.Add(AddLine("Add Action", () => AddAction(window, rule)));
         actionRows.Add(Row(null, null, "Stop other rules after this one",
             "Rules further down the list leave the emails this one catches alone.",
-            Switch(rule.StopsOtherRules, it => rule.StopsOtherRules = it), null, null));
+            Switch(rule.StopsOtherRules, it => SetStopsOtherRules(rule, it)), null, null));
         var mailNoteText = rule.Actions.Any(a => RuleActionKinds.SendsMail(a.Kind))
             ? "Forwards and replies go from the account the email came to. "
                 + "They're never sent for your own emails, mailing lists or automatic replies, so "

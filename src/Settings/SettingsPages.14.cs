@@ -499,6 +499,7 @@ static partial class SettingsPages
             rule.Conditions = undo.Rule.Conditions;
             rule.Actions = undo.Rule.Actions;
             ruleBeforeAIChange = null;
+            MailRules.Shared.Save(rule);
             // The restored rule is run again straight away, so the mail it matches follows the
             // rule as it is now.
             await RuleEngine.ApplyRule(rule);

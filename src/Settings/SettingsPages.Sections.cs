@@ -66,6 +66,13 @@ internal static partial class SettingsPages
 
     static void SetSelectedRuleId(Guid? id) => selectedRuleId = id;
 
+    // The editor's name, On and "Stop other rules after this one" write the rule being edited, saved at once.
+    internal static void RenameRule(MailRule rule, string name) { rule.Name = name; MailRules.Shared.Save(rule); }
+
+    internal static void TurnRuleOn(MailRule rule, bool on) { rule.IsEnabled = on; MailRules.Shared.Save(rule); }
+
+    internal static void SetStopsOtherRules(MailRule rule, bool stops) { rule.StopsOtherRules = stops; MailRules.Shared.Save(rule); }
+
     static void RebuildRulesList(SettingsWindow window) => window.Refresh();
 
     static void UpdateRuleRow(SettingsWindow window, Border face, int index, Guid id) => RebuildRulesList(window);

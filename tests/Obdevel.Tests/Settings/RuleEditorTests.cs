@@ -1,10 +1,11 @@
 using Obdevel.Platform;
+using Obdevel.Settings;
 using Xunit;
 
 namespace Obdevel.Tests.Settings;
 
 /// <summary>
-/// The rules page's model (MailRules) as its editor drives it: a new rule, an edited copy saved back, a
+/// The rules page's model (MailRules) as its editor drives it: a new rule, the editor's copy saved back, a
 /// duplicate, a drag to another place, a delete, each read back from the saved settings by Reload.
 /// Every test removes the rules it adds, so the names it expects are free.
 /// </summary>
@@ -39,21 +40,21 @@ public class RuleEditorTests
     }
 
     [Fact]
-    public void AnEditedCopySavedIsWhatTheSettingsHoldAndLaterEditsWaitForTheNextSave()
+    public void TheEditorsNameOnAndStopSwitchesAreSavedFromTheCopyItShows()
     {
         var rule = Store.Add(Rule("Invoices", "invoice"));
         try
         {
+            // The editor is handed a copy of the stored rule (Rules()), and its fields call these.
             var shown = Store.Rule(rule.Id)!.Copy();
+            MailRule Saved() { Store.Reload(); return Store.Rule(rule.Id)!; }
             shown.Conditions[0].Value = "receipt";
-            shown.StopsOtherRules = true;
-            Store.Save(shown);
-            shown.Name = "Not saved";
-
-            Store.Reload();
-            var saved = Store.Rule(rule.Id)!;
-            Assert.Equal(("Invoices", "receipt", true), (saved.Name, saved.Conditions[0].Value, saved.StopsOtherRules));
-            Assert.True(saved.IsUsable);
+            SettingsPages.RenameRule(shown, "Receipts");
+            Assert.Equal(("Receipts", "receipt"), (Saved().Name, Saved().Conditions[0].Value));
+            SettingsPages.TurnRuleOn(shown, false);
+            Assert.False(Saved().IsEnabled);
+            SettingsPages.SetStopsOtherRules(shown, true);
+            Assert.True(Saved().StopsOtherRules);
         }
         finally { Remove(rule); }
     }
