@@ -35,6 +35,8 @@ internal static partial class SettingsPages
             })).ToArray();
             return Page(SettingsSection.Rules, RulesEmpty(window), Group("Start From", Card(starters)));
         }
+        // The rule the quick rule's More Options made opens, once.
+        if (store.RequestedId is { } requested) { store.RequestedId = null; selectedRuleId = requested; ResetRuleAI(); }
         if (store.Rule(selectedRuleId) is null) selectedRuleId = rules[0].Id;
         var live = rulesLive = new RuleLive();
         shownRule = store.Rule(selectedRuleId)!.Copy();
@@ -161,10 +163,9 @@ internal static partial class SettingsPages
     // The rules the AI wrote, added and opened in the editor.
     static void EditRules(IEnumerable<MailRule> picked)
     {
-        Guid? first = null;
-        foreach (var rule in picked) first ??= MailRules.Shared.Add(rule).Id;
-        if (first is null) return;
-        selectedRuleId = first;
+        var added = picked.Select(rule => MailRules.Shared.Add(rule)).ToList();
+        if (added.Count == 0) return;
+        selectedRuleId = added[0].Id;
         ResetRuleAI();
         SettingsWindow.Show(SettingsSection.Rules);
     }

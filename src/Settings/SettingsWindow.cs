@@ -41,7 +41,8 @@ sealed class SettingsWindow : Window {
 		open ??= new SettingsWindow();
 		open.Activate();
 		WindowChrome.BringToFront(open.AppWindow, open.hwnd);
-		if (section is { } s) open.Go(new SettingsPage.Section(s));
+		// The page already showing is drawn again, for what changed behind it (rules written with AI).
+		if (section is { } s) { open.RefreshIfShowing(s); open.Go(new SettingsPage.Section(s)); }
 	}
 
 	// Whether a settings window is open, for windows that step aside for it.
