@@ -182,10 +182,10 @@ internal static partial class SettingsPages
                                 // The confirmation reports back through a callback, which does
                                 // nothing unless it is given a settings window.
                                 if (who is not SettingsWindow target) return;
-                                // Hover mode is turned on only if the setting already reads on
+                                // Hover mode is turned on only if the setting still reads off
                                 // when the confirmation returns; otherwise nothing changes and the
                                 // page is not refreshed.
-                                if (SwipeActions.HoverEnabled)
+                                if (!SwipeActions.HoverEnabled)
                                 {
                                     Obdevel.App.Mail.SetHoverMode(true);
                                     target.Refresh();
