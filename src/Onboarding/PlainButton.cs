@@ -91,9 +91,6 @@ internal class PlainButton : Button
     /// <summary>The hand cursor over it.</summary>
     public void HandCursor() => ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.Hand);
 
-    /// <summary>Also runs `draw` on every change of how it stands.</summary>
-    public void OnHover(Action<bool, bool, bool> draw) => Draw += draw;
-
     /// <summary>Paints it again as it stands now.</summary>
     public void Redraw()
     {

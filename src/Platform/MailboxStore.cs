@@ -34,9 +34,6 @@ internal sealed class MailboxStore
 
     public DateTimeOffset? LastChecked(Guid account) => checkedAt.TryGetValue(account, out var at) ? at : null;
 
-    /// <summary>The account's folders as a tree.</summary>
-    public List<FolderNode> Folders(MailAccount account) => MailFolders.Tree(account.Id);
-
     /// <summary>
     /// Lists the account's mailboxes again. A listing already running is joined rather
     /// than started twice; a failure keeps the last list and is told through <see cref="Status"/>.
@@ -96,16 +93,6 @@ internal sealed class MailboxStore
         };
         Keep(account, list);
         Changed?.Invoke(this, account);
-    }
-
-    /// <summary>A folder made here, listed before the next refresh brings it back from the server.</summary>
-    public void Add(MailboxInfo mailbox)
-    {
-        var list = Mailboxes(mailbox.AccountId).ToList();
-        if (list.Any(m => m.Path == mailbox.Path)) return;
-        list.Add(mailbox);
-        Keep(mailbox.AccountId, list);
-        Changed?.Invoke(this, mailbox.AccountId);
     }
 
     /// <summary>An account signing out: its list, status and saved copy go.</summary>

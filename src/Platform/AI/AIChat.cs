@@ -257,8 +257,6 @@ internal sealed class AIChat
     public double Elapsed => RespondingSince is { } since ? (DateTimeOffset.Now - since).TotalSeconds : 0;
     /// <summary>The answer's tokens so far, as the working row shows them.</summary>
     public int ReceivedTokens => LiveOutputTokens;
-    /// <summary>The account questions are answered from; null for all of them.</summary>
-    public static Guid? Scope { get; set; }
     public List<AITool> ExtraTools { get; } = [];
     public event EventHandler Changed;
 

@@ -11,19 +11,6 @@ internal static class ChatAttachments
 
     /// <summary>The extensions the picker opens for.</summary>
     public static readonly string[] Extensions = [".png", ".jpg", ".jpeg", ".gif", ".webp", ".pdf", ".txt"];
-    public static string[] AcceptedTypes => Extensions;
-
-    /// <summary>Whether files may join the ones already there: each of a kind the picker offers, and
-    /// no more than MaxCount in all.</summary>
-    public enum Intake { Allow, NotAccepted, TooMany }
-
-    public static Intake CheckIntake(IReadOnlyList<OutgoingAttachment> adding, IReadOnlyList<OutgoingAttachment> existing)
-        => adding.Count + existing.Count > MaxCount ? Intake.TooMany
-        : adding.All(f => Extensions.Contains(Path.GetExtension(f.Filename).ToLowerInvariant())) ? Intake.Allow : Intake.NotAccepted;
-
-    /// <summary>A picked file with its type named from its extension when the picker gave none.</summary>
-    public static OutgoingAttachment Build(OutgoingAttachment file)
-        => file.MimeType.Length > 0 ? file : file with { MimeType = OutgoingAttachment.TypeFor(file.Filename) };
 
     /// <summary>
     /// A file counts as a picture only by its MIME type starting with "image/", in any case;

@@ -69,9 +69,6 @@ static class ObdevelCLIInstall
 	/// </summary>
 	public enum InstallStatus { NotInstalled, Installed, Elsewhere, Taken }
 
-	/// <summary>Whether the command is in place and points at this install.</summary>
-	public static bool Installed => Status == InstallStatus.Installed;
-
 	/// <summary>Points the command at this store install. Gives back why it couldn't, or null.</summary>
 	public static async Task<string?> Install()
 	{

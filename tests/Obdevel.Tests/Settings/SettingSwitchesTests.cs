@@ -68,7 +68,7 @@ public class SettingSwitchesTests
     public async Task TheCommandLineInstallsAndRemovesItsOwnScriptButNotAnothersFile()
     {
         Assert.Null(await ObdevelCLIInstall.Install());
-        Assert.True(ObdevelCLIInstall.Installed);
+        Assert.Equal(ObdevelCLIInstall.InstallStatus.Installed, ObdevelCLIInstall.Status);
         ObdevelCLIInstall.Remove();
         Assert.Equal(ObdevelCLIInstall.InstallStatus.NotInstalled, ObdevelCLIInstall.Status);
 
