@@ -734,9 +734,9 @@ internal sealed class ReplyMemory
     /// What to put in front of the assistant before it writes: how the person writes, and the past
     /// emails most like this one.
     /// </summary>
-    public string? Notes(string text, IReadOnlyList<string> recipients, Guid? accountId, int examples = 4, int charactersEach = 1200)
+    public string? Notes(string text, IReadOnlyList<string> recipients, Guid? accountId, int? examples = null, int charactersEach = 1200)
     {
-        var matches = Examples(text, recipients, accountId, examples);
+        var matches = Examples(text, recipients, accountId, examples ?? ExampleCount);
 
         // How they write in general, and to the first few recipients.
         var style = new List<string?> { Style(null) }

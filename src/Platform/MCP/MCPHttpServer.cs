@@ -41,9 +41,10 @@ internal sealed class MCPHttpServer : IDisposable
         {
             try
             {
-                // A caller that goes quiet doesn't hold its connection for ever.
+                // A caller that goes quiet doesn't hold its connection for ever; a slow tool gets as long as
+                // the command line and the --mcp bridge wait for it (120 seconds).
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);
-                timeout.CancelAfter(TimeSpan.FromSeconds(30));
+                timeout.CancelAfter(TimeSpan.FromSeconds(120));
                 var stream = client.GetStream();
                 if (await Read(stream, timeout.Token) is not { } request) return;
                 MCPHttpResponse response;
