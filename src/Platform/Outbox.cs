@@ -106,8 +106,8 @@ internal sealed class Outbox
         catch (Exception) { items = []; }
 
         // A timer on the UI thread, so sending and the events it raises run where the
-        // UI can handle them. Without a dispatcher there is no timer.
-        var queue = DispatcherQueue.GetForCurrentThread();
+        // UI can handle them. Without a dispatcher, as off Windows where the tests run, there is no timer.
+        var queue = OperatingSystem.IsWindows() ? DispatcherQueue.GetForCurrentThread() : null;
         if (queue != null)
         {
             timer = queue.CreateTimer();

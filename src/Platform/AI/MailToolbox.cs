@@ -311,14 +311,24 @@ internal sealed class MailToolbox(IReadOnlyList<MailAccount> accounts)
         }, account, body);
     }
 
-    /// <summary>Hands the email to the Outbox: sent now, or at its time when scheduled.</summary>
+    /// <summary>Hands the email to the Outbox: at its time when scheduled; otherwise it waits the Undo Send
+    /// seconds with the banner's Undo, as when the person sends, or goes now when there are none.</summary>
     public Task<string> Send(SendPlan plan)
     {
-        var item = plan.Item;
+        var delay = Outbox.UndoDelay;
+        var item = plan.Item.IsScheduled ? plan.Item : plan.Item with { SendAt = DateTimeOffset.Now.AddSeconds(delay) };
         Outbox.Shared.Add(item);
         var names = string.Join(", ", item.To.Select(a => a.DisplayName));
         if (item.IsScheduled)
             return Task.FromResult($"Scheduled to {names}. It goes from {plan.Account.Email} on {item.SendAt.LocalDateTime.ToString("f", CultureInfo.InvariantCulture)}.");
+        if (delay > 0)
+        {
+            App.ShowBanner("Message sent", () =>
+            {
+                if (Outbox.Shared.Take(item.Id) is { } taken) ComposeWindow.Show(new ComposeRequest.FromOutbox(taken));
+            }, delay);
+            return Task.FromResult($"Waiting to go to {names}. It goes from {plan.Account.Email} with the subject “{item.Subject}” in {delay} seconds, unless the person undoes it.");
+        }
         Outbox.Shared.SendNow(item.Id);
         return Task.FromResult($"Sent to {names}. It went from {plan.Account.Email} with the subject “{item.Subject}”.");
     }

@@ -130,6 +130,18 @@ public class MailToolboxTests
         Assert.Equal("bo@example.com", Assert.Single(plan.Item.To).Email);
     }
 
+    [Fact]
+    public async Task ASendWaitsInTheOutboxForTheUndoDelay()
+    {
+        Outbox.UndoDelay = 10;
+        var plan = await toolbox.PlanSend(new() { ["to"] = "bo@example.com", ["body"] = "Hello" });
+        Assert.StartsWith("Waiting to go to bo@example.com.", await toolbox.Send(plan));
+        var waiting = Assert.Single(Outbox.Shared.Items, i => i.Id == plan.Item.Id);
+        Assert.True(waiting.SendAt > DateTimeOffset.Now.AddSeconds(5));
+        Assert.Null(waiting.Failure);
+        Assert.NotNull(Outbox.Shared.Take(waiting.Id));
+    }
+
     /// <summary>The command line's rendering of an answer (ObdevelCLI.Render), as `obdevel inbox` prints it.</summary>
     static string Render(string json)
         => (string)typeof(ObdevelCLI).GetMethod("Render", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [JsonNode.Parse(json)])!;
