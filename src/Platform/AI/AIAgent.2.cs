@@ -65,7 +65,7 @@ internal static class AIAgent
             try
             {
                 if (AIProviders.IsSubscription(request.Provider))
-                    await LocalCLI.Run(request, tools, context,
+                    await LocalCLI.Run(request, tools, maxRounds, context,
                         emit: e => channel.Writer.TryWrite(e), cancel);
                 else if (tools.Count > 0 && !ScreenshotMode.IsOn)
                     await Run(request, tools, maxRounds, context,
@@ -261,7 +261,7 @@ internal static class AIAgent
     // Runs a tool on the captured context (the UI thread, when there is
     // one). A throw inside a tool comes back as "Error: ..." text for the
     // model rather than failing the loop.
-    static Task<string> OnContext(SynchronizationContext? context, Func<Task<string>> run)
+    internal static Task<string> OnContext(SynchronizationContext? context, Func<Task<string>> run)
     {
         // With no context, a tool that throws isn't turned into "Error: ..." text. The throw ends
         // the loop and reaches the reader through the channel.
@@ -484,7 +484,7 @@ internal static class AIAgent
     // Zero for anything that isn't an integer.
     static int Int(JsonNode? node) => node is JsonValue value && value.TryGetValue<int>(out var number) ? number : 0;
 
-    static Dictionary<string, string>? Arguments(string json)
+    internal static Dictionary<string, string>? Arguments(string json)
     {
         var source = json.Trim();
         // Empty arguments count as a valid call with no arguments, not as a parse failure.

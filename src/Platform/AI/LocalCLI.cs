@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Obdevel.Platform.AI;
 
@@ -9,16 +11,58 @@ namespace Obdevel.Platform.AI;
 /// in on the command's standard input and the answer comes back on its output.</summary>
 internal static class LocalCLI
 {
-    /// <summary>The agent's loop for a subscription. The command runs its own tools, so the mail tools
-    /// aren't handed to it: its answer is the answer, as one round of text.</summary>
-    public static async Task Run(AIRequest request, IReadOnlyList<AITool> tools, SynchronizationContext? context,
+    /// <summary>The agent's loop for a subscription, as AIAgent.Run's for the others: the mail tools are
+    /// described in the conversation, an answer that is only a call is run on the context, and what it
+    /// gives goes into the next round; the last round is told to answer.</summary>
+    public static async Task Run(AIRequest request, IReadOnlyList<AITool> tools, int maxRounds, SynchronizationContext? context,
         Action<AIAgentEvent> emit, CancellationToken cancel)
     {
-        await foreach (var text in Stream(request, cancel)) emit(new AIAgentEvent.Text(0, text));
+        var rounds = new StringBuilder();
+        for (var round = 0; round < maxRounds; round++)
+        {
+            var mayCall = tools.Count > 0 && round < maxRounds - 1;
+            var answer = "";
+            var more = (mayCall ? Described(tools) : rounds.Length > 0 ? "\nNo more tools now: answer with what you have.\n" : "") + rounds;
+            await foreach (var text in Stream(request, cancel, more))
+            {
+                answer = text;
+                // What may be a call isn't shown while it comes.
+                if (!answer.StartsWith('{') && !answer.StartsWith('`')) emit(new AIAgentEvent.Text(round, answer));
+            }
+            if (!mayCall || Call(answer) is not { } call)
+            {
+                emit(new AIAgentEvent.Text(round, answer));
+                return;
+            }
+            var id = Guid.NewGuid().ToString();
+            var arguments = AIAgent.Arguments(call.Arguments);
+            emit(new AIAgentEvent.ToolStarted(id, call.Name, arguments ?? []));
+            var tool = tools.FirstOrDefault(t => t.Name == call.Name);
+            var result = arguments is null ? "Error: the arguments for " + call.Name + " weren't a JSON object, so it wasn't run."
+                : tool is null ? "There's no tool called " + call.Name + "."
+                : await AIAgent.OnContext(context, () => tool.Run(arguments));
+            emit(new AIAgentEvent.ToolFinished(id, call.Name, result));
+            rounds.Append($"You: {answer}\n\nWhat {call.Name} gave:\n{(result.Length > 12_000 ? result[..12_000] : result)}\n\n");
+        }
     }
 
-    /// <summary>The answer so far, once more with each piece the command writes.</summary>
-    public static async IAsyncEnumerable<string> Stream(AIRequest request, [EnumeratorCancellation] CancellationToken cancel)
+    /// <summary>The tools with AITool's own schemas, and how the command calls one.</summary>
+    static string Described(IReadOnlyList<AITool> tools)
+        => "\nTools you can use on the person's mail. To use one, answer with only its call, one line of JSON such as "
+            + "{\"tool\": \"name\", \"arguments\": {\"argument\": \"value\"}}, and nothing else; what it gives comes back to you.\n"
+            + string.Concat(tools.Select(t => $"- {t.Name}: {t.Description} Arguments: {t.Schema().ToJsonString()}\n")) + "\n";
+
+    /// <summary>The tool and arguments of an answer that is only a call, in a code block or not.</summary>
+    static (string Name, string Arguments)? Call(string answer)
+    {
+        var json = answer.Trim('`');
+        if (json.StartsWith("json")) json = json[4..];
+        try { return JsonNode.Parse(json) is JsonObject call && call["tool"] is JsonValue name && name.TryGetValue<string>(out var tool) ? (tool, call["arguments"]?.ToJsonString() ?? "") : null; }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>The answer so far, once more with each piece the command writes; `more` follows the question.</summary>
+    public static async IAsyncEnumerable<string> Stream(AIRequest request, [EnumeratorCancellation] CancellationToken cancel, string more = "")
     {
         var provider = request.Provider;
         var command = AIProviders.Command(provider) ?? throw new AIException(AIException.Kinds.CommandMissing, provider);
@@ -34,7 +78,7 @@ internal static class LocalCLI
         using var process = Process.Start(start) ?? throw new AIException(AIException.Kinds.CommandMissing, provider);
         using var stop = cancel.Register(() => { try { process.Kill(entireProcessTree: true); } catch (Exception) { } });
         var errors = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        await process.StandardInput.WriteAsync(Conversation(request));
+        await process.StandardInput.WriteAsync(Conversation(request) + more);
         process.StandardInput.Close();
 
         var text = new StringBuilder();

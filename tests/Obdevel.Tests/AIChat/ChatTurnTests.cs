@@ -68,6 +68,29 @@ public class ChatTurnTests : IDisposable
     }
 
     [Fact]
+    public async Task Send_ASubscriptionCommandCallsAMailToolAndGetsItsResultInTheNextRound()
+    {
+        // A stand-in for Claude Code's `claude` on the PATH: it asks for list_emails, then answers, keeping what it was sent.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var command = Path.Combine(folder, "claude");
+        File.WriteAllText(command, $"#!/bin/sh\nif [ -e {folder}/asked ]; then cat > {folder}/second; echo 'Ana sent the report.'\n"
+            + $"else touch {folder}/asked; cat > /dev/null; echo '{{\"tool\": \"list_emails\"}}'; fi\n");
+        File.SetUnixFileMode(command, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+        AISettings.Provider = AIProvider.ClaudeCode;
+        try
+        {
+            var answer = await Ask("What came in?");
+            Assert.Null(answer.Error);
+            Assert.Equal("list_emails", Assert.Single(answer.Parts.Single(p => p.Kind == Chat.PartKind.Steps).Steps).Tool);
+            Assert.Equal("Ana sent the report.", answer.Text);
+            Assert.Contains(MailToolbox.EncodeId(report), File.ReadAllText(Path.Combine(folder, "second")));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public async Task Decide_AnApprovedArchiveTakesTheEmailOutOfTheInbox()
     {
         var answer = await Ask($"Tidy up: propose_action action=archive ids={MailToolbox.EncodeId(report)} reason=Read", approve: true);
