@@ -161,29 +161,7 @@ internal static class AIAgent
             foreach (var call in result.Calls)
             {
                 cancel.ThrowIfCancellationRequested();
-                // Unparseable arguments aren't fatal. The model gets an error result telling it to
-                // call again, and every call still receives a result, so the ids stay paired.
-                var arguments = Arguments(call.Arguments.ToString());
-                if (arguments is null)
-                {
-                    // A started event with empty arguments still goes out, so every finished event
-                    // has a matching start.
-                    emit(new AIAgentEvent.ToolStarted(call.Id, call.Name, new Dictionary<string, string>()));
-                    var failed = "Error: the arguments for " + call.Name + " weren't valid JSON, so it wasn't run. Call it again with complete arguments.";
-                    emit(new AIAgentEvent.ToolFinished(call.Id, call.Name, failed));
-                    results.Add((call, failed));
-                    continue;
-                }
-                emit(new AIAgentEvent.ToolStarted(call.Id, call.Name, arguments));
-                // An unknown tool name gets a plain reply rather than failing the round.
-                var tool = tools.FirstOrDefault(t => t.Name == call.Name);
-                var text = tool is null
-                    ? "There's no tool called " + call.Name + "."
-                    : await OnContext(context, () => tool.Run(arguments));
-                emit(new AIAgentEvent.ToolFinished(call.Id, call.Name, text));
-                // Only the copy sent back to the model is capped at 12,000 characters. The
-                // ToolFinished event above carries the full text.
-                results.Add((call, text.Length > 12_000 ? text[..12_000] : text));
+                results.Add((call, await RunCall(tools, call.Id, call.Name, call.Arguments.ToString(), context, emit)));
             }
 
             // The assistant turn echoes back the text it streamed along
@@ -258,10 +236,39 @@ internal static class AIAgent
     // run on the thread pool and a HashSet isn't safe for concurrent use.
     static bool Remember(string model) { lock (ReasoningOff) { return ReasoningOff.Add(model); } }
 
+    // Runs one call the model asked for, between its started and finished events, on the captured
+    // context; what comes back is the text for the model.
+    internal static async Task<string> RunCall(IReadOnlyList<AITool> tools, string id, string name, string json,
+        SynchronizationContext? context, Action<AIAgentEvent> emit)
+    {
+        // Unparseable arguments aren't fatal. The model gets an error result telling it to
+        // call again, and every call still receives a result, so the ids stay paired.
+        var arguments = Arguments(json);
+        if (arguments is null)
+        {
+            // A started event with empty arguments still goes out, so every finished event
+            // has a matching start.
+            emit(new AIAgentEvent.ToolStarted(id, name, new Dictionary<string, string>()));
+            var failed = "Error: the arguments for " + name + " weren't valid JSON, so it wasn't run. Call it again with complete arguments.";
+            emit(new AIAgentEvent.ToolFinished(id, name, failed));
+            return failed;
+        }
+        emit(new AIAgentEvent.ToolStarted(id, name, arguments));
+        // An unknown tool name gets a plain reply rather than failing the round.
+        var tool = tools.FirstOrDefault(t => t.Name == name);
+        var text = tool is null
+            ? "There's no tool called " + name + "."
+            : await OnContext(context, () => tool.Run(arguments));
+        emit(new AIAgentEvent.ToolFinished(id, name, text));
+        // Only the copy sent back to the model is capped at 12,000 characters. The
+        // ToolFinished event above carries the full text.
+        return text.Length > 12_000 ? text[..12_000] : text;
+    }
+
     // Runs a tool on the captured context (the UI thread, when there is
     // one). A throw inside a tool comes back as "Error: ..." text for the
     // model rather than failing the loop.
-    internal static Task<string> OnContext(SynchronizationContext? context, Func<Task<string>> run)
+    static Task<string> OnContext(SynchronizationContext? context, Func<Task<string>> run)
     {
         // With no context, a tool that throws isn't turned into "Error: ..." text. The throw ends
         // the loop and reaches the reader through the channel.
@@ -484,7 +491,7 @@ internal static class AIAgent
     // Zero for anything that isn't an integer.
     static int Int(JsonNode? node) => node is JsonValue value && value.TryGetValue<int>(out var number) ? number : 0;
 
-    internal static Dictionary<string, string>? Arguments(string json)
+    static Dictionary<string, string>? Arguments(string json)
     {
         var source = json.Trim();
         // Empty arguments count as a valid call with no arguments, not as a parse failure.

@@ -34,15 +34,8 @@ internal static class LocalCLI
                 emit(new AIAgentEvent.Text(round, answer));
                 return;
             }
-            var id = Guid.NewGuid().ToString();
-            var arguments = AIAgent.Arguments(call.Arguments);
-            emit(new AIAgentEvent.ToolStarted(id, call.Name, arguments ?? []));
-            var tool = tools.FirstOrDefault(t => t.Name == call.Name);
-            var result = arguments is null ? "Error: the arguments for " + call.Name + " weren't a JSON object, so it wasn't run."
-                : tool is null ? "There's no tool called " + call.Name + "."
-                : await AIAgent.OnContext(context, () => tool.Run(arguments));
-            emit(new AIAgentEvent.ToolFinished(id, call.Name, result));
-            rounds.Append($"You: {answer}\n\nWhat {call.Name} gave:\n{(result.Length > 12_000 ? result[..12_000] : result)}\n\n");
+            var result = await AIAgent.RunCall(tools, Guid.NewGuid().ToString(), call.Name, call.Arguments, context, emit);
+            rounds.Append($"You: {answer}\n\nWhat {call.Name} gave:\n{result}\n\n");
         }
     }
 
