@@ -131,15 +131,17 @@ internal static partial class SettingsPages
         var status = Onboarding.Ui.Text("", 12, color: Onboarding.Ui.Secondary);
         status.TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap;
         status.Margin = new Thickness(14, 0, 14, 10);
-        void RefreshBackupStatus()
+        void RefreshBackupStatus() => status.Text = backupPassword.Length > 0 && backupPassword.Length < 8 ? "At least 8 characters."
+            : backupConfirmation.Length > 0 && backupPassword != backupConfirmation ? "The passwords don't match." : "";
+        // Once it's ready, what is typed is kept where the scheduled backup and the restore dialog read it.
+        void Typed()
         {
-            status.Text = backupPassword.Length > 0 && backupPassword.Length < 8 ? "At least 8 characters."
-                : backupConfirmation.Length > 0 && backupPassword != backupConfirmation ? "The passwords don't match." : "";
-            // Kept once it's ready, where the scheduled backup and the restore dialog read it.
+            RefreshBackupStatus();
             if (backupPassword.Length >= 8 && backupPassword == backupConfirmation) Platform.Keychain.Set(Platform.Backups.BackupLock.PasswordAccount, backupPassword);
+            Platform.Backups.AutoBackup.Shared.Evaluate(force: true);
         }
-        backupPasswordBox.PasswordChanged += delegate { backupPassword = backupPasswordBox.Password; RefreshBackupStatus(); Platform.Backups.AutoBackup.Shared.Evaluate(force: true); };
-        confirmationBox.PasswordChanged += (_, _) => { backupConfirmation = confirmationBox.Password; RefreshBackupStatus(); Platform.Backups.AutoBackup.Shared.Evaluate(force: true); };
+        backupPasswordBox.PasswordChanged += delegate { backupPassword = backupPasswordBox.Password; Typed(); };
+        confirmationBox.PasswordChanged += (_, _) => { backupConfirmation = confirmationBox.Password; Typed(); };
         RefreshBackupStatus();
         var eye = EyeButton(backupIsRevealed, backupIsRevealed ? "Hide password" : "Show password", delegate
         {
