@@ -87,8 +87,7 @@ internal sealed class WorkspaceTabs : UserControl
             isQueued = false;
     }
 
-    private static int Unread(IEnumerable<MailAccount> accounts) => accounts.Sum(a =>
-        MailboxStore.Shared.Mailboxes(a.Id).FirstOrDefault(m => m.Role == MailboxRole.Inbox)?.Unread ?? 0);
+    private static int Unread(IEnumerable<MailAccount> accounts) => accounts.Sum(a => MailRail.InboxUnread(a.Id));
 
     private void Draw()
     {
