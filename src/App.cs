@@ -54,14 +54,14 @@ public sealed class App : Application, IXamlMetadataProvider
         Look.Start();
         _ = Outbox.Shared;
         // Without a licence or a running trial the introduction, whose licence step is the gate, shows instead of the
-        // mail window, and the MCP server isn't started.
+        // mail window, and neither the MCP server nor the inbox watcher is started.
         var hasAccess = LicenseManager.Shared.HasAccess;
         if (!openedForAI) AppSettings.Set(MCPService.QuitByPersonKey, false);
         if (hasAccess) MCPService.Shared.Update();
-        // It starts once the introduction's licence step gives access.
-        else LicenseManager.Shared.Changed += (_, _) => { if (LicenseManager.Shared.HasAccess) MCPService.Shared.Update(); };
+        // They start once the introduction's licence step gives access.
+        else LicenseManager.Shared.Changed += (_, _) => { if (LicenseManager.Shared.HasAccess) { MCPService.Shared.Update(); InboxWatcher.Shared.Start(); } };
         NotificationPermission.Shared.RegisterIfAllowed();
-        InboxWatcher.Shared.Start();
+        if (hasAccess) InboxWatcher.Shared.Start();
         AutoBackup.Shared.Start();
         ReplyMemory.Shared.Start();
         LinkHost.Shared.Start();

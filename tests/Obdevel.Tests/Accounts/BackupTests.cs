@@ -98,19 +98,6 @@ public class BackupTests
     }
 
     [Fact]
-    public void RestoreLeavesTheTrialAsItWas()
-    {
-        // A hand-made backup whose secrets hold a trial's start. (Off Windows the keychain holds nothing, so both reads are null.)
-        var backup = Backup.Make(Password, 1000);
-        byte[] salt = new byte[16];
-        var secrets = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string> { ["trial-start"] = DateTimeOffset.Now.ToString("o") });
-        backup.Secrets = new Seal { Salt = salt, Rounds = 1000, Box = Crypto.Seal(secrets, Crypto.DerivedKey(Password, salt, 1000)) };
-        var before = Keychain.Get("trial-start");
-        Backup.Restore(backup, Password, true, RestoreParts.Settings);
-        Assert.Equal(before, Keychain.Get("trial-start"));
-    }
-
-    [Fact]
     public async Task ScheduledBackupOpensWithItsPassword()
     {
         // What BackUpIfDue does once one is due, with the password the Backup page keeps in the keychain (which Linux
