@@ -263,8 +263,11 @@ static class CalendarUi
     /// <summary>A row that lights up a whole-width translucent well on hover.</summary>
     public static PlainButton HoverRow(FrameworkElement content, Border fill, Action action,
         string help = "", double lit = 0.06)
-        => Button(fill, (hovering, _, _) =>
+    {
+        fill.Child = content;
+        return Button(fill, (hovering, _, _) =>
             fill.Background = Brush(Ui.White(hovering ? lit : 0)), action, help);
+    }
 
     /// <summary>A context-menu entry with one of the calendar's line icons.</summary>
     public static MenuFlyoutItem MenuItem(string title, string? icon, Action action,
