@@ -341,9 +341,11 @@ internal sealed partial class ComposeWindow : Window
         sendButton.Draw?.Invoke(false, false, false);
         DragArea.SetBusy(true);
         var placards = Placards.Start(message);
+        var queued = false;
         try
         {
             await Outbox.Add(account, message);
+            queued = true;
             // If the window closed while the outbox was being written, the rest is skipped. The
             // finally block still stops the placards.
             if (isClosed) return;
@@ -375,6 +377,13 @@ internal sealed partial class ComposeWindow : Window
         }
         catch (Exception error)
         {
+            if (queued)
+            {
+                // The outbox already holds the message, so it stays sent and is not kept as a draft.
+                isFinished = true;
+                if (!isClosed) Close();
+                return;
+            }
             sendButton.Draw?.Invoke(false, false, true);
             DragArea.SetBusy(false);
             // The message did not reach the outbox, so it counts as unsent again and closing keeps
