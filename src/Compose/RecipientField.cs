@@ -75,13 +75,20 @@ internal sealed class RecipientField : UserControl
         {
             DataPackageView content = Clipboard.GetContent();
             if (!content.Contains(StandardDataFormats.Text)) return;
+            // The text is read asynchronously, so the default paste is taken over before reading it.
+            e.Handled = true;
             string paste = await content.GetTextAsync();
             // A single address pastes as ordinary text; only a list containing a separator or a
             // line break is turned into chips here.
-            if (!(paste.Contains(',') || paste.Contains(';') || paste.Contains('\n'))) return;
+            if (!(paste.Contains(',') || paste.Contains(';') || paste.Contains('\n')))
+            {
+                int start = this.box.SelectionStart;
+                this.box.SelectedText = paste;
+                this.box.Select(start + paste.Length, 0);
+                return;
+            }
             // A pasted list of addresses is parsed into chips directly (AddressBook.Parse
             // handles both separators).
-            e.Handled = true;
             // Line breaks become commas so one address per line parses like a comma-separated
             // list.
             Add(AddressBook.Parse(paste.Replace('\n', ',')));
