@@ -157,15 +157,15 @@ internal sealed class MailBodyView : Grid
                  uri.StartsWith("wss:", StringComparison.OrdinalIgnoreCase)))
                 args.Response = core.Environment.CreateWebResourceResponse(null, 403, "Blocked", "");
         };
-        // Navigation away from the message goes to the browser instead of taking over the pane.
+        // Navigation the reader starts away from the message goes to the browser instead of taking over the pane.
         core.NavigationStarting += (_, args) =>
         {
             if (args.Uri.StartsWith($"https://{Host}/", StringComparison.OrdinalIgnoreCase) ||
                 args.Uri.StartsWith("about:", StringComparison.Ordinal)) return;
             args.Cancel = true;
-            OpenLink(args.Uri);
+            if (args.IsUserInitiated) OpenLink(args.Uri);
         };
-        core.NewWindowRequested += (_, args) => { args.Handled = true; OpenLink(args.Uri); };
+        core.NewWindowRequested += (_, args) => { args.Handled = true; if (args.IsUserInitiated) OpenLink(args.Uri); };
         core.WebMessageReceived += (_, args) => OnMessage(args.WebMessageAsJson);
 
         const string fit = """
