@@ -415,7 +415,7 @@ internal static class WorkspaceEditor
             // The current pick is read before the items are cleared, so it survives a rebuild. The
             // stored sending account is only a fallback while nothing is selected, which is the
             // case on the first fill.
-            Guid? selected = (sender.SelectedItem as ComboBoxItem)?.Tag as Guid? ?? group?.SendingAccountId;
+            Guid? selected = sender.SelectedItem is ComboBoxItem current ? current.Tag as Guid? : group?.SendingAccountId;
 
             sender.Items.Clear();
             sender.Items.Add(new ComboBoxItem
