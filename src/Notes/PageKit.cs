@@ -362,16 +362,17 @@ internal static class PageKit
     {
         try
         {
-            // Creates the folder on first save. A bare file name with no directory makes this
-            // throw, and the catch below then drops the save.
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+            // Creates the folder on first save. A bare file name has no directory part to
+            // create, and is written where it stands.
+            var folder = System.IO.Path.GetDirectoryName(file);
+            if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
             var temporary = file + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(value, Json));
             // Overwrites the target in one move. If the write fails before this point, the old
             // file is left as it was.
             File.Move(temporary, file, true);
         }
-        catch (Exception) { }
+        catch (Exception error) { App.ShowBanner("Couldn't save your changes: " + error.Message); }
     }
 
     // The Reminders accent.
