@@ -40,6 +40,7 @@ internal sealed record BackupFileInfo(
                 !root.TryGetProperty("appVersion", out var appVersion) ||
                 appVersion.ValueKind != JsonValueKind.String ||
                 !root.TryGetProperty("created", out var createdProperty) ||
+                createdProperty.ValueKind != JsonValueKind.String ||
                 !createdProperty.TryGetDateTimeOffset(out var created))
             {
                 throw new BackupException(BackupException.Unreadable);
@@ -48,6 +49,7 @@ internal sealed record BackupFileInfo(
             // A missing or non-integer format counts as 1, so older files without the field still
             // read.
             int format = root.TryGetProperty("format", out var formatProperty) &&
+                formatProperty.ValueKind == JsonValueKind.Number &&
                 formatProperty.TryGetInt32(out var value) ? value : 1;
 
             // The locked shape is checked first: a file having both box and byPassword is read as

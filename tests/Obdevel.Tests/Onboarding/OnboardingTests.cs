@@ -30,4 +30,15 @@ public class OnboardingTests
         var problem = Assert.Throws<BackupException>(() => BackupFileInfo.Read(Encoding.UTF8.GetBytes("{not json")));
         Assert.Equal(BackupException.Unreadable, problem.Message);
     }
+
+    [Fact]
+    public void AFormatThatIsNotANumberCountsAsOneAndADateThatIsNotTextIsUnreadable()
+    {
+        var info = BackupFileInfo.Read(Encoding.UTF8.GetBytes(
+            """{"appVersion":"1.2","created":"2024-05-01T10:00:00Z","format":"2","accounts":[],"settings":{}}"""));
+        Assert.False(info.IsLocked);
+        var problem = Assert.Throws<BackupException>(() => BackupFileInfo.Read(Encoding.UTF8.GetBytes(
+            """{"appVersion":"1.2","created":20240501,"accounts":[],"settings":{}}""")));
+        Assert.Equal(BackupException.Unreadable, problem.Message);
+    }
 }
