@@ -1096,9 +1096,9 @@ internal sealed class ContactsPage : UserControl
         var position = Ordered.FindIndex(p => p.Id == person.Id);
         try
         {
-            // The edit session is dropped before deleting, so no editor is left for a card that is
-            // gone.
-            editing = null;
+            // An edit session of this person is dropped before deleting, so no editor is left for a
+            // card that is gone.
+            if (editing?.PreviousID == person.Id) editing = null;
             var wasSelected = selectedID == person.Id;
             book.Delete(person);
             if (wasSelected)
