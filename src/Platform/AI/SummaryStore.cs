@@ -35,7 +35,9 @@ internal static class SummaryStore
         all.Remove(key);
         // The key is removed and then added back, which moves it to the newest position. The
         // trimming below relies on keys enumerating in the order they were added, which Dictionary
-        // only keeps while nothing has been removed.
+        // only keeps while nothing has been removed since it was built, so it is copied first:
+        // the copy packs the entries together in order and leaves no freed slot to reuse.
+        summaries = all = new Dictionary<string, string>(all);
         all[key] = summary;
         while (all.Count > Limit)
             all.Remove(all.Keys.First());
