@@ -211,7 +211,7 @@ namespace Obdevel.Platform.Backups
                     // Only the first message has a 20-second limit, so a connection that never
                     // proves it holds the code can't hold this PC for long. Later reads have no
                     // time limit.
-                    if (!DeviceMove.Open(await Receive(stream, timeout.Token), code).AsSpan().SequenceEqual(DeviceMove.Hello))
+                    if (!DeviceMove.Open(await ReceiveAtMost(stream, DeviceMove.Seal(DeviceMove.Hello, code).Length, timeout.Token), code).AsSpan().SequenceEqual(DeviceMove.Hello))
                         throw new BackupException(DeviceMove.WrongCode);
                     if (!await OnUi(() =>
                     {
@@ -318,6 +318,16 @@ namespace Obdevel.Platform.Backups
             if (length > DeviceMove.MaxSize) throw new BackupException(DeviceMove.TooLarge);
             // A zero length returns an empty array without reading. The cast to int is safe
             // because length is at most MaxSize.
+            return length == 0 ? Array.Empty<byte>() : await Read(stream, (int)length, token);
+        }
+
+        /// <summary>
+        /// A message announced as longer than limit is refused before any of it is read.
+        /// </summary>
+        private static async Task<byte[]> ReceiveAtMost(System.Net.Sockets.NetworkStream stream, int limit, System.Threading.CancellationToken token)
+        {
+            var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(await Read(stream, 4, token));
+            if (length > limit) throw new BackupException(DeviceMove.WrongCode);
             return length == 0 ? Array.Empty<byte>() : await Read(stream, (int)length, token);
         }
 
