@@ -27,6 +27,7 @@ internal sealed class EventReminders
     /// </summary>
     readonly HashSet<string> reminded = new();
     DispatcherQueueTimer? refresh, timer;
+    Windows.Foundation.TypedEventHandler<DispatcherQueueTimer, object>? tick;
     DispatcherQueue? dispatcher;
 
     EventReminders() { }
@@ -75,10 +76,11 @@ internal sealed class EventReminders
         timer ??= dispatcher.CreateTimer();
         timer.IsRepeating = false;
         timer.Interval = wait > TimeSpan.Zero ? wait : TimeSpan.FromMilliseconds(10);
-        // The handler is removed before it is added, so repeated reschedules never stack several
+        // The previous handler is removed before the new one is added, so repeated reschedules never stack several
         // handlers on the reused timer.
-        timer.Tick -= OnTick;
-        timer.Tick += OnTick;
+        if (tick != null) timer.Tick -= tick;
+        tick = OnTick;
+        timer.Tick += tick;
         timer.Start();
 
         void OnTick(DispatcherQueueTimer sender, object args)
