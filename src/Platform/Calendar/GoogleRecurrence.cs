@@ -29,8 +29,9 @@ internal static class GoogleRecurrence
 
     /// <summary>The second half, which owns what the first one loses.</summary>
     public static List<string> Continuing(IEnumerable<string> lines, int countBefore) =>
-        lines.Select(RuleParts).Where(p => p is not null)
-            .Select(parts => Rule(parts!.Select(part =>
+        lines.Where(line => !line.StartsWith("RDATE", StringComparison.OrdinalIgnoreCase))
+            .Select(line => RuleParts(line) is not { } parts ? line
+            : Rule(parts.Select(part =>
             {
                 // The slice from index 6 assumes "COUNT=" is exactly six characters. A COUNT that
                 // fails to parse is kept as it is.

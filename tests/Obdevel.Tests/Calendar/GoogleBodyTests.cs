@@ -67,4 +67,9 @@ public class GoogleBodyTests
     [Fact]
     public void NewEventId_IsTwentySixBase32HexLetters()
         => Assert.Matches("^[0-9a-v]{26}$", GoogleCalendar.NewEventId());
+
+    [Fact]
+    public void Continuing_KeepsTheExcludedDates()
+        => Assert.Equal(new[] { "RRULE:FREQ=DAILY;COUNT=6", "EXDATE:20250610T090000Z" },
+            GoogleRecurrence.Continuing(new[] { "RRULE:FREQ=DAILY;COUNT=10", "EXDATE:20250610T090000Z" }, 4));
 }
