@@ -55,6 +55,7 @@ internal sealed class LocalCalendar
     public event EventHandler? Changed;
     private readonly string file = Path.Combine(AppSettings.Folder, "Calendar", "events.json");
     private Stored stored = new();
+    private bool unreadable;
     private LocalCalendar() => Load();
     public IReadOnlyList<LocalCalendarInfo> Calendars => stored.Calendars;
     public string DefaultCalendarId =>
@@ -62,20 +63,22 @@ internal sealed class LocalCalendar
     public LocalCalendarInfo Calendar(string? id) => stored.Calendars.FirstOrDefault(c => c.Id == id) ?? stored.Calendars[0];
     internal void Reload()
     {
-        stored = new(); Load(); Changed?.Invoke(this, EventArgs.Empty);
+        stored = new(); unreadable = false; Load(); Changed?.Invoke(this, EventArgs.Empty);
     }
     private void Load()
     {
         try
         {
             // A missing or unreadable file is left as an empty store. The default calendar is then
-            // added below, so a damaged file starts a fresh calendar.
+            // added below, so a damaged file starts a fresh calendar. The damaged file is copied
+            // aside before the next save replaces it.
             if (File.Exists(file) &&
                 JsonSerializer.Deserialize<Stored>(File.ReadAllText(file), Json) is { } loaded)
                 stored = loaded;
         }
         catch (Exception)
         {
+            unreadable = true;
         }
         if (stored.Calendars.Count == 0)
             stored.Calendars.Add(new() { Id = Guid.NewGuid().ToString("N"), Title = "Calendar", Color = "#63da38" });
@@ -93,6 +96,9 @@ internal sealed class LocalCalendar
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             // The data is written to a temporary file first, then moved over the real one, so an
             // interrupted write does not leave events.json half written.
+            if (unreadable && File.Exists(file))
+                File.Copy(file, file + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false);
+            unreadable = false;
             var temporary = file + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(stored, Json));
             File.Move(temporary, file, true);

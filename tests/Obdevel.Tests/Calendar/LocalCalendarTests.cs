@@ -105,4 +105,15 @@ public class LocalCalendarTests
         Assert.False(Store.Import(invite));
         Assert.Equal(3, CalendarStore.Occurrences(Entries(invite.Uid), invite.Start.AddDays(-1), invite.Start.AddDays(30)).Count);
     }
+
+    [Fact]
+    public void Reload_KeepsADamagedFileAsideForTheNextSave()
+    {
+        var file = Path.Combine(Obdevel.Platform.AppSettings.Folder, "Calendar", "events.json");
+        Create("Kept", 3);
+        File.AppendAllText(file, "}");
+        Store.Reload();
+        Create("After", 4);
+        Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(file)!, "events.json.*.bak"), bak => File.ReadAllText(bak).Contains("\"Kept\""));
+    }
 }
