@@ -489,6 +489,9 @@ internal sealed class EmailTemplates
         }
         catch (Exception)
         {
+            // A template that couldn't be kept is said so, not announced as saved.
+            App.ShowBanner("Couldn't save the template.");
+            return;
         }
 
         // Move writes quietly and raises Changed itself once at the end, instead of once per
