@@ -214,12 +214,12 @@ internal static partial class Invites
 
         for (; day <= last; day = day.AddDays(1))
         {
-            // Counted from the first occurrence's local date, so with INTERVAL=2 a weekly event
-            // falls in weeks 0, 2, 4 after it; days 14 to 20 are due, days 7 to 13 are not.
+            // Days are counted from the first occurrence's local date and weeks from the Monday of
+            // its week, so with INTERVAL=2 a weekly event falls in calendar weeks 0, 2, 4 from it.
             int stepDays = (day - first.Date).Days;
             bool due = invite.Frequency == "DAILY"
                 ? stepDays % invite.Interval == 0
-                : stepDays / 7 % invite.Interval == 0
+                : (stepDays + ((int)first.DayOfWeek + 6) % 7) / 7 % invite.Interval == 0
                   && (invite.Days ?? [Code(first.DayOfWeek)]).Contains(Code(day.DayOfWeek));
             if (!due) continue;
 

@@ -167,6 +167,17 @@ public class MailCoreTests
     }
 
     [Fact]
+    public void FortnightlyInviteFromAMidweekStartKeepsToCalendarWeeks()
+    {
+        var start = new DateTimeOffset(2026, 6, 3, 9, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 6, 3, 9, 0, 0)));
+        var ics = "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:review@example.org\r\nSUMMARY:Review\r\nDTSTART:" +
+                  start.UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'") + "\r\nRRULE:FREQ=WEEKLY;INTERVAL=2;BYDAY=MO,WE\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var days = Invites.Between([Invites.Parse(ics, "me@example.org")], start.AddDays(-1), start.AddDays(15)).Select(o => (o.Start - start).Days).ToList();
+        // The Wednesday it starts, then Monday and Wednesday two weeks on; nothing in the week between.
+        Assert.Equal([0, 12, 14], days);
+    }
+
+    [Fact]
     public void CancelledInviteLeavesTheCalendar()
     {
         var ics = "BEGIN:VCALENDAR\r\nMETHOD:CANCEL\r\nBEGIN:VEVENT\r\nUID:x@example.org\r\nSUMMARY:Review\r\n" +
