@@ -99,6 +99,13 @@ internal static class MCPClients
     /// </summary>
     static string Read(MCPClient client) { try { return File.Exists(client.ConfigPath()) ? File.ReadAllText(client.ConfigPath()) : ""; } catch { return ""; } }
 
+    // For writes: a missing file is empty text, but an unreadable one stops the write so its contents are kept.
+    static string ReadForWrite(MCPClient client) {
+        var path = client.ConfigPath();
+        try { return File.Exists(path) ? File.ReadAllText(path) : ""; }
+        catch { throw new ConfigException($"{Path.GetFileName(path)} couldn't be read, so it wasn't changed. Set it up by hand instead."); }
+    }
+
     static JsonObject? JsonEntry(MCPClient client) {
         // Parses without the comment and trailing-comma options WriteJson uses, so a file with
         // those reads as having no entry here.
@@ -126,7 +133,7 @@ internal static class MCPClients
     // The shape each client actually reads: "mcpServers" keyed by server name, plus anything else already in the file.
     static void WriteJson(MCPClient client, Action<JsonObject> change) {
         var path = client.ConfigPath();
-        var text = Read(client);
+        var text = ReadForWrite(client);
 
         JsonObject root;
         // An empty or whitespace-only file starts from an empty object instead of failing to
@@ -158,7 +165,7 @@ internal static class MCPClients
         var path = client.ConfigPath();
         // Any existing Obdevel section is dropped first, so adding rewrites it in place of a
         // duplicate and removing just skips the re-add.
-        var lines = RemovingTomlSection(Read(client));
+        var lines = RemovingTomlSection(ReadForWrite(client));
 
         if (adding) {
             while (lines.Count > 0 && lines[^1].Trim().Length == 0) lines.RemoveAt(lines.Count - 1);
