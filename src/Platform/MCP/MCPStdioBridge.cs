@@ -124,9 +124,14 @@ internal static class MCPStdioBridge
                 _ => (Outcome.Refused, answer), // the engine refused what it was given — its answer is passed on as the error
             };
         }
+        catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException)
+        {
+            // The engine was reached but took longer than 120 seconds, so the line isn't sent again.
+            return (Outcome.Refused, "Obdevel.email took too long to answer. Try again.");
+        }
         catch
         {
-            // Every failure, including the 120-second timeout, counts as unreachable, which may
+            // Every other failure counts as unreachable, which may
             // lead to opening the app.
             return (Outcome.Unreachable, "");
         }
