@@ -117,7 +117,7 @@ internal sealed partial class MailRules
         // One past the highest Position, not Count, because Delete leaves gaps in the numbering.
         rule.Position = all.Count == 0 ? 0 : all.Max( r => r.Position ) + 1;
 
-        all.Add( rule );
+        all.Add( rule.Copy() );
         Write();
         return rule;
     }

@@ -60,6 +60,20 @@ public class RuleEditorTests
     }
 
     [Fact]
+    public void AnAddedRuleEditedAndSavedKeepsTheEdit()
+    {
+        var rule = Store.Add(Rule("Invoices", "invoice"));
+        try
+        {
+            rule.Name = "Receipts";
+            Store.Save(rule);
+            Store.Reload();
+            Assert.Equal("Receipts", Store.Rule(rule.Id)!.Name);
+        }
+        finally { Remove(rule); }
+    }
+
+    [Fact]
     public void ADeletedRuleIsGoneAfterReload()
     {
         var rule = Store.Add(Rule("Old", "old"));
