@@ -218,7 +218,7 @@ sealed partial class MimeMessage
         var parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var parts = SplitParameters(value);
         var type = parts.Count > 0 ? parts[0].Trim().ToLowerInvariant() : "";
-        var fragments = new SortedDictionary<int, string>();
+        var fragments = new SortedDictionary<int, (string Value, bool Coded)>();
         string fragmentName = null;
         foreach (var part in parts.Skip(1))
         {
@@ -244,7 +244,7 @@ sealed partial class MimeMessage
                 var coded = section.Groups[3].Success || !section.Groups[2].Success;
                 // The SortedDictionary orders sections by number, so "name*1" before "name*0" in
                 // the header still joins as 0 then 1.
-                fragments[number] = coded ? Rfc2231Decode(raw) : raw;
+                fragments[number] = (raw, coded);
             }
             else
             {
@@ -253,7 +253,15 @@ sealed partial class MimeMessage
             }
         }
         if (fragmentName != null)
-            parameters[fragmentName] = string.Concat(fragments.Values);
+        {
+            // Coded sections are joined before decoding, so the first section's charset applies
+            // throughout and multibyte characters may span sections.
+            var anyCoded = fragments.Values.Any(f => f.Coded);
+            parameters[fragmentName] = !anyCoded
+                ? string.Concat(fragments.Values.Select(f => f.Value))
+                : Rfc2231Decode((fragments.TryGetValue(0, out var head) && head.Coded ? "" : "utf-8''") +
+                    string.Concat(fragments.Values.Select(f => f.Coded ? f.Value : f.Value.Replace("%", "%25"))));
+        }
         return (type, parameters);
     }
 

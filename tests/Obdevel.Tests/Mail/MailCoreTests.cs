@@ -248,4 +248,12 @@ public class MailCoreTests
         Assert.False(store.IsQuiet(other));
         store.Ungroup(second);
     }
+
+    [Fact]
+    public void AFilenameInCodedSectionsIsDecodedWithTheFirstSectionsCharset()
+    {
+        var raw = "Content-Type: application/pdf\r\n" +
+                  "Content-Disposition: attachment; filename*0*=iso-8859-1''Men%FC%20; filename*1*=d%E9jeuner.pdf\r\n\r\n%PDF\r\n";
+        Assert.Equal("Menü déjeuner.pdf", Assert.Single(MimeMessage.Parse(Encoding.ASCII.GetBytes(raw)).Attachments).Filename);
+    }
 }
