@@ -44,7 +44,7 @@ internal static partial class RuleEngine
             var judged = await Judgements(records, rules, bodies,
                 deadline: DateTimeOffset.Now + NewMailJudgingTime);
 
-            var plans = records.Select(r => PlanFor(r, rules, bodies.GetValueOrDefault(r.Uid), judged.GetValueOrDefault(r.Uid), sendingMail: true))
+            var plans = records.Select(r => PlanFor(r, rules, bodies.GetValueOrDefault(r.Uid), judged.GetValueOrDefault((r.AccountId, r.Uid)), sendingMail: true))
                                .OfType<Plan>().ToList();
             if (plans.Count == 0) return Outcome.None;
 
@@ -127,7 +127,7 @@ internal static partial class RuleEngine
             // No bodies are fetched here, so existing mail is judged on what MessageSummary
             // carries.
             var judged = await Judgements(candidates, [rule], new Dictionary<long, string>());
-            plans = candidates.Select(m => PlanFor(m, [rule], null, judged.GetValueOrDefault(m.Uid), sendingMail: false))
+            plans = candidates.Select(m => PlanFor(m, [rule], null, judged.GetValueOrDefault((m.AccountId, m.Uid)), sendingMail: false))
                               .OfType<Plan>().ToList();
         }
         else
@@ -656,11 +656,13 @@ internal static partial class RuleEngine
     /// message it flatly refused to answer has no entry, so a rule leaves it where
     /// it is rather than guessing. A deadline stops judging where it is - what came
     /// back stays, and the rest is not asked after all; only new mail has one.</summary>
-    static async Task<Dictionary<long, Dictionary<string, bool>>> Judgements(
+    static async Task<Dictionary<(Guid, long), Dictionary<string, bool>>> Judgements(
         List<MessageSummary> records, List<MailRule> rules, Dictionary<long, string> bodies,
         DateTimeOffset? deadline = null)
     {
-        var judged = new Dictionary<long, Dictionary<string, bool>>();
+        // UIDs only mean something inside one account's folder, so answers are kept under the
+        // account's id as well.
+        var judged = new Dictionary<(Guid, long), Dictionary<string, bool>>();
         // With no AI rule, or when the AI can't be used right now, no judgements come back, and
         // every AI condition stays unmatched.
         if (!rules.Any(r => r.UsesAI) || RuleAI.JudgeProblem() is not null) return judged;
@@ -692,7 +694,7 @@ internal static partial class RuleEngine
                     for (var i = 0; i < chunk.Length && i < answers.Count; i++)
                         if (answers[i] is { } answer)
                         {
-                            if (!judged.TryGetValue(chunk[i].Uid, out var per)) judged[chunk[i].Uid] = per = [];
+                            if (!judged.TryGetValue((chunk[i].AccountId, chunk[i].Uid), out var per)) judged[(chunk[i].AccountId, chunk[i].Uid)] = per = [];
                             per[description] = answer;
                         }
                 }
