@@ -299,7 +299,7 @@ internal static partial class SettingsPages
         };
         // The whole card is the click target, and Stretch on both the card and its content lets
         // both cards fill their equal star columns at the same height.
-        var control = new Onboarding.PlainButton(enabled: false)
+        var control = new Onboarding.PlainButton(enabled: true)
         {
             Content = cardBorder,
             HorizontalAlignment = HorizontalAlignment.Stretch,
