@@ -83,12 +83,13 @@ internal static partial class SettingsPages
         var alertDetail = Detail(AccountAlerts.Detail(AccountAlerts.Mode(account.Id)));
         alerts.SelectionChanged += (_, _) =>
         {
-            // The default entry has a null Tag and fails this pattern, so choosing it sets no mode
-            // and leaves the detail text as it was.
-            if (alerts.SelectedItem is ComboBoxItem { Tag: AlertMode mode })
+            // The default entry has a null Tag, and choosing it clears the stored choice, so the
+            // default for the account's position in the list applies again.
+            if (alerts.SelectedItem is ComboBoxItem entry)
             {
-                AccountAlerts.SetMode(account.Id, mode);
-                alertDetail.Text = AccountAlerts.Detail(mode);
+                var mode = entry.Tag as AlertMode?;
+                AppSettings.SetString($"alerts.{account.Id:N}", mode?.ToString());
+                alertDetail.Text = AccountAlerts.Detail(mode ?? AccountAlerts.DefaultMode(all.ToList().FindIndex(a => a.Id == account.Id)));
             }
         };
 
