@@ -206,9 +206,9 @@ internal static partial class SettingsPages
             System.Action save = () => { var key = field.Password.Trim(); if (key.Length > 0) { Platform.AI.EmailClassifier.SetCustomApiKey(key); window.Refresh(); } };
             field.KeyDown += (_, e) => { if (e.Key is Windows.System.VirtualKey.Enter) { save(); e.Handled = true; }};
 
-            var serverUrl = InLine(
-                $"{baseUrl!.GetLeftPart(UriPartial.Authority)}/v1",
-                baseUrl!.GetLeftPart(UriPartial.Authority));
+            var serverUrl = baseUrl is null ? (FrameworkElement)InLine("Not set yet.") : InLine(
+                $"{baseUrl.GetLeftPart(UriPartial.Authority)}/v1",
+                baseUrl.GetLeftPart(UriPartial.Authority));
             var items = new StackPanel { Spacing = 12, Children = { PageItems([new TextBlock { Text = "Set up", Foreground = Secondary, FontSize = 12, Margin = new Thickness(2, 2, 2, 6) },
                 Titled("Name", new TextBox { Text = EmailClassifier.CustomName, PlaceholderText = "Provider name", MaxLength = 120, MinWidth = 180 }), Titled("API key", field), Titled("Model", model),
                 Titled("Server", serverUrl), new TextBlock { Text = "The OpenAI API path /v1/chat/completions is added after the Server.", Foreground = Secondary, FontSize = 10.5, Margin = new Thickness(2, -2, 0, 2), TextWrapping = TextWrapping.Wrap }]) } };
@@ -243,7 +243,7 @@ internal static partial class SettingsPages
 
         // Preset base URLs are normalized before they are compared with the stored URL. Otherwise
         // only the custom server's authority is shown.
-        var details = PageItems([Titled("Model:", model), CustomAI.Presets.FirstOrDefault(p => CustomAI.Normalized(p.BaseUrl) == baseUrl) is { } preset ? Wrapped($"Server: {preset.Name}") : Wrapped($"Custom server is {baseUrl!.GetLeftPart(UriPartial.Authority)}")]);
+        var details = PageItems([Titled("Model:", model), CustomAI.Presets.FirstOrDefault(p => CustomAI.Normalized(p.BaseUrl) == baseUrl) is { } preset ? Wrapped($"Server: {preset.Name}") : Wrapped($"Custom server is {baseUrl?.GetLeftPart(UriPartial.Authority) ?? "not set yet"}")]);
         return new() { Header = new StackPanel { Spacing = 12, Children = { new TextBlock { Text = EmailClassifier.CustomApiKey is null ? "Provider API key" : "Your API key is saved away.", Foreground = EmailClassifier.CustomApiKey is null ? Couldnt : Accent, FontWeight = FontWeights.SemiBold }, details, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new PlainButton { Content = "Models...", Flyout = models, IsEnabled = classifierCustomModels.Count > 0 }, Button("Test", Test), Button("Remove Key", () => { Platform.AI.EmailClassifier.SetCustomApiKey(null); window.Refresh(); }), InLine(EmailClassifier.CustomApiKey is null ? "Provide API key" : classifierCustomStatus ?? (classifierCustomModels.Count == 0 ? "The custom API isn't set up yet." : $"✓ Connected · {classifierCustomModels.Count} models"), EmailClassifier.CustomApiKey is null ? Couldnt : classifierCustomFailed ? Couldnt : classifierCustomStatus?.StartsWith("checking") is true ? Secondary : Accent, spacing: 12) } } } }, ContentAlignment = ContentAlignment.Vertical };
     }
     #endregion
