@@ -50,6 +50,7 @@ internal static partial class SettingsPages
                 // matching the row it was made for.
                 var move = Button("▲", () =>
                 {
+                    ApplyNames();
                     (groups[at], groups[at - 1]) = (groups[at - 1], groups[at]);
                     Rebuild();
                 }, noLook: true);
@@ -59,6 +60,7 @@ internal static partial class SettingsPages
                 move.IsEnabled = at > 0;
                 var moveDown = Button("▼", () =>
                 {
+                    ApplyNames();
                     (groups[at], groups[at + 1]) = (groups[at + 1], groups[at]);
                     Rebuild();
                 }, noLook: true);
@@ -66,6 +68,7 @@ internal static partial class SettingsPages
                 moveDown.IsEnabled = at < groups.Count - 1;
                 var remove = TextButton("Remove", () =>
                 {
+                    ApplyNames();
                     groups.RemoveAt(at);
                     Rebuild();
                 }, Onboarding.Ui.Red);
@@ -157,7 +160,12 @@ internal static partial class SettingsPages
         {
             // Relies on names, descriptions and keywords lining up with groups by index, which
             // Rebuild keeps true.
-            for (int i = 0; i < groups.Count; i++) groups[i].Name = names[i].Text;
+            for (int i = 0; i < groups.Count; i++)
+            {
+                groups[i].Name = names[i].Text;
+                groups[i].Description = descriptions[i].Text;
+                groups[i].Keywords = keywords[i].Text;
+            }
         }
 
         // Trims descriptions and tidies keywords before saving. For example, " Invoice, invoice ,,
@@ -179,7 +187,7 @@ internal static partial class SettingsPages
         }
 
         // Checks the limit again, even though UpdateState disables the button at the limit.
-        add = Button("Add Group", () => { if (groups.Count < TriageGroup.MaximumGroups) { groups.Add(new TriageGroup { Name = "New Group", Description = "" }); Rebuild(); } });
+        add = Button("Add Group", () => { if (groups.Count < TriageGroup.MaximumGroups) { ApplyNames(); groups.Add(new TriageGroup { Name = "New Group", Description = "" }); Rebuild(); } });
         // Copies each default into a new object, so later edits to the list never change
         // TriageGroup.Default itself.
         restore = Button("Restore Defaults", () => { groups = TriageGroup.Default.Select(g => new TriageGroup { Id = g.Id, Name = g.Name, Description = g.Description, Keywords = g.Keywords, AutoMove = g.AutoMove }).ToList(); Rebuild(); });
