@@ -383,12 +383,15 @@ static partial class SettingsPages
         // by the caller.
         async void Install()
         {
-            // A copy from elsewhere is removed before this one is installed.
-            if (install == Obdevel.Platform.CLI.ObdevelCLIInstall.InstallStatus.Elsewhere)
-                ObdevelCLIInstall.Remove();
             // Install gives back a failure description or null, and null clears the error.
             // Out-of-memory errors are not caught.
-            try { cliInstallError = await ObdevelCLIInstall.Install() is { } failure ? Filled(failure, "It couldn't be installed", ".") : null; }
+            try
+            {
+                // A copy from elsewhere is removed before this one is installed.
+                if (install == Obdevel.Platform.CLI.ObdevelCLIInstall.InstallStatus.Elsewhere)
+                    ObdevelCLIInstall.Remove();
+                cliInstallError = await ObdevelCLIInstall.Install() is { } failure ? Filled(failure, "It couldn't be installed", ".") : null;
+            }
             catch (Exception error) when (error is not OutOfMemoryException) { cliInstallError = $"It couldn't be installed: {error.Message}"; }
             window.Refresh();
         }
