@@ -37,6 +37,8 @@ internal sealed class SignatureEditorView : Grid
     private readonly StackPanel stack = new() { Spacing = 8 };
     private RichEditBox? editor;
     private TextBox? htmlBox;
+    /// What the HTML box held when it was opened, so a box left as it was isn't saved.
+    private string? htmlShown;
     private readonly SignatureText text = new();
     /// <summary>
     /// The save waits 400 ms after the last change, so a burst of typing is written once.
@@ -113,13 +115,14 @@ internal sealed class SignatureEditorView : Grid
         // Laying the text out is what takes it out of the editor; doing so while it is still
         // being put there saves away nothing at all.
         if (isLoadingEditor) return;
-        // In HTML mode the box's text is saved even when it is empty; whitespace-only HTML is
-        // stored with no styled pieces.
+        // In HTML mode the box's text is saved even when it is empty, unless a styled signature's
+        // box is left as it opened; whitespace-only HTML is stored with no styled pieces.
         if (showsHtml && htmlBox is not null)
         {
             // The box's own text, not the signature's stored HTML, so what was being typed
             // there last is what's kept rather than the last version that was saved.
             var html = htmlBox.Text;
+            if (Selected.Html is null && html == htmlShown) return;
             Signatures.SaveHtml(html, account.Id, Selected.Id,
                 string.IsNullOrWhiteSpace(html) ? null : SignatureHtml.Pieces(html));
         }
@@ -447,6 +450,7 @@ internal sealed class SignatureEditorView : Grid
                 Margin = new Thickness(6),
             };
             ScrollViewer.SetVerticalScrollBarVisibility(htmlBox, ScrollBarVisibility.Auto);
+            htmlShown = htmlBox.Text;
             AutomationProperties.SetName(htmlBox, "HTML of " + Selected.Title + " for " + account.Email);   // The name alone repeats on every tab
 
             var label = Ui.Text("", 1);          // Keeps the toggles over to one side
