@@ -113,9 +113,9 @@ internal static class SignatureLayoutsDialog
             if (picture != null)
             {
                 var image = new BitmapImage();
-                // The stream is disposed when this method returns, while SetSourceAsync has not
-                // been awaited.
-                using var stream = new System.IO.MemoryStream(picture);
+                // The stream is left open, since SetSourceAsync is not awaited and reads it after
+                // this method returns; it holds only managed memory.
+                var stream = new System.IO.MemoryStream(picture);
                 _ = image.SetSourceAsync(stream.AsRandomAccessStream());
                 thumbnail.Source = image; thumbnail.Visibility = Visibility.Visible; remove.Visibility = Visibility.Visible;
             }
