@@ -135,7 +135,7 @@ internal static class Backup
                 throw new BackupException(BackupException.Unreadable);
 
             // A missing format is 1; a locked backup reads up to format 2, an open one up to 1.
-            int format = root.TryGetProperty("format", out var found) && found.TryGetInt32(out var number) ? number : 1;
+            int format = root.TryGetProperty("format", out var found) && found.ValueKind == JsonValueKind.Number && found.TryGetInt32(out var number) ? number : 1;
             if (root.TryGetProperty("box", out _) && root.TryGetProperty("byPassword", out _))
                 return format > 2 ? throw new BackupException(BackupException.NewerFormat) : new(null, root.Deserialize<LockedBackup>());
             if (root.TryGetProperty("accounts", out var accounts) && accounts.ValueKind == JsonValueKind.Array && root.TryGetProperty("settings", out _))
