@@ -673,6 +673,11 @@ internal static class ObdevelCLI
 			using var reader = new StreamReader(response.Content.ReadAsStream());
 			return (response.StatusCode, reader.ReadToEnd());
 		}
+		catch (TaskCanceledException exception) when (exception.InnerException is TimeoutException)
+		{
+			// The app was reached but took longer than 120 seconds, so the request isn't sent again.
+			throw new Failure("Obdevel.email took too long to answer. Try again.");
+		}
 		catch (Exception)
 		{
 			// Any failure to connect or read comes back as a null status, which Request takes to
