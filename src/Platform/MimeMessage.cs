@@ -33,7 +33,7 @@ sealed partial class MimeMessage
                 .Select(m => m.Groups[1].Value.Trim()).ToList();
             // An http(s) link is preferred over mailto because it can be opened directly. Null if
             // neither is present.
-            return links.FirstOrDefault(l => l.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+            return links.FirstOrDefault(l => l.StartsWith("https:", StringComparison.OrdinalIgnoreCase) || l.StartsWith("http:", StringComparison.OrdinalIgnoreCase))
                 ?? links.FirstOrDefault(l => l.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase));
         }
     }

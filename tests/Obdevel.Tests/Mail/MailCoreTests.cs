@@ -59,6 +59,14 @@ public class MailCoreTests
     }
 
     [Fact]
+    public void UnsubscribeSkipsALinkOfAnotherScheme()
+    {
+        var message = MimeMessage.Parse(Encoding.ASCII.GetBytes(
+            "List-Unsubscribe: <httpx://example.org/leave>, <mailto:leave@example.org>\r\n\r\nHi\r\n"));
+        Assert.Equal("mailto:leave@example.org", message.Unsubscribe);
+    }
+
+    [Fact]
     public void BuiltMessageParsesBackToWhatWasWritten()
     {
         var outgoing = new OutgoingMessage(new MailAddress("Zoë Test", "zoe@example.org"))
