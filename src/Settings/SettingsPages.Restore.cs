@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace Obdevel.Settings;
 
-// The state behind the restore dialog (SettingsPages.28.cs ShowRestoreDialog): unlocking the
+// The state behind the restore dialog (SettingsPages.BackupAndFolderDialogs.cs ShowRestoreDialog): unlocking the
 // backup, the parts to bring back, and the restore itself.
 internal static partial class SettingsPages
 {

@@ -10,7 +10,7 @@ using Windows.UI;
 
 namespace Obdevel.Settings;
 
-// The dialog half of TabEditor (SettingsPages.22.cs): its controls, and the dialog that makes a
+// The dialog half of TabEditor (SettingsPages.TabEditorAndHandlers.cs): its controls, and the dialog that makes a
 // custom inbox tab out of labels, or edits one.
 internal static partial class SettingsPages
 {

@@ -108,7 +108,7 @@ internal static partial class SettingsPages
         }
     }
 
-    // Named apart from FolderRow, the row builder in SettingsPages.7.cs: one type can't hold both.
+    // Named apart from FolderRow, the row builder in SettingsPages.FolderRowsAndLabels.cs: one type can't hold both.
     private sealed class FolderRowActions
     {
         public CheckBox check;
@@ -243,7 +243,7 @@ internal static partial class SettingsPages
         }
     }
 
-#if false // a second copy of Confirm (SettingsPages.8.cs), which is the one built
+#if false // a second copy of Confirm (SettingsPages.DevicesAndLayoutPage.cs), which is the one built
     static async Task<bool> Confirm(XamlRoot? root, string message, string title, string primary)
     {
         // With no XAML root the dialog can't be shown, so the answer is treated as "no".
