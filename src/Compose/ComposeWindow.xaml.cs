@@ -106,7 +106,7 @@ sealed partial class ComposeWindow : UiWindow
         foreach (var file in files) await AttachFile(file);
     }
 
-#if false // a second copy of ConfirmDiscard (ComposeWindow.3.cs), which is the one built
+#if false // a second copy of ConfirmDiscard (ComposeWindow.DraftAndSignature.cs), which is the one built
     /// Delete this draft when the reader chooses to throw the email away.
     async Task ConfirmDelete()
     {
@@ -142,7 +142,7 @@ sealed partial class ComposeWindow : UiWindow
         return (await Task.Run(() => MimeMessage.Parse(raw)), account);
     }
 
-#if false // a second copy of PickTime (ComposeWindow.3.cs), which is the one built
+#if false // a second copy of PickTime (ComposeWindow.DraftAndSignature.cs), which is the one built
     /// Ask when the email should go out. Gives null when the reader cancels or
     /// picks a time that has already passed.
     async Task<DateTimeOffset?> AskSendTime()

@@ -323,7 +323,7 @@ internal sealed partial class ComposeWindow : Window
         }
     }
 
-#if false // the older Send, on an Outbox API that is gone; SendAsync (ComposeWindow.5.cs) is the one built
+#if false // the older Send, on an Outbox API that is gone; SendAsync (ComposeWindow.SaveAndSend.cs) is the one built
     private async Task Send(DateTimeOffset? at = null)
     {
         if (IsBusy) return;

@@ -181,7 +181,7 @@ sealed partial class ComposeWindow : Window
         this.editor.Focus(FocusState.Programmatic);
     }
 
-#if false // the older SaveAsTemplate, on an EmailTemplates API that is gone; SaveAsTemplateAsync (ComposeWindow.5.cs) is the one built
+#if false // the older SaveAsTemplate, on an EmailTemplates API that is gone; SaveAsTemplateAsync (ComposeWindow.SaveAndSend.cs) is the one built
     async Task SaveAsTemplate()
     {
         // The selection is taken before the dialog opens and collapsed to its start after saving.

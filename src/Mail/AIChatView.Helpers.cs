@@ -15,7 +15,7 @@ namespace Obdevel.Mail;
 
 internal sealed partial class AIChatView : UserControl
 {
-#if false // second copy; Starter (AIChatView.6.cs) and Key (AIChatView.3.cs) are built
+#if false // second copy; Starter (AIChatView.WaitingCards.cs) and Key (AIChatView.Messages.cs) are built
     /// A pinned start prompt.
     private sealed partial record Starter
     {
@@ -27,7 +27,7 @@ internal sealed partial class AIChatView : UserControl
     private enum Key { Confirm, SendNow, Cancel }
 #endif
 
-#if false // second copy; WorkingLabel's Tick (AIChatView.3.cs) is built
+#if false // second copy; WorkingLabel's Tick (AIChatView.Messages.cs) is built
     /// Refreshes the working row: the mark, the cycling word and the elapsed time with the
     /// output token count, or the waiting state while a reply is asked of the user.
     void UpdateWorkingRow(TextBlock mark, TextBlock word, TextBlock stats, bool isWaiting)

@@ -280,7 +280,7 @@ internal sealed partial class AIChatView : UserControl
 
     // MARK: Files
 
-#if false // second copy; PickFilesAsync (AIChatView.7.cs) is built
+#if false // second copy; PickFilesAsync (AIChatView.Helpers.cs) is built
     private async Task PickFiles()
     {
         var picker = new Windows.Storage.Pickers.FileOpenPicker
