@@ -387,7 +387,7 @@ internal static class CalendarAITools
             "accept" or "accepted" or "yes" => InviteResponse.Accepted,
             "maybe" or "tentative" => InviteResponse.Tentative,
             "declined" or "decline" or "no" => InviteResponse.Declined,
-            _ => (InviteResponse?)null
+            _ => null
         };
         if (word is null)
             return "Error: response must be accept, maybe or decline.";

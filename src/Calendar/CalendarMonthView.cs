@@ -207,7 +207,7 @@ internal sealed class CalendarMonthView : ICalendarView
 
         // Nothing cached yet while the store is still loading: show placeholders instead of an
         // empty month until a real list arrives.
-        if (store.IsLoading && store.Entries.Count == 0) Skeleton(canvas, days, dayWidth, (int)visibleLines);
+        if (store.IsLoading && store.Entries.Count == 0) Skeleton(canvas, days, dayWidth, visibleLines);
 
         foreach (var bar in layout.Bars)
         {

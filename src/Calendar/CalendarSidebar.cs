@@ -188,7 +188,7 @@ internal sealed class CalendarSidebar : UserControl
         }
         fill.Child = row;
 
-        FrameworkElement button = (FrameworkElement)CalendarUi.Button(fill,
+        FrameworkElement button = CalendarUi.Button(fill,
             (hovering, _, _) => fill.Background = CalendarUi.Brush(Ui.White(hovering ? 0.06 : 0)),
             () => store.Toggle(source), isDefault ? $"{source.Name}, default" : source.Name);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -205,7 +205,7 @@ internal sealed class CalendarSidebar : UserControl
         text.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(text);
         fill.Child = row;
-        FrameworkElement button = (FrameworkElement)CalendarUi.Button(fill,
+        FrameworkElement button = CalendarUi.Button(fill,
             (hovering, _, _) => fill.Background = CalendarUi.Brush(Ui.White(hovering ? 0.06 : 0)),
             () => Settings.SettingsWindow.Show(Settings.SettingsSection.Accounts),
             "Add an account in Accounts settings");
@@ -222,7 +222,7 @@ internal sealed class CalendarSidebar : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         fill.Child = row;
 
-        FrameworkElement button = (FrameworkElement)CalendarUi.Button(fill,
+        FrameworkElement button = CalendarUi.Button(fill,
             (hovering, _, _) =>
             {
                 fill.Background = CalendarUi.Brush(Ui.White(hovering ? 0.06 : 0));

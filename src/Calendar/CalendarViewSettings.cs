@@ -24,7 +24,7 @@ internal static class CalendarViewSettings
     {
         // Stored as a double and truncated; a stored 0 or 40 reads back as 1 or 31.
         get => Math.Clamp((int)AppSettings.GetDouble(DayCountKey, 7), 1, 31);
-        set => AppSettings.Set(DayCountKey, (double)value);
+        set => AppSettings.Set(DayCountKey, value);
     }
 
     public static bool ShowsWeekNumbers

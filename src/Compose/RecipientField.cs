@@ -265,7 +265,7 @@ internal sealed class RecipientField : UserControl
             {
                 CornerRadius = new CornerRadius(7),
                 Child = row,
-                Background = Ui.Brush(i == this.highlighted ? (Color)Ui.Accent : Colors.Transparent),
+                Background = Ui.Brush(i == this.highlighted ? Ui.Accent : Colors.Transparent),
             };
             var item = new PlainButton(padding: false)
             {

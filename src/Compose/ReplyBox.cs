@@ -1051,7 +1051,7 @@ internal sealed class ReplyBox : UserControl
         links.Background = Ui.Brush(ColorHelper.FromArgb(20, 191, 90, 242));
 
         var mark = writer.IsWriting
-            ? new Obdevel.Controls.AIMark(true) as FrameworkElement
+            ? new Obdevel.Controls.AIMark(true)
             : Obdevel.Mail.MailTopBar.Stroked("M10,4 C10.6,7.6 12.4,9.4 16,10 C12.4,10.6 10.6,12.4 10,16 C9.4,12.4 7.6,10.6 4,10 C7.6,9.4 9.4,7.6 10,4 Z M18,3 C18.2,4.4 18.6,4.8 20,5 C18.6,5.2 18.2,5.6 18,7 C17.8,5.6 17.4,5.2 16,5 C17.4,4.8 17.8,4.4 18,3 Z M17,15 C17.25,16.75 17.75,17.25 19.5,17.5 C17.75,17.75 17.25,18.25 17,20 C16.75,18.25 16.25,17.75 14.5,17.5 C16.25,17.25 16.75,16.75 17,15 Z",
                 14, Ui.Brush(ColorHelper.FromArgb(255, 255, 214, 10)));
 

@@ -1292,7 +1292,7 @@ internal sealed class MessageReader : UserControl
                pageHtml.Trackers == 1 ? "1 tracker blocked" : $"{pageHtml.Trackers} trackers blocked")
             : pageHtml.HasRemoteContent
                 ? (ObdevelIcons.View(ObdevelIcon.ImageHidden, 17, tint, variant: 1.5), "Remote images hidden")
-                : ((FrameworkElement)Stroked(ShieldCheck, 15, tint), "No trackers found");
+                : (Stroked(ShieldCheck, 15, tint), "No trackers found");
         var status2 = new StackPanel
         {
             Orientation = Orientation.Horizontal,

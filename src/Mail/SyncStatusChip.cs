@@ -97,7 +97,7 @@ internal sealed class SyncStatusChip : UserControl {
         // Min picks the oldest last-check time, so "Updated …" reflects the account checked
         // longest ago. Accounts never checked are skipped. With none checked, DefaultIfEmpty
         // yields default, which shows "Check Mail".
-        var latest = accounts.Select(a => (DateTimeOffset?)store.LastChecked(a.Id))
+        var latest = accounts.Select(a => store.LastChecked(a.Id))
             .Where(d => d is not null).Select(d => d!.Value).DefaultIfEmpty(default).Min();
         if (latest == default) return (Kind.UpToDate, "Check Mail", "Check every account for new mail");
         return (Kind.UpToDate, $"Updated {Relative(latest)}", "Click to check for new mail now");
@@ -126,7 +126,7 @@ internal sealed class SyncStatusChip : UserControl {
 
         var ink = Ui.White(hovering ? 0.85 : 0.55);
         var g = kind switch {
-            Kind.Checking => (FrameworkElement)new ProgressRing { IsActive = true, Width = 11, Height = 11, Foreground = Ui.Brush(ink) },
+            Kind.Checking => new ProgressRing { IsActive = true, Width = 11, Height = 11, Foreground = Ui.Brush(ink) },
             Kind.Failed => Ui.Text("\u26A0", 11.5, FontWeights.Medium, Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x9F, 0x0A)),
             _ => MailTopBar.Stroked(hovering
                     ? "M20,12 A8,8 0 1 1 17.5,6.2 M20,4 L20,9 L15,9"

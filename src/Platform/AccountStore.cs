@@ -338,7 +338,7 @@ internal sealed class AccountStore
 			Keychain.Set(SecretAccount(account), refreshToken);
 			// An account removed while the browser was open is not re-added. Only the keychain
 			// entry is written.
-			int? at = accounts.FindIndex(a => a.Id == account.Id) is { } i && i >= 0 ? i : (int?)null;
+			int? at = accounts.FindIndex(a => a.Id == account.Id) is { } i && i >= 0 ? i : null;
 			if (at is { } k) { accounts[k] = accounts[k] with { SignsInWithProvider = true }; }
 			Save();
 			Activity = null;

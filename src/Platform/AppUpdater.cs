@@ -139,7 +139,7 @@ internal sealed partial class AppUpdater
             var found = Parse(await Http.GetStringAsync(Feed));
             // The time is stored only after the feed parsed and verified, so a failed check is
             // retried on the next hourly tick.
-            AppSettings.Set(LastCheckKey, (double)DateTimeOffset.Now.ToUnixTimeSeconds());
+            AppSettings.Set(LastCheckKey, DateTimeOffset.Now.ToUnixTimeSeconds());
 
             if (found.Version <= Current)
             {

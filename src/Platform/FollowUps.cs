@@ -27,7 +27,7 @@ internal static class FollowUps
         get => (int)AppSettings.GetDouble(DaysKey, 3);
         set
         {
-            AppSettings.Set(DaysKey, (double)value);
+            AppSettings.Set(DaysKey, value);
             Changed?.Invoke(null, EventArgs.Empty);
         }
     }

@@ -383,7 +383,7 @@ static class Look
     }
 
     /// <summary>The one a control building its own colours should match, when there is one.</summary>
-    public static bool? CurrentScheme => schemes is { Count: > 0 } s ? s[^1] : (bool?)null;
+    public static bool? CurrentScheme => schemes is { Count: > 0 } s ? s[^1] : null;
 
     /// <summary>Every control is told, not the window: Auto changes take effect at once.</summary>
     public static ElementTheme ElementTheme => Dark ? ElementTheme.Dark : ElementTheme.Light;
@@ -526,7 +526,7 @@ static class Look
         {
             // This stores the enum's underlying number as a double, matching the line count the
             // getter reads.
-            AppSettings.Set("messagePreviewLines", (double)(int)value);
+            AppSettings.Set("messagePreviewLines", (int)value);
             Notify();
         }
     }

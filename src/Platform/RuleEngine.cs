@@ -94,7 +94,7 @@ internal static partial class RuleEngine
     /// <summary>Mail a folder rule would look at - its Inbox for a linked account, every Inbox for all of them.</summary>
     public static List<MessageSummary> InboxMessages(MailRule rule) =>
         AccountStore.Shared.Accounts.Where(a => rule.Looks(a.Id))
-            .SelectMany(a => InboxPath(a.Id) is { } path ? MessageStore.Shared.Messages(a.Id, path) : (IReadOnlyList<MessageSummary>)[])
+            .SelectMany(a => InboxPath(a.Id) is { } path ? MessageStore.Shared.Messages(a.Id, path) : [])
             .ToList();
 
     /// <summary>How many messages in the InBox this folder rule currently matches - for the apply button.</summary>

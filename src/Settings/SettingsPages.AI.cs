@@ -71,7 +71,7 @@ internal static partial class SettingsPages
         internal void ChangeExampleCount(int index)
         {
             // Stored as a double; index must fall inside counts.
-            AppSettings.Set("aiMemoryExamples", (double)counts[index].Count);
+            AppSettings.Set("aiMemoryExamples", counts[index].Count);
         }
 
         internal FrameworkElement PersonRow(ReplyMemory.Person person)

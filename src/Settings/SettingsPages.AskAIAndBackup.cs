@@ -243,7 +243,7 @@ internal static partial class SettingsPages
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var mark = isDone
             ? Obdevel.Mail.MailTopBar.Stroked("M6,12.5 L10.5,17 L18,8", 12, Onboarding.Ui.Brush(Colors.White))
-            : (FrameworkElement)Onboarding.Ui.Text(number.ToString(CultureInfo.CurrentCulture), 13, FontWeights.Bold, Colors.White);
+            : Onboarding.Ui.Text(number.ToString(CultureInfo.CurrentCulture), 13, FontWeights.Bold, Colors.White);
         var badge = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13), VerticalAlignment = VerticalAlignment.Center, Background = Onboarding.Ui.Brush(isDone ? Palette.Green : isEnabled ? Onboarding.Ui.Accent : Onboarding.Ui.White(0.25)), Child = SettingsWindow.Centered(mark) };
         grid.Children.Add(badge);
 

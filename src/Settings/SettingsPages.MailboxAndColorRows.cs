@@ -330,7 +330,7 @@ internal static partial class SettingsPages
         // underline goes to the custom well instead; otherwise the preset index decides the marked
         // dot.
         var preset = stored is not null && stored.StartsWith('#') ? null
-            : (int?)SidebarMailboxes.PresetOf(id);
+            : SidebarMailboxes.PresetOf(id);
         var dots = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         for (var i = 0; i < LabelColors.All.Length; i++)
         {

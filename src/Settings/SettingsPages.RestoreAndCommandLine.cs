@@ -245,9 +245,9 @@ static partial class SettingsPages
         var status = enabled ? server.Status : new Obdevel.Platform.MCP.MCPService.ServerStatus.Off();
         var (summary, color, detail) = status switch
         {
-            Obdevel.Platform.MCP.MCPService.ServerStatus.Running => ("✓ Ready", (Color?)Palette.Green, (string?)null),
+            Obdevel.Platform.MCP.MCPService.ServerStatus.Running => ("✓ Ready", (Color?)Palette.Green, null),
             Obdevel.Platform.MCP.MCPService.ServerStatus.Failed failed => ("⚠ Not running", (Color?)Palette.Orange, failed.Reason),
-            _ => ("Off", (Color?)null, (string?)null),
+            _ => ("Off", null, null),
         };
 
         var sections = new List<FrameworkElement>

@@ -44,7 +44,7 @@ static partial class SettingsPages
         box.Loaded += (_, _) => Ui.Plain(box, 13, AttentionColor);
         // The colour follows needs() on every edit, so it goes away as soon as the value is
         // complete and comes back if it is emptied.
-        box.TextChanged += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : (Color?)null);
+        box.TextChanged += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : null);
         return box;
     }
 

@@ -174,7 +174,7 @@ internal static partial class SettingsPages
                     starterRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
                     var pick = starter.Icon is { } pickedIcon
-                        ? (FrameworkElement)ActionIcon(pickedIcon, 15, Onboarding.Ui.Accent)
+                        ? ActionIcon(pickedIcon, 15, Onboarding.Ui.Accent)
                         : ObdevelIcons.View(ObdevelIcon.People, 15, Onboarding.Ui.Brush(Onboarding.Ui.Accent));
                     pick.VerticalAlignment = VerticalAlignment.Center;
                     starterRow.Children.Add(pick);

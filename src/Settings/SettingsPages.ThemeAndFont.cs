@@ -27,7 +27,7 @@ static partial class SettingsPages
     static FrameworkElement ThemePage(SettingsWindow window)
     {
         var theme = Look.Theme;
-        FrameworkElement thumbnails = Thumbnails(Enum.GetValues<ColorTheme>().Select(each => (FrameworkElement)ThumbnailChoice(Look.Title(each), each == theme, true, () => { Look.Theme = each; window.Refresh(); }, () => ColorThemeThumbnail(each))));
+        FrameworkElement thumbnails = Thumbnails(Enum.GetValues<ColorTheme>().Select(each => ThumbnailChoice(Look.Title(each), each == theme, true, () => { Look.Theme = each; window.Refresh(); }, () => ColorThemeThumbnail(each))));
         thumbnails.HorizontalAlignment = HorizontalAlignment.Center;
         var rows = new List<FrameworkElement>
         {

@@ -128,7 +128,7 @@ internal static partial class SettingsPages
         // The cast on the first arm fixes the tuple's element type for the arms that follow.
         var (statusText, statusAction) = updater.Status switch
         {
-            AppUpdater.UpdateStatus.Checking => ("Checking for updates…", (Onboarding.PlainButton)action),
+            AppUpdater.UpdateStatus.Checking => ("Checking for updates…", action),
             AppUpdater.UpdateStatus.UpToDate => ("You're up to date. " + LastCheckText(), action),
             AppUpdater.UpdateStatus.Available or AppUpdater.UpdateStatus.Ready
                 => ("Version " + updater.NewVersion + " is available.", UpdateNowButton(updater.UpdateNow)),

@@ -168,7 +168,7 @@ internal sealed class ReplyMemory
             {
                 // An index from before we stored each message's vector. Drop it and rebuild.
                 File.Delete(FilePath);
-                AppSettings.Set(VersionKey, (double)Version);
+                AppSettings.Set(VersionKey, Version);
             }
 
             if (!File.Exists(FilePath)) return;

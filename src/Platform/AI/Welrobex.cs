@@ -51,8 +51,8 @@ internal sealed record WelrobexPicture(string Reference, byte[] Jpeg)
 
             var transform = new BitmapTransform
             {
-                ScaledWidth = (uint)Math.Max(1, Math.Round((double)decoder.PixelWidth * scale)),
-                ScaledHeight = (uint)Math.Max(1, Math.Round((double)decoder.PixelHeight * scale)),
+                ScaledWidth = (uint)Math.Max(1, Math.Round(decoder.PixelWidth * scale)),
+                ScaledHeight = (uint)Math.Max(1, Math.Round(decoder.PixelHeight * scale)),
                 InterpolationMode = BitmapInterpolationMode.Fant,
             };
 

@@ -12,7 +12,7 @@ internal sealed class EventReminders
     public const string MinutesKey = "eventReminderMinutes";
 
     /// <summary>How many minutes before an event it says so (0 turns reminders off).</summary>
-    public static int Minutes { get => (int)AppSettings.GetDouble(MinutesKey, 5); set { AppSettings.Set(MinutesKey, (double)value); Shared.Reschedule(); } }
+    public static int Minutes { get => (int)AppSettings.GetDouble(MinutesKey, 5); set { AppSettings.Set(MinutesKey, value); Shared.Reschedule(); } }
 
     /// <summary>The advance times offered in the settings menu.</summary>
     public static readonly int[] Choices = { 0, 1, 5, 10, 15 };
