@@ -40,7 +40,7 @@ namespace Obdevel.Calendar
                 .ToList();
 
             List<(CalendarOccurrence o, int first, int last, int line,
-                  bool before, bool after)> tmp =
+                  bool before, bool after)> placed =
                 new List<(CalendarOccurrence o, int first, int last, int line,
                           bool before, bool after)>();
             foreach (var (o, rawFirst, rawLast) in spansClipped)
@@ -57,7 +57,7 @@ namespace Obdevel.Calendar
                     line++;
                 for (int c = first; c <= last; c++) taken[c].Add(line);
                 // The before and after flags record that the span was clipped at the week's edges.
-                tmp.Add((o, first, last, line, rawFirst < 0, rawLast > 6));
+                placed.Add((o, first, last, line, rawFirst < 0, rawLast > 6));
             }
 
             // ---- single-day timed events, in start order, below the bars ---
@@ -98,7 +98,7 @@ namespace Obdevel.Calendar
                 run.Clear();
             }
 
-            foreach (var a in tmp)
+            foreach (var a in placed)
             {
                 var run = new List<int>();
                 for (int c = a.first; c <= a.last; c++)

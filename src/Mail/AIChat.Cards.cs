@@ -301,9 +301,9 @@ internal sealed partial class AIChatView : UserControl
         var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         if (first is not null)
             line.Children.Add(Centered(MessageList.Picture(first.Sender, first.Address ?? "", 14)));
-        var what2 = Ui.Text(detail, 12, color: Ui.Secondary);
-        what2.TextTrimming = TextTrimming.CharacterEllipsis;
-        line.Children.Add(Centered(what2));
+        var detailText = Ui.Text(detail, 12, color: Ui.Secondary);
+        detailText.TextTrimming = TextTrimming.CharacterEllipsis;
+        line.Children.Add(Centered(detailText));
         words.Children.Add(line);
         Grid.SetColumn(words, 1);
         content.Children.Add(words);

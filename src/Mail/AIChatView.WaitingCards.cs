@@ -68,8 +68,8 @@ sealed partial class AIChatView : UserControl
                 AIChat.SendingState.Sending => ("…", Ui.Secondary, "Sending “" + what + "”…"),
                 _ => ("⊗", Ui.Secondary, "Not sent: “" + what + "”"),
             };
-            var line2 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            line2.Children.Add(Ui.Text(mark, 13, null, tone));
+            var statusRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            statusRow.Children.Add(Ui.Text(mark, 13, null, tone));
             // Cancelled is the only outcome shown in the secondary tone; every other status line
             // uses the primary tone.
             var rest = Ui.Text(line, 13, null, sending.State is AIChat.SendingState.Cancelled ? Ui.Secondary : Ui.Primary);
@@ -77,8 +77,8 @@ sealed partial class AIChatView : UserControl
             // Two lines is enough for long subjects plus recipients without letting a status line
             // grow as large as a card.
             rest.MaxLines = 2;
-            line2.Children.Add(rest);
-            return line2;
+            statusRow.Children.Add(rest);
+            return statusRow;
         }
 
         var content = new StackPanel();

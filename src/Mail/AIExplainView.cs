@@ -95,9 +95,9 @@ sealed class AISummaryBox : UserControl
                 }
                 else
                 {
-                    var text2 = Body(text.Length == 0 ? " " : text);
-                    content.Content = text2;
-                    Ui.FadeIn(text2, 0.55);
+                    var summaryBody = Body(text.Length == 0 ? " " : text);
+                    content.Content = summaryBody;
+                    Ui.FadeIn(summaryBody, 0.55);
                 }
                 shownText = text;
                 break;

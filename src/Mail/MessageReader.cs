@@ -1293,14 +1293,14 @@ internal sealed class MessageReader : UserControl
             : pageHtml.HasRemoteContent
                 ? (ObdevelIcons.View(ObdevelIcon.ImageHidden, 17, tint, variant: 1.5), "Remote images hidden")
                 : (Stroked(ShieldCheck, 15, tint), "No trackers found");
-        var status2 = new StackPanel
+        var statusRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             VerticalAlignment = VerticalAlignment.Center,
             Children = { status, Ui.Text(label, 13, foreground: Ui.Secondary) },
         };
-        line.Children.Add(status2);
+        line.Children.Add(statusRow);
 
         if (pageHtml.HasRemoteContent && !allowsRemote)
         {

@@ -251,13 +251,13 @@ internal sealed class SearchPalette : UserControl
         }
         // An account matches on its address or its provider's name, so typing a provider lists
         // every account with it.
-        foreach (var account2 in accounts)
+        foreach (var each in accounts)
         {
-            if (!Match(account2.Email) && !Match(MailProviders.Name(account2.Provider))) continue;
+            if (!Match(each.Email) && !Match(MailProviders.Name(each.Provider))) continue;
             // The icon factory runs later, in Row; the local copy gives it the account of this
             // iteration.
-            var picked = account2;
-            items.Add(new("Accounts", account2.Email, MailProviders.Name(account2.Provider), null, _ => ProviderViews.Mark(picked.Provider, 14), Ui.White(0.6), "Open Account", new Destination.AccountView(account2.Id)));
+            var picked = each;
+            items.Add(new("Accounts", each.Email, MailProviders.Name(each.Provider), null, _ => ProviderViews.Mark(picked.Provider, 14), Ui.White(0.6), "Open Account", new Destination.AccountView(each.Id)));
         }
         // The message store is queried only for a typed query, at most 30 hits, so an empty field
         // never searches stored mail.

@@ -90,17 +90,17 @@ internal sealed class SyncStatusChip : UserControl {
             return (Kind.Checking, "Checking mail…", "Checking every account for new mail");
         var failing = accounts.Where(a => store.Status(a.Id) is MailboxStore.SyncStatus.Failed).ToList();
         // The caption uses the first failing account's message, even when several accounts failed.
-        if (failing.Count > 0 && store.Status(failing[0].Id) is MailboxStore.SyncStatus.Failed f1) {
+        if (failing.Count > 0 && store.Status(failing[0].Id) is MailboxStore.SyncStatus.Failed failure) {
             var what = failing.Count == 1 ? $"Couldn't check {failing[0].Email}" : $"Couldn't check {failing.Count} accounts";
-            return (Kind.Failed, what, f1.Message + " Click to try again.");
+            return (Kind.Failed, what, failure.Message + " Click to try again.");
         }
         // Min picks the oldest last-check time, so "Updated …" reflects the account checked
         // longest ago. Accounts never checked are skipped. With none checked, DefaultIfEmpty
         // yields default, which shows "Check Mail".
-        var latest = accounts.Select(a => store.LastChecked(a.Id))
+        var oldest = accounts.Select(a => store.LastChecked(a.Id))
             .Where(d => d is not null).Select(d => d!.Value).DefaultIfEmpty(default).Min();
-        if (latest == default) return (Kind.UpToDate, "Check Mail", "Check every account for new mail");
-        return (Kind.UpToDate, $"Updated {Relative(latest)}", "Click to check for new mail now");
+        if (oldest == default) return (Kind.UpToDate, "Check Mail", "Check every account for new mail");
+        return (Kind.UpToDate, $"Updated {Relative(oldest)}", "Click to check for new mail now");
     }
 
     private static string Relative(DateTimeOffset date) {

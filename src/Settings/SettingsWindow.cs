@@ -178,7 +178,7 @@ sealed class SettingsWindow : Window {
 		right.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 		back = NavButton("M15,5 L8,12 L15,19", "Back (Alt+Left)", () => Step(-1));
 		forward = NavButton("M9,5 L16,12 L9,19", "Forward (Alt+Right)", () => Step(1));
-		var back2 = new Border {
+		var navigation = new Border {
 			CornerRadius = new CornerRadius(17),
 			Background = Ui.Brush(Ui.White(0.08)),
 			Padding = new Thickness(2),
@@ -187,7 +187,7 @@ sealed class SettingsWindow : Window {
 			VerticalAlignment = VerticalAlignment.Top,
 			Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { back, forward } },
 		};
-		toolbar.Children.Add(back2);
+		toolbar.Children.Add(navigation);
 		// The back and forward buttons sit over the top of the page, so the title clears
 		// them, and it starts out hidden.
 		toolbarTitle.Margin = new Thickness(108, 18, 0, 0);

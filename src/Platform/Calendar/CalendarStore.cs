@@ -388,8 +388,8 @@ sealed class CalendarStore
         {
             if (entry.Event.RecurrenceId is { } at)
             {
-                if (!moved.TryGetValue(entry.Event.Uid, out var at2)) moved[entry.Event.Uid] = at2 = [];
-                at2.Add(at);
+                if (!moved.TryGetValue(entry.Event.Uid, out var ids)) moved[entry.Event.Uid] = ids = [];
+                ids.Add(at);
             }
         }
         var found = new List<CalendarOccurrence>();
@@ -400,10 +400,10 @@ sealed class CalendarStore
             var length = invite.End is { } end ? end - invite.Start : (TimeSpan?)null;
             // Only a master is checked against overrides. An override always shows its own
             // occurrence.
-            if (invite.RecurrenceId is not null || !moved.TryGetValue(invite.Uid, out var at1)) { at1 = null; }
+            if (invite.RecurrenceId is not null || !moved.TryGetValue(invite.Uid, out var overridden)) { overridden = null; }
             foreach (var start in invite.Occurrences(from, to))
             {
-                if (at1 is not null && at1.Any(s => invite.IsOccurrence(start, s))) continue;
+                if (overridden is not null && overridden.Any(s => invite.IsOccurrence(start, s))) continue;
                 found.Add(new CalendarOccurrence(entry, start, length is { } l ? start + l : null));
             }
         }
