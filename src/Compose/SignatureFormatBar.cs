@@ -303,7 +303,7 @@ namespace Obdevel.Compose
         {
             var menu = new MenuFlyout();
             foreach (var (name, pixels) in SignatureTextSizes.All)
-                menu.Items.Add(Item(name, () => Format.Size = SignatureText.Points(pixels ?? 14)));
+                menu.Items.Add(Item(name, () => Format.Size = SignatureText.Points(pixels ?? SignatureText.BaseSize)));
             return menu;
         }
 
@@ -329,7 +329,7 @@ namespace Obdevel.Compose
                 // slash commands and the menu set the same point values.
                 case SlashCommand.Large: Format.Size = SignatureText.Points(18); break;
                 case SlashCommand.Huge: Format.Size = SignatureText.Points(24); break;
-                case SlashCommand.Normal: Format.Size = SignatureText.Points(14); break;
+                case SlashCommand.Normal: Format.Size = SignatureText.Points(SignatureText.BaseSize); break;
                 case SlashCommand.Small: Format.Size = SignatureText.Points(12); break;
                 case SlashCommand.Center: Selection.ParagraphFormat.Alignment = ParagraphAlignment.Center; break;
                 case SlashCommand.Left: Selection.ParagraphFormat.Alignment = ParagraphAlignment.Left; break;
@@ -349,7 +349,7 @@ namespace Obdevel.Compose
             character.Bold = FormatEffect.Off; character.Italic = FormatEffect.Off;
             character.Underline = UnderlineType.None; character.Strikethrough = FormatEffect.Off;
             character.ForegroundColor = text.DefaultColor; character.BackgroundColor = Colors.Transparent;
-            character.Size = SignatureText.Points(14); character.Name = "Segoe UI";
+            character.Size = SignatureText.Points(SignatureText.BaseSize); character.Name = "Segoe UI";
             Selection.ParagraphFormat.Alignment = ParagraphAlignment.Left;
             // A link is formatting too, so it goes, but only from a selection (tenet 22).
             if (Selection.Length != 0) Selection.Link = "";

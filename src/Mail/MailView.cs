@@ -150,7 +150,7 @@ internal sealed class MailView : UserControl
     /// a usable width.
     /// </summary>
     private double savedSidebar = AppSettings.GetDouble(SidebarKey, 240);
-    private double savedList = AppSettings.GetDouble(ListKey, 340);
+    private double savedList = AppSettings.GetDouble(ListKey, MessageList.DefaultWidth);
     private bool isShowingMail = true;
     private double savedAssistant = AppSettings.GetDouble(AssistantKey, AssistantDefault);
     private readonly Border separator = new() { Width = 1, HorizontalAlignment = HorizontalAlignment.Left, IsHitTestVisible = false };
@@ -688,7 +688,7 @@ internal sealed class MailView : UserControl
                 FitColumns();
             },
             Ended = () => AppSettings.Set(ListKey, savedList),
-            Reset = () => { savedList = 340; FitColumns(); }
+            Reset = () => { savedList = MessageList.DefaultWidth; FitColumns(); }
         };
         Grid.SetColumn(listHandle, 2);
         content.Children.Add(listHandle);

@@ -40,8 +40,8 @@ internal sealed class VerifiedBadge : Grid
             Stroke = new SolidColorBrush(Colors.White), StrokeThickness = 3.4,
             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
             StrokeLineJoin = PenLineJoin.Round,
-            StrokeDashArray = new DoubleCollection { 30.0 / 3.4, 30.0 / 3.4 },
-            StrokeDashOffset = 30.0 / 3.4,
+            StrokeDashArray = new DoubleCollection { CheckLength / 3.4, CheckLength / 3.4 },
+            StrokeDashOffset = CheckLength / 3.4,
         };
         Children.Add(check);
         AutomationProperties.SetName(this, "Activated");

@@ -232,7 +232,7 @@ namespace Obdevel.Platform.Backups
                     if (request.AsSpan().SequenceEqual(DeviceMove.Pull) && CanSend)
                     {
                         await Advance(current, mine, Phase.Sending);
-                        var sealed_ = await Task.Run(() => DeviceMove.Seal(Backup.Encoded(Backup.Make(code.BackupPassword, 310000)), code));
+                        var sealed_ = await Task.Run(() => DeviceMove.Seal(Backup.Encoded(Backup.Make(code.BackupPassword, BackupLock.PasswordRounds)), code));
                         await Send(stream, sealed_);
                         // This waits for the other side's sealed acknowledgement before showing
                         // Sent. Its content only has to open under the code.
