@@ -591,15 +591,14 @@ internal sealed class CalendarEventEditor : StackPanel
             foreach (var each in group)
             {
                 var item = new ToggleMenuFlyoutItem { Text = each.Name, IsChecked = each.Id == draft.Target.Id, Icon = CalendarUi.Swatch(CalendarColors.For(each)) };
-                var target = each;
                 item.Click += (_, _) =>
                 {
                     // Picking the calendar that is already checked changes nothing.
-                    if (target.Id == draft.Target.Id) return;
+                    if (each.Id == draft.Target.Id) return;
                     Changed(draft with {
-                        Target = target,
-                        Invitees = target.CanInvite ? draft.Invitees : draft.Invitees,
-                        AddsVideoCall = target.CanAddVideoCall && draft.AddsVideoCall,
+                        Target = each,
+                        Invitees = each.CanInvite ? draft.Invitees : draft.Invitees,
+                        AddsVideoCall = each.CanAddVideoCall && draft.AddsVideoCall,
                     });
                     // All three areas are redrawn because the calendar decides the chip colour,
                     // whether guests and video appear, and whether the repeat menu is offered.

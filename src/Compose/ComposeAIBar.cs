@@ -186,17 +186,14 @@ internal sealed class ComposeAIBar : UserControl
         {
             foreach (string suggestion in Writer.Suggestions)
             {
-                // Copied to a local so each chip's lambda captures its own suggestion.
-                string picked = suggestion;
-                row.Children.Add(Chip(suggestion, ReplyIcon, tint, () => Write(picked, isSuggestion: true)));
+                row.Children.Add(Chip(suggestion, ReplyIcon, tint, () => Write(suggestion, isSuggestion: true)));
             }
         }
         else
         {
             foreach (RewriteStyle style in RewriteStyles.All)
             {
-                RewriteStyle chosen = style;
-                row.Children.Add(Chip(RewriteStyles.Title(style), null, tint, () => Rewrite(chosen)));
+                row.Children.Add(Chip(RewriteStyles.Title(style), null, tint, () => Rewrite(style)));
             }
         }
         // Undo is offered only while the body is exactly what the last AI change left; any edit by

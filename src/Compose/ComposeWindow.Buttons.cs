@@ -50,14 +50,12 @@ sealed partial class ComposeWindow : Window
         button.Draw(false, false, true);
 
         MenuFlyout flyout = new MenuFlyout();
-        // Each signature gets its own local copy for the click handler to pick; only the signature
-        // matching the current one by Id is checked.
+        // Only the signature matching the current one by Id is checked.
         foreach (SavedSignature signature in Signatures.Usable(this.fromAccountId))
         {
-            SavedSignature picked = signature;
             ToggleMenuFlyoutItem item = new ToggleMenuFlyoutItem
                 { Text = signature.Title, IsChecked = signature.Id == this.signature?.Id };
-            item.Click += (_, _) => this.UseSignature(picked, true);
+            item.Click += (_, _) => this.UseSignature(signature, true);
             flyout.Items.Add(item);
         }
         // "No Signature" is checked only when no signature is in use, so exactly one item shows as

@@ -315,10 +315,7 @@ internal sealed partial class AIChatView : UserControl
         fileChips.Children.Clear();
         foreach (var file in files)
         {
-            // The closure captures this chip's own attachment, so removing one chip never removes
-            // a different one.
-            var taken = file;
-            fileChips.Children.Add(FileChip(file, () => { files.Remove(taken); DrawFiles(); DrawSend(); }));
+            fileChips.Children.Add(FileChip(file, () => { files.Remove(file); DrawFiles(); DrawSend(); }));
         }
         // The chip strip is hidden when empty so it takes no space in the composer.
         if (fileChipsScroll != null) fileChipsScroll.Visibility = files.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

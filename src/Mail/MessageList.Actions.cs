@@ -221,10 +221,8 @@ internal sealed partial class MessageList : UserControl
         foreach (MailboxInfo box in mailboxes.Mailboxes(account.Id)
             .Where(m => m.IsSelectable && m.Path != message.MailboxPath && m.Role != MailboxRole.All))
         {
-            // A fresh local per item so each Click handler moves to its own mailbox.
-            MailboxInfo target = box;
             MenuFlyoutItem item = new() { Text = box.Title };
-            item.Click += (_, _) => RunChange(account, message, () => store.Move(account, [message], target.Path), "Moved to " + target.Title, true);
+            item.Click += (_, _) => RunChange(account, message, () => store.Move(account, [message], box.Path), "Moved to " + box.Title, true);
             menu.Items.Add(item);
         }
 

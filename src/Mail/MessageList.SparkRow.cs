@@ -237,7 +237,6 @@ internal sealed partial class MessageList : UserControl
             // toggle, then delete.
             foreach (var action in new[] { SwipeAction.Archive, SwipeAction.ToggleRead, SwipeAction.Delete })
             {
-                var each = action;
                 var circle = new Border { Width = NarrowTabWidth, Height = NarrowTabWidth, CornerRadius = new CornerRadius(15) };
                 var button = new PlainButton(round: false) { Content = circle };
                 // Draw rebuilds the icon on each redraw. That way the read-toggle's slashed
@@ -246,21 +245,21 @@ internal sealed partial class MessageList : UserControl
                 button.Draw = (hovering, _, _) =>
                 {
                     circle.Background = Brush(White(hovering ? 0.10 : 0));
-                    FrameworkElement icon = each == SwipeAction.ToggleRead
+                    FrameworkElement icon = action == SwipeAction.ToggleRead
                         ? ObdevelIcons.View(ObdevelIcon.Envelope, 17, Brush(White(0.75)), Message.IsSeen ? ObdevelIconBadge.Slash : ObdevelIconBadge.None, Brush(MessageList.Background), 1.5)
-                        : ObdevelIcons.View(each == SwipeAction.Archive ? ObdevelIcon.Archive : ObdevelIcon.Trash, 17, Brush(White(0.75)), ObdevelIconBadge.None, null, 1.5);
+                        : ObdevelIcons.View(action == SwipeAction.Archive ? ObdevelIcon.Archive : ObdevelIcon.Trash, 17, Brush(White(0.75)), ObdevelIconBadge.None, null, 1.5);
                     icon.HorizontalAlignment = HorizontalAlignment.Center;
                     icon.VerticalAlignment = VerticalAlignment.Center;
                     circle.Child = icon;
                 };
                 // The button is passed along with the action so the list can anchor anything it
                 // shows to this button.
-                button.Click += (_, _) => list.Perform(each, Message, button);
+                button.Click += (_, _) => list.Perform(action, Message, button);
                 // The hover title is read once when the row is built and is used for both the
                 // tooltip and the accessible name.
-                var hover = SwipeActions.HoverTitle(each, Message);
+                var hover = SwipeActions.HoverTitle(action, Message);
                 // The tooltip names the action's shortcut when it has one.
-                var help = SwipeActions.Shortcut(each) is { } shortcut ? ShortcutActions.Help(shortcut, hover) : hover;
+                var help = SwipeActions.Shortcut(action) is { } shortcut ? ShortcutActions.Help(shortcut, hover) : hover;
                 ToolTipService.SetToolTip(button, help);
                 AutomationProperties.SetName(button, hover);
                 stack.Children.Add(button);

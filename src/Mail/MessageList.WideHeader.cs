@@ -95,18 +95,15 @@ internal sealed partial class MessageList : UserControl
         // The All folder is left out, and folders are ordered by role rather than by name.
         foreach (var folder in mailboxes.Mailboxes(account.Id).Where(m => m.IsSelectable && m.Role != MailboxRole.All).OrderBy(m => MailboxRoles.SortOrder(m.Role)))
         {
-            // The folder is copied into its own local, so each click handler captures its own
-            // target.
-            var target = folder;
-            var item = new MenuFlyoutItem { Text = target.Role == MailboxRole.Flagged ? "Starred" : target.Title };
+            var item = new MenuFlyoutItem { Text = folder.Role == MailboxRole.Flagged ? "Starred" : folder.Title };
             item.Click += async (_, _) =>
             {
                 // The ticked list is captured when the menu is built, not when it is clicked;
                 // filtering by account keeps the move to the one account the menu is for.
                 var some = ticked.Where(m => m.AccountId == account.Id).ToList();
                 ClearTicks();
-                Notice?.Invoke(this, ($"Moved to {target.Title}", false));
-                try { await store.Move(account, some, target.Path); mailboxes.Refresh(account); }
+                Notice?.Invoke(this, ($"Moved to {folder.Title}", false));
+                try { await store.Move(account, some, folder.Path); mailboxes.Refresh(account); }
                 catch (AccountException e) { Notice?.Invoke(this, (e.Message, true)); foreach (var folder in some.Select(m => m.MailboxPath).Distinct()) store.Refresh(account, folder); }
                 catch (Exception) { Notice?.Invoke(this, ("Couldn't change that on the server. It's shown as it is there.", true)); foreach (var folder in some.Select(m => m.MailboxPath).Distinct()) store.Refresh(account, folder); }
             };

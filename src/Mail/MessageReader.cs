@@ -463,10 +463,9 @@ internal sealed class MessageReader : UserControl
             .Where(m => m.Role != MailboxRole.Other)
             .OrderBy(m => MailboxRoles.SortOrder(m.Role)))
         {
-            var target = pinned;
             // The Flagged role is titled "Starred", to match the star actions.
             var item = new MenuFlyoutItem { Text = pinned.Role == MailboxRole.Flagged ? "Starred" : pinned.Title };
-            item.Click += (_, _) => Move(account, current, target.Path, "Moved to " + item.Text);
+            item.Click += (_, _) => Move(account, current, pinned.Path, "Moved to " + item.Text);
             items.Add(item);
         }
 
@@ -479,9 +478,8 @@ internal sealed class MessageReader : UserControl
             items.Add(new MenuFlyoutSeparator());
             foreach (var folder in other)
             {
-                var target = folder;
                 var item = new MenuFlyoutItem { Text = ModifiedUtf7.Decode(folder.Path) };
-                item.Click += (_, _) => Move(account, current, target.Path, "Moved to " + folder.Name);
+                item.Click += (_, _) => Move(account, current, folder.Path, "Moved to " + folder.Name);
                 items.Add(item);
             }
         }

@@ -254,10 +254,7 @@ internal sealed class SearchPalette : UserControl
         foreach (var each in accounts)
         {
             if (!Match(each.Email) && !Match(MailProviders.Name(each.Provider))) continue;
-            // The icon factory runs later, in Row; the local copy gives it the account of this
-            // iteration.
-            var picked = each;
-            items.Add(new("Accounts", each.Email, MailProviders.Name(each.Provider), null, _ => ProviderViews.Mark(picked.Provider, 14), Ui.White(0.6), "Open Account", new Destination.AccountView(each.Id)));
+            items.Add(new("Accounts", each.Email, MailProviders.Name(each.Provider), null, _ => ProviderViews.Mark(each.Provider, 14), Ui.White(0.6), "Open Account", new Destination.AccountView(each.Id)));
         }
         // The message store is queried only for a typed query, at most 30 hits, so an empty field
         // never searches stored mail.

@@ -323,8 +323,7 @@ internal static partial class SettingsPages
             foreach (var symbol in ObdevelIcons.Chosen)
             {
                 var picture = ObdevelIcons.View(symbol, 16, new SolidColorBrush(Color.FromArgb(255, 96, 88, 80)));
-                string chosen = symbol;
-                picture.PointerPressed += (_, e) => { tab.Symbol = chosen; Symbols(); e.Handled = true; };
+                picture.PointerPressed += (_, e) => { tab.Symbol = symbol; Symbols(); e.Handled = true; };
                 symbols.Children.Add(new Border
                 {
                     Width = 32, Height = 32, Margin = new Thickness(2),

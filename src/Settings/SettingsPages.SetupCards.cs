@@ -217,12 +217,11 @@ internal static partial class SettingsPages
             if (classifierCustomStatus is null)
             foreach (var p in CustomAI.Presets)
             {
-                var picked = p;
                 var setUp = new PlainButton { Content = "Set up" };
                 // Picking a preset clears the model and any cached models and status. A model from
                 // the previous server then cannot carry over.
-                setUp.Click += (_, _) => { Platform.AppSettings.SetString("classifierCustom.name", picked.Name); Platform.AppSettings.SetString("classifierCustom.baseURL", picked.BaseUrl); Platform.AppSettings.SetString("classifierCustom.model", null); classifierCustomStatus = null; classifierCustomModels = new List<AIModel>(); window.Refresh(); };
-                var row = Titled(picked.Name, setUp);
+                setUp.Click += (_, _) => { Platform.AppSettings.SetString("classifierCustom.name", p.Name); Platform.AppSettings.SetString("classifierCustom.baseURL", p.BaseUrl); Platform.AppSettings.SetString("classifierCustom.model", null); classifierCustomStatus = null; classifierCustomModels = new List<AIModel>(); window.Refresh(); };
+                var row = Titled(p.Name, setUp);
                 items.Children.Add(row);
             }
             var test = Button("Test", Test);

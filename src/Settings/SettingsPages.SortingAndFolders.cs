@@ -27,11 +27,9 @@ internal static partial class SettingsPages
         foreach (var p in CustomAI.Presets)
         {
             var item = new MenuFlyoutItem { Text = p.Name };
-            // Copied per iteration so each menu item saves its own preset's address.
-            var picked = p;
             item.Click += (_, _) =>
             {
-                AppSettings.SetString("classifierCustom.baseURL", picked.BaseUrl.ToString());
+                AppSettings.SetString("classifierCustom.baseURL", p.BaseUrl.ToString());
                 // A stored connection result belonged to the old address, so it is cleared before
                 // rebuilding.
                 classifierCustomStatus = null;

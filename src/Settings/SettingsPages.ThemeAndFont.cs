@@ -36,9 +36,6 @@ static partial class SettingsPages
         };
         foreach (var each in Enum.GetValues<ThemeSurface>())
         {
-            // The loop value is copied so the Reset and colour-well lambdas each hold this
-            // surface's own value.
-            var surface = each;
             bool hasOwn = Look.HasOwnColor(each);
             // Reset to the chosen theme's shade of this layer.
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -49,13 +46,13 @@ static partial class SettingsPages
                 var resetText = Text("Reset", 12, FontWeights.Medium, Accent);
                 var reset = new PlainButton { Content = resetText, VerticalAlignment = VerticalAlignment.Center };
                 reset.Draw = (hovering, _, _) => resetText.Opacity = hovering ? 0.8 : 1;
-                reset.Click += (_, _) => { Look.SetSurfaceColor(surface, null); window.Refresh(); };
+                reset.Click += (_, _) => { Look.SetSurfaceColor(each, null); window.Refresh(); };
                 AutomationProperties.SetName(reset, "Reset " + Look.Title(each));
                 actions.Children.Add(reset);
             }
             // Every change is followed by window.Refresh(), so the page is rebuilt with the new
             // colours and with or without the Reset button.
-            actions.Children.Add(ColorWell(Look.SurfaceColor(each), picked => { Look.SetSurfaceColor(surface, picked); window.Refresh(); }, Look.Title(each), false, 22, false));
+            actions.Children.Add(ColorWell(Look.SurfaceColor(each), picked => { Look.SetSurfaceColor(each, picked); window.Refresh(); }, Look.Title(each), false, 22, false));
             rows.Add(Row(null, null, Look.Title(each), hasOwn ? "Your own colour, over the theme." : Look.Detail(each), actions));
         }
         var restore = Button("Reset Appearance", () => { Look.ResetAll(); window.Refresh(); });
