@@ -211,8 +211,8 @@ internal static partial class ImapMessages
         // keeps the summary usable.
         var sender = Addresses(2).FirstOrDefault() ?? Addresses(3).FirstOrDefault() ?? new("", "");
         var to = Addresses(5);
-        var cc = Addresses(4);
-        var reply = Addresses(6);
+        var reply = Addresses(4);
+        var cc = Addresses(6);
         var messageId = At(9);
         var headers = map.GetValueOrDefault(map.Keys.FirstOrDefault(k => k.StartsWith("BODY[HEADER", StringComparison.Ordinal)) ?? "")?.Data;
         var headerText = headers != null ? Encoding.UTF8.GetString(headers).ToLowerInvariant() : "";
@@ -224,7 +224,7 @@ internal static partial class ImapMessages
         // prefixes removed, so "Re: Fwd: Plan" joins "plan".
         var thread = gmail != null ? "gm:" + gmail : "s:" + ThreadSubject(subject);
         return new MessageSummary(account, path, uid, date, sender, to, subject, snippet,
-            flags.Seen, flags.Flagged, flags.Answered, leaves.Any(p => p.IsAttachment), category ?? "", thread, messageId, null, reply, cc, leaves.Where(p => p.IsAttachment).Select(p => p.Filename ?? "").ToList(), bulk);
+            flags.Seen, flags.Flagged, flags.Answered, leaves.Any(p => p.IsAttachment), category ?? "", thread, messageId, null, cc, reply, leaves.Where(p => p.IsAttachment).Select(p => p.Filename ?? "").ToList(), bulk);
     }
 
     // Reply rather than thread: mail that forgot its In-Reply-To still gets found.
