@@ -211,7 +211,7 @@ namespace Obdevel.Platform.Backups
                     // Only the first message has a 20-second limit, so a connection that never
                     // proves it holds the code can't hold this PC for long. Later reads have no
                     // time limit.
-                    if (!DeviceMove.Open(await ReceiveAtMost(stream, DeviceMove.Seal(DeviceMove.Hello, code).Length, timeout.Token), code).AsSpan().SequenceEqual(DeviceMove.Hello))
+                    if (!DeviceMove.Open(await Receive(stream, timeout.Token, DeviceMove.Seal(DeviceMove.Hello, code).Length, DeviceMove.WrongCode), code).AsSpan().SequenceEqual(DeviceMove.Hello))
                         throw new BackupException(DeviceMove.WrongCode);
                     if (!await OnUi(() =>
                     {
@@ -310,24 +310,16 @@ namespace Obdevel.Platform.Backups
         }
 
         /// <summary>
-        /// A message announced as longer than MaxSize is refused before any of it is read.
+        /// A message announced as longer than limit (MaxSize unless given) is refused with refusal
+        /// before any of it is read.
         /// </summary>
-        private static async Task<byte[]> Receive(System.Net.Sockets.NetworkStream stream, System.Threading.CancellationToken token = default)
+        private static async Task<byte[]> Receive(System.Net.Sockets.NetworkStream stream, System.Threading.CancellationToken token = default,
+            int limit = DeviceMove.MaxSize, string refusal = DeviceMove.TooLarge)
         {
             var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(await Read(stream, 4, token));
-            if (length > DeviceMove.MaxSize) throw new BackupException(DeviceMove.TooLarge);
+            if (length > limit) throw new BackupException(refusal);
             // A zero length returns an empty array without reading. The cast to int is safe
-            // because length is at most MaxSize.
-            return length == 0 ? Array.Empty<byte>() : await Read(stream, (int)length, token);
-        }
-
-        /// <summary>
-        /// A message announced as longer than limit is refused before any of it is read.
-        /// </summary>
-        private static async Task<byte[]> ReceiveAtMost(System.Net.Sockets.NetworkStream stream, int limit, System.Threading.CancellationToken token)
-        {
-            var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(await Read(stream, 4, token));
-            if (length > limit) throw new BackupException(DeviceMove.WrongCode);
+            // because length is at most limit.
             return length == 0 ? Array.Empty<byte>() : await Read(stream, (int)length, token);
         }
 

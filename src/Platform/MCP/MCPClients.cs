@@ -97,7 +97,7 @@ internal static class MCPClients
     /// <summary>
     /// A missing or unreadable file reads as empty text, so callers treat it like a fresh file.
     /// </summary>
-    static string Read(MCPClient client) { try { return File.Exists(client.ConfigPath()) ? File.ReadAllText(client.ConfigPath()) : ""; } catch { return ""; } }
+    static string Read(MCPClient client) { try { return ReadForWrite(client); } catch (ConfigException) { return ""; } }
 
     // For writes: a missing file is empty text, but an unreadable one stops the write so its contents are kept.
     static string ReadForWrite(MCPClient client) {
