@@ -87,7 +87,7 @@ internal static partial class SettingsPages
 
     static UIElement CliManual()
     {
-        const string command = "ln -s /usr/local/bin/obdevel ~/.local/bin/";
+        var command = $"ln -s \"{System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Environment.ProcessPath)!, "obdevel")}\" ~/.local/bin/";
         var panel = new StackPanel { Spacing = 0 };
         var output = new TextBlock { Text = "", Foreground = Secondary, FontSize = 12.5, IsTextSelectionEnabled = true, ContextFlyout = null, Margin = new Thickness(0, 12, 0, 0) };
 
@@ -294,6 +294,8 @@ internal static partial class SettingsPages
             // Restore is enabled only while the list differs from the defaults by element equality
             // and order. Reordering alone is enough to enable it.
             if (restore is not null) restore.IsEnabled = !groups.SequenceEqual(TriageGroup.Defaults);
+            // A list with no problem is saved as it stands; a change to the groups drops the sorting made for the old ones.
+            if (problem is null && TriageGroup.Save(Cleaned())) MailTriage.Shared.ForgetSorting();
         }
 
         var list = new StackPanel { Spacing = 16 };
@@ -336,7 +338,7 @@ internal static partial class SettingsPages
 
                 var full = new CheckBox { Content = "Show in full", IsChecked = group.ShowsInFull, MinWidth = 0 };
                 ToolTipService.SetToolTip(full, "Every email shows, with its first lines. Off, the newest few show by subject.");
-                full.Click += (_, _) => groups[index] = groups[index] with { ShowsInFull = full.IsChecked == true };
+                full.Click += (_, _) => { groups[index] = groups[index] with { ShowsInFull = full.IsChecked == true }; Validate(); };
                 Grid.SetColumn(full, 2);
                 row.Children.Add(full);
 
@@ -372,9 +374,12 @@ internal static partial class SettingsPages
     }
     #endregion
     #region Folder Management
+    /// <summary>Each account card's own selection, since the same folder name can be in several accounts.</summary>
+    static readonly Dictionary<Guid, HashSet<string>> selectedFoldersByAccount = [];
     static Settings.SettingsCard MailboxCard(string name, Platform.MailAccount account, SettingsWindow window)
     {
         var id = account.Id;
+        var selectedFolders = selectedFoldersByAccount.TryGetValue(id, out var picked) ? picked : selectedFoldersByAccount[id] = [];
         var visibility = Platform.FolderVisibility.Shared;
         var tree = Platform.MailboxStore.Shared.Folders(account);
         var working = account.Provider is not Platform.MailProvider.Local;
@@ -417,7 +422,7 @@ internal static partial class SettingsPages
             var folder = node.Mailbox;
             var hidden = IsHidden(node);
             var mark = new TextBlock { Text = hidden ? "Show" : "Hide", Foreground = Secondary, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-            // selectedFolders is shared and keyed by folder name only, not by account.
+            // selectedFolders is this account's alone, keyed by folder name.
             var pick = new CheckBox { Content = folder, IsChecked = selectedFolders.Contains(folder), MinWidth = 0 };
             pick.Click += (_, _) => { if (pick.IsChecked == true) selectedFolders.Add(folder); else selectedFolders.Remove(folder); window.Refresh(); };
             var row = new Grid { ColumnSpacing = 12, Opacity = hidden ? 0.48 : 1, Children = { pick, Right(mark) } };
