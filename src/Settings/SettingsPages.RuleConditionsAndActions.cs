@@ -40,8 +40,8 @@ static partial class SettingsPages
             HorizontalAlignment = HorizontalAlignment.Stretch,
             IsSpellCheckEnabled = false
         };
-        // On load the attention colour is passed directly, without asking needs().
-        box.Loaded += (_, _) => Ui.Plain(box, 13, AttentionColor);
+        // On load the attention colour shows only while needs() says the value is missing.
+        box.Loaded += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : null);
         // The colour follows needs() on every edit, so it goes away as soon as the value is
         // complete and comes back if it is emptied.
         box.TextChanged += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : null);
@@ -117,6 +117,14 @@ static partial class SettingsPages
                 // and only when the text can't be read as a pattern.
                 void SyncPattern() => warning.Visibility = advanced && condition.Field == RuleField.Subject
                     && RuleConditionEvaluator.InvalidPatternMessage(condition) != null ? Visibility.Visible : Visibility.Collapsed;
+                // Typing writes the value and saves, as an action's text does; TextChanging comes before
+                // TextChanged, so the colour and the pattern warning judge the new value.
+                box.TextChanging += (_, _) =>
+                {
+                    condition.Value = box.Text;
+                    save();
+                    live.Update?.Invoke();
+                };
                 box.TextChanged += (_, _) => SyncPattern();
                 // This is called once now, so a pattern that was already unreadable shows the
                 // warning before any typing.
@@ -206,8 +214,9 @@ static partial class SettingsPages
                 var text = AttentionBox(action.Text, forwarding ? "Address, or several with commas" : "What to reply", () => !action.IsComplete,
                     forwarding ? "Type the address to forward to" : "Type what to reply", multiline: !forwarding);
                 // Typing saves and updates the live count without calling changed, so the row, and
-                // the box being typed in, isn't rebuilt on every key.
-                text.TextChanged += (_, _) =>
+                // the box being typed in, isn't rebuilt on every key. It runs on TextChanging, before the
+                // box's colour asks whether the action is complete.
+                text.TextChanging += (_, _) =>
                 {
                     action.Text = text.Text;
                     save();
