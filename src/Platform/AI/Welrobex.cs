@@ -41,13 +41,14 @@ internal sealed record WelrobexPicture(string Reference, byte[] Jpeg)
             var height = (double)decoder.OrientedPixelHeight;
 
             // The whole image, scaled so its longest side fits; but never with the shortest side under the
-            // floor, however thin the image.
+            // floor, unless the image is so thin that the floor would take more pixels than a LongestSide square.
             var scale = Math.Min(1d, LongestSide / Math.Max(width, height));
             // The floor can raise the scale above 1 and enlarge the image. For example, 4000×200
             // gives 1568/4000 = 0.392 and a short side of 78.4, so the scale becomes 280/78.4 ×
             // 0.392 = 1.4, giving 5600×280. If the short side already clears 280, the first scale
             // stands.
             scale = Math.Max(scale, ShortestSide / Math.Min(width * scale, height * scale) * scale);
+            scale = Math.Min(scale, LongestSide / Math.Sqrt(width * height));
 
             var transform = new BitmapTransform
             {
