@@ -129,9 +129,9 @@ internal static partial class SettingsPages
             store.Move(store.All.ToList().FindIndex(dragged => dragged.Id == draggingRuleId), index);
             event_.AcceptedOperation = DataPackageOperation.Move;
         };
-        // Clearing the dragged id on leave and on completion means a drag that ends outside any
-        // row stops moving rules and lets the switches work again.
-        button.DragLeave += delegate { draggingRuleId = null; };
+        // Clearing the dragged id on completion, rather than on leaving a row, means a drag that
+        // passes on to other rows keeps moving the rule, and one that ends outside any row stops
+        // moving rules and lets the switches work again.
         button.Drop += delegate { SettleRuleList(window); };
         button.DropCompleted += delegate { draggingRuleId = null; };
         return button;
