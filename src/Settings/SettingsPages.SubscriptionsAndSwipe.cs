@@ -207,10 +207,10 @@ internal static partial class SettingsPages
             foreach (var slot in Enum.GetValues<HoverSlot>())
                 hoverRows.Add(Row(null, null, SwipeActions.Name(slot),
                     null,
-                    ActionPicker(SwipeActions.Action(slot), action => SwipeActions.Set(slot, action))));
+                    ActionPicker(SwipeActions.Action(slot), action => { SwipeActions.Set(slot, action); window.Refresh(); })));
         }
-        // Unlike the swipe Restore Defaults, this one does not refresh the window.
-        var restoreHover = Button("Restore Defaults", () => SwipeActions.ResetHover());
+        // Like the swipe Restore Defaults, this one refreshes the window, so the pickers and preview follow.
+        var restoreHover = Button("Restore Defaults", () => { SwipeActions.ResetHover(); window.Refresh(); });
         restoreHover.IsEnabled = !isHoverDefault;
         groups.Add(DataGroup("Hover Buttons", Card(hoverRows.ToArray()),
             FooterWithButton("Hover over a message in the Panels layout to see them. An unread message's dot shows there either way.", restoreHover)));
@@ -286,7 +286,7 @@ internal static partial class SettingsPages
         picker.SelectionChanged += (_, _) =>
         {
             // Unlike the swipe rows, this compares against the action the picker was built with,
-            // not one read back from settings.
+            // not one read back from settings; a change refreshes the page, which builds it anew.
             if (picker.SelectedItem is ComboBoxItem { Tag: SwipeAction action } && action != current)
                 changed(action);
         };
