@@ -22,9 +22,8 @@ namespace Obdevel.Settings;
 static partial class SettingsPages
 {
     /// <summary>
-    /// A text box with a built-in "required" indicator: once it has lost focus
-    /// while empty, the indicator appears and the box gets an attention border,
-    /// until it has something in it.
+    /// A text box with a built-in "required" indicator: while its value is
+    /// missing, the box has an attention border, until it has something in it.
     /// </summary>
     static TextBox AttentionBox(string text, string placeholder, Func<bool> needs, string help, bool multiline = false)
     {

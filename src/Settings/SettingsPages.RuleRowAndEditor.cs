@@ -129,11 +129,11 @@ internal static partial class SettingsPages
             store.Move(store.All.ToList().FindIndex(dragged => dragged.Id == draggingRuleId), index);
             event_.AcceptedOperation = DataPackageOperation.Move;
         };
-        // Clearing the dragged id on completion, rather than on leaving a row, means a drag that
-        // passes on to other rows keeps moving the rule, and one that ends outside any row stops
-        // moving rules and lets the switches work again.
+        // Settling the list on completion, rather than clearing the dragged id on leaving a row,
+        // means a drag that passes on to other rows keeps moving the rule, and one that ends
+        // outside any row shows the order it left and lets the switches work again.
         button.Drop += delegate { SettleRuleList(window); };
-        button.DropCompleted += delegate { draggingRuleId = null; };
+        button.DropCompleted += delegate { SettleRuleList(window); };
         return button;
     }
 
@@ -264,7 +264,7 @@ internal static partial class SettingsPages
             rows.Add(ConditionRow(
                 rule, condition, advanced,
                 () => UpdateCondition(window, rule, condition),
-                () => RefreshRulesList(window), live));
+                () => Reload(window), live));
         }
         rows.Add(AddLine("Add Condition", () => AddCondition(window, rule)));
         var aiProblem = rule.UsesAI ? RuleAI.JudgeProblem() : null;
@@ -324,7 +324,7 @@ internal static partial class SettingsPages
         foreach (var action in rule.Actions)
             actionRows.Add(ActionRow(window, rule, action,
                 () => UpdateAction(window, rule, action),
-                () => RefreshRulesList(window), live));
+                () => Reload(window), live));
         actionRows.Add(AddLine("Add Action", () => AddAction(window, rule)));
         actionRows.Add(Row(null, null, "Stop other rules after this one",
             "Rules further down the list leave the emails this one catches alone.",
