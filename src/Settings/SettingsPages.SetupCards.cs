@@ -429,6 +429,8 @@ internal static partial class SettingsPages
             rows.Add((node, row, mark));
             pane.Children.Add(row);
         }
+        // The selection keeps only the folders this account still has.
+        selectedFolders.IntersectWith(rows.Select(r => r.Item1.Mailbox));
         // The empty-state text appears only when the walk yields no folders.
         if (rows.Count == 0) pane.Children.Add(empty);
 
