@@ -39,11 +39,11 @@ static partial class SettingsPages
             HorizontalAlignment = HorizontalAlignment.Stretch,
             IsSpellCheckEnabled = false
         };
-        // On load the attention colour shows only while needs() says the value is missing.
-        box.Loaded += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : null);
-        // The colour follows needs() on every edit, so it goes away as soon as the value is
-        // complete and comes back if it is emptied.
-        box.TextChanged += (_, _) => Ui.Plain(box, 13, needs() ? AttentionColor : null);
+        // The colour follows needs() on load and on every edit, so it goes away as soon as the
+        // value is complete and comes back if it is emptied.
+        void Paint() => Ui.Plain(box, 13, needs() ? AttentionColor : null);
+        box.Loaded += (_, _) => Paint();
+        box.TextChanged += (_, _) => Paint();
         return box;
     }
 
